@@ -1,0 +1,26 @@
+using System;
+
+namespace Solriria.Core;
+
+/// <summary>
+/// The screen the watching looks at, behind an interface so the
+/// watcher can be tested without a screen.
+/// </summary>
+public interface IDoneEyes
+{
+    /// <summary>
+    /// NowMs is long but Arm takes int, so a span between two readings must fit, at most
+    /// 2,147,483,647.
+    /// </summary>
+    long NowMs { get; }
+    /// <summary>Takes a picture of something's window and hands it to the caller.</summary>
+    DoneSight Before(long window);
+    /// <summary>
+    /// Picture and what it said come from the same capture, and the
+    /// hand-off happens before it is kept.
+    /// </summary>
+    bool Print(long window, Action<DoneSight, byte[]> back);
+    bool Locked();
+    void Arm(int ms);
+    void Disarm();
+}
