@@ -8,7 +8,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Solriria.Core;
-using Solriria.Core.SelfTest;
+using static Solriria.Core.SelfTest;
 
 namespace Solriria.UI;
 

@@ -1,5 +1,5 @@
 using Solriria.Core;
-using Solriria.Core.SelfTest;
+using static Solriria.Core.SelfTest;
 using Avalonia.Media;
 using Brushes = Avalonia.Media.Brushes;
 

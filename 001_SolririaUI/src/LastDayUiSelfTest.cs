@@ -10,7 +10,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using Solriria.Core;
-using Solriria.Core.SelfTest;
+using static Solriria.Core.SelfTest;
 
 namespace Solriria.UI;
 

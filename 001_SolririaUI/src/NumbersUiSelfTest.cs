@@ -9,7 +9,7 @@ using Avalonia.Layout;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Solriria.Core;
-using Solriria.Core.SelfTest;
+using static Solriria.Core.SelfTest;
 
 namespace Solriria.UI;
 

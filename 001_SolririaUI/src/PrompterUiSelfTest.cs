@@ -1,5 +1,5 @@
 using Solriria.Core;
-using Solriria.Core.SelfTest;
+using static Solriria.Core.SelfTest;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime;
 using Solriria.Core;
-using Solriria.Core.SelfTest;
+using static Solriria.Core.SelfTest;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Automation.Peers;

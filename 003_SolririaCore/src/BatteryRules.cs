@@ -15,7 +15,7 @@ public static class BatteryRules
     /// Bit 128 no battery, 255 could not tell, bit 8 charging.
     /// </param>
     /// <param name="percent">0..100, 255 unknown.</param>
-    public static (int? Percent, bool OffLine) Read(byte ac, byte flag, byte percent)
+    public static (int? Percent, bool Charging) Read(byte ac, byte flag, byte percent)
         => (flag & 128) != 0 || flag == 255 || percent > 100
             ? (null, false)
             : (percent, (flag & 8) != 0 || (ac == 1 && percent < 100));

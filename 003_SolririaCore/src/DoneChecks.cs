@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SelfTest;
+using static Solriria.Core.SelfTest;
 
 namespace Solriria.Core;
 

@@ -237,11 +237,6 @@ public sealed record DoneCandidate(
     bool Topmost = false,
     bool ClickThrough = false);
 
-/* What came of one look at the window. */
-public enum DoneSight { Printed, Gone, NotShown, Skipped, Failed }
-
-public enum DoneStep { Watching, Done, Unchanged, Blind, Gone, TimedOut }
-
 /* The judging of the looks, one at a time. Pure and side effect free.
 
    Every look is judged against the reference, and the reference only
@@ -286,7 +281,7 @@ public sealed class DoneTracker
 
         // NotShown, Failed and a blank print all count as blind. BlindWhy keeps the last one, and
         // that decides which end news is told.
-        if (sight != DoneSight.Printed || DoneRules.Blank(gray))
+        if (sight != DoneSight.Seen || DoneRules.Blank(gray))
         {
             Still = 0;
             BlindRun++;
@@ -334,19 +329,6 @@ public sealed class DoneTracker
     };
 
     private DoneStep End(DoneStep s) { Over = true; return s; }
-}
-
-public enum DoneNews
-{
-    Started,        // "Done? is watching Notepad"
-    NoWindow,
-    Unchanged,      // not changing yet
-    Done,
-    CantSee,        // Windows shows this one blank to us
-    NotShown,       // minimized, or on another desktop
-    Gone,
-    TimedOut,
-    Stopped,
 }
 
 /* The watching as its own thing, holding no window of its own: the
@@ -442,7 +424,7 @@ public sealed class DoneLoop
         try
         {
             sight = eyes.Before(window);
-            if (sight == DoneSight.Printed)
+            if (sight == DoneSight.Seen)
             {
                 // True means the answer will come through the callback, and it steps the tracker
                 // from there. False means nothing was printed, and the look goes on as skipped.
@@ -472,7 +454,7 @@ public sealed class DoneLoop
         // Locked is asked only after a bad look. While it holds, the look is skipped: the quiet
         // clock restarts, but the blind run neither grows nor clears, so a locked session cannot
         // end the watch as blind.
-        if ((sight != DoneSight.Printed || DoneRules.Blank(gray)) && eyes.Locked())
+        if ((sight != DoneSight.Seen || DoneRules.Blank(gray)) && eyes.Locked())
             sight = DoneSight.Skipped;
         Step(sight, gray, elapsed);
     }

@@ -54,7 +54,7 @@ public static class EdgeRules
     /// nothing is aside and no button is held.
     /// </summary>
     public static bool May(Opening how, bool fullScreen, bool aside, bool moveSize, bool button)
-        => !fullScreen && !moveSize && (how == Opening.Swipe || (!aside && !button));
+        => !fullScreen && !moveSize && (how == Opening.Asked || (!aside && !button));
 
     /// <summary>What the rest is to be doing, decided from what it may find out.</summary>
     public static RestPlan Plan(

@@ -7,10 +7,10 @@ namespace Solriria.Core;
 public static class LiveRules
 {
     /// <summary>
-    /// Whether the change expands the island. A finished work span and a change to
-    /// everything do not; every other change does.
+    /// Whether the change expands the island. A song starting or changing does not;
+    /// every other change does.
     /// </summary>
-    public static bool Expands(LiveChange c) => c is not (LiveChange.WorkEnded or LiveChange.All);
+    public static bool Expands(LiveChange c) => c is not (LiveChange.MusicStarted or LiveChange.TrackChanged);
 }
 
 /// <summary>

@@ -284,7 +284,7 @@ public static class SelfTest
                 ?? Expect(slid.Count == 0, "sliding along the edge at 1000 epx/s: fired at " + Times(slid))
                 ?? Expect(far.Count == 0, "at the edge but far from the centre")
                 ?? Expect(Times(bigger) == "160", "150 %: a 500 epx/s drift is a rest — fired at " + Times(bigger))
-                ?? Expect(EdgeRules.SystemHover == 150 && EdgeRules.AppHover == 300, $"hover {EdgeRules.SystemHover}/{EdgeRules.AppHover} ms");
+                ?? Expect(HoverRules.OpenAfterMs == 150 && HoverRules.CloseAfterMs == 300, $"hover {HoverRules.OpenAfterMs}/{HoverRules.CloseAfterMs} ms");
         });
 
         Test("edge: never while a mouse button is held or a window is dragged — Snap Layouts wins, and after the drop the pointer must leave first", () =>
@@ -645,7 +645,7 @@ public static class SelfTest
                             var first = call ? ModeRules.LiveCard.Call
                                 : meeting ? ModeRules.LiveCard.Meeting
                                 : timer ? ModeRules.LiveCard.Timer
-                                : playing ? ModeRules.LiveCard.Music : ModeRules.LiveCard.Today;
+                                : playing ? ModeRules.LiveCard.Music : ModeRules.LiveCard.Nothing;
                             var got = ModeRules.Opens(call, meeting, timer, playing);
                             if (got != first) return $"call {call}, meeting {meeting}, timer {timer}, playing {playing}: {got}, not {first}";
                         }

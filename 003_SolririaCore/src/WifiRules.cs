@@ -152,11 +152,11 @@ public static class WifiRules
 
         // When the typed network is the current one, the current-network path decides, so the
         // screen is not marked Typed.
-        if (now.Ask == WifiAsk.Current && now.Ssid == typed) typedFirst = false;
+        if (now.Ask == WifiAsk.Connected && now.Ssid == typed) typedFirst = false;
         // The typed network wins only when From gives a screen. Otherwise the current network is
         // used.
         if (typedFirst && From(null) is { } i) return i;
-        if (now.Ask == WifiAsk.Current && now.Ssid.Length > 0)
+        if (now.Ask == WifiAsk.Connected && now.Ssid.Length > 0)
         {
             if (now.Kind is not { } kind)
             {

@@ -253,18 +253,18 @@ public static class WifiSelfTest
                 "Cafe", Kept, false, null, 22631);
             var failed = WifiRules.Decide(new WifiNow(WifiAsk.Failed, "", null, 1168),
                 null, Kept, false, null, 22631);
-            return Expect(onKept is { Kind: WifiScreenKind.Kept, Ssid: "Home", Payload: "WIFI:T:WPA;S:Home;P:secret;;", Note: null, Line: "Point a phone's camera at the code to join.", Typed: false }, $"Home: {onKept}")
+            return Expect(onKept is { Kind: WifiScreenKind.Code, Ssid: "Home", Payload: "WIFI:T:WPA;S:Home;P:secret;;", Note: null, Line: "Point a phone's camera at the code to join.", Typed: false }, $"Home: {onKept}")
                 ?? Expect(onUnknown is { Kind: WifiScreenKind.NeedPassword, Ssid: "Office", Payload: null, Security: WifiKind.Wpa } unknownK && unknownK.Line.Contains("Show"), $"Office: {onUnknown}")
-                ?? Expect(onOpen is { Kind: WifiScreenKind.Kept, Payload: "WIFI:T:nopass;S:Airport;;" }, $"open: {onOpen}")
+                ?? Expect(onOpen is { Kind: WifiScreenKind.Code, Payload: "WIFI:T:nopass;S:Airport;;" }, $"open: {onOpen}")
                 ?? Expect((onOweKeptOpen.Payload, onWepKeptWpa.Payload) == ("WIFI:T:nopass;S:Home;;", "WIFI:T:WEP;S:Home;P:secret;;"),
                     $"Windows' kind wins: {onOweKeptOpen.Payload} {onWepKeptWpa.Payload}")
                 ?? Expect(onEnterprise is { Kind: WifiScreenKind.Company, Payload: null } ent && ent.Line.Contains("802.1X"), $"company: {onEnterprise}")
-                ?? Expect(locationOff is { Kind: WifiScreenKind.Kept, Ssid: "Guest", AskLocation: true, Typed: true } loff && loff.Note!.Contains("Location"), $"typed, Location off: {locationOff}")
+                ?? Expect(locationOff is { Kind: WifiScreenKind.Code, Ssid: "Guest", AskLocation: true, Typed: true } loff && loff.Note!.Contains("Location"), $"typed, Location off: {locationOff}")
                 ?? Expect(unknownInBoth is { Kind: WifiScreenKind.Unknown, Payload: null, AskLocation: true } loff2 && loff2.Line.Contains("Privacy & security → Location"), $"nothing typed, Location off: {unknownInBoth}")
-                ?? Expect(justSaved is { Kind: WifiScreenKind.Kept, Ssid: "Guest", Payload: "WIFI:T:WPA;S:Guest;P:welcome!;;", Typed: true, AskLocation: false }, $"just saved: {justSaved}")
-                ?? Expect(justSavedHere is { Kind: WifiScreenKind.Kept, Ssid: "Home", Typed: false }, $"just saved, the network this PC is on: {justSavedHere}")
+                ?? Expect(justSaved is { Kind: WifiScreenKind.Code, Ssid: "Guest", Payload: "WIFI:T:WPA;S:Guest;P:welcome!;;", Typed: true, AskLocation: false }, $"just saved: {justSaved}")
+                ?? Expect(justSavedHere is { Kind: WifiScreenKind.Code, Ssid: "Home", Typed: false }, $"just saved, the network this PC is on: {justSavedHere}")
                 ?? Expect(offWifi is { Kind: WifiScreenKind.Unknown, AskLocation: false } off && off.Line.Contains("isn't on a Wi-Fi network"), $"not on Wi-Fi: {offWifi}")
-                ?? Expect(drivers is { Kind: WifiScreenKind.Kept, Payload: "WIFI:T:nopass;S:Cafe;;" } f2 && f2.Note!.Contains("isn't on Wi-Fi"), $"on a cable, Cafe typed: {drivers}")
+                ?? Expect(drivers is { Kind: WifiScreenKind.Code, Payload: "WIFI:T:nopass;S:Cafe;;" } f2 && f2.Note!.Contains("isn't on Wi-Fi"), $"on a cable, Cafe typed: {drivers}")
                 ?? Expect(failed is { Kind: WifiScreenKind.Unknown } f && f.Line.Contains("1168"), $"failed: {failed}");
         });
 
@@ -285,7 +285,7 @@ public static class WifiSelfTest
                 ?? Expect(unknown.Contains("Location services, Let apps access your location and Let desktop apps access your location"), unknown)
                 ?? Expect(allOn.Contains("still didn't") && !allOn.Contains("turn on"), allOn)
                 ?? Expect(windows10.Contains("Settings → Privacy → Location"), windows10)
-                ?? Expect(WifiRules.LocationSettingsName == "ms-settings:privacy-location", "ms-settings:privacy-location");
+                ?? Expect(WifiRules.LocationPage == "ms-settings:privacy-location", "ms-settings:privacy-location");
         });
 
         // The guards: what can be kept — a name of 1 to 32 UTF-8 bytes, a password unless the network
