@@ -1,0 +1,13 @@
+#!/usr/bin/env bash
+# Builds the Windows app and starts it under Debian's Wine: on the X display in DISPLAY, or under xvfb-run without
+# one. Direct3D is turned off so Avalonia draws in software. Arguments go to Solriria.exe (--selftest, --demo, --open).
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet publish 002_SolririaWindows/SolririaWindows.csproj -c Release -o publish -v quiet -nologo >&2
+export WINEDLLOVERRIDES="d3d11,d3d10core,d3d9,dxgi="
+export WINEDEBUG="${WINEDEBUG:--all}"
+if [ -n "${DISPLAY:-}" ]; then
+  exec wine publish/Solriria.exe "$@"
+else
+  exec xvfb-run -a -s "-screen 0 1920x1080x24" wine publish/Solriria.exe "$@"
+fi
