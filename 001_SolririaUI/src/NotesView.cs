@@ -192,7 +192,7 @@ public sealed class NotesView : Border
 
         // What was typed before this, and never written out, goes out now: a close a moment
         // after opening must not be able to lose it.
-        if (store.Dirty)
+        if (store.Unsaved)
         {
             // lastEdit counts from now, so the first tick still waits a full quiet before writing.
             lastEdit = this.now();
