@@ -167,7 +167,7 @@ public static class PhoneRules
         return digits.StartsWith(country) ? Abroad(digits) : null;
     }
 
-    // Where a number's + stands before its first digit, over a direction mark; -1 when none.
+    // The place of the character before i, direction marks passed over; -1 at the text's start.
     private static int Back(string t, int i)
     {
         i--;
