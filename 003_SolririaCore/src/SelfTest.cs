@@ -544,7 +544,7 @@ public static class SelfTest
 
         Test("licence: Ed25519 — RFC 8032's two first vectors check; one changed bit does not", () =>
         {
-            var zeroKey = Hex("3b6a27bcceb6a42d62a3a8d02a6f0d73653215771de243a63ac048a18b59da29");
+            var zeroKey = Hex("d75a980182b10ab7d54bfed3c964073a0ee172f3daa62325af021a68f707511a");
             var sig1 = Hex("e5564300c360ac729086e2cc806e828a84877f1eb8e5d974d873e06522490155"
                          + "5fb8821590a33bacc61e39701cf9b46bd25bf5f0595bbe24655141438e7a100b");
             var key2 = Hex("3d4017c3e843895a92b70aa74d1b7ebc9c982ccf2ec4968cc0cd55f12af4660c");
