@@ -264,7 +264,7 @@ public sealed class PrompterOverlay : Border
         return t;
     }
 
-    private static TextBlock Line(string text, double size, IBrush fg, FontWeight weight = FontWeight.Normal) =>
+    internal static TextBlock Line(string text, double size, IBrush fg, FontWeight weight = FontWeight.Normal) =>
         new()
         {
             Text = text,
