@@ -29,9 +29,9 @@ public sealed class CalendarListView : Border
 
     public static readonly Color Ivory = Color.Parse("#F7F5F0");
     public static readonly Color Second = Color.Parse("#6B655C");
-    private static readonly IBrush Ink = Theme.Light.InkBrush;
+    private static readonly IBrush Ink = UI.Theme.Light.InkBrush;
     private static readonly IBrush SecondBrush = new SolidColorBrush(Second);
-    private static readonly IBrush CoralText = new SolidColorBrush(Theme.Light.CoralDeep);
+    private static readonly IBrush CoralText = new SolidColorBrush(UI.Theme.Light.CoralDeep);
     private static readonly IBrush CardBrush = new SolidColorBrush(Colors.White);
     /// <summary>
     /// The first byte is alpha, so this is the dark tone at about 12% opacity.
@@ -54,7 +54,7 @@ public sealed class CalendarListView : Border
         this.openSettings = openSettings;
         this.readNow = readNow;
         Background = new SolidColorBrush(Ivory);
-        TextElement.SetFontFamily(this, Theme.Brand);
+        TextElement.SetFontFamily(this, UI.Theme.Brand);
         Child = body;
     }
 
@@ -261,7 +261,7 @@ public sealed class CalendarListView : Border
             FontSize = size,
             Foreground = fg,
             FontWeight = weight,
-            FontFamily = Theme.Brand,
+            FontFamily = UI.Theme.Brand,
             LineHeight = size == 12 ? 16 : size == 13 ? 18 : size == 14 ? 20 : 28,
             TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
             TextTrimming = TextTrimming.CharacterEllipsis,
@@ -286,7 +286,7 @@ public sealed class CalendarListView : Border
     {
         var fg = kind switch
         {
-            Kind.Coral => Theme.OnCoral,
+            Kind.Coral => UI.Theme.OnCoral,
             Kind.Dark => CardBrush,
             _ => Ink,
         };
@@ -300,7 +300,7 @@ public sealed class CalendarListView : Border
             VerticalAlignment = VerticalAlignment.Center,
             Background = kind switch
             {
-                Kind.Coral => Theme.CoralBrush,
+                Kind.Coral => UI.Theme.CoralBrush,
                 Kind.Dark => Ink,
                 _ => Quiet,
             },
@@ -358,7 +358,7 @@ public sealed class CalendarListView : Border
         };
         // The dark pill gets a coral ring, since an Ink ring would vanish on its Ink fill.
         hit.GotFocus += (_, _) => face.BorderBrush =
-            kind == Kind.Dark ? Theme.CoralBrush : Ink;
+            kind == Kind.Dark ? UI.Theme.CoralBrush : Ink;
         hit.LostFocus += (_, _) => face.BorderBrush = Clear;
         return hit;
     }

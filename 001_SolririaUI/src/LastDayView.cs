@@ -23,6 +23,8 @@ public sealed class LastDayView : Border
         "M22.99 9C19.15 5.16 13.8 3.76 8.84 4.78l2.52 2.52c3.47-.17 6.99 1.05 9.63 3.7l2-2zm" +
         "-4 4c-1.29-1.29-2.84-2.13-4.49-2.56l3.53 3.53.96-.97zM2 3.05L5.07 6.1C3.6 6.82 2.22 7.78 1 9l1.99 2c1.24-1.24 2.67-2.16 4.2-2.77l2.24 2.24C7.81 10.89 6.27 11.73 5 " +
         "13v.01L6.99 15c1.36-1.36 3.14-2.04 4.92-2.06L18.98 20l1.27-1.26L3.29 1.79 2 3.05zM9 17l3 3 3-3c-1.65-1.66-4.34-1.66-6 0z";
+    public static readonly Avalonia.Media.Color Ivory = Avalonia.Media.Color.Parse("#F7F5F0");
+    public static readonly Avalonia.Media.Color Soft = Avalonia.Media.Color.Parse("#6B655B");
     static readonly IBrush IvoryBrush = new SolidColorBrush(Ivory);
     static readonly IBrush Card = new SolidColorBrush(Avalonia.Media.Colors.White);
     /// <summary>
@@ -32,15 +34,12 @@ public sealed class LastDayView : Border
     static readonly IBrush Hairline = new SolidColorBrush(Avalonia.Media.Color.FromArgb(31, 28, 26, 23));
     static readonly IBrush WellBrush = new SolidColorBrush(Avalonia.Media.Color.FromArgb(16, 28, 26, 23));
     static readonly IBrush Hover = new SolidColorBrush(Avalonia.Media.Color.FromArgb(13, 28, 26, 23));
-    static readonly IBrush Ink = Theme.Light.InkBrush;
+    static readonly IBrush Ink = UI.Theme.Light.InkBrush;
     static readonly IBrush SoftBrush = new SolidColorBrush(Soft);
-    static readonly IBrush DangerBrush = new SolidColorBrush(Theme.Light.CoralDeep);
+    static readonly IBrush DangerBrush = new SolidColorBrush(UI.Theme.Light.CoralDeep);
     static readonly IBrush OnDanger = new SolidColorBrush(Avalonia.Media.Colors.White);
 
     enum Kind { Plain, Danger }
-
-    public static readonly Avalonia.Media.Color Ivory = Avalonia.Media.Color.Parse("#F7F5F0");
-    public static readonly Avalonia.Media.Color Soft = Avalonia.Media.Color.Parse("#6B655B");
 
     /// <summary>
     /// Network draws the off icon; every kind not listed, including any added later, falls back to
@@ -48,14 +47,14 @@ public sealed class LastDayView : Border
     /// </summary>
     public static string IconOf(LastDayKind k) => k switch
     {
-        LastDayKind.Incoming => "M20.01 15.38c-1.23 0-2.42-.2-3.53-.56a.977.977 0 0 0-1.01.24l-1.57 1.97c-2.83-1.35-5.48-3.9-6.89-6.83l1.95-1.66c.27-.28.35-.67.24-1.02-.37-1.11-.56-2.3-.56-3.53 0-.54-.45-.99-.99-.99H4.19C3.65 3 3 3.24 3 3.99 3 13.28 10.73 21 20.01 21c.71 0 .99-.63.99-1.18v-3.45c0-.54-.45-.99-.99-.99z",
-        LastDayKind.Missed => "M12 9c-1.6 0-3.15.25-4.6.72v3.1c0 .39-.23.74-.56.9-.98.49-1.87 1.12-2.66 1.85-.18.18-.43.28-.7.28-.28 0-.53-.11-.71-.29L.29 13.08a.956.956 0 0 1-.29-.7c0-.28.11-.53.29-.71C3.34 8.78 7.46 7 12 7s8.66 1.78 11.71 4.67c.18.18.29.43.29.71 0 .28-.11.53-.29.71l-2.48 2.48c-.18.18-.43.29-.71.29-.27 0-.52-.11-.7-.28a11.27 11.27 0 0 0-2.67-1.85.996.996 0 0 1-.56-.9v-3.1C15.15 9.25 13.6 9 12 9z",
-        LastDayKind.Timer => "M15 1H9v2h6V1zm-4 13h2V8h-2v6zm8.03-6.61 1.42-1.42c-.43-.51-.9-.99-1.41-1.41l-1.42 1.42A8.962 8.962 0 0 0 12 4c-4.97 0-9 4.03-9 9s4.02 9 9 9 9-4.03 9-9c0-2.12-.74-4.07-1.97-5.61zM12 20c-3.87 0-7-3.13-7-7s3.13-7 7-7 7 3.13 7 7-3.13 7-7 7z",
-        LastDayKind.Meeting => "M17 10.5V7c0-.55-.45-1-1-1H4c-.55 0-1 .45-1 1v10c0 .55.45 1 1 1h12c.55 0 1-.45 1-1v-3.5l4 4v-11l-4 4z",
-        LastDayKind.Shelf => "M14 2H6c-1.1 0-1.99.9-1.99 2L4 20c0 1.1.89 2 1.99 2H18c1.1 0 2-.9 2-2V8l-6-6zm2 16H8v-2h8v2zm0-4H8v-2h8v2zm-3-5V3.5L18.5 9H13z",
-        LastDayKind.Song => "M11 7h2v2h-2zm0 4h2v6h-2zm1-9C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm0 18c-4.41 0-8-3.59-8-8s3.59-8 8-8 8 3.59 8 8-3.59 8-8 8z",
-        LastDayKind.Clipboard => "M12 3v10.55A4 4 0 1 0 14 17V7h4V3h-6z",
-        LastDayKind.Network => WifiOffIcon,
+        LastDayKind.CallStarted => "M20.01 15.38c-1.23 0-2.42-.2-3.53-.56a.977.977 0 0 0-1.01.24l-1.57 1.97c-2.83-1.35-5.48-3.9-6.89-6.83l1.95-1.66c.27-.28.35-.67.24-1.02-.37-1.11-.56-2.3-.56-3.53 0-.54-.45-.99-.99-.99H4.19C3.65 3 3 3.24 3 3.99 3 13.28 10.73 21 20.01 21c.71 0 .99-.63.99-1.18v-3.45c0-.54-.45-.99-.99-.99z",
+        LastDayKind.CallEnded => "M12 9c-1.6 0-3.15.25-4.6.72v3.1c0 .39-.23.74-.56.9-.98.49-1.87 1.12-2.66 1.85-.18.18-.43.28-.7.28-.28 0-.53-.11-.71-.29L.29 13.08a.956.956 0 0 1-.29-.7c0-.28.11-.53.29-.71C3.34 8.78 7.46 7 12 7s8.66 1.78 11.71 4.67c.18.18.29.43.29.71 0 .28-.11.53-.29.71l-2.48 2.48c-.18.18-.43.29-.71.29-.27 0-.52-.11-.7-.28a11.27 11.27 0 0 0-2.67-1.85.996.996 0 0 1-.56-.9v-3.1C15.15 9.25 13.6 9 12 9z",
+        LastDayKind.TimerRang => "M15 1H9v2h6V1zm-4 13h2V8h-2v6zm8.03-6.61 1.42-1.42c-.43-.51-.9-.99-1.41-1.41l-1.42 1.42A8.962 8.962 0 0 0 12 4c-4.97 0-9 4.03-9 9s4.02 9 9 9 9-4.03 9-9c0-2.12-.74-4.07-1.97-5.61zM12 20c-3.87 0-7-3.13-7-7s3.13-7 7-7 7 3.13 7 7-3.13 7-7 7z",
+        LastDayKind.MeetingJoined => "M17 10.5V7c0-.55-.45-1-1-1H4c-.55 0-1 .45-1 1v10c0 .55.45 1 1 1h12c.55 0 1-.45 1-1v-3.5l4 4v-11l-4 4z",
+        LastDayKind.FilesShelved => "M14 2H6c-1.1 0-1.99.9-1.99 2L4 20c0 1.1.89 2 1.99 2H18c1.1 0 2-.9 2-2V8l-6-6zm2 16H8v-2h8v2zm0-4H8v-2h8v2zm-3-5V3.5L18.5 9H13z",
+        LastDayKind.EndOutcome => "M11 7h2v2h-2zm0 4h2v6h-2zm1-9C6.48 2 2 6.48 2 12s4.48 10 10 10 10-4.48 10-10S17.52 2 12 2zm0 18c-4.41 0-8-3.59-8-8s3.59-8 8-8 8 3.59 8 8-3.59 8-8 8z",
+        LastDayKind.Song => "M12 3v10.55A4 4 0 1 0 14 17V7h4V3h-6z",
+        LastDayKind.NetworkDown => WifiOffIcon,
         _ => WifiIcon,
     };
 
@@ -77,7 +76,7 @@ public sealed class LastDayView : Border
         list = new StackPanel { Spacing = 0, Margin = new Thickness(0, 0, 14, 0) };
         this.clear = clear;
         Background = IvoryBrush;
-        this[TextElement.FontFamilyProperty] = Theme.Brand;
+        this[TextElement.FontFamilyProperty] = UI.Theme.Brand;
         // The view takes focus when the confirm opens so Escape can dismiss
         // it.
         Focusable = true;
@@ -180,7 +179,7 @@ public sealed class LastDayView : Border
             // When the list empties while the question is open, the question is closed too, so it
             // never offers to clear a record that is no longer shown.
             if (Asking) ask.IsVisible = false;
-            var medallion = new Border { Width = 40, Height = 40, CornerRadius = new CornerRadius(20), Background = WellBrush, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, Child = Theme.Icon(HistoryIcon, 20, SoftBrush) };
+            var medallion = new Border { Width = 40, Height = 40, CornerRadius = new CornerRadius(20), Background = WellBrush, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, Child = UI.Theme.Icon(HistoryIcon, 20, SoftBrush) };
             var muted = Words("Nothing yet — what happens on the island shows here for a day.", 13.5, SoftBrush, FontWeight.Normal, "lastday-empty");
             muted.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
             muted.TextTrimming = Avalonia.Media.TextTrimming.None;
@@ -220,9 +219,9 @@ public sealed class LastDayView : Border
     static Control Row(LastDayRow r, System.TimeZoneInfo zone)
     {
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Margin = new Thickness(14, 10), MinHeight = 32 };
-        var icon = new Border { Width = 30, Height = 30, CornerRadius = new CornerRadius(15), Background = WellBrush, VerticalAlignment = VerticalAlignment.Center, Child = Theme.Icon(IconOf(r.Kind), 15, SoftBrush) };
+        var icon = new Border { Width = 30, Height = 30, CornerRadius = new CornerRadius(15), Background = WellBrush, VerticalAlignment = VerticalAlignment.Center, Child = UI.Theme.Icon(IconOf(r.Kind), 15, SoftBrush) };
         icon.Classes.Add("lastday-icon");
-        // The class carries the enum name, e.g. "kind-Missed", so styles can target one kind.
+        // The class carries the enum name, e.g. "kind-CallEnded", so styles can target one kind.
         icon.Classes.Add("kind-" + r.Kind);
         row.Children.Add(icon);
         var ink = new StackPanel { Margin = new Thickness(12, 0), VerticalAlignment = VerticalAlignment.Center, Spacing = 1 };

@@ -18,7 +18,7 @@ public sealed class ModeSwitch : StackPanel
     // The mode selector's own tones.
     static readonly IBrush Groove = new SolidColorBrush(Color.FromArgb(20, 28, 26, 23));
     static readonly IBrush Face = new SolidColorBrush(Colors.White);
-    static readonly IBrush Ink = Theme.Light.InkBrush;
+    static readonly IBrush Ink = UI.Theme.Light.InkBrush;
 
     readonly Action<SolririaMode> chose;
     /// <summary>

@@ -7,6 +7,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
@@ -30,11 +31,11 @@ public sealed class NotesView : Border
     private static readonly IBrush IvoryBrush = new SolidColorBrush(Ivory);
     private static readonly IBrush CardBrush = new SolidColorBrush(Colors.White);
     private static readonly IBrush Hairline = new SolidColorBrush(Color.Parse("#E6E1D8"));
-    private static readonly IBrush Ink = Theme.Light.InkBrush;
-    private static readonly IBrush Mute = Theme.Light.MuteBrush;
+    private static readonly IBrush Ink = UI.Theme.Light.InkBrush;
+    private static readonly IBrush Mute = UI.Theme.Light.MuteBrush;
     public static readonly Color Soft = Color.Parse("#625C53");
     private static readonly IBrush SoftBrush = new SolidColorBrush(Soft);
-    private static readonly IBrush Coral = new SolidColorBrush(Theme.Light.CoralDeep);
+    private static readonly IBrush Coral = new SolidColorBrush(UI.Theme.Light.CoralDeep);
     private static readonly IBrush Hover = new SolidColorBrush(Color.FromArgb(16, 28, 26, 23));
     private static readonly IBrush Press = new SolidColorBrush(Color.FromArgb(28, 28, 26, 23));
     private static readonly IBrush Clear = new SolidColorBrush(Colors.Transparent);
@@ -63,9 +64,9 @@ public sealed class NotesView : Border
         this.store = store;
         // The clock can be injected so the save timing can be driven without waiting on real time.
         this.now = now ?? (() => DateTimeOffset.Now);
-        FontFamily = Theme.Brand;
-        FontSize = 14;
-        Foreground = Ink;
+        TextElement.SetFontFamily(this, UI.Theme.Brand);
+        TextElement.SetFontSize(this, 14);
+        TextElement.SetForeground(this, Ink);
         Styles.AddRange(Quiet());
 
         Debounce.Tick += (_, _) => SaveTick();
@@ -110,7 +111,7 @@ public sealed class NotesView : Border
                               MinHeight = 46, Margin = new Thickness(8, 0, 6, 0) };
         // A plus where the tick will be, so the box reads as the first row of the list.
         Border plus = new() { Width = 36, Height = 36,
-                              Child = Theme.Icon("M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z", 18, Mute) };
+                              Child = UI.Theme.Icon("M19 13h-6v6h-2v-6H5v-2h6V5h2v6h6v2z", 18, Mute) };
         adding.Children.Add(plus);
         Grid.SetColumn(addBox, 1);
         adding.Children.Add(addBox);
@@ -453,7 +454,7 @@ public sealed class NotesView : Border
         if (t.Done) text.TextDecorations = TextDecorations.Strikethrough;
         text.Classes.Add("todo-text");
 
-        Button remove = Plain(Theme.Icon("M19 6.41 17.59 5 12 10.59 6.41 5 5 6.41 10.59 12 5 17.59 6.41 19 12 13.41 17.59 19 19 17.59 13.41 12z", 12, Mute),
+        Button remove = Plain(UI.Theme.Icon("M19 6.41 17.59 5 12 10.59 6.41 5 5 6.41 10.59 12 5 17.59 6.41 19 12 13.41 17.59 19 19 17.59 13.41 12z", 12, Mute),
                               "Remove: " + t.Text, ro ? null : () => Remove(t.Id));
         remove.Width = remove.Height = 32;
         remove.Classes.Add("todo-remove");
@@ -478,7 +479,7 @@ public sealed class NotesView : Border
         // A done mark is a filled circle, with the check drawn over it in the card's white.
         mark.Children.Add(new Ellipse { Stroke = Mute, StrokeThickness = 1.5,
                                         Fill = done ? Mute : Clear });
-        if (done) mark.Children.Add(Theme.Icon(Check, 12, CardBrush));
+        if (done) mark.Children.Add(UI.Theme.Icon(Check, 12, CardBrush));
         return mark;
     }
 

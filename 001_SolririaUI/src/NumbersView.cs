@@ -22,7 +22,7 @@ public sealed class NumbersView : Border
 {
     public static readonly Color Ivory = Color.Parse("#F7F5F0");
     private static readonly IBrush IvoryBrush = new SolidColorBrush(Ivory);
-    private static readonly IBrush Ink = Theme.Light.InkBrush;
+    private static readonly IBrush Ink = UI.Theme.Light.InkBrush;
     public static readonly Color QuietColor = Color.Parse("#6B655B");
     private static readonly IBrush Quiet = new SolidColorBrush(QuietColor);
     private static readonly IBrush Card = Brushes.White;
@@ -65,7 +65,7 @@ public sealed class NumbersView : Border
         Background = IvoryBrush;
         Padding = new Thickness(20, 18, 20, 20);
         // Words in one font: one reader, one voice.
-        SetValue(TextElement.FontFamilyProperty, Theme.Brand);
+        SetValue(TextElement.FontFamilyProperty, UI.Theme.Brand);
         page = new StackPanel { Spacing = 12 };
         Child = page;
         // The constructor shows the initial Reading state, so the panel is never blank.
@@ -110,9 +110,9 @@ public sealed class NumbersView : Border
                     rows.Children.Add(Row(visible[i]));
                 }
                 // Up to 8 rows are shown as they are. Past that, the list scrolls inside a box of
-                // 8 × 52 = 416 px.
+                // 8 × 53 = 424 px, each row with its 1 px rule.
                 Control list = visible.Count <= VisibleRows ? rows
-                    : new ScrollViewer { Content = rows, MaxHeight = VisibleRows * RowHeight,
+                    : new ScrollViewer { Content = rows, MaxHeight = VisibleRows * (RowHeight + 1),
                         VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
                         Classes = { "numbers-scroll" } };
                 page.Children.Add(Group(list));

@@ -21,7 +21,7 @@ public sealed class PrompterEditorView : Border
     static readonly IBrush Hairline = new SolidColorBrush(Color.FromArgb(0x1F, 0x1C, 0x1A, 0x17));
     static readonly IBrush HairlineFocus = new SolidColorBrush(Color.FromArgb(0x59, 0x1C, 0x1A, 0x17));
     public static readonly Color MuteColor = Color.Parse("#6B655B");
-    static readonly IBrush Ink = Theme.Light.InkBrush;
+    static readonly IBrush Ink = UI.Theme.Light.InkBrush;
     static readonly IBrush Mute = new SolidColorBrush(MuteColor);
     public static readonly Color ErrorColor = Color.Parse("#A8472A");
 
@@ -51,21 +51,21 @@ public sealed class PrompterEditorView : Border
         var title = new TextBlock
         {
             Text = "Prompter", FontSize = 22, FontWeight = FontWeight.SemiBold,
-            Foreground = Ink, FontFamily = Theme.Brand,
+            Foreground = Ink, FontFamily = UI.Theme.Brand,
         };
         var sub = new TextBlock
         {
             Text = "What you'll say, three lines at a time at the top of your screen, just under the webcam. Move a line with ‹ › or the mouse wheel.",
             FontSize = 13, Foreground = Mute, TextWrapping = TextWrapping.Wrap, LineHeight = 18,
             Margin = new Thickness(0, 4, 0, 14),
-            FontFamily = Theme.Brand,
+            FontFamily = UI.Theme.Brand,
         };
 
         // With AcceptsTab false, Tab moves focus out of the box instead of inserting a tab.
         Box = new TextBox
         {
             Text = saved, AcceptsReturn = true, AcceptsTab = false, TextWrapping = TextWrapping.Wrap,
-            FontSize = 15, FontFamily = Theme.Brand, Foreground = Ink, CaretBrush = Ink,
+            FontSize = 15, FontFamily = UI.Theme.Brand, Foreground = Ink, CaretBrush = Ink,
             Watermark = "Paste or type what you'll say",
             Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0),
             MinHeight = 0, VerticalContentAlignment = VerticalAlignment.Top,
@@ -110,11 +110,11 @@ public sealed class PrompterEditorView : Border
         Box.GotFocus += (_, _) => card.BorderBrush = HairlineFocus;
         Box.LostFocus += (_, _) => card.BorderBrush = Hairline;
 
-        count = new TextBlock { FontSize = 13, Foreground = Mute, FontFamily = Theme.Brand};
+        count = new TextBlock { FontSize = 13, Foreground = Mute, FontFamily = UI.Theme.Brand};
         count.Classes.Add("prompter-count");
         said = new TextBlock
         {
-            FontSize = 13, Foreground = Mute, FontFamily = Theme.Brand,
+            FontSize = 13, Foreground = Mute, FontFamily = UI.Theme.Brand,
             TextWrapping = TextWrapping.Wrap,
         };
         said.Classes.Add("prompter-said");
@@ -126,7 +126,7 @@ public sealed class PrompterEditorView : Border
         SaveButton = new Button
         {
             Content = "Save", FontSize = 14, FontWeight = FontWeight.SemiBold,
-            FontFamily = Theme.Brand,
+            FontFamily = UI.Theme.Brand,
             MinWidth = 88, MinHeight = 36, Padding = new Thickness(20, 0),
             CornerRadius = new CornerRadius(8),
             HorizontalContentAlignment = HorizontalAlignment.Center,

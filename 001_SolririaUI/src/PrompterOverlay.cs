@@ -7,10 +7,12 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Solriria.Core;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Solriria.UI;
 
@@ -98,7 +100,7 @@ public sealed class PrompterOverlay : Border
         s = state;
 
         Width = 520;
-        Background = Theme.ShellBrush;
+        Background = UI.Theme.ShellBrush;
         CornerRadius = new CornerRadius(0, 0, 8, 8);
         // Clipping keeps child backgrounds inside the rounded bottom corners.
         ClipToBounds = true;
@@ -106,7 +108,7 @@ public sealed class PrompterOverlay : Border
 
         back = new Btn(Glyph(ChevronLeft, 20, null), "Previous line", () => s.Step(-1), "prompter-back");
         forward = new Btn(Glyph(ChevronRight, 20, null), "Next line", () => s.Step(1), "prompter-forward");
-        counter = Line("", 12, Theme.T3);
+        counter = Line("", 12, UI.Theme.T3);
         counter.Classes.Add("prompter-counter");
         counter.Margin = new Thickness(6, 0, 0, 0);
         // Tabular figures keep every digit the same width, so the counter does not shift as the
@@ -119,14 +121,14 @@ public sealed class PrompterOverlay : Border
         transport.Children.Add(counter);
 
         var editMark = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
-        editMark.Children.Add(Glyph(Pencil, 14, Theme.T1));
-        editMark.Children.Add(Line("Edit", 14, Theme.T1));
+        editMark.Children.Add(Glyph(Pencil, 14, UI.Theme.T1));
+        editMark.Children.Add(Line("Edit", 14, UI.Theme.T1));
         var chip = new Border
         {
             Height = 32,
             Padding = new Thickness(12, 0),
             CornerRadius = new CornerRadius(4),
-            Background = Theme.Well,
+            Background = UI.Theme.Well,
             Child = editMark,
             VerticalAlignment = VerticalAlignment.Center,
         };
@@ -158,9 +160,9 @@ public sealed class PrompterOverlay : Border
         rows.Children.Add(Fit(below));
         this.rows = rows;
 
-        empty = Line("Write your text first", 20, Theme.T1);
+        empty = Line("Write your text first", 20, UI.Theme.T1);
         empty.Classes.Add("prompter-empty");
-        emptyLine = Line("", 14, Theme.T2);
+        emptyLine = Line("", 14, UI.Theme.T2);
         emptyLine.Classes.Add("prompter-empty-line");
         var blankPanel = new StackPanel();
         // The empty message uses the same three 28px bands as the rows. It sits in the
@@ -175,7 +177,7 @@ public sealed class PrompterOverlay : Border
         // The rows and the blank panel overlap in one Panel, and Paint shows exactly one of them.
         body.Children.Add(blank);
 
-        note = Line("", 12, Theme.T2);
+        note = Line("", 12, UI.Theme.T2);
         note.Classes.Add("prompter-note");
         note.HorizontalAlignment = HorizontalAlignment.Center;
         note.VerticalAlignment = VerticalAlignment.Top;
@@ -238,7 +240,7 @@ public sealed class PrompterOverlay : Border
     private static TextBlock Row(string role)
     {
         bool current = role == "prompter-current";
-        var t = Line("", 20, current ? Theme.T1 : Theme.T2, current ? FontWeight.SemiBold : FontWeight.Normal);
+        var t = Line("", 20, current ? UI.Theme.T1 : UI.Theme.T2, current ? FontWeight.SemiBold : FontWeight.Normal);
         t.Classes.Add("prompter-line");
         t.Classes.Add(role);
         return t;
@@ -271,7 +273,7 @@ public sealed class PrompterOverlay : Border
             FontSize = size,
             Foreground = fg,
             FontWeight = weight,
-            FontFamily = Theme.Font,
+            FontFamily = UI.Theme.Font,
             // Line heights are pinned so the overlay's heights come out exact.
             LineHeight = size == 12 ? 16
                        : size == 14 ? 20
@@ -283,11 +285,11 @@ public sealed class PrompterOverlay : Border
         };
 
     /// <summary>A chevron or a pencil drawn at any size.</summary>
-    private static Control Glyph(string data, double size, IBrush? fill = null) =>
+    internal static Control Glyph(string data, double size, IBrush? fill = null) =>
         new Path
         {
             Data = Geometry.Parse(data),
-            Fill = fill ?? Theme.T2,
+            Fill = fill ?? UI.Theme.T2,
             Stretch = Stretch.Uniform,
             Width = size,
             Height = size,
@@ -336,7 +338,7 @@ public sealed class PrompterOverlay : Border
             AutomationProperties.SetName(this, name);
             ToolTip.SetTip(this, name);
 
-            PointerEntered += (_, _) => { if (enabled) { if (fill) face.Background = Theme.Well; else Opacity = 0.86; } };
+            PointerEntered += (_, _) => { if (enabled) { if (fill) face.Background = UI.Theme.Well; else Opacity = 0.86; } };
             // This restores the same opacity the Enabled setter uses, so leaving a disabled button
             // keeps it at 0.45.
             PointerExited += (_, _) => { if (fill) face.Background = Brushes.Transparent; else Opacity = enabled ? 1 : 0.45; };
