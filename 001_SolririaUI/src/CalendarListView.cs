@@ -65,7 +65,7 @@ public sealed class CalendarListView : Border
         body.Children.Clear();
         body.Children.Add(Words("Calendar", 22, Ink, FontWeight.SemiBold, cls: "cal-title"));
 
-        if (feed.State == FeedState.Off)
+        if (feed.State == FeedState.NoAddress)
         {
             var stack = new StackPanel
             {
@@ -100,13 +100,13 @@ public sealed class CalendarListView : Border
             }
         }
 
-        var loading = feed.State == FeedState.Loading;
+        var loading = feed.State == FeedState.Reading;
         var bar = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         bar.Margin = new Thickness(16, 6, 14, 6);
         var status = Words(
             CalendarDay.StatusLine(feed.State, feed.Status),
             13,
-            feed.State == FeedState.Problem ? CoralText : SecondBrush,
+            feed.State == FeedState.Failed ? CoralText : SecondBrush,
             wrap: true,
             cls: "cal-status-line");
         status.VerticalAlignment = VerticalAlignment.Center;

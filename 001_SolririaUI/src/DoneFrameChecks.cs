@@ -46,7 +46,7 @@ public static class DoneFrameChecks
                     var export = new[] { DoneFrames.Export(0.30, "30%", false), DoneFrames.Export(0.35, "35%", true),
                         DoneFrames.Export(1, "100%", false), DoneFrames.Export(1, "100%", true),
                         DoneFrames.Export(1, "100%", false), DoneFrames.Export(1, "100%", true) }
-                        .Select(f => done.Look(DoneSight.Open, DoneFrames.Gray(f), 2, TimeSpan.Zero)).ToList();
+                        .Select(f => done.Look(DoneSight.Seen, DoneFrames.Gray(f), 2, TimeSpan.Zero)).ToList();
                     // Each window gets a fresh tracker, so looks at one never count toward
                     // another.
                     var still = new DoneTracker(6);
@@ -54,19 +54,19 @@ public static class DoneFrameChecks
                     // These are eight identical frames. Unchanged must be reported exactly once,
                     // and a window that never moved must never be called Done.
                     var terminal = Enumerable.Range(0, 8)
-                        .Select(_ => still.Look(DoneSight.Open, term, 2, TimeSpan.Zero)).ToList();
+                        .Select(_ => still.Look(DoneSight.Seen, term, 2, TimeSpan.Zero)).ToList();
                     var dark = new DoneTracker(6);
                     byte[] noise = DoneFrames.Gray(DoneFrames.Plain(Brushes.Black));
-                    // After three black looks, the last step must be Blanked and the tracker's
-                    // news for it must be CannotLook.
-                    var blind = Enumerable.Range(0, 3).Select(_ => dark.Look(DoneSight.Open, noise, 2, TimeSpan.Zero)).ToList();
-                    string? same = fy(export.SequenceEqual([DoneStep.Start, DoneStep.Start,
-                            DoneStep.Start, DoneStep.Start, DoneStep.Start, DoneStep.Done]),
+                    // After three black looks, the last step must be Blind and the tracker's
+                    // news for it must be CantSee.
+                    var blind = Enumerable.Range(0, 3).Select(_ => dark.Look(DoneSight.Seen, noise, 2, TimeSpan.Zero)).ToList();
+                    string? same = fy(export.SequenceEqual([DoneStep.Watching, DoneStep.Watching,
+                            DoneStep.Watching, DoneStep.Watching, DoneStep.Watching, DoneStep.Done]),
                         $"the export: {string.Join(" ", export)}");
                     return same
                         ?? fy(terminal.Count(s => s == DoneStep.Unchanged) == 1 && !terminal.Contains(DoneStep.Done),
                             $"the terminal: {string.Join(" ", terminal)}")
-                        ?? fy(blind.Last() == DoneStep.Blanked && dark.News(DoneStep.Blanked) == DoneNews.CannotLook,
+                        ?? fy(blind.Last() == DoneStep.Blind && dark.News(DoneStep.Blind) == DoneNews.CantSee,
                             $"black: {string.Join(" ", blind)}"); },
             ref all);
         return all;

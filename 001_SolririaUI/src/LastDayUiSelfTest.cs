@@ -186,7 +186,7 @@ public static class LastDayUiSelfTest
             var card = Up(row).OfType<Border>().First(b => b.Classes.Contains("lastday-group"));
             var cardRight = At(card, window).X + card.Bounds.Width;
             var titleRight = At(title, window).X + title.Bounds.Width;
-            var timeLeft = At(time, window).X, timeRight = At(time, window).X + time.Bounds.Width;
+            double timeLeft = At(time, window).X, timeRight = At(time, window).X + time.Bounds.Width;
             return Reason(worst.ratio >= 4.5, $"\"{worst.word}\" at {worst.ratio:0.00}:1")
                 ?? Reason(narrow.Count == 0, "under 40 epx: " + string.Join(", ", narrow))
                 ?? Reason(cut.Count == 0, "cut: " + string.Join(" / ", cut))

@@ -86,7 +86,7 @@ public sealed class NumbersView : Border
         string? sub = s.Stage switch
         {
             NumbersStage.Reading => "Reading your screen…",
-            NumbersStage.Result or NumbersStage.NoResult =>
+            NumbersStage.Found or NumbersStage.Nothing =>
                 "Read once, on this PC. The picture of the screen was not kept.",
             _ => null,
         };
@@ -96,7 +96,7 @@ public sealed class NumbersView : Border
 
         switch (s.Stage)
         {
-            case NumbersStage.Result:
+            case NumbersStage.Found:
                 var rows = new StackPanel();
                 // At most 20 rows are built. The note below counts from the full list, so numbers
                 // past 20 are still reported.
@@ -120,7 +120,7 @@ public sealed class NumbersView : Border
                     page.Children.Add(Words(more, 13, Quiet, FontWeight.Normal, "numbers-more"));
                 break;
 
-            case NumbersStage.NoResult:
+            case NumbersStage.Nothing:
                 page.Children.Add(Group(Pad(Words(
                     "No phone number on this screen.", 14, Ink, FontWeight.Normal, "numbers-nothing"))));
                 break;
@@ -146,7 +146,7 @@ public sealed class NumbersView : Border
         }
 
         // The country line follows only a finished read, and only when it has text.
-        if ((s.Stage == NumbersStage.Result || s.Stage == NumbersStage.NoResult) && s.CountryLine.Length > 0)
+        if ((s.Stage == NumbersStage.Found || s.Stage == NumbersStage.Nothing) && s.CountryLine.Length > 0)
             page.Children.Add(Words(s.CountryLine, 12, Quiet, FontWeight.Normal, "numbers-country"));
     }
 

@@ -178,13 +178,13 @@ public static class PrompterUiSelfTest
             var plain = (Height: panel.Height, Shown: Role(panel, "prompter-note").IsEffectivelyVisible);
             state.Capture = Capture.Black; Lay(panel);
             var black = (Height: panel.Height, Text: Role(panel, "prompter-note").Text, Shown: Role(panel, "prompter-note").IsEffectivelyVisible);
-            state.Capture = Capture.Both; Lay(panel);
+            state.Capture = Capture.Seen; Lay(panel);
             string text = Role(panel, "prompter-note").Text;
             double bottom = At(Role(panel, "prompter-note"), panel).Y + Role(panel, "prompter-note").Bounds.Height;
             // The note row accounts for the difference between Height(false) and Height(true).
             return Fail(plain.Height == PrompterRules.Height(false) && !plain.Shown, $"excluded: {plain}")
                 ?? Fail(black.Height == PrompterRules.Height(true) && black.Text == PrompterRules.Note(Capture.Black) && black.Shown, $"black: {black}")
-                ?? Fail(text == PrompterRules.Note(Capture.Both), text ?? "")
+                ?? Fail(text == PrompterRules.Note(Capture.Seen), text ?? "")
                 ?? Fail(bottom <= panel.Bounds.Height + .5, $"the note out of the panel ({bottom:0} in {panel.Bounds.Height:0})");
         });
 

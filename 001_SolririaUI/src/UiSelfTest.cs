@@ -49,6 +49,7 @@ public static partial class UiSelfTest
                 Now = () => now,
                 Clock = () => clock,
                 CalendarSet = true,
+                License = new(LicenseRules.State.Licensed),
                 Track = new TrackInfo
                 {
                     Title = "Slow Light", Artist = "Nora Vale", App = "Spotify", Accent = album, Playing = true,
@@ -286,13 +287,13 @@ public static partial class UiSelfTest
                 m.Card = Card.Today;
             })),
             ("shelf", Demo(m => m.Card = Card.Shelf)),
-            ("shelf, clipboard", Demo(m => { m.Card = Card.Shelf; m.ShelfTab = ShelfTab.Clipboard; })),
+            ("shelf, clipboard", Demo(m => { m.Card = Card.Shelf; m.ShelfTab = ShelfTab.Clips; })),
             ("shelf, empty", Demo(m => { m.Card = Card.Shelf; m.Shelf = new List<string>(); })),
             ("all", Demo(m => m.Card = Card.All)),
             ("licence, the free day over", Demo(m => m.License = new LicenseRules.Verdict(LicenseRules.State.Expired, 0, 0))),
             ("licence, the month lapsed, the site's word", Demo(m =>
             {
-                m.License = new LicenseRules.Verdict(LicenseRules.State.Inactive, 60 * 340, 0);
+                m.License = new LicenseRules.Verdict(LicenseRules.State.Lapsed, 60 * 340, 0);
                 m.LicenseNote = "This subscription is not active any more (canceled).";
             })),
         ];
@@ -343,7 +344,7 @@ public static partial class UiSelfTest
                     x.TimerEnd = now;
                     x.TimerRang = true;
                     x.Note = CallRules.Pill(HangUpOutcome.NotFound, "Zoom", true);
-                    x.DoneSaid = DoneRules.Words(DoneNews.Finished, "Render — Blender — scene_final_v3.blend", 15, true);
+                    x.DoneSaid = DoneRules.Words(DoneNews.Done, "Render — Blender — scene_final_v3.blend", 15, true);
                 });
                 views.Add(($"band {kind}", Laid(new PeekView(model), 360, 56)));
             }
@@ -516,7 +517,7 @@ public static partial class UiSelfTest
             Click(Find<Border>(Laid(new PeekView(Demo(x =>
             {
                 x.Peek = PeekKind.Done;
-                x.DoneSaid = DoneRules.Words(DoneNews.Finished, "Render — Blender", 15, true);
+                x.DoneSaid = DoneRules.Words(DoneNews.Done, "Render — Blender", 15, true);
                 x.Actions = did;
             })), 360, 56)).First(b => b.Child is Grid));
             var opened = model.Card;
@@ -549,7 +550,7 @@ public static partial class UiSelfTest
 
         Check("Shelf: a segment Files | Clipboard — the clipboard is its second tab — the tab shown marked, each a 40-epx target", () =>
         {
-            (ShelfTab Tab, bool OnClipboard)[] tabs = [(ShelfTab.Files, false), (ShelfTab.Clipboard, true)];
+            (ShelfTab Tab, bool OnClipboard)[] tabs = [(ShelfTab.Shelf, false), (ShelfTab.Clips, true)];
             foreach (var (tab, onClipboard) in tabs)
             {
                 var island = Island(Demo(m => { m.Card = Card.Shelf; m.ShelfTab = tab; }));
@@ -617,7 +618,7 @@ public static partial class UiSelfTest
             var over = Island(states.First(s => s.Name == "licence, the free day over").Model);
             var lapsed = Island(states.First(s => s.Name.StartsWith("licence, the month lapsed")).Model);
             var live = Island(Demo(m => m.License = new LicenseRules.Verdict(LicenseRules.State.Trial, 0, 5)));
-            var key = Island(Demo(m => m.License = new LicenseRules.Verdict(LicenseRules.State.Active, 0, 0)));
+            var key = Island(Demo(m => m.License = new LicenseRules.Verdict(LicenseRules.State.Licensed, 0, 0)));
             foreach (var (name, island) in new[] { ("over", over), ("lapsed", lapsed) })
             {
                 foreach (var b in Find<Border>(island).Where(b => b.Classes.Contains("action")))
@@ -823,7 +824,7 @@ public static partial class UiSelfTest
         Check("simple: one card — a call › the meeting the tab shows, two minutes before, when it has a Join › a timer under way or rung › Music (\"Nothing playing\" when nothing plays) — whatever was picked or asked for; back in Full, the pick is as it was", () =>
         {
             var t = now;
-            var m = new IslandModel { Now = () => t, Clock = () => new(t),
+            var m = new IslandModel { Now = () => t, Clock = () => new(t), License = new(LicenseRules.State.Licensed),
                 Track = new TrackInfo { Title = "x", Playing = true } };
             m.Pick(Card.Shelf);                        // picked in Full — Shelf
             m.Mode = SolririaMode.Simple;
@@ -948,7 +949,7 @@ public static partial class UiSelfTest
                 Laid(rest, rest.Size.Width, rest.Size.Height);
                 // The top's drop adds files and opens the Shelf only when the mode rules allow a
                 // drop on the shelf for this mode.
-                Drag.Into(rest, paths => top.AddFiles(paths), () => top.Open(Card.Shelf), () => ModeRules.MayRun(ModeRules.Extra.DropOnShelf, m.Mode, true));
+                Drag.Into(rest, paths => top.AddFiles(paths), () => top.Open(Card.Shelf), () => ModeRules.MayRun(ModeRules.Extra.ShelfDrop, m.Mode, true));
                 var atTop = Drop(rest, top, data);
 
                 // Full must offer copy or link; Simple must offer nothing.
