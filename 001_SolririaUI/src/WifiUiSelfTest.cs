@@ -42,7 +42,7 @@ namespace Solriria.UI
             WifiKept? K(string s) => kept.TryGetValue(s, out var k) ? k : null;
 
             // --- the two faces: the code, or the form --------------------------
-            var home = WifiRules.Decide(new WifiNow(WifiAsk.Visible, "Home", WifiKind.Wpa, 0), null, K, false, null, 22631);
+            var home = WifiRules.Decide(new WifiNow(WifiAsk.Connected, "Home", WifiKind.Wpa, 0), null, K, false, null, 22631);
 
             A("wifi window: the code — at least 240 epx a side, four white modules round it, the network's name under it and the line to scan, Edit; the code drawn is the payload's", () =>
             {
@@ -130,7 +130,7 @@ namespace Solriria.UI
             A("wifi window: Save (or Enter) — a typed password saved as typed; left empty with one kept, the kept one stays (nothing re-sealed); nothing typed and nothing kept → why, nothing saved; an open network: no password; a name too long → why; what the host refuses is said", () =>
             {
                 var said = new Said(kept); var v = Show(said, WifiRules.Decide(
-                    new WifiNow(WifiAsk.Visible, "Office", WifiKind.Wpa, 0), null, K, false, null, 22631));
+                    new WifiNow(WifiAsk.Connected, "Office", WifiKind.Wpa, 0), null, K, false, null, 22631));
                 var set = Find<TextBlock>(v).Select(t => t.Text).ToList();
                 var empty = Save(v, ref said);
                 v.PasswordBox!.Text = "pa55word"; var typed = Save(v, ref said);
@@ -162,7 +162,7 @@ namespace Solriria.UI
             A("wifi window: no code — Location: where and which switch, Open Location settings, Check again, Type the network (an empty form); a company network: no code, Type another network; a typed network shown for Location: its note and Location's page; one just saved: Use this PC's network", () =>
             {
                 var said = new Said(kept);
-                var needsLocation = Show(said, WifiRules.Decide(new WifiNow(WifiAsk.Unknown, "", null, 5), null, K, false,
+                var needsLocation = Show(said, WifiRules.Decide(new WifiNow(WifiAsk.LocationOff, "", null, 5), null, K, false,
                     new LocationSwitches(true, true, false), 26100));
                 var why = Find<TextBlock>(needsLocation).Single(t => t.Classes.Contains("wifi-why")).Text ?? "";
                 var buttons = Names(needsLocation);
@@ -170,10 +170,10 @@ namespace Solriria.UI
                 // Refresh from Check again and one from Use this PC's network further down.
                 Click(needsLocation, "Open Location settings"); Click(needsLocation, "Check again"); Click(needsLocation, "Type the network");
                 var form = (needsLocation.Editing, needsLocation.NameBox?.Text);
-                var company = WifiRules.Decide(new WifiNow(WifiAsk.Visible, "Corp", null, 0), null, K, false, null, 22631);
+                var company = WifiRules.Decide(new WifiNow(WifiAsk.Connected, "Corp", null, 0), null, K, false, null, 22631);
                 var companyShot = Show(said, company);
-                var asked = Show(said, WifiRules.Decide(new WifiNow(WifiAsk.Unknown, "", null, 5), "Guest", K, false, null, 22631));
-                var saved = Show(said, WifiRules.Decide(new WifiNow(WifiAsk.Visible, "Home", WifiKind.Wpa, 0), "Guest", K, true, null, 22631));
+                var asked = Show(said, WifiRules.Decide(new WifiNow(WifiAsk.LocationOff, "", null, 5), "Guest", K, false, null, 22631));
+                var saved = Show(said, WifiRules.Decide(new WifiNow(WifiAsk.Connected, "Home", WifiKind.Wpa, 0), "Guest", K, true, null, 22631));
                 Click(saved, "Use this PC's network");
                 return Unless(why.Contains("Settings → Privacy & security → Location") && why.Contains("Let desktop apps access your location") && !why.Contains("Location services"), "Location: " + why)
                        ?? Unless(string.Join(" | ", buttons) == "Open Location settings | Check again | Type the network", "Location's buttons: " + string.Join(" | ", buttons))
