@@ -32,6 +32,7 @@ public sealed class UiChecksTests
     static readonly string[] FontBound =
     [
         "prompter panel: nothing cut — every line of a long speech shows whole at 20 px, and a line of capitals is drawn smaller to fit, never an ellipsis; every word at 4.5:1 or more on black",
+        "numbers window: the house rules — 40-epx targets, nothing cut, every word ≥ 4.5:1 on what is under it, Outfit at 12–16 px",
     ];
 
     public static IEnumerable<object[]> Names => Checks.Value.Select(c => c.Name).Distinct().Except(FontBound).Select(n => new object[] { n });
