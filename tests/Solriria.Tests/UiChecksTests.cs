@@ -25,7 +25,7 @@ public sealed class UiChecksTests
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseSkia()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
-    static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(UiChecksTests));
+    internal static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(UiChecksTests));
     static readonly Lazy<List<SelfTest.Check>> Checks = new(() => Session.Dispatch(UiSelfTest.Run, default).GetAwaiter().GetResult());
 
     /// <summary>Checks whose measured widths depend on Segoe UI or Outfit, which this machine lacks.</summary>
