@@ -97,9 +97,9 @@ public sealed partial class IslandView
 
     Control ShelfCard()
     {
-        var clips = m.ShelfTab == ShelfTab.Clipboard;
+        var clips = m.ShelfTab == ShelfTab.Clips;
         void Tab(ShelfTab tab) { if (m.ShelfTab == tab) return; m.ShelfTab = tab; m.Touch(); }
-        var tabs = Row(0, Choice("Files", !clips, "segment-item", () => Tab(ShelfTab.Files)), Choice("Clipboard", clips, "segment-item", () => Tab(ShelfTab.Clipboard)));
+        var tabs = Row(0, Choice("Files", !clips, "segment-item", () => Tab(ShelfTab.Shelf)), Choice("Clipboard", clips, "segment-item", () => Tab(ShelfTab.Clips)));
         tabs.Margin = new Thickness(-12, 0, 0, 0);
         var items = Row(8);
         if (clips)
@@ -111,7 +111,7 @@ public sealed partial class IslandView
             {
                 var name = ShelfRules.Name(path);
                 var remove = new PrompterOverlay.Btn(UI.Theme.Icon(PrompterOverlay.Cross, 12, UI.Theme.T2), "Take " + name + " off the shelf", () => Do?.RemoveFromShelf(path), "remove");
-                var tile = Tile(Say(ShelfRules.Middle(name, 18), 14, UI.Theme.T1), Say(ShelfRules.Kind(path), 12, UI.Theme.T2), remove);
+                var tile = Tile(Say(ShelfRules.Middle(name, 14), 14, UI.Theme.T1), Say(ShelfRules.Kind(path), 12, UI.Theme.T2), remove);
                 ToolTip.SetTip(tile, path);
                 Drag.Out(tile, path, () => Do?.OpenFile(path));
                 items.Children.Add(tile);
@@ -129,7 +129,7 @@ public sealed partial class IslandView
     static Border Tile(TextBlock name, TextBlock under, Control? end = null)
     {
         var words = Lines(name, under);
-        words.Width = end is null ? 148 : 116;
+        words.Width = end is null ? 148 : 120;
         return new Border
         {
             Height = 56, Padding = new Thickness(12, 0, end is null ? 12 : 0, 0), CornerRadius = new CornerRadius(10), Background = UI.Theme.Well,

@@ -69,9 +69,9 @@ public sealed partial class IslandView : Border
 
     void ShowShelf()
     {
-        if (m.Shown == Card.Shelf && m.ShelfTab == ShelfTab.Files) return;
+        if (m.Shown == Card.Shelf && m.ShelfTab == ShelfTab.Shelf) return;
         m.Card = Card.Shelf;
-        m.ShelfTab = ShelfTab.Files;
+        m.ShelfTab = ShelfTab.Shelf;
         m.Touch();
     }
 
