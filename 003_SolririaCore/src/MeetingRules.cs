@@ -37,9 +37,9 @@ public static class MeetingRules
     public static double Ring(Meeting m, DateTimeOffset now) =>
         Math.Clamp(1 - (m.Start - now).TotalMinutes / 60, 0, 1);
 
-    /// <summary>True from two minutes before the start until the end: the meeting peeks and its Join shows. Never a whole day.</summary>
+    /// <summary>True in the two minutes before the start: the meeting peeks and its Join shows. Never a whole day.</summary>
     public static bool PeekNow(Meeting m, DateTimeOffset now) =>
-        !m.AllDay && now >= m.Start - TimeSpan.FromMinutes(2) && now < m.End;
+        !m.AllDay && now >= m.Start - TimeSpan.FromMinutes(2) && now < m.Start;
 
     /// <summary>The service a join link opens, "Zoom", "Meet", "Teams"…; "the call" when it is not known.</summary>
     public static string Service(string? link) =>
