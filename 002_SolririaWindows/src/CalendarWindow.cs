@@ -54,7 +54,7 @@ sealed class CalendarWindow : Window
 		MinHeight = 360;
 		WindowStartupLocation = WindowStartupLocation.CenterScreen;
 		Background = new SolidColorBrush(CalendarListView.Ivory, 1);
-		FontFamily = Theme.Brand;
+		FontFamily = UI.Theme.Brand;
 		try { Icon = new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri("avares://Solriria/Assets/tray.png"))); } catch { }
 
 		view = new CalendarListView(join, settings, ReadNow);
@@ -127,7 +127,7 @@ sealed class CalendarWindow : Window
 	/// <summary>A read you asked for: the states it records everywhere belong to it too.</summary>
 	void ReadNow()
 	{
-		calendar.Tick(force: true);
+		calendar.Tick(now: true);
 		Refresh();
 	}
 

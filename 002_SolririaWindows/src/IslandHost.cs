@@ -113,8 +113,8 @@ internal sealed class IslandHost : IIslandActions
         lipWindow.Content = lip;
         lip.PointerPressed += (_, _) => Open();
         Drag.Into(lip, AddFiles,
-            clicked: () => OpenOn(Card.Shelf, Opening.Pinned),
-            shows: () => May(ModeRules.Extra.Shelf));
+            entered: () => OpenOn(Card.Shelf, Opening.Asked),
+            accepts: () => May(ModeRules.Extra.ShelfDrop));
 
         // Dragging over the open island keeps it open; after a drop it
         // closes again.
@@ -178,10 +178,10 @@ internal sealed class IslandHost : IIslandActions
             }
             return IntPtr.Zero;
         });
-        WatchClipboard(May(ModeRules.Extra.LipClicks));
+        WatchClipboard(May(ModeRules.Extra.ClipboardWatch));
         prefs.ModeChanged += ApplyMode;
         Tools();
-        if (model.Mode != SolririaMode.Off) Log.Write("mode: " + ModeRules.Write(model.Mode));
+        Log.Write("mode: " + ModeRules.Write(model.Mode));
         // The lip lets clicks through to what lies beneath it; if
         // Windows will not take that, the lip keeps every click.
         lipClicks = !Native.SetClickThrough(lipHandle, true);
@@ -214,7 +214,7 @@ internal sealed class IslandHost : IIslandActions
             // Only a playing track with a title goes into the day's record.
             if (track is { Playing: true } t && t.Title.Length > 0)
                 LastDay.Add(LastDayRules.Song(t.Title, t.Artist, t.App));
-            if (newSong || wasPaused) Band(wasPaused ? LiveChange.Resumed : LiveChange.SongChanged, PeekKind.Song);
+            if (newSong || wasPaused) Band(wasPaused ? LiveChange.MusicStarted : LiveChange.TrackChanged, PeekKind.Track);
         };
         music.Timeline += (at, length, when) =>
         {
@@ -282,20 +282,20 @@ internal sealed class IslandHost : IIslandActions
     {
         Drew();
         PlaceLip();
-        if (mode == Mode.Open) Place(islandWindow, IslandGeometry.OpenWindow.Width, IslandGeometry.OpenWindow.Height);
-        if (mode == Mode.Peek) Place(islandWindow, IslandGeometry.PeekWindow.Width, IslandGeometry.PeekWindow.Height);
+        if (mode == Mode.Open) Place(islandWindow, IslandGeometry.OpenWindow.W, IslandGeometry.OpenWindow.H);
+        if (mode == Mode.Peek) Place(islandWindow, IslandGeometry.PeekWindow.W, IslandGeometry.PeekWindow.H);
     }
 
     // The ways the island opens each have their own name; EdgeRules
     // decides whether each may open it now.
-    public void Open(Card? on = null) => OpenOn(on, Opening.Pinned);
+    public void Open(Card? on = null) => OpenOn(on, Opening.Asked);
 
     bool FullScreen => screenBusy || frontFull;
 
     bool May(Opening how) => EdgeRules.May(how, FullScreen, aside is not null,
                                            lastSample?.MoveSize == true, lastSample?.Button == true);
 
-    void OpenOn(Card? card, Opening how = Opening.Pinned)
+    void OpenOn(Card? card, Opening how = Opening.Asked)
     {
         Freshen();
         if (!May(how)) return;
@@ -334,7 +334,7 @@ internal sealed class IslandHost : IIslandActions
         // s, or 15 s once the watched window finished), and anything else 3 s. Stop then Start
         // restarts the countdown, so a new peek gets its full time.
         peekEnd.Interval = TimeSpan.FromMilliseconds(
-            kind == PeekKind.Timer ? 15000 : kind == PeekKind.What ? 10000 :
+            kind == PeekKind.TimerRang ? 15000 : kind == PeekKind.Welcome ? 10000 :
             kind == PeekKind.Done ? doneBandMs : 3000);
         peekEnd.Stop();
         peekEnd.Start();
@@ -343,14 +343,14 @@ internal sealed class IslandHost : IIslandActions
 
     // The welcome goes through the same door as everything else; once
     // shown, it is remembered and not shown again on its own.
-    public void Welcome() => Welcome(Opening.Pinned);
+    public void Welcome() => Welcome(Opening.Asked);
 
     void Welcome(Opening how)
     {
-        Peek(PeekKind.What, how);
+        Peek(PeekKind.Welcome, how);
         // Peek can be refused, for example over a full-screen window. The welcome counts as shown
         // only if it is actually the peek on screen now.
-        if (mode != Mode.Peek || model.Peek != PeekKind.What || prefs.Welcomed) return;
+        if (mode != Mode.Peek || model.Peek != PeekKind.Welcome || prefs.Welcomed) return;
         prefs.Welcomed = true;
         prefs.Save();
         Log.Write("welcome shown");
@@ -433,7 +433,7 @@ internal sealed class IslandHost : IIslandActions
         lip.Set(model);
         PlaceLip();
         // Off changes the rest area, so what lies under it is looked at again.
-        if (lip.Kind != before && (lip.Kind == Rest.Off || before == Rest.Off)) Look();
+        if (lip.Kind != before && (lip.Kind == Rest.None || before == Rest.None)) Look();
         Pace();
     }
 
@@ -454,7 +454,7 @@ internal sealed class IslandHost : IIslandActions
             Native.MessageBeep(MB_ICONINFORMATION);
             Log.Write("timer rang");
             model.Touch();
-            Band(LiveChange.TimerRang, PeekKind.Timer);
+            Band(LiveChange.TimerRang, PeekKind.TimerRang);
         }
         if (model.Note is not null && DateTime.Now > noteUntil) { model.Note = null; model.Touch(); }
         // muteTicks counts only while there is a call, so with the one-second tick the mute is
@@ -475,7 +475,7 @@ internal sealed class IslandHost : IIslandActions
     // Whether an extra may run in the current mode; the one that reads
     // the calendar also needs an address.
     bool May(ModeRules.Extra x) => ModeRules.MayRun(x, model.Mode,
-        x != ModeRules.Extra.Convert || calendar.Address is not null);
+        x != ModeRules.Extra.Calendar || calendar.Address is not null);
 
     // The mode changed: extras that are no longer allowed stop, and the
     // island draws again.
@@ -484,9 +484,9 @@ internal sealed class IslandHost : IIslandActions
         if (m == model.Mode) return;
         model.Mode = m;
         Log.Write("mode: " + ModeRules.Write(m));
-        WatchClipboard(May(ModeRules.Extra.LipClicks));
+        WatchClipboard(May(ModeRules.Extra.ClipboardWatch));
         LastDay.Run(May(ModeRules.Extra.LastDay));
-        if (!May(ModeRules.Extra.Done)) done.Stop();
+        if (!May(ModeRules.Extra.DoneWatch)) done.Stop();
         if (!May(ModeRules.Extra.Prompter)) prompter.Hide(); // its box is gone with the extra
         // An open island goes back to its opening card, since the card shown may belong to an
         // extra that is now off.
@@ -588,7 +588,7 @@ internal sealed class IslandHost : IIslandActions
             model.ShelfTab = ShelfTab.Shelf;
             model.Touch();
         }
-        else if (changed) Band(LiveChange.FilesAdded, PeekKind.Files);
+        else if (changed) Band(LiveChange.FilesShelved, PeekKind.Shelf);
     }
 
     // Taken off the shelf, which knows nothing more about the file: it
@@ -646,7 +646,7 @@ internal sealed class IslandHost : IIslandActions
                 Close(); prompter.Show(); break;
             case Tool.Done: DoneTapped(); break;     // opens nothing: the answer shows as a peek
             case Tool.Numbers: Close(); numbers.Read(); break;
-            case Tool.BatterySaver:
+            case Tool.Battery:
                 try { Process.Start(new ProcessStartInfo("ms-settings:batterysaver") { UseShellExecute = true }); }
                 catch (Exception e) { Log.Write("battery page: " + e.Message); }
                 break;
@@ -677,7 +677,7 @@ internal sealed class IslandHost : IIslandActions
     // is watched.
     void DoneTapped()
     {
-        if (!May(ModeRules.Extra.Done)) return;      // with the extra off, nothing watches
+        if (!May(ModeRules.Extra.DoneWatch)) return;      // with the extra off, nothing watches
         // A tap while watching stops it, and the peek says so.
         if (done.IsWatching) { done.Stop(); DoneSays(false); return; }
         Close();
@@ -685,11 +685,11 @@ internal sealed class IslandHost : IIslandActions
         if (front is null)                                // nothing behind it to ask about
         {
             // With no front window, the peek tells that there is nothing to watch.
-            model.DoneSaid = DoneRules.Words(DoneNews.FrontClosed, "", 15, true);
+            model.DoneSaid = DoneRules.Words(DoneNews.NoWindow, "", 15, true);
             Peek(PeekKind.Done);
             return;
         }
-        done.Start(front.Value.Handle, front.Value.Title, 15);
+        done.Start(front.Value.window, front.Value.name, 15);
         DoneSays(false);
     }
 
@@ -779,7 +779,7 @@ internal sealed class IslandHost : IIslandActions
         }
         // The busy timer follows ReposRules: not while parked, and only when the lip shows or the
         // island is out.
-        bool attentive = ReposRules.WatchScreen(parked, lip.Kind != Rest.Off, mode != Mode.Closed);
+        bool attentive = ReposRules.WatchScreen(parked, lip.Kind != Rest.None, mode != Mode.Closed);
         if (attentive != busy.IsEnabled) { if (attentive) busy.Start(); else busy.Stop(); }
         PaceDrawing();
     }
@@ -922,9 +922,9 @@ internal sealed class IslandHost : IIslandActions
             }
             else if (!full && Program.Pinned) Open();
         }
-        var show = lip.Kind != Rest.Off;
+        var show = lip.Kind != Rest.None;
         var zone = EdgeRules.RestRect(screen, scale, show);
-        var doors = May(ModeRules.Extra.Shelf);
+        var doors = May(ModeRules.Extra.ShelfDrop);
         var plan = EdgeRules.Plan(full, aside is not null, s.MoveSize, underRest, s.Button, zone.Contains(s.X, s.Y), doors);
         ShowRest(plan);
 
@@ -934,7 +934,7 @@ internal sealed class IslandHost : IIslandActions
         {
             // While the pointer is on the open island it stays; once it
             // has gone, the island closes.
-            var zone4 = EdgeRules.Zone(screen, scale, IslandGeometry.OpenWindow.Width, IslandGeometry.OpenWindow.Height);
+            var zone4 = EdgeRules.Zone(screen, scale, IslandGeometry.OpenWindow.W, IslandGeometry.OpenWindow.H);
             if (zone4.Contains(s.X, s.Y)) { pointerWasIn = true; closeLater.Stop(); }
             else if (EdgeRules.Gone(zone4, s, pointerWasIn) && !closeLater.IsEnabled)
                 closeLater.Start();
@@ -942,7 +942,7 @@ internal sealed class IslandHost : IIslandActions
         // Hovering at the top opens the closed island.
         var dwellZone = EdgeRules.DwellZone(screen, scale, show, plan.TakesClicks);
         if (dwell.Feed(s, dwellZone, scale) && mode == Mode.Closed)
-            OpenOn(null, Opening.Hover);
+            OpenOn(null, Opening.Dwell);
         // While the closed island's dwell is armed under the pointer, drawing keeps going.
         var dwellNow = mode == Mode.Closed && dwell.Armed && dwellZone.Contains(s.X, s.Y);
         // Drawing is paced again only when the armed-dwell state flips, not on every sample.
@@ -979,7 +979,7 @@ internal sealed class IslandHost : IIslandActions
         {
             // Looks for windows in a 520 by 164 area at the top centre, scaled.
             var wins = Native.Near(EdgeRules.Zone(screen, scale, 520, 164), pid);
-            underRest = EdgeRules.Under(wins, EdgeRules.RestRect(screen, scale, lip.Kind != Rest.Off));
+            underRest = EdgeRules.Under(wins, EdgeRules.RestRect(screen, scale, lip.Kind != Rest.None));
             var side = EdgeRules.Bar(wins, screen, scale);
             // Logged only when a bar appears or goes.
             if ((side is null) != (aside is null))
@@ -1048,7 +1048,7 @@ internal sealed class IslandHost : IIslandActions
         // outcome comes back on the UI thread because the model is changed there.
         Tasks.Run(() => WinHangUp.Run(app)).ContinueWith(t =>
         {
-            var o = t.IsCompletedSuccessfully ? t.Result : HangUpOutcome.Failed;
+            var o = t.IsCompletedSuccessfully ? t.Result : HangUpOutcome.NotFound;
             Avalonia.Threading.Dispatcher.UIThread.Post(() => HungUp(app, o));
         });
     }
@@ -1058,14 +1058,14 @@ internal sealed class IslandHost : IIslandActions
         model.HangingUp = false;
         Log.Write($"end: {app.Name} → {o}");
         LastDay.Add(LastDayRules.End(o, app.Name));
-        if (o == HangUpOutcome.NoCall) { model.Touch(); return; }
+        if (o == HangUpOutcome.NoMeeting) { model.Touch(); return; }
         // The app is brought forward only when the call did not end, so the user can finish it
         // there.
-        var seen = o != HangUpOutcome.Ended && WinHangUp.BringToFront(app);
+        var seen = o != HangUpOutcome.Pressed && WinHangUp.BringToFront(app);
         model.Note = CallRules.Pill(o, app.Name, seen);
         // Second clears the note after 12 s. A note keeps the one-second tick running.
         noteUntil = DateTime.Now.AddSeconds(12);
-        if (mode != Mode.Open) Band(LiveChange.AnnouncementChanged, PeekKind.Note);
+        if (mode != Mode.Open) Band(LiveChange.CallNote, PeekKind.Note);
         model.Touch();
     }
 

@@ -28,7 +28,7 @@ internal sealed class LastDayWindow : Window
         Width = 480; Height = 640; MinWidth = 400; MinHeight = 360;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Background = new SolidColorBrush(LastDayView.Ivory);
-        FontFamily = Theme.Brand;
+        FontFamily = UI.Theme.Brand;
         try { Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Solriria/Assets/tray.png"))); } catch { }
 
         view = new LastDayView(LastDay.Clear, true);

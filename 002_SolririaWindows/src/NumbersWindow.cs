@@ -17,7 +17,7 @@ internal sealed class NumbersWindow : Window
         Title = "Numbers on screen";
         Width = 420; SizeToContent = SizeToContent.Height; CanResize = false;
         Background = new SolidColorBrush(NumbersView.Ivory);
-        FontFamily = Theme.Brand;
+        FontFamily = UI.Theme.Brand;
         WindowStartupLocation = WindowStartupLocation.Manual;
         // If the icon cannot be loaded, the window still opens without one.
         try { Icon = new WindowIcon(AssetLoader.Open(new System.Uri("avares://Solriria/Assets/tray.png"))); } catch { }

@@ -18,7 +18,7 @@ internal sealed class PrompterEditorWindow : Window
         Width = 560; Height = 520; MinWidth = 420; MinHeight = 380;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Background = new SolidColorBrush(PrompterEditorView.Ivory);
-        FontFamily = Theme.Brand;
+        FontFamily = UI.Theme.Brand;
         // If the icon cannot be loaded, the editor still opens.
         try { Icon = new WindowIcon(AssetLoader.Open(new System.Uri("avares://Solriria/Assets/tray.png"))); } catch { }
         View = new PrompterEditorView(text, save);

@@ -37,7 +37,7 @@ sealed class SettingsWindow : Window
         CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Background = new SolidColorBrush(Color.Parse("#F7F5F0"));
-        FontFamily = Theme.Brand;
+        FontFamily = UI.Theme.Brand;
         try { Icon = new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri("avares://Solriria/Assets/tray.png"))); } catch { /* no icon is fine */ }
 
         var panel = new StackPanel { Margin = new Thickness(28, 24), Spacing = 10 };
@@ -47,8 +47,8 @@ sealed class SettingsWindow : Window
         panel.Children.Add(new ModeSwitch(prefs.Mode, m => { prefs.Mode = m; prefs.Save(); }));
 
         panel.Children.Add(Section("Licence"));
-        licStatus = new TextBlock { FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = Theme.Light.InkBrush, TextWrapping = TextWrapping.Wrap };
-        licNote = new TextBlock { FontSize = 12, Foreground = new SolidColorBrush(Theme.Light.CoralDeep), TextWrapping = TextWrapping.Wrap };
+        licStatus = new TextBlock { FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = UI.Theme.Light.InkBrush, TextWrapping = TextWrapping.Wrap };
+        licNote = new TextBlock { FontSize = 12, Foreground = new SolidColorBrush(UI.Theme.Light.CoralDeep), TextWrapping = TextWrapping.Wrap };
         panel.Children.Add(licStatus);
         panel.Children.Add(licNote);
         buy = new Button { Content = "Buy Solriria · $1.99 a month or $14.99 once" };
@@ -61,7 +61,7 @@ sealed class SettingsWindow : Window
         keyBox = new TextBox { Watermark = "SOLRIRIA-…", TextWrapping = TextWrapping.Wrap, FontFamily = new FontFamily("Cascadia Mono, Consolas, monospace"), FontSize = 12 };
         panel.Children.Add(keyBox);
         activate = new Button { Content = "Activate" };
-        licAnswer = new TextBlock { FontSize = 12, Foreground = Theme.Light.MuteBrush, TextWrapping = TextWrapping.Wrap };
+        licAnswer = new TextBlock { FontSize = 12, Foreground = UI.Theme.Light.MuteBrush, TextWrapping = TextWrapping.Wrap };
         activate.Click += (_, _) =>
         {
             licAnswer.Text = licence.Activate(keyBox.Text ?? "");
@@ -87,14 +87,14 @@ sealed class SettingsWindow : Window
         // clear rather than edited onto the placeholder.
         calBox.GotFocus += (_, _) => { if (calBox.Text == sealedHidden) { calBox.Text = ""; calBox.PasswordChar = '\0'; } };
         panel.Children.Add(calBox);
-        calStatus = new TextBlock { FontSize = 12, Foreground = new SolidColorBrush(Theme.Light.CoralDeep), TextWrapping = TextWrapping.Wrap };
+        calStatus = new TextBlock { FontSize = 12, Foreground = new SolidColorBrush(UI.Theme.Light.CoralDeep), TextWrapping = TextWrapping.Wrap };
         var calRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var saveCal = new Button { Content = "Save" };
         saveCal.Click += (_, _) => SaveCalendar();
         var clearCal = new Button { Content = "Remove" };
         // Clears the stored, live and shown address, then ticks so the next meeting drops out at
         // once.
-        clearCal.Click += (_, _) => { prefs.Calendar = null; prefs.Save(); calendar.Address = null; calBox.Text = ""; calendar.Tick(manual: true); changed(); Status(); };
+        clearCal.Click += (_, _) => { prefs.Calendar = null; prefs.Save(); calendar.Address = null; calBox.Text = ""; calendar.Tick(now: true); changed(); Status(); };
         calRow.Children.Add(saveCal);
         calRow.Children.Add(clearCal);
         panel.Children.Add(calRow);
@@ -159,7 +159,7 @@ sealed class SettingsWindow : Window
         // Mask the address once it is saved.
         calBox.PasswordChar = '•';
         calStatus.Text = "Reading…";
-        calendar.Tick(manual: true);                  // proves it works
+        calendar.Tick(now: true);                  // proves it works
         changed();
     }
 
@@ -168,7 +168,7 @@ sealed class SettingsWindow : Window
         var v = licence.Verdict;
         // Lapsed and Deactivated show Renew and Manage instead of Buy. Trial and Licensed show
         // neither Buy nor the key entry.
-        bool appeal = v.State is LicenseRules.State.Lapsed or LicenseRules.State.Deactivated;
+        bool appeal = v.State is LicenseRules.State.Lapsed or LicenseRules.State.Subscribed;
         licStatus.Text = LicenseRules.StatusLine(v);
         licNote.Text = licence.RenewNote ?? "";
         licNote.IsVisible = licence.RenewNote != null;
@@ -194,9 +194,9 @@ sealed class SettingsWindow : Window
         try { return Startup.IsOn; } catch { return false; }
     }
 
-    static TextBlock H(string s, double size) => new() { Text = s, FontSize = size, FontWeight = FontWeight.SemiBold, Foreground = Theme.Light.InkBrush, FontFamily = Theme.Brand };
-    static TextBlock Section(string s) => new() { Text = s, FontSize = 15, FontWeight = FontWeight.SemiBold, Foreground = Theme.Light.InkBrush, Margin = new Thickness(0, 14, 0, 0) };
-    static TextBlock P(string s) => new() { Text = s, FontSize = 12.5, Foreground = Theme.Light.MuteBrush, TextWrapping = TextWrapping.Wrap, LineHeight = 18 };
+    static TextBlock H(string s, double size) => new() { Text = s, FontSize = size, FontWeight = FontWeight.SemiBold, Foreground = UI.Theme.Light.InkBrush, FontFamily = UI.Theme.Brand };
+    static TextBlock Section(string s) => new() { Text = s, FontSize = 15, FontWeight = FontWeight.SemiBold, Foreground = UI.Theme.Light.InkBrush, Margin = new Thickness(0, 14, 0, 0) };
+    static TextBlock P(string s) => new() { Text = s, FontSize = 12.5, Foreground = UI.Theme.Light.MuteBrush, TextWrapping = TextWrapping.Wrap, LineHeight = 18 };
 }
 
 /// The report, from the Settings window.

@@ -25,7 +25,7 @@ internal sealed class WifiWindow : Window, IWifiActions
         CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Background = new SolidColorBrush(WifiView.Ivory);
-        FontFamily = Theme.Brand;
+        FontFamily = UI.Theme.Brand;
         try
         {
             // A failed icon load is ignored; the window opens with the default icon.
@@ -67,7 +67,7 @@ internal sealed class WifiWindow : Window, IWifiActions
         }
 
         // Location is read only when the refusal is about location.
-        var asks = now.Ask == WifiAsk.RefusedLocation ? WinWifi.Location() : null;
+        var asks = now.Ask == WifiAsk.LocationOff ? WinWifi.Location() : null;
         view.Show(WifiRules.Decide(now, store.Typed, store.Kept, typedFirst, asks, WinWifi.Build));
     }
 

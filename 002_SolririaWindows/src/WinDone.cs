@@ -119,8 +119,8 @@ internal sealed class WinDone : IDoneEyes {
         return !W.IsWindow(h) || Native.GetWindowThreadProcessId(h, out uint pid) == 0 || pid != windowPid
             ? DoneSight.Gone
             : !W.IsWindowVisible(h) || Native.IsIconic(h) || W.Cloaked(h)
-                ? DoneSight.Hidden
-                : W.IsHungAppWindow(h) ? DoneSight.Busy : DoneSight.None;
+                ? DoneSight.NotShown
+                : W.IsHungAppWindow(h) ? DoneSight.Skipped : DoneSight.Seen;
     }
 
     bool IDoneEyes.Print(long w, Action<DoneSight, byte[]?> back) {
@@ -140,8 +140,8 @@ internal sealed class WinDone : IDoneEyes {
     }
 
     /// <summary>
-    /// Waits at most PrintWaitMs. A timeout gives Busy while the capture thread goes on running;
-    /// any other exception gives Colorful with no picture. The await resumes on the caller's
+    /// Waits at most PrintWaitMs. A timeout gives Skipped while the capture thread goes on running;
+    /// any other exception gives Failed with no picture. The await resumes on the caller's
     /// context, so when Print is called from the timer tick, back runs on the UI thread.
     /// </summary>
     private static async Task Back(Task<(DoneSight sees, byte[]? gray)> task, Action<DoneSight, byte[]?> back) {
@@ -150,10 +150,10 @@ internal sealed class WinDone : IDoneEyes {
         try {
             (sees, gray) = await task.WaitAsync(TimeSpan.FromMilliseconds(PrintWaitMs));
         } catch (TimeoutException) {
-            sees = DoneSight.Busy; // stuck — the window won't answer
+            sees = DoneSight.Skipped; // stuck — the window won't answer
         } catch (Exception e) {
             Log.Write($"done?: a print failed: {e.GetType().Name}: {e.Message}");
-            sees = DoneSight.Colorful;
+            sees = DoneSight.Failed;
         }
 
         // Back is fire-and-forget, so an exception from the callback would otherwise go
@@ -190,18 +190,18 @@ internal sealed class WinDone : IDoneEyes {
     /// off-screen windows are drawn as themselves (Windows 8.1 and up).
     /// </summary>
     /// <remarks>
-    /// Print runs it on a thread of its own. On any failure, <see cref="DoneSight.Colorful"/>
+    /// Print runs it on a thread of its own. On any failure, <see cref="DoneSight.Failed"/>
     /// and no picture.
     /// </remarks>
     public static (DoneSight sees, byte[]? gray) Capture(nint h) {
         if (!W.GetWindowRect(h, out W.RECT rect)) {
-            return (DoneSight.Colorful, null);
+            return (DoneSight.Failed, null);
         }
 
         int w = rect.Right - rect.Left, hgt = rect.Bottom - rect.Top;
         // The product is taken in long so that a huge rectangle can't overflow int.
         if (w <= 0 || hgt <= 0 || (long)w * hgt > 33_177_600) { // absurd size → skip
-            return (DoneSight.Colorful, null);
+            return (DoneSight.Failed, null);
         }
 
         // The part that's drawn: the DWM frame inside the window's own bounds — the two
@@ -223,7 +223,7 @@ internal sealed class WinDone : IDoneEyes {
         }
 
         IntPtr dc = W.CreateCompatibleDC(IntPtr.Zero);
-        if (dc == IntPtr.Zero) { return (DoneSight.Colorful, null); }
+        if (dc == IntPtr.Zero) { return (DoneSight.Failed, null); }
 
         var info = new W.BITMAPINFOHEADER {
             biSize = (uint)Marshal.SizeOf<W.BITMAPINFOHEADER>(),
@@ -239,13 +239,13 @@ internal sealed class WinDone : IDoneEyes {
         IntPtr bitmap = W.CreateDIBSection(dc, ref info, 0, out IntPtr bits, IntPtr.Zero, 0);
         if (bitmap == IntPtr.Zero || bits == IntPtr.Zero) {
             W.DeleteDC(dc);
-            return (DoneSight.Colorful, null);
+            return (DoneSight.Failed, null);
         }
 
         IntPtr previous = W.SelectObject(dc, bitmap);
         try {
             if (!W.PrintWindow(h, dc, W.PW_RENDERFULLCONTENT)) {
-                return (DoneSight.Colorful, null);
+                return (DoneSight.Failed, null);
             }
 
             // GDI may batch drawing. It has to be flushed before the pixel memory is read
@@ -257,7 +257,7 @@ internal sealed class WinDone : IDoneEyes {
             int stride = w * 4;
             byte[]? gray = DoneRules.Gray(w, hgt, stride, x, y, cropW, cropH, (py, into) =>
                 Marshal.Copy(bits + py * stride, into, 0, stride));
-            return gray is null ? (DoneSight.Colorful, null) : (DoneSight.None, gray);
+            return gray is null ? (DoneSight.Failed, null) : (DoneSight.Seen, gray);
         } finally {
             // The old object is selected back first, because a bitmap still selected into a DC
             // isn't deleted.
@@ -368,21 +368,21 @@ internal sealed class WinDone : IDoneEyes {
                 throw new Exception("no window handle");
             }
 
-            (DoneSight sees, byte[]? gray) seen = (DoneSight.Colorful, null);
+            (DoneSight sees, byte[]? gray) seen = (DoneSight.Failed, null);
             // Up to four tries, 300 ms apart, because the first print can come back blank before
             // the window has rendered.
             for (int i = 0; i < 4; i++) {
                 seen = Capture(h);
-                if (seen.sees == DoneSight.None && !DoneRules.Blank(seen.gray!)) {
+                if (seen.sees == DoneSight.Seen && !DoneRules.Blank(seen.gray!)) {
                     break;
                 }
 
                 Pump(300);
             }
 
-            // A non-None result means Capture itself failed. A blank picture is a separate
+            // A result other than Seen means Capture itself failed. A blank picture is a separate
             // failure, checked below.
-            if (seen.sees != DoneSight.None) {
+            if (seen.sees != DoneSight.Seen) {
                 throw new Exception("PrintWindow gave no picture of a window of Solriria's own");
             }
 
@@ -441,11 +441,11 @@ internal sealed class WinDone : IDoneEyes {
             outcome.ends.Clear();
             watcher.Start(h, "Solriria self-test", quietSeconds: 0.4);
             Pump(300);
-            // Minimizing makes Before see IsIconic and report Hidden.
+            // Minimizing makes Before see IsIconic and report NotShown.
             window.WindowState = Avalonia.Controls.WindowState.Minimized;
             PumpUntil(() => outcome.ends.Count > 0, PrintWaitMs);
             if (outcome.ends.Count != 1 || outcome.ends[0] != "Can't see this window"
-             || watcher.News != DoneNews.Hidden) {
+             || watcher.News != DoneNews.NotShown) {
                 throw new Exception($"minimized: {(outcome.ends.Count == 0 ? "nothing" : string.Join(", ", outcome.ends))} ({watcher.News}) — {picture}");
             }
 

@@ -35,7 +35,7 @@ internal static class WinHangUp
             HashSet<int> pids = Pids(app);
             // With no running process there is nothing to inspect, which counts as no control
             // rather than as no call.
-            if (pids.Count == 0) { report.Add("no process found"); return Done(HangUpOutcome.NoControl); }
+            if (pids.Count == 0) { report.Add("no process found"); return Done(HangUpOutcome.NotFound); }
 
             List<(IUIAutomationElement el, string name)> windows = Windows(auto, pids);
             report.Add("windows: " + string.Join(" | ", windows.Select(w => w.name)));
@@ -57,7 +57,7 @@ internal static class WinHangUp
                     Thread.Sleep(900);
                     // The app may ask to confirm leaving.
                     if (Confirm(auto, pids, report)) report.Add("then the confirm button");
-                    return Done(HangUpOutcome.HungUp);
+                    return Done(HangUpOutcome.Pressed);
                 }
             }
 
@@ -70,7 +70,7 @@ internal static class WinHangUp
                 int[] mine = CallRules.MeetingWindows(windows.Select(w => w.name).ToList());
                 // If the app has windows but none is a meeting window, there is no call. If it has
                 // no windows at all, there is no control.
-                if (mine.Length == 0) return windows.Count > 0 ? Done(HangUpOutcome.NoCall) : Done(HangUpOutcome.NoControl);
+                if (mine.Length == 0) return windows.Count > 0 ? Done(HangUpOutcome.NoMeeting) : Done(HangUpOutcome.NotFound);
                 if (windows[mine[0]].el.GetCurrentPattern(WindowId) is IUIAutomationWindowPattern wp)
                 {
                     wp.Close();
@@ -79,14 +79,14 @@ internal static class WinHangUp
                     // When no confirm button is found, the windows are read again. The call counts
                     // as ended only if no meeting window remains.
                     return Confirm(auto, pids, report)
-                        ? Done(HangUpOutcome.HungUp)
+                        ? Done(HangUpOutcome.Pressed)
                         : Done(CallRules.MeetingWindows(Windows(auto, pids).Select(x => x.name).ToList()).Length == 0
-                            ? HangUpOutcome.HungUp : HangUpOutcome.Unknown);
+                            ? HangUpOutcome.Pressed : HangUpOutcome.Asks);
                 }
             }
-            return Done(HangUpOutcome.NoControl);
+            return Done(HangUpOutcome.NotFound);
         }
-        catch (Exception e) { report.Add("error: " + e.Message); return Done(HangUpOutcome.NoControl); }
+        catch (Exception e) { report.Add("error: " + e.Message); return Done(HangUpOutcome.NotFound); }
     }
 
     private static HashSet<int> Pids(CallApp app)

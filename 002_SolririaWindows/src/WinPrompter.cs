@@ -120,7 +120,7 @@ internal sealed class WinPrompter
         view = new PrompterOverlay(state, Edit, Hide);
         var w = new PrompterWindow { Content = view };
         // The pointer moving over the panel, or leaving it, redraws the tile.
-        w.AddHandler(InputElement.PointerMovedEvent, (_, _) => drew?.Invoke(), global::Avalonia.Interactivity.RoutingStrategies.Bubble, true);
+        w.AddHandler(Avalonia.Input.InputElement.PointerMovedEvent, (_, _) => drew?.Invoke(), global::Avalonia.Interactivity.RoutingStrategies.Bubble, true);
         w.PointerExited += (_, _) => drew?.Invoke();
         // Placement is queued rather than run inside the screens event, and only while the panel
         // is shown.
@@ -285,7 +285,7 @@ internal sealed class WinPrompter
             var said = got switch
             {
                 PrompterRules.Capture.Excluded => "kept out of screen sharing (WDA_EXCLUDEFROMCAPTURE)",
-                PrompterRules.Capture.Blackout => keep == WDA_MONITOR
+                PrompterRules.Capture.Black => keep == WDA_MONITOR
                     ? "a black box in screen sharing (this Windows took WDA_EXCLUDEFROMCAPTURE as WDA_MONITOR)"
                     : "a black box in screen sharing (WDA_MONITOR; WDA_EXCLUDEFROMCAPTURE refused, " + Said(keep, e1) + ")",
                 _ => $"SEEN in screen sharing: Windows refused both (WDA_EXCLUDEFROMCAPTURE {Said(keep, e1)}, WDA_MONITOR {Said(black, e2)})",

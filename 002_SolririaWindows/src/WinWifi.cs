@@ -71,25 +71,25 @@ internal static class WinWifi
             {
                 // Not Windows at all — this should not be reached
                 // on one, and is treated as having none
-                return new WifiNow(WifiAsk.NoWifi, "", null, 0);
+                return new WifiNow(WifiAsk.NoAdapter, "", null, 0);
             }
 
             // A stopped WLAN service is reported as having no Wi-Fi, with its code kept, rather
             // than as unreadable.
             if (opened == ErrorServiceNotActive)
             {
-                return new WifiNow(WifiAsk.NoWifi, "", null, (int)opened);
+                return new WifiNow(WifiAsk.NoAdapter, "", null, (int)opened);
             }
 
             if (opened != 0)
             {
-                return new WifiNow(WifiAsk.Unreadable, "", null, (int)opened);
+                return new WifiNow(WifiAsk.Failed, "", null, (int)opened);
             }
 
             opened = WlanEnumInterfaces(handle, nint.Zero, out list);
             if (opened != 0)
             {
-                return new WifiNow(WifiAsk.Unreadable, "", null, (int)opened);
+                return new WifiNow(WifiAsk.Failed, "", null, (int)opened);
             }
 
             var count = Marshal.ReadInt32(list, 0);
@@ -97,7 +97,7 @@ internal static class WinWifi
             // not connected, which is FromConnection below.
             if (count <= 0)
             {
-                return new WifiNow(WifiAsk.NoWifi, "", null, 0);
+                return new WifiNow(WifiAsk.NoAdapter, "", null, 0);
             }
 
             WifiNow? asking = null;
@@ -122,8 +122,8 @@ internal static class WinWifi
                     // ??= keeps only the first failure or nameless answer. A later adapter that
                     // gives a name is still returned ahead of it.
                     asking ??= queried == ErrorAccessDenied
-                        ? new WifiNow(WifiAsk.NameRefused, "", null, (int)queried)
-                        : new WifiNow(WifiAsk.Unreadable, "", null, (int)queried);
+                        ? new WifiNow(WifiAsk.LocationOff, "", null, (int)queried)
+                        : new WifiNow(WifiAsk.Failed, "", null, (int)queried);
                     continue;
                 }
 
@@ -134,7 +134,7 @@ internal static class WinWifi
                     // The name read is the answer — a name not
                     // read is kept: another connection may have
                     // given one without asking
-                    if (read.Ask == WifiAsk.Named)
+                    if (read.Ask == WifiAsk.Connected)
                     {
                         return read;
                     }
@@ -150,7 +150,7 @@ internal static class WinWifi
             }
 
             // A Wi-Fi adapter, but none of them connected
-            return asking ?? new WifiNow(WifiAsk.FromConnection, "", null, 0);
+            return asking ?? new WifiNow(WifiAsk.NotConnected, "", null, 0);
         }
         finally
         {
@@ -168,7 +168,7 @@ internal static class WinWifi
         if (size < AttributesSize)
         {
             // The size is returned negated in the error field, so a 600-byte answer gives -600.
-            return new WifiNow(WifiAsk.Unreadable, "", null, -(int)size);
+            return new WifiNow(WifiAsk.Failed, "", null, -(int)size);
         }
 
         // An SSID is at most 32 bytes. The range check below also keeps the copy inside the 604
@@ -178,7 +178,7 @@ internal static class WinWifi
         // No name, or more than thirty-two bytes: the name was withheld
         if (length is <= 0 or > 32)
         {
-            return new WifiNow(WifiAsk.NameRefused, "", null, 0);
+            return new WifiNow(WifiAsk.LocationOff, "", null, 0);
         }
 
         var bytes = new byte[length];
@@ -187,11 +187,11 @@ internal static class WinWifi
         var text = WifiRules.SsidText(bytes);
         if (text is null)
         {
-            return new WifiNow(WifiAsk.Foreign, "", null, 0);
+            return new WifiNow(WifiAsk.NotText, "", null, 0);
         }
 
         return new WifiNow(
-            WifiAsk.Named,
+            WifiAsk.Connected,
             text,
             WifiRules.FromWindows(
                 Marshal.ReadInt32(data, Auth),
@@ -249,12 +249,12 @@ internal static class WinWifi
 
         var what = now.Ask switch
         {
-            WifiAsk.Named => $"on Wi-Fi, its name read ({System.Text.Encoding.UTF8.GetByteCount(now.Ssid)} bytes), "
+            WifiAsk.Connected => $"on Wi-Fi, its name read ({System.Text.Encoding.UTF8.GetByteCount(now.Ssid)} bytes), "
                              + $"{(now.Kind is { } kind ? WifiRules.Word(kind) : "802.1X, no code")}",
-            WifiAsk.NoWifi => "this PC has no Wi-Fi" + (now.Error == 0 ? "" : $" (the WLAN service: {now.Error})"),
-            WifiAsk.FromConnection => "a Wi-Fi adapter, not on a network",
-            WifiAsk.NameRefused => "the name refused: Location (Windows 11 24H2)",
-            WifiAsk.Foreign => "a name that isn't text",
+            WifiAsk.NoAdapter => "this PC has no Wi-Fi" + (now.Error == 0 ? "" : $" (the WLAN service: {now.Error})"),
+            WifiAsk.NotConnected => "a Wi-Fi adapter, not on a network",
+            WifiAsk.LocationOff => "the name refused: Location (Windows 11 24H2)",
+            WifiAsk.NotText => "a name that isn't text",
             _ => $"error {now.Error}"
         };
         return $"{what}; Location: services {On(location.Services)}, "
