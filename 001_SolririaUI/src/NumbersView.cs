@@ -22,7 +22,7 @@ public sealed class NumbersView : Border
 {
     public static readonly Color Ivory = Color.Parse("#F7F5F0");
     private static readonly IBrush IvoryBrush = new SolidColorBrush(Ivory);
-    private static readonly IBrush Ink = Theme.Light.InkBrush;
+    private static readonly IBrush Ink = UI.Theme.Light.InkBrush;
     public static readonly Color QuietColor = Color.Parse("#6B655B");
     private static readonly IBrush Quiet = new SolidColorBrush(QuietColor);
     private static readonly IBrush Card = Brushes.White;
@@ -65,7 +65,7 @@ public sealed class NumbersView : Border
         Background = IvoryBrush;
         Padding = new Thickness(20, 18, 20, 20);
         // Words in one font: one reader, one voice.
-        SetValue(TextElement.FontFamilyProperty, Theme.Brand);
+        SetValue(TextElement.FontFamilyProperty, UI.Theme.Brand);
         page = new StackPanel { Spacing = 12 };
         Child = page;
         // The constructor shows the initial Reading state, so the panel is never blank.
@@ -86,7 +86,7 @@ public sealed class NumbersView : Border
         string? sub = s.Stage switch
         {
             NumbersStage.Reading => "Reading your screen…",
-            NumbersStage.Result or NumbersStage.NoResult =>
+            NumbersStage.Found or NumbersStage.Nothing =>
                 "Read once, on this PC. The picture of the screen was not kept.",
             _ => null,
         };
@@ -96,7 +96,7 @@ public sealed class NumbersView : Border
 
         switch (s.Stage)
         {
-            case NumbersStage.Result:
+            case NumbersStage.Found:
                 var rows = new StackPanel();
                 // At most 20 rows are built. The note below counts from the full list, so numbers
                 // past 20 are still reported.
@@ -110,9 +110,9 @@ public sealed class NumbersView : Border
                     rows.Children.Add(Row(visible[i]));
                 }
                 // Up to 8 rows are shown as they are. Past that, the list scrolls inside a box of
-                // 8 × 52 = 416 px.
+                // 8 × 53 = 424 px, each row with its 1 px rule.
                 Control list = visible.Count <= VisibleRows ? rows
-                    : new ScrollViewer { Content = rows, MaxHeight = VisibleRows * RowHeight,
+                    : new ScrollViewer { Content = rows, MaxHeight = VisibleRows * (RowHeight + 1),
                         VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
                         Classes = { "numbers-scroll" } };
                 page.Children.Add(Group(list));
@@ -120,7 +120,7 @@ public sealed class NumbersView : Border
                     page.Children.Add(Words(more, 13, Quiet, FontWeight.Normal, "numbers-more"));
                 break;
 
-            case NumbersStage.NoResult:
+            case NumbersStage.Nothing:
                 page.Children.Add(Group(Pad(Words(
                     "No phone number on this screen.", 14, Ink, FontWeight.Normal, "numbers-nothing"))));
                 break;
@@ -146,7 +146,7 @@ public sealed class NumbersView : Border
         }
 
         // The country line follows only a finished read, and only when it has text.
-        if ((s.Stage == NumbersStage.Result || s.Stage == NumbersStage.NoResult) && s.CountryLine.Length > 0)
+        if ((s.Stage == NumbersStage.Found || s.Stage == NumbersStage.Nothing) && s.CountryLine.Length > 0)
             page.Children.Add(Words(s.CountryLine, 12, Quiet, FontWeight.Normal, "numbers-country"));
     }
 
