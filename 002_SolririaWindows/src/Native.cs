@@ -91,11 +91,11 @@ internal static class Native
         return (new PxRect(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top), scale);
     }
 
-    /// <summary>The window in front, unless it is one of this process's own.</summary>
+    /// <summary>The window in front, unless it is one of this process's own or the desktop window itself.</summary>
     public static TopWindow? Front(uint ownPid)
     {
         var h = GetForegroundWindow();
-        if (h == nint.Zero) return null;
+        if (h == nint.Zero || h == GetDesktopWindow()) return null;
         GetWindowThreadProcessId(h, out var pid);
         return pid == ownPid ? null : Describe(h);
     }
@@ -230,6 +230,8 @@ internal static class Native
     static extern bool SetWindowPos(nint h, nint after, int x, int y, int cx, int cy, uint flags);
     [DllImport("user32.dll")]
     static extern bool SetLayeredWindowAttributes(nint h, uint key, byte alpha, uint flags);
+    [DllImport("user32.dll")]
+    static extern nint GetDesktopWindow();
     [DllImport("user32.dll")]
     static extern nint WindowFromPoint(POINT p);
     [DllImport("user32.dll")]
