@@ -1,0 +1,128 @@
+// Stands in for Windows.Media.Ocr, Windows' offline text recognition, which Wine lacks. The
+// recognition is Debian's tesseract (packages tesseract-ocr and tesseract-ocr-<language>): the
+// picture is written as a PNG under /tmp, tesseract writes its words and boxes as TSV beside it,
+// and both files are deleted once read. Under Wine tesseract runs through `start /wait /unix`, the
+// files passing through the Z: drive; run natively on Linux it is started directly.
+using System.Diagnostics;
+using System.Globalization;
+using Solriria.Stubs;
+using Windows.Foundation;
+using Windows.Globalization;
+using Windows.Graphics.Imaging;
+
+namespace Windows.Media.Ocr;
+
+public sealed class OcrEngine
+{
+    private const string Tesseract = "/usr/bin/tesseract", TessData = "/usr/share/tesseract-ocr";
+    private readonly string code;   // tesseract's name of the language, such as "eng"
+
+    private OcrEngine(Language language, string code) { RecognizerLanguage = language; this.code = code; }
+
+    public Language RecognizerLanguage { get; }
+
+    /// <summary>The largest side, in pixels, a picture may have.</summary>
+    public static uint MaxImageDimension => 2600;
+
+    /// <summary>The languages tesseract has data for (those .NET knows as languages).</summary>
+    public static IReadOnlyList<Language> AvailableRecognizerLanguages => Installed().Select(l => l.Language).ToList();
+
+    /// <summary>
+    /// An engine for the account's display language when tesseract reads it, else for the first
+    /// language tesseract has; null when tesseract or its languages are missing.
+    /// </summary>
+    public static OcrEngine? TryCreateFromUserProfileLanguages()
+    {
+        if (!File.Exists(Host.Local(Tesseract))) return null;
+        var all = Installed();
+        var user = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+        var (language, code) = all.FirstOrDefault(l => l.Language.LanguageTag.Split('-')[0] == user);
+        if (language == null && all.Count > 0) (language, code) = all[0];
+        return language == null ? null : new OcrEngine(language, code!);
+    }
+
+    // Each tessdata file names a language by its three-letter code, maybe with a script after "_".
+    private static List<(Language Language, string Code)> Installed()
+    {
+        var dir = Host.Local(TessData);
+        if (!Directory.Exists(dir)) return new();
+        var cultures = CultureInfo.GetCultures(CultureTypes.NeutralCultures);
+        var user = CultureInfo.CurrentUICulture;
+        var found = new List<(Language, string)>();
+        foreach (var file in Directory.EnumerateFiles(dir, "*.traineddata", SearchOption.AllDirectories).Order())
+        {
+            var code = Path.GetFileNameWithoutExtension(file);
+            if (found.Any(f => f.Item2 == code)) continue;
+            var culture = cultures.FirstOrDefault(c => c.ThreeLetterISOLanguageName == code.Split('_')[0] && c.Name.Length > 0);
+            if (culture == null) continue;   // "osd" and the like: data, not a language
+            var tag = user.TwoLetterISOLanguageName == culture.TwoLetterISOLanguageName && user.Name.Length > 0 ? user.Name : culture.Name;
+            found.Add((new Language(tag), code));
+        }
+        return found;
+    }
+
+    /// <summary>Reads the picture's text: its lines, and in each its words with their boxes in the picture's pixels.</summary>
+    public Task<OcrResult> RecognizeAsync(SoftwareBitmap bitmap) => Task.Run(() =>
+    {
+        var unix = "/tmp/solriria-ocr-" + Guid.NewGuid().ToString("N");
+        try
+        {
+            bitmap.WritePng(Host.Local(unix + ".png"));
+            Run(unix + ".png", unix, "-l", code, "tsv");
+            return Parse(File.ReadAllLines(Host.Local(unix + ".tsv")));
+        }
+        finally
+        {
+            File.Delete(Host.Local(unix + ".png"));
+            File.Delete(Host.Local(unix + ".tsv"));
+        }
+    });
+
+    private static void Run(params string[] args)
+    {
+        var start = OperatingSystem.IsWindows() ? new ProcessStartInfo("start.exe") : new ProcessStartInfo(Tesseract);
+        if (OperatingSystem.IsWindows()) foreach (var a in new[] { "/wait", "/unix", Tesseract }) start.ArgumentList.Add(a);
+        foreach (var a in args) start.ArgumentList.Add(a);
+        start.UseShellExecute = false;
+        start.CreateNoWindow = true;
+        start.RedirectStandardOutput = start.RedirectStandardError = !OperatingSystem.IsWindows();
+        using var p = Process.Start(start) ?? throw new InvalidOperationException("tesseract did not start");
+        var said = start.RedirectStandardError ? p.StandardError.ReadToEndAsync() : Task.FromResult("");
+        if (start.RedirectStandardOutput) _ = p.StandardOutput.ReadToEndAsync();
+        if (!p.WaitForExit(30000)) { try { p.Kill(true); } catch { } throw new TimeoutException("tesseract gave no answer in 30 s"); }
+        if (p.ExitCode != 0) throw new InvalidOperationException("tesseract failed (" + p.ExitCode + "): " + said.Result.Trim());
+    }
+
+    // TSV rows: level page block par line word left top width height conf text; level 5 is a word.
+    private static OcrResult Parse(string[] rows)
+    {
+        var lines = new List<(string Key, List<OcrWord> Words)>();
+        foreach (var row in rows.Skip(1))
+        {
+            var c = row.Split('\t');
+            if (c.Length < 12 || c[0] != "5" || c[11].Trim().Length == 0) continue;
+            var key = string.Join(".", c[1..5]);
+            if (lines.Count == 0 || lines[^1].Key != key) lines.Add((key, new()));
+            double N(int i) => double.Parse(c[i], CultureInfo.InvariantCulture);
+            lines[^1].Words.Add(new OcrWord(c[11].Trim(), new Rect(N(6), N(7), N(8), N(9))));
+        }
+        return new OcrResult(lines.Select(l => new OcrLine(l.Words)).ToList());
+    }
+}
+
+/// <summary>What was read: the lines, in reading order.</summary>
+public sealed class OcrResult(IReadOnlyList<OcrLine> lines)
+{
+    public IReadOnlyList<OcrLine> Lines { get; } = lines;
+}
+
+public sealed class OcrLine(IReadOnlyList<OcrWord> words)
+{
+    public IReadOnlyList<OcrWord> Words { get; } = words;
+}
+
+public sealed class OcrWord(string text, Rect boundingRect)
+{
+    public string Text { get; } = text;
+    public Rect BoundingRect { get; } = boundingRect;
+}
