@@ -1,8 +1,8 @@
 // Stands in for Windows.Media.Ocr, Windows' offline text recognition, which Wine lacks. The
 // recognition is Debian's tesseract (packages tesseract-ocr and tesseract-ocr-<language>): the
-// picture is written as a PNG under /tmp, tesseract writes its words and boxes as TSV beside it,
-// and both files are deleted once read. Under Wine tesseract runs through `start /wait /unix`, the
-// files passing through the Z: drive; run natively on Linux it is started directly.
+// picture is written as a PNG under /tmp, a small sh script runs tesseract, which writes its words
+// and boxes as TSV beside it, and the files are deleted once read. Under Wine the script runs through
+// `start /unix`, the files passing through the Z: drive; natively on Linux it is started directly.
 using System.Diagnostics;
 using System.Globalization;
 using Solriria.Stubs;
@@ -65,33 +65,34 @@ public sealed class OcrEngine
     public Task<OcrResult> RecognizeAsync(SoftwareBitmap bitmap) => Task.Run(() =>
     {
         var unix = "/tmp/solriria-ocr-" + Guid.NewGuid().ToString("N");
+        var files = new[] { ".png", ".sh", ".tsv", ".code" }.Select(e => Host.Local(unix + e)).ToArray();
         try
         {
-            bitmap.WritePng(Host.Local(unix + ".png"));
-            Run(unix + ".png", unix, "-l", code, "tsv");
-            return Parse(File.ReadAllLines(Host.Local(unix + ".tsv")));
+            bitmap.WritePng(files[0]);
+            // The exit code lands last, whole (mv), so its file says tesseract is done: Wine's
+            // `start /unix` does not wait for the program it starts.
+            File.WriteAllText(files[1], $"{Tesseract} {unix}.png {unix} -l {code} tsv 2>/dev/null\n" +
+                $"echo $? > {unix}.part && mv {unix}.part {unix}.code\n");
+            var start = OperatingSystem.IsWindows() ? new ProcessStartInfo("start.exe", ["/unix", "/bin/sh", unix + ".sh"])
+                : new ProcessStartInfo("/bin/sh", [unix + ".sh"]);
+            start.UseShellExecute = false;
+            start.CreateNoWindow = true;
+            using (Process.Start(start)) { }
+            var watch = Stopwatch.StartNew();
+            while (!File.Exists(files[3]))
+            {
+                if (watch.ElapsedMilliseconds > 30000) throw new TimeoutException("tesseract gave no answer in 30 s");
+                Thread.Sleep(50);
+            }
+            var exit = File.ReadAllText(files[3]).Trim();
+            if (exit != "0") throw new InvalidOperationException("tesseract failed (exit " + exit + ")");
+            return Parse(File.ReadAllLines(files[2]));
         }
         finally
         {
-            File.Delete(Host.Local(unix + ".png"));
-            File.Delete(Host.Local(unix + ".tsv"));
+            foreach (var f in files) File.Delete(f);
         }
     });
-
-    private static void Run(params string[] args)
-    {
-        var start = OperatingSystem.IsWindows() ? new ProcessStartInfo("start.exe") : new ProcessStartInfo(Tesseract);
-        if (OperatingSystem.IsWindows()) foreach (var a in new[] { "/wait", "/unix", Tesseract }) start.ArgumentList.Add(a);
-        foreach (var a in args) start.ArgumentList.Add(a);
-        start.UseShellExecute = false;
-        start.CreateNoWindow = true;
-        start.RedirectStandardOutput = start.RedirectStandardError = !OperatingSystem.IsWindows();
-        using var p = Process.Start(start) ?? throw new InvalidOperationException("tesseract did not start");
-        var said = start.RedirectStandardError ? p.StandardError.ReadToEndAsync() : Task.FromResult("");
-        if (start.RedirectStandardOutput) _ = p.StandardOutput.ReadToEndAsync();
-        if (!p.WaitForExit(30000)) { try { p.Kill(true); } catch { } throw new TimeoutException("tesseract gave no answer in 30 s"); }
-        if (p.ExitCode != 0) throw new InvalidOperationException("tesseract failed (" + p.ExitCode + "): " + said.Result.Trim());
-    }
 
     // TSV rows: level page block par line word left top width height conf text; level 5 is a word.
     private static OcrResult Parse(string[] rows)
