@@ -139,7 +139,7 @@ public sealed class GlobalSystemMediaTransportControlsSessionManager
     private TimeSpan At() => playing ? position + (DateTimeOffset.Now - since) : position;
 
     /// <summary>Runs a change under the lock, writes the file back when it says so, then raises the events for what changed.</summary>
-    internal bool Change(Func<bool> change, GlobalSystemMediaTransportControlsSession? asker = null)
+    private bool Change(Func<bool> change, GlobalSystemMediaTransportControlsSession? asker = null)
     {
         State before, after;
         bool session = false, done;
