@@ -46,15 +46,16 @@ public sealed class OcrEngine
     {
         var dir = Host.Local(TessData);
         if (!Directory.Exists(dir)) return new();
-        var cultures = CultureInfo.GetCultures(CultureTypes.NeutralCultures);
         var user = CultureInfo.CurrentUICulture;
         var found = new List<(Language, string)>();
         foreach (var file in Directory.EnumerateFiles(dir, "*.traineddata", SearchOption.AllDirectories).Order())
         {
             var code = Path.GetFileNameWithoutExtension(file);
             if (found.Any(f => f.Item2 == code)) continue;
-            var culture = cultures.FirstOrDefault(c => c.ThreeLetterISOLanguageName == code.Split('_')[0] && c.Name.Length > 0);
-            if (culture == null) continue;   // "osd" and the like: data, not a language
+            // Looked up one by one: listing every culture throws under Wine, where ICU knows some that Windows does not.
+            CultureInfo? culture = null;
+            try { culture = CultureInfo.GetCultureInfo(code.Split('_')[0]); } catch (CultureNotFoundException) { }
+            if (culture is not { Name.Length: > 0 } || culture.ThreeLetterISOLanguageName != code.Split('_')[0]) continue;   // "osd" and the like: data, not a language
             var tag = user.TwoLetterISOLanguageName == culture.TwoLetterISOLanguageName && user.Name.Length > 0 ? user.Name : culture.Name;
             found.Add((new Language(tag), code));
         }
