@@ -94,7 +94,7 @@ sealed class SettingsWindow : Window
         var clearCal = new Button { Content = "Remove" };
         // Clears the stored, live and shown address, then ticks so the next meeting drops out at
         // once.
-        clearCal.Click += (_, _) => { prefs.Calendar = null; prefs.Save(); calendar.Address = null; calBox.Text = ""; calendar.Tick(now: true); changed(); Status(); };
+        clearCal.Click += (_, _) => { prefs.Calendar = null; prefs.Save(); calendar.Address = null; calBox.Text = ""; calBox.PasswordChar = '\0'; calendar.Tick(now: true); changed(); Status(); };
         calRow.Children.Add(saveCal);
         calRow.Children.Add(clearCal);
         panel.Children.Add(calRow);
