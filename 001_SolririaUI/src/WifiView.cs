@@ -27,7 +27,6 @@ public sealed class WifiView : Border
     private const char Mask = '•';
 
     private readonly IWifiActions actions;
-    private WifiScreen? screen;
     private TextBlock? error;
     private bool revealed;
 
@@ -47,7 +46,6 @@ public sealed class WifiView : Border
     /// <summary>The face for this screen: the code, the form when a password is needed, or why neither.</summary>
     public void Show(WifiScreen s)
     {
-        screen = s;
         Editing = false;
         NameBox = PasswordBox = null;
         OpenBox = null;
