@@ -81,9 +81,7 @@ public static class CalendarDay
     public static string Where(Meeting m)
     {
         if (m.Link is { } link) return MeetingRules.Service(link);
-        var line = (m.Location ?? "").Split('\n')
-            .Select(l => string.Join(' ', l.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)))
-            .FirstOrDefault(l => l.Length > 0) ?? "";
+        var line = (m.Location ?? "").Split('\n').Select(DoneRules.Tidied).FirstOrDefault(l => l.Length > 0) ?? "";
         return line.Length <= MaxWhere ? line : line[..(MaxWhere - 1)] + "…";
     }
 

@@ -1,5 +1,3 @@
-using System.Text.RegularExpressions;
-
 namespace Solriria.Core;
 
 /// <summary>A copy kept on the island's Clipboard tab.</summary>
@@ -36,7 +34,7 @@ public static class ClipRules
 
     /// <summary>The first non-blank line, its runs of spaces made one.</summary>
     public static string Line(string text) =>
-        Regex.Replace(text.Split('\n').FirstOrDefault(l => !string.IsNullOrWhiteSpace(l)) ?? "", @"\s+", " ").Trim();
+        DoneRules.Tidied(text.Split('\n').FirstOrDefault(l => !string.IsNullOrWhiteSpace(l)) ?? "");
 
     /// <summary>How long ago: "now", "5 min", "3 h", "2 d".</summary>
     public static string Age(DateTimeOffset at, DateTimeOffset now)

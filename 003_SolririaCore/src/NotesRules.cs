@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text;
 
 namespace Solriria.Core;
 
@@ -86,13 +85,11 @@ public static class NotesRules
     public static string? Clean(string? text)
     {
         if (text is null) return null;
-        var line = new StringBuilder(text.Length);
-        foreach (var word in text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries))
-            line.Append(line.Length == 0 ? "" : " ").Append(word);
+        var line = DoneRules.Tidied(text);
         if (line.Length == 0) return null;
-        if (line.Length <= MaxTodo) return line.ToString();
+        if (line.Length <= MaxTodo) return line;
         var cut = char.IsHighSurrogate(line[MaxTodo - 1]) ? MaxTodo - 1 : MaxTodo;
-        return line.ToString(0, cut).TrimEnd();
+        return line[..cut].TrimEnd();
     }
 
     /// <summary>The tile's line, “3 to do”; none when nothing is open.</summary>
