@@ -42,7 +42,7 @@ public sealed class LastDayView : Border
     enum Kind { Plain, Danger }
 
     /// <summary>
-    /// Network draws the off icon; every kind not listed, including any added later, falls back to
+    /// NetworkDown draws the off icon; every kind not listed, including any added later, falls back to
     /// the plain Wi-Fi icon.
     /// </summary>
     public static string IconOf(LastDayKind k) => k switch

@@ -425,14 +425,14 @@ internal sealed class IslandHost : IIslandActions
     }
 
     // The lip: the pill at the top of the screen. A change to or from
-    // Off looks at the screen again.
+    // None looks at the screen again.
     void SetLip()
     {
         var before = lip.Kind;
         Drew();
         lip.Set(model);
         PlaceLip();
-        // Off changes the rest area, so what lies under it is looked at again.
+        // None changes the rest area, so what lies under it is looked at again.
         if (lip.Kind != before && (lip.Kind == Rest.None || before == Rest.None)) Look();
         Pace();
     }
@@ -1044,7 +1044,7 @@ internal sealed class IslandHost : IIslandActions
         model.HangingUp = true;
         model.Note = null;
         model.Touch();
-        // WinHangUp runs off the UI thread. A faulted or cancelled task counts as Failed, and the
+        // WinHangUp runs off the UI thread. A faulted or cancelled task counts as NotFound, and the
         // outcome comes back on the UI thread because the model is changed there.
         Tasks.Run(() => WinHangUp.Run(app)).ContinueWith(t =>
         {

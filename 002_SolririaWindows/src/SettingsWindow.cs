@@ -166,7 +166,7 @@ sealed class SettingsWindow : Window
     void Licence()
     {
         var v = licence.Verdict;
-        // Lapsed and Deactivated show Renew and Manage instead of Buy. Trial and Licensed show
+        // Lapsed and Subscribed show Renew and Manage instead of Buy. Trial and Licensed show
         // neither Buy nor the key entry.
         bool appeal = v.State is LicenseRules.State.Lapsed or LicenseRules.State.Subscribed;
         licStatus.Text = LicenseRules.StatusLine(v);

@@ -94,7 +94,7 @@ internal static class WinWifi
 
             var count = Marshal.ReadInt32(list, 0);
             // No interfaces means no adapter at all. This is told apart from an adapter that is
-            // not connected, which is FromConnection below.
+            // not connected, which is NotConnected below.
             if (count <= 0)
             {
                 return new WifiNow(WifiAsk.NoAdapter, "", null, 0);

@@ -636,7 +636,7 @@ public static class SelfTest
              "Full's words as ever", () =>
         {
             var not = new[] { "Call", "Timer", "Music", "Today", "Shelf", "All" };
-            // Simple takes the first live one: a call, the meeting, a timer, what plays, else Today.
+            // Simple takes the first live one: a call, the meeting, a timer, what plays, else nothing.
             foreach (var call in new[] { false, true })
                 foreach (var meeting in new[] { false, true })
                     foreach (var timer in new[] { false, true })
