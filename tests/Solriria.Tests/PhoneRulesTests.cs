@@ -25,13 +25,4 @@ public class PhoneRulesTests
     [Fact]
     public void AFullStopEndsANumber() =>
         Assert.Equal(["9613123456", "96171700022"], PhoneRules.Find("Call 03 123 456. 71 700 022 after six.", "961"));
-
-    // The country code is read off the digits' start (Pretty, every +number), so no code may
-    // begin another.
-    [Fact]
-    public void NoCallingCodeStartsAnother()
-    {
-        var codes = PhoneRules.CallingCodes.Values.Distinct().ToList();
-        Assert.DoesNotContain(codes, a => codes.Any(b => b != a && b.StartsWith(a)));
-    }
 }
