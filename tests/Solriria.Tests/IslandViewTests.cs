@@ -14,7 +14,7 @@ public sealed class IslandViewTests
 {
     static readonly DateTime Now = new(2026, 10, 10, 12, 0, 0);
 
-    static IslandModel Model(Action<IslandModel> set)
+    internal static IslandModel Model(Action<IslandModel> set)
     {
         var m = new IslandModel
         {
@@ -78,7 +78,7 @@ public sealed class IslandViewTests
         Assert.Equal(["RenewNow"], Click(Model(m => m.License = new(LicenseRules.State.Lapsed, 60 * 340)), Named("Try again")));
 
     /// Remembers what the island asked of its host.
-    sealed class Asked : IIslandActions
+    internal sealed class Asked : IIslandActions
     {
         public readonly List<string> Did = [];
         public void PlayPause() => Did.Add("PlayPause");

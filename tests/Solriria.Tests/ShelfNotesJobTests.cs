@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
-using Solriria.Core;
 using Solriria.UI;
 using Xunit;
 
@@ -15,12 +14,7 @@ public sealed class ShelfNotesJobTests
     public void ShelfTileDoubleClickOpensTheFile()
     {
         const string path = @"C:\users\root\Documents\report.txt";
-        var did = new List<string>();
-        var m = new IslandModel
-        {
-            Now = () => DateTime.Now, Clock = () => DateTimeOffset.Now, License = new(LicenseRules.State.Licensed),
-            Actions = new Opened(did), Card = Card.Shelf, ShelfTab = ShelfTab.Shelf, Shelf = [path],
-        };
+        var m = IslandViewTests.Model(m => { m.Card = Card.Shelf; m.ShelfTab = ShelfTab.Shelf; m.Shelf = [path]; });
         UiChecksTests.Session.Dispatch(() =>
         {
             var island = new IslandView(m);
@@ -31,17 +25,6 @@ public sealed class ShelfNotesJobTests
                 new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None, 2);
             tile.RaiseEvent(new TappedEventArgs(Gestures.DoubleTappedEvent, press));
         }, default).GetAwaiter().GetResult();
-        Assert.Equal(["OpenFile " + path], did);
-    }
-
-    /// Says only which file the island asked to open; nothing else is expected of it here.
-    sealed class Opened(List<string> did) : IIslandActions
-    {
-        public void OpenFile(string path) => did.Add("OpenFile " + path);
-        public void PlayPause() { } public void Next() { } public void Previous() { } public void ToggleMute() { } public void HangUp() { }
-        public void Open(Card? on = null) { } public void Join(string link) { } public void CopyClip(ClipItem item) { }
-        public void RemoveFromShelf(string path) { } public void AddFiles(IEnumerable<string> paths) { } public void Settings() { }
-        public void ReportProblem() { } public void EnterKey() { } public void Buy() { } public void ManageSubscription() { }
-        public void RenewNow() { } public void OpenTool(Tool tool) { } public void SeeDone() { }
+        Assert.Equal(["OpenFile " + path], ((IslandViewTests.Asked)m.Actions!).Did);
     }
 }
