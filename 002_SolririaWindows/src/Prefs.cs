@@ -6,8 +6,10 @@ using Solriria.Core;
 
 namespace Solriria.Windows;
 
-// The settings file, prefs.json. The calendar address is a secret: it is kept sealed with DPAPI
-// for this Windows account and never written in clear.
+/// <summary>
+/// The settings file, prefs.json. The calendar address is a secret: it is kept sealed with DPAPI
+/// for this Windows account and never written in clear.
+/// </summary>
 internal sealed class Prefs
 {
     static readonly byte[] Entropy = Encoding.UTF8.GetBytes("Solriria.calendar");
