@@ -74,6 +74,14 @@ public sealed class IslandViewTests
     }
 
     [Fact]
+    public void AllThisCallOpensTheCallCard()
+    {
+        var m = Model(m => { m.Card = Card.All; m.Call = new CallInfo { App = "Teams", Since = Now }; });
+        Assert.Empty(Click(m, c => c.Classes.Contains("all-tile") && Named("This call")(c)));
+        Assert.Equal(Card.Call, m.Shown);
+    }
+
+    [Fact]
     public void LicenceLapsedTriesAgain() =>
         Assert.Equal(["RenewNow"], Click(Model(m => m.License = new(LicenseRules.State.Lapsed, 60 * 340)), Named("Try again")));
 
