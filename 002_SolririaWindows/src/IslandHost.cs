@@ -659,6 +659,7 @@ internal sealed class IslandHost : IIslandActions
     void Tools()
     {
         notes.LoadTodos();
+        notes.LoadNotes();
         model.TodoOpen = notes.OpenTodos;
         // The model is touched only when the count actually changes.
         notes.TodosChanged += () => { if (model.TodoOpen != notes.OpenTodos) { model.TodoOpen = notes.OpenTodos; model.Touch(); } };
