@@ -98,14 +98,15 @@ internal sealed class WinMusic
             var song = title + "\x1" + artist;
             var samePicture = song == lastSong;
             // Cover art is reread only when the song key changes or no art is cached yet.
-            // Play/pause and timeline events reuse the cached bytes.
-            if (!samePicture || lastArt == null)
-                lastArt = await ReadArt(props?.Thumbnail);
+            // Play/pause and timeline events reuse the cached bytes. The art is read into a local so
+            // an overtaken read never caches its picture, and the posted callback uses this read's
+            // picture even if lastArt is replaced before it runs.
+            var art = lastArt;
+            if (!samePicture || art == null)
+                art = await ReadArt(props?.Thumbnail);
             if (gen != generation) return;              // a newer event overtook this read
             lastSong = song;
-            // The art is copied into a local so the posted callback uses this read's picture even
-            // if lastArt is replaced before it runs.
-            var art = lastArt;
+            lastArt = art;
             var track = new TrackInfo
             {
                 Title = title,

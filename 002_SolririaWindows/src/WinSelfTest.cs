@@ -218,10 +218,9 @@ internal static class WinSelfTest
                 // A body that waits on a task (the media sessions) fails with an
                 // AggregateException, so the inner exception is reported instead.
                 if (e is AggregateException a && a.InnerException != null) e = a.InnerException;
-                // A missing member or type means the library has no such feature here (Windows 10): not a failure.
-                var missing = e is MissingMemberException or TypeLoadException or InvalidCastException
-                    || (e is NotSupportedException && e.Message.Contains("COM"));
-                if (must || missing) checks.Add(new SelfTest.Check(name, e.GetType().Name + ": " + e.Message));
+                // On an optional line a missing member or type means the library has no such feature here
+                // (Windows 10): not a failure, but an INFO line like any other exception there.
+                if (must) checks.Add(new SelfTest.Check(name, e.GetType().Name + ": " + e.Message));
                 else lines.Add($"INFO {name}: {e.GetType().Name}: {e.Message}");
             }
         }
@@ -312,8 +311,8 @@ internal static class WinSelfTest
         if (!host.Contains("UiThreadRenderTimer"))
             throw new Exception("not drawn on the UI thread (" + host + "): a paint while the clock is stopped would wait for it");
         var gate = new RenderGate();
-        // A gate that could not reach the clock throws MissingMemberException, so Line sees it as
-        // a missing feature.
+        // A gate that could not reach the clock throws MissingMemberException, a missing feature,
+        // which fails this must line.
         if (gate.Broken != null) throw new MissingMemberException(gate.Broken);
         var withWindows = RenderGate.ClockSubscribers();
         gate.Pause();
