@@ -99,7 +99,7 @@ public static class CallRules
     /// for everyone gets none. `confirmOnly` ranks against Confirm instead of Words.
     public static int? Rank(string? label, bool confirmOnly = false)
     {
-        var text = Normalize(label);
+        var text = Normalize(label ?? "");
 
         // Phrases that would end the meeting for everyone are matched anywhere in the label, so
         // "leave meeting for all" gets no rank. Words, by contrast, must equal the whole label.

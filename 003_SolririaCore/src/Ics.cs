@@ -47,10 +47,11 @@ public static class Ics
             // dropping it here removes that occurrence entirely.
             if (o.Status.Equals("CANCELLED", StringComparison.OrdinalIgnoreCase) || o.Start == null) continue;
             var (os, allDay, _) = Time(o.Start);
-            // An override without DTEND or DURATION has zero length, even when it is all-day.
+            // An override without DTEND or DURATION lasts a day when it is all-day, as a master
+            // does, and has zero length otherwise.
             var oe = o.End != null ? Time(o.End).T
                    : o.Duration is { } d ? os + d
-                   : os;
+                   : allDay ? os.AddDays(1) : os;
             if (oe < from || os > to) continue;
             result.Add(Make(o, os, oe, allDay));
         }
