@@ -4,7 +4,7 @@
 # winedbg so that a crash ends the run rather than waiting in the debugger. Arguments go to Solriria.exe (--selftest, --demo, --open).
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet publish 002_SolririaWindows/SolririaWindows.csproj -c Release -o publish -v quiet -nologo >&2
+dotnet publish Solriria.Windows/SolririaWindows.csproj -c Release -o publish -v quiet -nologo >&2
 export WINEDLLOVERRIDES="d3d11,d3d10core,d3d9,dxgi=;winedbg.exe=d"
 # .NET's write-xor-execute mapping of its generated code fails under Wine ("Internal CLR error 0x80131506").
 export DOTNET_EnableWriteXorExecute=0
