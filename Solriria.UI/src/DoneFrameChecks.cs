@@ -15,7 +15,7 @@ public static class DoneFrameChecks
         var all = new List<Check>();
         // The two 35 % frames differ only in the caret's 1 × 18 column. So a change of at least 3
         // cells must come from the bar, and the blink must stay under 3.
-        fx("done? on drawn windows: an export's bar from 30 % to 35 % is a move; a caret's " +
+        Test("done? on drawn windows: an export's bar from 30 % to 35 % is a move; a caret's " +
             "blink is not; a black window and an empty white one are blank, a dark terminal " +
             "with text and the export are not",
             () => { byte[] export30 = DoneFrames.Gray(DoneFrames.Export(0.30, "30%", false)),
@@ -26,17 +26,17 @@ public static class DoneFrameChecks
                     byte[] terminal = DoneFrames.Gray(DoneFrames.Terminal(8));
                     int moved = DoneRules.Changed(export30, export35);
                     int beat = DoneRules.Changed(export35, export35c);
-                    // Each fy gives null on a pass, so ?? returns the first failing reason, or
+                    // Each Expect gives null on a pass, so ?? returns the first failing reason, or
                     // null when all hold.
-                    return fy(moved >= 3, $"the bar moved {moved} cells")
-                        ?? fy(beat < 3, $"the caret moved {beat} cells")
-                        ?? fy(DoneRules.Blank(black) && DoneRules.Blank(white),
+                    return Expect(moved >= 3, $"the bar moved {moved} cells")
+                        ?? Expect(beat < 3, $"the caret moved {beat} cells")
+                        ?? Expect(DoneRules.Blank(black) && DoneRules.Blank(white),
                             $"black {black.Min()}…{black.Max()}, white {white.Min()}…{white.Max()}")
-                        ?? fy(!DoneRules.Blank(terminal) && !DoneRules.Blank(export30),
+                        ?? Expect(!DoneRules.Blank(terminal) && !DoneRules.Blank(export30),
                             $"terminal {terminal.Min()}…{terminal.Max()}, export {export30.Min()}…{export30.Max()}"); },
             ref all);
 
-        fx("done? on drawn windows, watched: the export moves 30 → 35 %, then stays at 100 % " +
+        Test("done? on drawn windows, watched: the export moves 30 → 35 %, then stays at 100 % " +
             "with its caret blinking → done after the quiet time, not a look sooner; a terminal " +
             "still from the start is said unchanged once; black all along → can't see",
             () => { var done = new DoneTracker(6);
@@ -60,13 +60,13 @@ public static class DoneFrameChecks
                     // After three black looks, the last step must be Blind and the tracker's
                     // news for it must be CantSee.
                     var blind = Enumerable.Range(0, 3).Select(_ => dark.Look(DoneSight.Seen, noise, 2, TimeSpan.Zero)).ToList();
-                    string? same = fy(export.SequenceEqual([DoneStep.Watching, DoneStep.Watching,
+                    string? same = Expect(export.SequenceEqual([DoneStep.Watching, DoneStep.Watching,
                             DoneStep.Watching, DoneStep.Watching, DoneStep.Watching, DoneStep.Done]),
                         $"the export: {string.Join(" ", export)}");
                     return same
-                        ?? fy(terminal.Count(s => s == DoneStep.Unchanged) == 1 && !terminal.Contains(DoneStep.Done),
+                        ?? Expect(terminal.Count(s => s == DoneStep.Unchanged) == 1 && !terminal.Contains(DoneStep.Done),
                             $"the terminal: {string.Join(" ", terminal)}")
-                        ?? fy(blind.Last() == DoneStep.Blind && dark.News(DoneStep.Blind) == DoneNews.CantSee,
+                        ?? Expect(blind.Last() == DoneStep.Blind && dark.News(DoneStep.Blind) == DoneNews.CantSee,
                             $"black: {string.Join(" ", blind)}"); },
             ref all);
         return all;
@@ -76,13 +76,13 @@ public static class DoneFrameChecks
     /// Any exception a check throws becomes its failure message, so one broken check does not stop
     /// the rest from running.
     /// </summary>
-    private static void fx(string name, Func<string> body, ref List<Check> a)
+    private static void Test(string name, Func<string> body, ref List<Check> all)
     {
         string message;
         try { message = body(); }
         catch (Exception e) { message = "threw " + e.GetType().Name + ": " + e.Message; }
-        a.Add(new Check(name, message));
+        all.Add(new Check(name, message));
     }
 
-    internal static string? fy(bool ok, string why) => ok ? null : why;
+    internal static string? Expect(bool ok, string why) => ok ? null : why;
 }

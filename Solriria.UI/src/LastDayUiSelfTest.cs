@@ -26,7 +26,7 @@ public static class LastDayUiSelfTest
 
         // Runs one check and records it. Null means it passed. An exception becomes the failure
         // reason, so one broken check cannot stop the ones after it.
-        void T(string name, Func<string?> body)
+        void Test(string name, Func<string?> body)
         {
             string? bad;
             try { bad = body(); }
@@ -66,7 +66,7 @@ public static class LastDayUiSelfTest
         }
 
         // ───── the list, newest first under its hour ─────────────────────────────────────────
-        T("last 24 h (view): newest first under its hour — Today · 14:00, Today · 13:00, Yesterday · 22:00; each row its time, an icon by its kind, its title and its line", () =>
+        Test("last 24 h (view): newest first under its hour — Today · 14:00, Today · 13:00, Yesterday · 22:00; each row its time, an icon by its kind, its title and its line", () =>
         {
             var window = View(Day());
             var headers = Find<TextBlock>(window).Where(t => t.Classes.Contains("lastday-header")).Select(t => t.Text!).ToList();
@@ -91,18 +91,17 @@ public static class LastDayUiSelfTest
             var viewers = Find<ScrollViewer>(sameRows).ToList();
             var inOrder = viewers.Count == 1 && viewers[0].Content is StackPanel panel
                 && Find<Grid>(panel).Count(g => g.Classes.Contains("lastday-row")) == rows.Count;
-            var bad =
+            return
                 Reason(string.Join(" | ", headers) == "Today · 14:00 | Today · 13:00 | Yesterday · 22:00", "headers: " + string.Join(" | ", headers)) ??
                 Reason(expected.SequenceEqual(described), "rows: " + string.Join(" | ", described)) ??
                 Reason(tops.Zip(tops.Skip(1)).All(p => p.Item2 > p.Item1), "the rows are not drawn in that order: " + string.Join(" ", tops.Select(y => y.ToString("0")))) ??
                 Reason(inOrder, "the window's list is not the rows in one scroll viewer") ??
                 Reason(every.Distinct().Count() == every.Count, "two kinds share an icon") ??
                 Reason(rows.All(r => (AutomationProperties.GetName(r) ?? "").StartsWith(Find<TextBlock>(r).First(t => t.Classes.Contains("lastday-time")).Text + ", ")), "a row a reader cannot hear");
-            return bad;
         });
 
         // ───── empty: says so, and Clear does nothing that cannot be undone ──────────────────
-        T("last 24 h (view): empty — one sentence, \"Nothing yet — what happens on the island shows here for a day.\"; no row; Clear cannot act", () =>
+        Test("last 24 h (view): empty — one sentence, \"Nothing yet — what happens on the island shows here for a day.\"; no row; Clear cannot act", () =>
         {
             var cleared = 0;
             var window = View([], () => cleared++);
@@ -119,7 +118,7 @@ public static class LastDayUiSelfTest
         });
 
         // ───── Clear asks first; Cancel keeps it; Clear everything asks again; one press ─────
-        T("last 24 h (view): Clear asks first — one press shows the question and clears nothing; Cancel or Escape keeps it all; \"Clear everything\" clears, once", () =>
+        Test("last 24 h (view): Clear asks first — one press shows the question and clears nothing; Cancel or Escape keeps it all; \"Clear everything\" clears, once", () =>
         {
             var cleared = 0;
             var window = View(Day(), () => cleared++);
@@ -149,7 +148,7 @@ public static class LastDayUiSelfTest
         });
 
         // ───── reachable, no cut word, ≥ 4.5:1 on what is under them, the long title ends in … ─
-        T("last 24 h (view): legible and reachable — every word ≥ 4.5:1 on what is under it, each button a 40-epx target, no fixed word cut, a long song title ends in … inside its card with its time still there", () =>
+        Test("last 24 h (view): legible and reachable — every word ≥ 4.5:1 on what is under it, each button a 40-epx target, no fixed word cut, a long song title ends in … inside its card with its time still there", () =>
         {
             var rows = Day();
             rows = LastDayRules.Adding(rows,
@@ -240,7 +239,7 @@ public static class LastDayUiSelfTest
         var stack = new List<(Color, double)>();
         foreach (var e in Up(v))
         {
-            var brush = (e is Border b ? (IBrush?)b.Background : e is Panel p ? p.Background : null) as ISolidColorBrush;
+            var brush = (e is Border b ? b.Background : e is Panel p ? p.Background : null) as ISolidColorBrush;
             if (brush is not null && brush.Color.A > 0)
             {
                 stack.Add((brush.Color, brush.Opacity * e.Opacity));

@@ -72,19 +72,19 @@ public static class NotesViewSelfTest
             // A second store on the same folder reads only what reached disk.
             var reOpened = Fresh(dir, () => now);                          // …and on disk
 
-            // Each gs returns null on success, so ?? yields the first failing message, or null
+            // Each Expect returns null on success, so ?? yields the first failing message, or null
             // when all pass.
-            return gs(!enabledEmpty && enabledWords, $"Add enabled empty {enabledEmpty}, with words {enabledWords}")
-                ?? gs(gt(added) == "Call the notary | Pay the plumber | Book the venue"
+            return Expect(!enabledEmpty && enabledWords, $"Add enabled empty {enabledEmpty}, with words {enabledWords}")
+                ?? Expect(Listed(added) == "Call the notary | Pay the plumber | Book the venue"
                       && count == "3 to do" && leftover == "",
-                      $"three added: {gt(added)}, “{count}”, box “{leftover}”")
-                ?? gs(gt(afterTick) == "Call the notary | Book the venue"
-                      && gt(done) == "Pay the plumber" && countTicked == "2 to do" && doneHead,
-                      $"ticked: {gt(afterTick)} / done {gt(done)}, “{countTicked}”, Done head {doneHead}")
-                ?? gs(gt(afterBack) == "Call the notary | Pay the plumber"
+                      $"three added: {Listed(added)}, “{count}”, box “{leftover}”")
+                ?? Expect(Listed(afterTick) == "Call the notary | Book the venue"
+                      && Listed(done) == "Pay the plumber" && countTicked == "2 to do" && doneHead,
+                      $"ticked: {Listed(afterTick)} / done {Listed(done)}, “{countTicked}”, Done head {doneHead}")
+                ?? Expect(Listed(afterBack) == "Call the notary | Pay the plumber"
                       && doneBack.Count == 0 && countBack == NotesRules.TileLine(store.OpenTodos),
-                      $"back: {gt(afterBack)} / done {gt(doneBack)}, “{countBack}”")
-                ?? gs(string.Join(" | ", reOpened.Todos.Select(x => x.Text))
+                      $"back: {Listed(afterBack)} / done {Listed(doneBack)}, “{countBack}”")
+                ?? Expect(string.Join(" | ", reOpened.Todos.Select(x => x.Text))
                       == "Call the notary | Pay the plumber",
                       $"on disk: {string.Join(" | ", reOpened.Todos.Select(x => x.Text))}");
         }));
@@ -119,15 +119,15 @@ public static class NotesViewSelfTest
             // wrote.
             var flushed = view.Flush();                                           // going behind writes it, and says so
 
-            return gs(loaded.shown == "hello" && !loaded.timer,
+            return Expect(loaded.shown == "hello" && !loaded.timer,
                       $"loaded “{loaded.shown}”, timer {loaded.timer}")
-                ?? gs(afterKey is { timer: true, interval: var i1, file: "hello" } && i1 == TimeSpan.FromSeconds(1),
+                ?? Expect(afterKey is { timer: true, interval: var i1, file: "hello" } && i1 == TimeSpan.FromSeconds(1),
                       $"after a key: timer {afterKey.timer} {afterKey.interval}, file “{afterKey.file}”")
-                ?? gs(firstKey is { timer: true, interval: var i2, file: "hello" } && i2 == TimeSpan.FromMilliseconds(400),
+                ?? Expect(firstKey is { timer: true, interval: var i2, file: "hello" } && i2 == TimeSpan.FromMilliseconds(400),
                       $"at 1.2 s, the last key at 0.6 s: timer {firstKey.timer} {firstKey.interval}, file “{firstKey.file}”")
-                ?? gs(settled is { timer: false, file: "Monday, 10" } && settled.status.StartsWith("Saved at "),
+                ?? Expect(settled is { timer: false, file: "Monday, 10" } && settled.status.StartsWith("Saved at "),
                       $"at 1.6 s: timer {settled.timer}, file “{settled.file}”, “{settled.status}”")
-                ?? gs(flushed && !view.Debounce.IsEnabled && File.ReadAllText(onDisk) == "Monday, 10, notary",
+                ?? Expect(flushed && !view.Debounce.IsEnabled && File.ReadAllText(onDisk) == "Monday, 10, notary",
                       "Flush did not write what was left");
         }));
 
@@ -178,17 +178,17 @@ public static class NotesViewSelfTest
             Directory.Delete(storeSecond.NotesPath + ".tmp");
             var writtenOnce    = viewReopened.Flush() && File.ReadAllText(storeSecond.NotesPath) == "kept here";
 
-            return gs(box.IsReadOnly && box.Text == "Café", $"the notes box: read-only {box.IsReadOnly}, “{box.Text}”")
-                ?? gs(problems.Count == 2 && problems.Any(p => p.Contains("notes.txt")) && problems.Any(p => p.Contains("todo.json")) && coral,
-                      "said: " + gt(problems))
-                ?? gs(reveals.Count == 2 && shown.SequenceEqual(new[] { store.TodoPath, store.NotesPath }), "shown: " + gt(shown))
-                ?? gs(!Box(view, "todo-add").IsEnabled && !Find<Button>(view).Any(b =>
+            return Expect(box.IsReadOnly && box.Text == "Café", $"the notes box: read-only {box.IsReadOnly}, “{box.Text}”")
+                ?? Expect(problems.Count == 2 && problems.Any(p => p.Contains("notes.txt")) && problems.Any(p => p.Contains("todo.json")) && coral,
+                      "said: " + Listed(problems))
+                ?? Expect(reveals.Count == 2 && shown.SequenceEqual(new[] { store.TodoPath, store.NotesPath }), "shown: " + Listed(shown))
+                ?? Expect(!Box(view, "todo-add").IsEnabled && !Find<Button>(view).Any(b =>
                           b.Classes.Contains("todo-tick") && b.IsEnabled), "a to-do can be added or ticked")
-                ?? gs(untouched, "a file it can't read was written over")
-                ?? gs(Status(view) == "Read-only: nothing is written.", "the footer: “" + Status(view) + "”")
-                ?? gs(!flushedClosing && status.StartsWith("Not saved — close again"),
+                ?? Expect(untouched, "a file it can't read was written over")
+                ?? Expect(Status(view) == "Read-only: nothing is written.", "the footer: “" + Status(view) + "”")
+                ?? Expect(!flushedClosing && status.StartsWith("Not saved — close again"),
                       $"a close that can't write: flushed {flushedClosing}, said “{status}”")
-                ?? gs(shownAgain & writtenOnce, $"opened again: the text shown and its second running {shownAgain}, written once it could be {writtenOnce}");
+                ?? Expect(shownAgain & writtenOnce, $"opened again: the text shown and its second running {shownAgain}, written once it could be {writtenOnce}");
         }));
 
         check("notes window: light and calm — Outfit, 12 to 22 px, every word ≥ 4.5:1 on what is under it (the ivory, a white card), nothing cut; ticks and × at least 32 epx, each named for a reader with its to-do", () => InTemp(dir =>
@@ -203,13 +203,13 @@ public static class NotesViewSelfTest
             store.Edit("Monday\n— Notary at 10");
             store.SaveNow();
 
-            var empty = Path.Combine(dir, "ro"); Directory.CreateDirectory(empty);
-            File.WriteAllBytes(Path.Combine(empty, "notes.txt"), new byte[] { 0xE9 }); // the windows-1252 an old file came in
-            File.WriteAllText(Path.Combine(empty, "todo.json"), "?");
+            var unreadable = Path.Combine(dir, "ro"); Directory.CreateDirectory(unreadable);
+            File.WriteAllBytes(Path.Combine(unreadable, "notes.txt"), new byte[] { 0xE9 }); // the windows-1252 an old file came in
+            File.WriteAllText(Path.Combine(unreadable, "todo.json"), "?");
             var views = new (string, NotesView)[]
             {
                 ("in use",     Laid(new NotesView(store, () => now) { Reveal = _ => { } })),          // rows, the notes box, add button
-                ("read-only",  Laid(new NotesView(Fresh(empty, () => now), () => now) { Reveal = _ => { } }))  // the read-only alerts
+                ("read-only",  Laid(new NotesView(Fresh(unreadable, () => now), () => now) { Reveal = _ => { } }))  // the read-only alerts
             };
             foreach (var (why, view) in views)
             {
@@ -262,11 +262,11 @@ public static class NotesViewSelfTest
                 }
             }
             var names = Find<Button>(views[0].Item2).Select(AutomationProperties.GetName).ToList();
-            return gs(names.Contains("Mark as done: Call the notary about F04-A3")        // one tick per to-do, named for it
+            return Expect(names.Contains("Mark as done: Call the notary about F04-A3")        // one tick per to-do, named for it
                       && names.Contains("Mark as not done: Book the photographer")
                       && names.Contains("Remove: Book the photographer")
                       && names.Contains("Earlier versions") && names.Contains("Add"),
-                      "named: " + gt(names));
+                      "named: " + Listed(names));
         }));
 
         check("notes window: at rest — no timer once the text is written; behind another window the caret blinks no more (no timer at all), in front again it blinks as Windows' boxes do", () => InTemp(dir =>
@@ -287,10 +287,10 @@ public static class NotesViewSelfTest
             var back = boxes.All(b => !b.IsSet(TextBox.CaretBlinkIntervalProperty)
                                     && b.CaretBlinkInterval > TimeSpan.Zero);    // Windows' clock again, the one the platform draws by
 
-            return gs(boxes.Count == 2, $"{boxes.Count} text boxes")
-                ?? gs(stillSettled, "the one-second timer still runs after the save")
-                ?? gs(rested, "behind another window, a caret still blinks")
-                ?? gs(back, "in front again, a caret does not blink as Windows' do");
+            return Expect(boxes.Count == 2, $"{boxes.Count} text boxes")
+                ?? Expect(stillSettled, "the one-second timer still runs after the save")
+                ?? Expect(rested, "behind another window, a caret still blinks")
+                ?? Expect(back, "in front again, a caret does not blink as Windows' do");
         }));
 
         return all;
@@ -388,6 +388,6 @@ public static class NotesViewSelfTest
         try { return body(dir); } finally { try { if (Directory.Exists(dir)) Directory.Delete(dir, true); } catch { } }
     }
 
-    internal static string? gs(bool ok, string why) => ok ? null : why;
-    internal static string gt(IEnumerable<string> s) => string.Join(" | ", s);
+    internal static string? Expect(bool ok, string why) => ok ? null : why;
+    internal static string Listed(IEnumerable<string> s) => string.Join(" | ", s);
 }

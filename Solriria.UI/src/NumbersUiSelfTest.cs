@@ -84,10 +84,10 @@ public static class NumbersUiSelfTest
         var grounds = new List<ISolidColorBrush>();
         for (ILogical? c = e; c is not null; c = c.LogicalParent)
         {
-            var image = (c as Border)?.Background ?? (c as Panel)?.Background;
+            var background = (c as Border)?.Background ?? (c as Panel)?.Background;
             // Only brushes that tint at all count; a fully transparent background is skipped, and
             // the walk goes on up through it.
-            if (image is ISolidColorBrush s && s.Color.A > 0)
+            if (background is ISolidColorBrush s && s.Color.A > 0)
             {
                 grounds.Add(s);
                 // Nothing behind a fully opaque brush can show through, so the walk stops there.
@@ -125,10 +125,10 @@ public static class NumbersUiSelfTest
     }
 
     /// <summary>None, for a part that holds — so a pass is "".</summary>
-    internal static string? No(bool ok, string why) => ok ? null : why;
+    internal static string? Expect(bool ok, string why) => ok ? null : why;
 
     /// <summary>The numbers and the truth behind them, one line each.</summary>
-    internal static string All<X>(IEnumerable<X> s) => string.Join(" | ", s);
+    internal static string Listed<X>(IEnumerable<X> s) => string.Join(" | ", s);
 
     public static IEnumerable<Check> Run()
     {
@@ -157,15 +157,15 @@ public static class NumbersUiSelfTest
             // The buttons must expose exactly one automation role: Button.
             var roles = wa.Concat(copy).Select(b => ControlAutomationPeer.CreatePeerForElement(b).GetAutomationControlType()).Distinct().ToList();
 
-            // Each part is a No chained with ??, so only the first failing part is reported and
+            // Each part is an Expect chained with ??, so only the first failing part is reported and
             // later parts are not evaluated.
-            return No(numbers.SequenceEqual(["+961 71 123 456", "+961 3 123 456", "+33 612 345 678"]), "numbers: " + All(numbers))
-                ?? No(wa.Count == 3 && copy.Count == 3, $"{wa.Count} WhatsApp, {copy.Count} Copy")
-                ?? No(All(wa.Select(AutomationProperties.GetName)) == "WhatsApp +961 71 123 456 | WhatsApp +961 3 123 456 | WhatsApp +33 612 345 678"
-                    && All(copy.Select(AutomationProperties.GetName)) == "Copy +961 71 123 456 | Copy +961 3 123 456 | Copy +33 612 345 678",
-                    "names: " + All(wa.Concat(copy).Select(AutomationProperties.GetName)))
-                ?? No(roles.SequenceEqual([AutomationControlType.Button]), "read as " + All(roles))
-                ?? No(Texts(v, "numbers-title") == "Numbers on screen"
+            return Expect(numbers.SequenceEqual(["+961 71 123 456", "+961 3 123 456", "+33 612 345 678"]), "numbers: " + Listed(numbers))
+                ?? Expect(wa.Count == 3 && copy.Count == 3, $"{wa.Count} WhatsApp, {copy.Count} Copy")
+                ?? Expect(Listed(wa.Select(AutomationProperties.GetName)) == "WhatsApp +961 71 123 456 | WhatsApp +961 3 123 456 | WhatsApp +33 612 345 678"
+                    && Listed(copy.Select(AutomationProperties.GetName)) == "Copy +961 71 123 456 | Copy +961 3 123 456 | Copy +33 612 345 678",
+                    "names: " + Listed(wa.Concat(copy).Select(AutomationProperties.GetName)))
+                ?? Expect(roles.SequenceEqual([AutomationControlType.Button]), "read as " + Listed(roles))
+                ?? Expect(Texts(v, "numbers-title") == "Numbers on screen"
                     && Texts(v, "numbers-sub") == "Read once, on this PC. The picture of the screen was not kept."
                     && Texts(v, "numbers-country") == country,
                     $"title \"{Texts(v, "numbers-title")}\", line \"{Texts(v, "numbers-sub")}\", country \"{Texts(v, "numbers-country")}\"");
@@ -198,10 +198,10 @@ public static class NumbersUiSelfTest
 
             // The chat link carries the digits without a plus sign, while the copied text keeps
             // it.
-            return No(opened.SequenceEqual(["https://wa.me/9613123456", "https://wa.me/33612345678"]), "opened: " + All(opened))
-                ?? No(copied.SequenceEqual(["+96171123456"]), "copied: " + All(copied))
-                ?? No(said == "Copied" && Word(Buttons(v, "numbers-copy")[1]) == "Copy", "after a copy the button says \"" + said + "\"")
-                ?? No(refused.SequenceEqual(["+33612345678"]) && saidNot == "Not copied", "a copy the clipboard refused says \"" + saidNot + "\"");
+            return Expect(opened.SequenceEqual(["https://wa.me/9613123456", "https://wa.me/33612345678"]), "opened: " + Listed(opened))
+                ?? Expect(copied.SequenceEqual(["+96171123456"]), "copied: " + Listed(copied))
+                ?? Expect(said == "Copied" && Word(Buttons(v, "numbers-copy")[1]) == "Copy", "after a copy the button says \"" + said + "\"")
+                ?? Expect(refused.SequenceEqual(["+33612345678"]) && saidNot == "Not copied", "a copy the clipboard refused says \"" + saidNot + "\"");
         });
 
         Do("numbers window: nothing found said, no button; no text recognition — the exact sentence, and its one button opens Windows' language page; reading and a failure said, nothing to press", () =>
@@ -218,18 +218,18 @@ public static class NumbersUiSelfTest
             var failed = Laid(new NumbersView(_ => true, u => openedSettings.Add(u)),
                 NumbersState.Failed("Windows gave no picture of the screen.", country));
 
-            return No(Texts(nothing, "numbers-nothing") == "No phone number on this screen."
+            return Expect(Texts(nothing, "numbers-nothing") == "No phone number on this screen."
                     && Buttons(nothing, "numbers-button").Count == 0
                     && Texts(nothing, "numbers-country") == country, "nothing found")
-                ?? No(Texts(noOcr, "numbers-no-ocr") == "Windows has no text recognition for your languages — Settings → Time & language → Language → add one with Optical character recognition.",
+                ?? Expect(Texts(noOcr, "numbers-no-ocr") == "Windows has no text recognition for your languages — Settings → Time & language → Language → add one with Optical character recognition.",
                     "no OCR: " + Texts(noOcr, "numbers-no-ocr"))
-                ?? No(oneButton.Count == 1 && AutomationProperties.GetName(oneButton[0]) == "Open language settings"
-                    && openedSettings.SequenceEqual(["ms-settings:regionlanguage"]), "the language button: " + All(openedSettings))
-                ?? No(Texts(reading, "numbers-sub") == "Reading your screen…"
+                ?? Expect(oneButton.Count == 1 && AutomationProperties.GetName(oneButton[0]) == "Open language settings"
+                    && openedSettings.SequenceEqual(["ms-settings:regionlanguage"]), "the language button: " + Listed(openedSettings))
+                ?? Expect(Texts(reading, "numbers-sub") == "Reading your screen…"
                     && Buttons(reading, "numbers-button").Count == 0, "reading")
-                ?? No(Texts(failed, "numbers-failed") == "Solriria couldn't read the screen: Windows gave no picture of the screen."
+                ?? Expect(Texts(failed, "numbers-failed") == "Solriria couldn't read the screen: Windows gave no picture of the screen."
                     && Buttons(failed, "numbers-button").Count == 0, "failed: " + Texts(failed, "numbers-failed"))
-                ?? No(Texts(noOcr, "numbers-sub") == "" && Texts(failed, "numbers-sub") == "",
+                ?? Expect(Texts(noOcr, "numbers-sub") == "" && Texts(failed, "numbers-sub") == "",
                     "a line says the picture was not kept where nothing was read");
         });
 
@@ -247,12 +247,12 @@ public static class NumbersUiSelfTest
 
             var few = Laid(new NumbersView(_ => true, _ => { }), NumbersState.Of(three, country));
 
-            return No(rows == 20, $"{rows} rows")
-                ?? No(scroll != null && inIt == 20 && scroll.MaxHeight == 424
+            return Expect(rows == 20, $"{rows} rows")
+                ?? Expect(scroll != null && inIt == 20 && scroll.MaxHeight == 424
                     && scroll.VerticalScrollBarVisibility == ScrollBarVisibility.Auto,
                     "the list: " + (scroll == null ? "no scroll" : $"{inIt} rows in it, at most {scroll.MaxHeight} high"))
-                ?? No(Texts(v, "numbers-more") == "3 more not shown.", "more: " + Texts(v, "numbers-more"))
-                ?? No(!Find<ScrollViewer>(few).Any() && Texts(few, "numbers-more") == "", "three numbers scroll, or say more");
+                ?? Expect(Texts(v, "numbers-more") == "3 more not shown.", "more: " + Texts(v, "numbers-more"))
+                ?? Expect(!Find<ScrollViewer>(few).Any() && Texts(few, "numbers-more") == "", "three numbers scroll, or say more");
         });
 
         Do("numbers window: the house rules — 40-epx targets, nothing cut, every word ≥ 4.5:1 on what is under it, Outfit at 12–16 px", () =>
@@ -305,7 +305,7 @@ public static class NumbersUiSelfTest
                 }
             }
             // The same word can fail in several views, so repeated defects are listed once.
-            return No(defects.Count == 0, All(defects.Distinct()));
+            return Expect(defects.Count == 0, Listed(defects.Distinct()));
         });
 
         return all;

@@ -24,7 +24,7 @@ namespace Solriria.UI
         public static IEnumerable<Check> Run()
         {
             var all = new List<Check>();
-            void A(string name, Func<string?> body)
+            void Test(string name, Func<string?> body)
             {
                 string? why;
                 // A check that throws becomes a failed check with the exception as its reason, so
@@ -39,12 +39,12 @@ namespace Solriria.UI
                 { ["Home"] = new WifiKept(WifiKind.Wpa, "orange-cedar-42"), ["Guest"] = new WifiKept(WifiKind.Wpa, "welcome!") };
             // Names missing from the dictionary give null, which is passed to WifiRules as nothing
             // kept.
-            WifiKept? K(string s) => kept.TryGetValue(s, out var k) ? k : null;
+            WifiKept? KeptFor(string s) => kept.TryGetValue(s, out var k) ? k : null;
 
             // --- the two faces: the code, or the form --------------------------
-            var home = WifiRules.Decide(new WifiNow(WifiAsk.Connected, "Home", WifiKind.Wpa, 0), null, K, false, null, 22631);
+            var home = WifiRules.Decide(new WifiNow(WifiAsk.Connected, "Home", WifiKind.Wpa, 0), null, KeptFor, false, null, 22631);
 
-            A("wifi window: the code — at least 240 epx a side, four white modules round it, the network's name under it and the line to scan, Edit; the code drawn is the payload's", () =>
+            Test("wifi window: the code — at least 240 epx a side, four white modules round it, the network's name under it and the line to scan, Edit; the code drawn is the payload's", () =>
             {
                 var w = Show(new Said(kept), home);
                 var qr = Find<QrView>(w).Single(); var name = Find<TextBlock>(w).Single(t => t.Classes.Contains("wifi-name"));
@@ -55,14 +55,14 @@ namespace Solriria.UI
                        ?? Unless(Joined(buttons) == "Edit", "buttons: " + Joined(buttons)) ?? Unless(AutomationProperties.GetName(qr) == "The code to join Home", "a reader hears: " + AutomationProperties.GetName(qr));
             });
 
-            A("wifi window: the code drawn pixel for pixel — every module's centre its colour, the quiet zone white, nothing grey (a module is a whole number of pixels) at 100 %, 125 % and 150 %", () =>
+            Test("wifi window: the code drawn pixel for pixel — every module's centre its colour, the quiet zone white, nothing grey (a module is a whole number of pixels) at 100 %, 125 % and 150 %", () =>
             {
                 var code = QrCode.Encode(WifiRules.Payload("Linden Guest", "Welcome;to:Beirut", WifiKind.Wpa))!;
                 Pixels f = default;
                 foreach (double scale in new[] { 1.0, 1.25, 1.5 })
                 {
                     var v = new QrView { Code = code, PixelScale = scale };
-                    ((Layoutable)v).Measure(Size.Infinity); ((Layoutable)v).Arrange(new Rect(((Layoutable)v).DesiredSize));
+                    v.Measure(Size.Infinity); v.Arrange(new Rect(v.DesiredSize));
                     var px = v.Module * scale;
                     // A module must be a whole number of device pixels at every scale, or its
                     // edges blend into grey. For example, 4 epx at 125 % is 5 pixels, but 3 epx
@@ -77,12 +77,12 @@ namespace Solriria.UI
                     var bmp = new RenderTargetBitmap(new PixelSize(f.n, f.n), new Vector(96 * scale, 96 * scale));
                     try
                     {
-                        bmp.Render(v); f.px = new byte[f.n * f.n * 4];
+                        bmp.Render(v); f.bytes = new byte[f.n * f.n * 4];
                         // The array is pinned so the GC cannot move it while CopyPixels writes
                         // through the raw address.
-                        var pin = GCHandle.Alloc(f.px, GCHandleType.Pinned);
+                        var pin = GCHandle.Alloc(f.bytes, GCHandleType.Pinned);
                         // The stride is n × 4 because each pixel takes four bytes.
-                        try { bmp.CopyPixels(new PixelRect(0, 0, f.n, f.n), pin.AddrOfPinnedObject(), f.px.Length, f.n * 4); }
+                        try { bmp.CopyPixels(new PixelRect(0, 0, f.n, f.n), pin.AddrOfPinnedObject(), f.bytes.Length, f.n * 4); }
                         finally { pin.Free(); }
                         int p = (int)Math.Round(px);
                         for (int my = -4; my < code.Size + 4; my++)
@@ -91,14 +91,14 @@ namespace Solriria.UI
                                 bool dark = mx >= 0 && my >= 0 && mx < code.Size && my < code.Size && code[mx, my];
                                 // This samples the centre pixel of each module, offset by the four
                                 // quiet-zone modules. With p = 5, module 0,0 is read at (22, 22).
-                                int value = Bw((mx + 4) * p + p / 2, (my + 4) * p + p / 2, ref f);
+                                int value = Brightness((mx + 4) * p + p / 2, (my + 4) * p + p / 2, ref f);
                                 // A dark module must read 40 or less, and a light one 215 or more.
                                 if (dark ? value > 40 : value < 215) return $"at {scale:P0}, module {mx},{my} reads {value} ({(dark ? "dark" : "light")})";
                             }
                         int grey = 0;
                         // Every pixel is scanned, not just the module centres. Any value strictly
                         // between 40 and 215 counts as grey.
-                        for (int y = 0; y < f.n; y++) for (int x = 0; x < f.n; x++) { int value = Bw(x, y, ref f); if (value > 40 && value < 215) grey++; }
+                        for (int y = 0; y < f.n; y++) for (int x = 0; x < f.n; x++) { int value = Brightness(x, y, ref f); if (value > 40 && value < 215) grey++; }
                         if (grey > 0) return $"at {scale:P0}, {grey} grey pixels: the modules are not on the pixels";
                     }
                     finally { bmp?.Dispose(); }
@@ -106,7 +106,7 @@ namespace Solriria.UI
                 return null;
             });
 
-            A("wifi window: Edit — the name filled; the kept password not read (masked, “Kept — type to change it”) until Show; Show brings it back unmasked, Hide masks it; another name takes it away", () =>
+            Test("wifi window: Edit — the name filled; the kept password not read (masked, “Kept — type to change it”) until Show; Show brings it back unmasked, Hide masks it; another name takes it away", () =>
             {
                 var said = new Said(kept);
                 var v = Show(said, home); Click(v, "Edit"); Laid(v);
@@ -127,10 +127,10 @@ namespace Solriria.UI
                        ?? Unless(other == "", "another network kept Home's password: " + other);
             });
 
-            A("wifi window: Save (or Enter) — a typed password saved as typed; left empty with one kept, the kept one stays (nothing re-sealed); nothing typed and nothing kept → why, nothing saved; an open network: no password; a name too long → why; what the host refuses is said", () =>
+            Test("wifi window: Save (or Enter) — a typed password saved as typed; left empty with one kept, the kept one stays (nothing re-sealed); nothing typed and nothing kept → why, nothing saved; an open network: no password; a name too long → why; what the host refuses is said", () =>
             {
                 var said = new Said(kept); var v = Show(said, WifiRules.Decide(
-                    new WifiNow(WifiAsk.Connected, "Office", WifiKind.Wpa, 0), null, K, false, null, 22631));
+                    new WifiNow(WifiAsk.Connected, "Office", WifiKind.Wpa, 0), null, KeptFor, false, null, 22631));
                 var set = Find<TextBlock>(v).Select(t => t.Text).ToList();
                 var empty = Save(v, ref said);
                 v.PasswordBox!.Text = "pa55word"; var typed = Save(v, ref said);
@@ -159,10 +159,10 @@ namespace Solriria.UI
                        ?? Unless(!said.Did.Any(d => d.StartsWith("Reveal")), "a password was read without Show");
             });
 
-            A("wifi window: no code — Location: where and which switch, Open Location settings, Check again, Type the network (an empty form); a company network: no code, Type another network; a typed network shown for Location: its note and Location's page; one just saved: Use this PC's network", () =>
+            Test("wifi window: no code — Location: where and which switch, Open Location settings, Check again, Type the network (an empty form); a company network: no code, Type another network; a typed network shown for Location: its note and Location's page; one just saved: Use this PC's network", () =>
             {
                 var said = new Said(kept);
-                var needsLocation = Show(said, WifiRules.Decide(new WifiNow(WifiAsk.LocationOff, "", null, 5), null, K, false,
+                var needsLocation = Show(said, WifiRules.Decide(new WifiNow(WifiAsk.LocationOff, "", null, 5), null, KeptFor, false,
                     new LocationSwitches(true, true, false), 26100));
                 var why = Find<TextBlock>(needsLocation).Single(t => t.Classes.Contains("wifi-why")).Text ?? "";
                 var buttons = Names(needsLocation);
@@ -170,10 +170,10 @@ namespace Solriria.UI
                 // Refresh from Check again and one from Use this PC's network further down.
                 Click(needsLocation, "Open Location settings"); Click(needsLocation, "Check again"); Click(needsLocation, "Type the network");
                 var form = (needsLocation.Editing, needsLocation.NameBox?.Text);
-                var company = WifiRules.Decide(new WifiNow(WifiAsk.Connected, "Corp", null, 0), null, K, false, null, 22631);
+                var company = WifiRules.Decide(new WifiNow(WifiAsk.Connected, "Corp", null, 0), null, KeptFor, false, null, 22631);
                 var companyShot = Show(said, company);
-                var asked = Show(said, WifiRules.Decide(new WifiNow(WifiAsk.LocationOff, "", null, 5), "Guest", K, false, null, 22631));
-                var saved = Show(said, WifiRules.Decide(new WifiNow(WifiAsk.Connected, "Home", WifiKind.Wpa, 0), "Guest", K, true, null, 22631));
+                var asked = Show(said, WifiRules.Decide(new WifiNow(WifiAsk.LocationOff, "", null, 5), "Guest", KeptFor, false, null, 22631));
+                var saved = Show(said, WifiRules.Decide(new WifiNow(WifiAsk.Connected, "Home", WifiKind.Wpa, 0), "Guest", KeptFor, true, null, 22631));
                 Click(saved, "Use this PC's network");
                 return Unless(why.Contains("Settings → Privacy & security → Location") && why.Contains("Let desktop apps access your location") && !why.Contains("Location services"), "Location: " + why)
                        ?? Unless(string.Join(" | ", buttons) == "Open Location settings | Check again | Type the network", "Location's buttons: " + string.Join(" | ", buttons))
@@ -186,7 +186,7 @@ namespace Solriria.UI
                        ?? Unless(string.Join(" | ", said.Did) == "OpenLocationSettings | Refresh | Refresh", "did: " + string.Join(" | ", said.Did));
             });
 
-            A("wifi window: every word at 4.5:1 or more on what is under it — the ink, the muted ink and the error on the ivory and on the white cards; the code black on white", () =>
+            Test("wifi window: every word at 4.5:1 or more on what is under it — the ink, the muted ink and the error on the ivory and on the white cards; the code black on white", () =>
             {
                 var ink = Theme.Light.Ink;
                 var short_ = new[] { ("ink on ivory", Ratio(ink, WifiView.Ivory)), ("ink on white", Ratio(ink, Colors.White)), ("muted on ivory", Ratio(WifiView.MuteInk, WifiView.Ivory)), ("muted on white", Ratio(WifiView.MuteInk, Colors.White)), ("error on ivory", Ratio(WifiView.ErrorInk, WifiView.Ivory)) }.Where(p => p.Item2 < 4.5).ToList();
@@ -251,14 +251,14 @@ namespace Solriria.UI
             var v = new WifiView(said); v.Show(s); return Laid(v);
         }
 
-        private struct Pixels { public int n; public byte[] px; }
-        private static int Bw(int x, int y, ref Pixels a)
+        private struct Pixels { public int n; public byte[] bytes; }
+        private static int Brightness(int x, int y, ref Pixels a)
         {
             // Rows are n pixels of four bytes each, so pixel (x, y) starts at (y × n + x) × 4.
             int i = (y * a.n + x) * 4;
             // The first three channels are averaged and the fourth is ignored. Their order does
             // not change the average.
-            return (a.px[i] + a.px[i + 1] + a.px[i + 2]) / 3;
+            return (a.bytes[i] + a.bytes[i + 1] + a.bytes[i + 2]) / 3;
         }
 
         private static (string? Why, string? Said) Save(WifiView w, ref Said said)
