@@ -38,7 +38,7 @@ public static partial class CalendarListChecks
 
         // Tuesday 13 Oct 2026, 14:00 at UTC+3 — the standup is over, the review is
         // under way, the rest of "Today" is ahead. "Tomorrow" is Wednesday 14 October.
-        var b3 = TimeSpan.FromHours(3);
+        var beirutOffset = TimeSpan.FromHours(3);
         var now = At(13, 14);
         var meetings = new List<Meeting>
         {
@@ -146,7 +146,7 @@ public static partial class CalendarListChecks
             Click(Read(read));
             // The with-expression keeps the meetings from the last read. Two day cards must
             // therefore stay on screen while reading again.
-            var (reading, readD) = Build(feed with { State = FeedState.Reading }, now, zone);
+            var (reading, readingDid) = Build(feed with { State = FeedState.Reading }, now, zone);
             // A tap during Reading must not log a second "read".
             Click(Read(reading)); // already reading → nothing
             var (failed, _) = Build(new CalendarFeed(FeedState.Failed, "Couldn't read it at 14:00: the calendar answered 404 Not Found", meetings), now, zone);
@@ -156,7 +156,7 @@ public static partial class CalendarListChecks
             // This is Reading with no meetings, meaning the first read is still running. No day
             // cards may appear, since a "Nothing today" here would be a guess.
             var (never, _) = Build(new CalendarFeed(FeedState.Reading, "", System.Array.Empty<Meeting>()), now, zone);
-            var (notRead, notReadD) = Build(new CalendarFeed(FeedState.NotRead, "", System.Array.Empty<Meeting>()), now, zone);
+            var (notRead, notReadDid) = Build(new CalendarFeed(FeedState.NotRead, "", System.Array.Empty<Meeting>()), now, zone);
             Click(Read(notRead));
             // This is a failed read that was never preceded by a successful one. There is still no
             // list to keep, so there should be no day cards.
@@ -167,17 +167,17 @@ public static partial class CalendarListChecks
             return Expect(Status(read) == "Read at 13:58 · 6 meeting(s) in the next 2 days"
                         && did.SequenceEqual(new[] { "read" }),
                        $"read: “{Status(read)}”, did {string.Join(" | ", did)}")
-                ?? Expect(Status(reading) == "Reading your calendar…" && readD.Count == 0
-                        && ((Visual)Read(reading)).Opacity < 1,
-                       $"reading: “{Status(reading)}”, did {string.Join(" | ", readD)}")
+                ?? Expect(Status(reading) == "Reading your calendar…" && readingDid.Count == 0
+                        && Read(reading).Opacity < 1,
+                       $"reading: “{Status(reading)}”, did {string.Join(" | ", readingDid)}")
                 ?? Expect(Days(reading) == 2, "reading again: the list from the last read is gone")
                 ?? Expect(Status(failed) == "Couldn't read it at 14:00: the calendar answered 404 Not Found"
                         && Is(failedStatus.Foreground, Theme.Light.CoralDeep) && Days(failed) == 2,
                        "failed: the line or the list")
                 ?? Expect(Days(never) == 0 && Status(never) == "Reading your calendar…",
                        $"first read: {Days(never)} day card(s)")
-                ?? Expect(Days(notRead) == 0 && Status(notRead) == "Not read yet" && notReadD.SequenceEqual(new[] { "read" }),
-                       $"not read, none running: {Days(notRead)} day card(s), “{Status(notRead)}”, did {string.Join(" | ", notReadD)}")
+                ?? Expect(Days(notRead) == 0 && Status(notRead) == "Not read yet" && notReadDid.SequenceEqual(new[] { "read" }),
+                       $"not read, none running: {Days(notRead)} day card(s), “{Status(notRead)}”, did {string.Join(" | ", notReadDid)}")
                 ?? Expect(Days(emptyToday) == 0 && Status(emptyToday) == "Couldn't read it at 14:00: the calendar answered 404 Not Found",
                        $"never read, failed: {Days(emptyToday)} day card(s)")
                 ?? Expect(still.Texts().Contains("Nothing today") && still.Texts().Contains("Nothing tomorrow"),
@@ -280,9 +280,9 @@ public static partial class CalendarListChecks
             all.Add(new Check(name, result));
         }
 
-        // Every instant uses the fixed offset b3. For example, At(13, 9, 30) is 13 October 2026 at
+        // Every instant uses the fixed offset beirutOffset. For example, At(13, 9, 30) is 13 October 2026 at
         // 09:30 +03:00, while the zone passed to Build decides which day a meeting falls on.
-        DateTimeOffset At(int day, int h, int min = 0) => new(2026, 10, day, h, min, 0, b3);
+        DateTimeOffset At(int day, int h, int min = 0) => new(2026, 10, day, h, min, 0, beirutOffset);
     }
 
     private static (CalendarListView list, List<string> did) Build(CalendarFeed feed, DateTimeOffset now,
@@ -386,13 +386,13 @@ public static partial class CalendarListChecks
         var row = rows.FirstOrDefault(r => r.Descendants<TextBlock>()
             .Any(t => t.Classes.Contains("cal-what") && t.Text == title));
         if (row is null) return $"no row for {title}";
-        var w = row.Descendants<TextBlock>().FirstOrDefault(t => t.Classes.Contains("cal-when"))?.Text;
+        var gotWhen = row.Descendants<TextBlock>().FirstOrDefault(t => t.Classes.Contains("cal-when"))?.Text;
         // A row without a where yields "", so such rows are checked against an empty string.
-        var wh = row.Descendants<TextBlock>().FirstOrDefault(t => t.Classes.Contains("cal-where"))?.Text ?? "";
+        var gotWhere = row.Descendants<TextBlock>().FirstOrDefault(t => t.Classes.Contains("cal-where"))?.Text ?? "";
         // A row with a link must have exactly one Join, not merely at least one.
-        var j = Joins(row).Count;
-        return Expect(w == when && wh == where && j == (hasJoin ? 1 : 0),
-               $"{title}: “{w}” “{wh}” {j} Join");
+        var joins = Joins(row).Count;
+        return Expect(gotWhen == when && gotWhere == where && joins == (hasJoin ? 1 : 0),
+               $"{title}: “{gotWhen}” “{gotWhere}” {joins} Join");
     }
 
     private static TextBlock Title(Grid r) =>

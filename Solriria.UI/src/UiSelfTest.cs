@@ -138,7 +138,7 @@ public static partial class UiSelfTest
             t = t.AddMinutes(10);
             m.Meeting = new Meeting("Review", new DateTimeOffset(t).AddMinutes(2), new DateTimeOffset(t).AddMinutes(30), "", null, false);
             m.Pick(Card.All);
-            var whenHe = m.Opening;                    // picked after the meeting came: the pick
+            var pickedAfter = m.Opening;                    // picked after the meeting came: the pick
             // The pick happened 20 min before the meeting appeared 2 min away, so the meeting must
             // win and Today must open.
             var decided = new IslandModel { Now = () => t, Clock = () => new(t),
@@ -158,7 +158,7 @@ public static partial class UiSelfTest
                    ?? Fails(kept == Card.Shelf, $"kept: {kept}")
                    ?? Fails(later == Card.Call, $"a call after the pick: {later}")
                    ?? Fails(during == Card.Music, $"picked during the call: {during}")
-                   ?? Fails(whenHe == Card.All && decided.Opening == Card.Today, $"meeting: picked after it {whenHe}, before it {decided.Opening}");
+                   ?? Fails(pickedAfter == Card.All && decided.Opening == Card.Today, $"meeting: picked after it {pickedAfter}, before it {decided.Opening}");
         });
 
         // Worked numbers: a 5-minute timer is paused at 1 min, which leaves 4 min and a fill of
@@ -223,7 +223,7 @@ public static partial class UiSelfTest
         Check("motion: Fluent's curves — out of the edge on decelerate (333 ms), back on accelerate (167 ms), no overshoot", () =>
         {
             var peakOut = 0d; var peakIn = 0d; var last = 0d; var monotone = true;
-            (int Out, int In, int Sway) ms = (333, 167, 83);
+            (int Out, int In, int Hover) ms = (Motion.EnterMs, Motion.ExitMs, Motion.HoverMs);
             // 201 samples, 0 to 1 in steps of 0.005. Monotony allows 1e-12 of rounding and
             // overshoot allows 1e-9.
             foreach (var i in Enumerable.Range(0, 201))
@@ -237,7 +237,7 @@ public static partial class UiSelfTest
             // 0.2 requires the way back in to start slowly.
             return Fails(Motion.Decelerate.Ease(0) == 0 && Motion.Decelerate.Ease(1) == 1 && monotone && peakOut <= 1.000000001 && peakIn <= 1.000000001, $"peaks {peakOut} {peakIn}, monotone {monotone}")
                    ?? Fails(Motion.Decelerate.Ease(0.1) > 0.4 && Motion.Accelerate.Ease(0.5) < 0.2, $"fast out {Motion.Decelerate.Ease(0.1):0.00}, slow start back {Motion.Accelerate.Ease(0.5):0.00}")
-                   ?? Fails(ms.Out is >= 250 and <= 333 && ms.In == 167 && ms.Sway == 83, $"durations {ms}");
+                   ?? Fails(ms.Out is >= 250 and <= 333 && ms.In == 167 && ms.Hover == 83, $"durations {ms}");
         });
 
         // Two minutes away and with a link, so it falls inside the window where Join is offered.
@@ -816,7 +816,7 @@ public static partial class UiSelfTest
 
         Check("repos: the drawing clock outlasts the island's way out and in (it stops only once they are drawn)", () =>
         {
-            const int drawFor = 1000, outMs = 333, inMs = 167;
+            const int drawFor = ReposRules.DrawSettleMs, outMs = Motion.EnterMs, inMs = Motion.ExitMs;
             // 333 + 167 = 500 ms of motion, so a 1000 ms drawing clock covers both.
             return Fails(drawFor >= outMs + inMs, $"{drawFor} ms after the last change, motion {outMs} + {inMs} ms");
         });
