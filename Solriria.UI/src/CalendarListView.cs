@@ -37,7 +37,7 @@ public sealed class CalendarListView : Border
     /// The first byte is alpha, so this is the dark tone at about 12% opacity.
     /// </summary>
     private static readonly IBrush Hairline =
-        new SolidColorBrush(Color.FromArgb((byte)31, (byte)28, (byte)26, (byte)23));
+        new SolidColorBrush(Color.FromArgb(31, 28, 26, 23));
     private static readonly IBrush Quiet = new SolidColorBrush(Color.Parse("#EFECE6"));
     private static readonly IBrush Clear = new SolidColorBrush(Colors.Transparent);
 

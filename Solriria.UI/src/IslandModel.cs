@@ -72,7 +72,7 @@ public sealed class IslandModel
             // The timer word stays while its card is open, even after the timer has stopped.
             if (TimerOn || TimerRang || this.Card == Card.Timer) words.Add(Card.Timer);
             words.AddRange(new[] { Card.Music, Card.Today, Card.Shelf, Card.All });
-            return ModeRules.Words(Mode, (IReadOnlyList<Card>)words);
+            return ModeRules.Words(Mode, words);
         }
     }
 
@@ -129,10 +129,10 @@ public sealed class IslandModel
         {
             if (Words.Count == 0) return Live;
             // A call takes over unless the person picked a word after it began.
-            if (Call is { } c && (PickedAt is not { } peek0 || peek0 < c.Since)) return Card.Call;
+            if (Call is { } c && (PickedAt is not { } callPick || callPick < c.Since)) return Card.Call;
             // A meeting takes over unless the pick came less than two minutes before its start, or
             // after it.
-            if (Meeting is { } m && MeetingRules.PeekNow(m, Clock()) && (PickedAt is not { } peek1 || new DateTimeOffset(peek1) < m.Start - TimeSpan.FromMinutes(2))) return Card.Today;
+            if (Meeting is { } m && MeetingRules.PeekNow(m, Clock()) && (PickedAt is not { } meetingPick || new DateTimeOffset(meetingPick) < m.Start - TimeSpan.FromMinutes(2))) return Card.Today;
             // A picked call or timer word only counts while that call or timer is still there;
             // otherwise the preferred card opens.
             return Picked is { } p && (p != Card.Call || Call != null) && (p != Card.Timer || TimerOn || TimerRang) ? p : Preferred;

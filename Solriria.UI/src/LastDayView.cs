@@ -16,7 +16,7 @@ namespace Solriria.UI;
 /// hand can never wipe the record.</summary>
 public sealed class LastDayView : Border
 {
-    public const double Width0 = 480, Height0 = 640;
+    public const double DefaultWidth = 480, DefaultHeight = 640;
     public const string HistoryIcon = "M13 3c-4.97 0-9 4.03-9 9H1l3.89 3.89.07.14L9 12H6c0-3.87 3.13-7 7-7s7 3.13 7 7-3.13 7-7 7c-1.93 0-3.68-.79-4.94-2.06l-1.42 1.42C8.27 19.99 10.51 21 13 21c4.97 0 9-4.03 9-9s-4.03-9-9-9zm-1 5v5l4.28 2.54.72-1.21-3.5-2.08V8H12z";
     public const string WifiIcon = "M1 9l2 2c4.97-4.97 13.03-4.97 18 0l2-2C16.93 2.93 7.08 2.93 1 9zm8 8l3 3 3-3c-1.65-1.66-4.34-1.66-6 0zm-4-4l2 2c2.76-2.76 7.24-2.76 10 0l2-2C15.14 9.14 8.87 9.14 5 13z";
     public const string WifiOffIcon =
@@ -106,16 +106,16 @@ public sealed class LastDayView : Border
 
         // The question and its two answers. Cancel is the quiet one on the
         // left; the destructive one on the right, in danger red.
-        var ask1 = Words("Clear the last 24 hours? Everything listed here is deleted from this PC. This can't be undone.", 13.5, Ink, FontWeight.Normal, "lastday-ask-line");
-        ask1.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
-        ask1.TextTrimming = Avalonia.Media.TextTrimming.None;
+        var askLine = Words("Clear the last 24 hours? Everything listed here is deleted from this PC. This can't be undone.", 13.5, Ink, FontWeight.Normal, "lastday-ask-line");
+        askLine.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
+        askLine.TextTrimming = Avalonia.Media.TextTrimming.None;
         // The -4 right and bottom margins cancel the 4 padding around each button face, so the
         // faces line up with the panel's inner edge.
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, Margin = new Thickness(0, 6, -4, -4) };
         row.Children.Add(Press("Cancel", Kind.Plain, CancelClear, "lastday-cancel"));
         row.Children.Add(Press("Clear everything", Kind.Danger, ConfirmClear, "lastday-confirm"));
         var askPanel = new StackPanel { Margin = new Thickness(16, 14, 16, 12) };
-        askPanel.Children.Add(ask1);
+        askPanel.Children.Add(askLine);
         askPanel.Children.Add(row);
         ask = Group(askPanel);
         ask.Classes.Add("lastday-ask");

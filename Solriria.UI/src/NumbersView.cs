@@ -100,7 +100,7 @@ public sealed class NumbersView : Border
                 var rows = new StackPanel();
                 // At most 20 rows are built. The note below counts from the full list, so numbers
                 // past 20 are still reported.
-                var visible = s.Numbers.Take(20).ToList();
+                var visible = s.Numbers.Take(NumbersCopy.Max).ToList();
                 // Hairlines belong inside the card, between its own rows.
                 for (int i = 0; i < visible.Count; i++)
                 {
@@ -178,7 +178,7 @@ public sealed class NumbersView : Border
         // Declared before the pill because the click handler captures them. The label is filled
         // through the out parameter only after the handler exists, but the handler runs only on a
         // click, by which time both are set.
-        TextBlock? back = null;
+        TextBlock? copyLabel = null;
         Border? copyBtn = null;
         IDisposable? resetLabel = null;
 
@@ -187,15 +187,15 @@ public sealed class NumbersView : Border
             () =>
             {
                 var ok = copy(PhoneRules.CopyText(digits));
-                back!.Text = ok ? "Copied" : "Not copied";
+                copyLabel!.Text = ok ? "Copied" : "Not copied";
                 // On failure the tooltip says why; the next success puts the normal tip back.
                 ToolTip.SetTip(copyBtn!, ok ? Solriria.Core.NumbersCopy.CopyTip(digits) : "Not copied: another app is using the clipboard — try again");
                 // Each click cancels the pending reset, so quick repeat clicks always get a full
                 // 1.6 seconds of feedback. Otherwise an older timer would put "Copy" back too
                 // early.
                 resetLabel?.Dispose();
-                resetLabel = DispatcherTimer.RunOnce(() => back!.Text = "Copy", TimeSpan.FromSeconds(1.6));
-            }, "numbers-copy", out back, minWidth: 92);
+                resetLabel = DispatcherTimer.RunOnce(() => copyLabel!.Text = "Copy", TimeSpan.FromSeconds(1.6));
+            }, "numbers-copy", out copyLabel, minWidth: 92);
         Grid.SetColumn(copyBtn, 3);
         row.Children.Add(copyBtn);
 

@@ -323,7 +323,7 @@ public sealed class PrompterOverlay : Border
             if (fill)
             {
                 face.Background = Brushes.Transparent;
-                face.Transitions = new Transitions { new BrushTransition { Property = Border.BackgroundProperty, Duration = TimeSpan.FromMilliseconds(83) } };
+                face.Transitions = new Transitions { new BrushTransition { Property = Border.BackgroundProperty, Duration = TimeSpan.FromMilliseconds(Motion.HoverMs) } };
             }
 
             MinWidth = 40;
