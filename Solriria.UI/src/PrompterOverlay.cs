@@ -132,13 +132,12 @@ public sealed class PrompterOverlay : Border
             Child = editMark,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        // The trailing underscore keeps this name apart from the edit parameter.
-        var edit_ = new Btn(chip, "Edit the text", edit, "prompter-edit");
-        var close_ = new Btn(Glyph(Cross, 18, null), "Close the prompter", close, "prompter-close");
+        var editButton = new Btn(chip, "Edit the text", edit, "prompter-edit");
+        var closeButton = new Btn(Glyph(Cross, 18, null), "Close the prompter", close, "prompter-close");
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 0, 4, 0) };
-        actions.Children.Add(edit_);
-        actions.Children.Add(close_);
+        actions.Children.Add(editButton);
+        actions.Children.Add(closeButton);
 
         var header = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Height = 40 };
         header.Children.Add(transport);

@@ -136,11 +136,11 @@ namespace Solriria.UI
                 v.PasswordBox!.Text = "pa55word"; var typed = Save(v, ref said);
                 // Showing home again resets the window to its code face. It is laid out again so
                 // the new controls exist before Edit is clicked.
-                v.Show(home); Laid(v); Click(v, "Edit"); var kept_ = Save(v, ref said);
+                v.Show(home); Laid(v); Click(v, "Edit"); var withKept = Save(v, ref said);
                 v.Show(home); Laid(v); Click(v, "Edit"); v.NameBox!.Text = "Cafe"; v.OpenBox!.IsChecked = true; var open = Save(v, ref said);
                 // Seventeen 'é' are only 17 characters but 34 bytes in UTF-8, which is over the
                 // 32-byte limit.
-                v.NameBox!.Text = new string('é', 17); var long_ = Save(v, ref said);
+                v.NameBox!.Text = new string('é', 17); var tooLong = Save(v, ref said);
                 // "Refused" is the one name the fake host turns down, answering "Windows said no".
                 v.NameBox!.Text = "Refused"; v.OpenBox!.IsChecked = false; v.PasswordBox!.Text = "whatever1"; var refused = Save(v, ref said);
                 v.NameBox!.Text = "Enter"; v.PasswordBox!.Text = "via-enter-1"; var before = said.Did.Count;
@@ -151,9 +151,9 @@ namespace Solriria.UI
                 return Unless(set.Contains("Office"), "the form's title: " + Joined(set))
                        ?? Unless(empty.Why?.Contains("Type its password") == true && empty.Said == null, $"empty: {empty}")
                        ?? Unless(typed == (null, "Save Office pa55word Wpa"), $"typed: {typed}")
-                       ?? Unless(kept_ == (null, "Save Home (kept) Wpa"), $"kept: {kept_}")
+                       ?? Unless(withKept == (null, "Save Home (kept) Wpa"), $"kept: {withKept}")
                        ?? Unless(open == (null, "Save Cafe (none) Open"), $"open: {open}")
-                       ?? Unless(long_.Why?.Contains("32 bytes") == true && long_.Said == null, $"too long: {long_}")
+                       ?? Unless(tooLong.Why?.Contains("32 bytes") == true && tooLong.Said == null, $"too long: {tooLong}")
                        ?? Unless(refused == ("Windows said no", "Save Refused whatever1 Wpa"), $"refused: {refused}")
                        ?? Unless(enter == "Save Enter via-enter-1 Wpa", "Enter in the password: " + enter)
                        ?? Unless(!said.Did.Any(d => d.StartsWith("Reveal")), "a password was read without Show");
@@ -189,11 +189,11 @@ namespace Solriria.UI
             Test("wifi window: every word at 4.5:1 or more on what is under it — the ink, the muted ink and the error on the ivory and on the white cards; the code black on white", () =>
             {
                 var ink = Theme.Light.Ink;
-                var short_ = new[] { ("ink on ivory", Ratio(ink, WifiView.Ivory)), ("ink on white", Ratio(ink, Colors.White)), ("muted on ivory", Ratio(WifiView.MuteInk, WifiView.Ivory)), ("muted on white", Ratio(WifiView.MuteInk, Colors.White)), ("error on ivory", Ratio(WifiView.ErrorInk, WifiView.Ivory)) }.Where(p => p.Item2 < 4.5).ToList();
+                var tooFaint = new[] { ("ink on ivory", Ratio(ink, WifiView.Ivory)), ("ink on white", Ratio(ink, Colors.White)), ("muted on ivory", Ratio(WifiView.MuteInk, WifiView.Ivory)), ("muted on white", Ratio(WifiView.MuteInk, Colors.White)), ("error on ivory", Ratio(WifiView.ErrorInk, WifiView.Ivory)) }.Where(p => p.Item2 < 4.5).ToList();
                 // Only solid brushes are compared; text with any other brush is not counted.
                 var found = Find<TextBlock>(Show(new Said(kept), home)).Where(t => t.Foreground is ISolidColorBrush).Select(t => ((ISolidColorBrush)t.Foreground!).Color).Distinct().ToList();
                 var odd = found.Where(c => c != ink && c != WifiView.MuteInk && c != WifiView.ErrorInk).ToList();
-                return Unless(short_.Count == 0, "under 4.5:1: " + string.Join(" | ", short_.Select(p => $"{p.Item1} {p.Item2:0.00}")))
+                return Unless(tooFaint.Count == 0, "under 4.5:1: " + string.Join(" | ", tooFaint.Select(p => $"{p.Item1} {p.Item2:0.00}")))
                        ?? Unless(odd.Count == 0, "a text in another colour: " + string.Join(" | ", odd));
             });
 
