@@ -44,20 +44,20 @@ internal sealed class IslandHost : IIslandActions
     readonly WinLicense licence = new();
     readonly DispatcherTimer licenceTick = new() { Interval = TimeSpan.FromMinutes(10) };
     readonly NotesStore notes = new(NotesStore.DefaultDir);
-    readonly WinDone done = new(2000);
+    readonly WinDone done = new(DoneRules.LookEveryMs);
     readonly WinNumbers numbers = new();
     readonly WinPrompter prompter;
-    int doneBandMs = 3000;
+    int doneBandMs = HoverRules.PeekMs;
     readonly EdgeDwell dwell = new();
     readonly uint pid = (uint)Environment.ProcessId;
     readonly long startedAt = Environment.TickCount64;
 
     readonly DispatcherTimer second = new() { Interval = TimeSpan.FromSeconds(1) };
-    readonly DispatcherTimer openIntent = new() { Interval = TimeSpan.FromMilliseconds(150) };
-    readonly DispatcherTimer closeLater = new() { Interval = TimeSpan.FromMilliseconds(300) };
-    readonly DispatcherTimer peekEnd = new() { Interval = TimeSpan.FromMilliseconds(3000) };
+    readonly DispatcherTimer openIntent = new() { Interval = TimeSpan.FromMilliseconds(HoverRules.OpenAfterMs) };
+    readonly DispatcherTimer closeLater = new() { Interval = TimeSpan.FromMilliseconds(HoverRules.CloseAfterMs) };
+    readonly DispatcherTimer peekEnd = new() { Interval = TimeSpan.FromMilliseconds(HoverRules.PeekMs) };
     readonly DispatcherTimer busy = new() { Interval = TimeSpan.FromSeconds(2) };
-    readonly DispatcherTimer edge = new() { Interval = TimeSpan.FromMilliseconds(150) };
+    readonly DispatcherTimer edge = new() { Interval = TimeSpan.FromMilliseconds(EdgeRules.FarSampleMs) };
     readonly DispatcherTimer wake = new();
 
     IslandView? view;
@@ -87,7 +87,7 @@ internal sealed class IslandHost : IIslandActions
     bool parked, rawSeen, rawDead;
     int stillY;
     long stillSince, drewAt;
-    bool calling;
+    bool dwellArmed;
 
     public IslandHost(IClassicDesktopStyleApplicationLifetime life)
     {
@@ -155,7 +155,7 @@ internal sealed class IslandHost : IIslandActions
 
         // A screen change re-places the island.
         lipWindow.Screens.Changed += (_, _) =>
-            Avalonia.Threading.Dispatcher.UIThread.Post(Replace);
+            Avalonia.Threading.Dispatcher.UIThread.Post(PlaceAgain);
 
         var p = lipWindow.TryGetPlatformHandle();
         lipHandle = p is not null ? p.Handle : IntPtr.Zero;
@@ -278,7 +278,7 @@ internal sealed class IslandHost : IIslandActions
 
     // A screen appeared or went away: the lip and the island are
     // placed again.
-    void Replace()
+    void PlaceAgain()
     {
         Drew();
         PlaceLip();
@@ -334,8 +334,8 @@ internal sealed class IslandHost : IIslandActions
         // s, or 15 s once the watched window finished), and anything else 3 s. Stop then Start
         // restarts the countdown, so a new peek gets its full time.
         peekEnd.Interval = TimeSpan.FromMilliseconds(
-            kind == PeekKind.TimerRang ? 15000 : kind == PeekKind.Welcome ? 10000 :
-            kind == PeekKind.Done ? doneBandMs : 3000);
+            kind == PeekKind.TimerRang ? 15000 : kind == PeekKind.Welcome ? FirstRun.StaysMs :
+            kind == PeekKind.Done ? doneBandMs : HoverRules.PeekMs);
         peekEnd.Stop();
         peekEnd.Start();
         Pace();
@@ -686,11 +686,11 @@ internal sealed class IslandHost : IIslandActions
         if (front is null)                                // nothing behind it to ask about
         {
             // With no front window, the peek tells that there is nothing to watch.
-            model.DoneSaid = DoneRules.Words(DoneNews.NoWindow, "", 15, true);
+            model.DoneSaid = DoneRules.Words(DoneNews.NoWindow, "", DoneRules.DefaultQuietSeconds, true);
             Peek(PeekKind.Done);
             return;
         }
-        done.Start(front.Value.window, front.Value.name, 15);
+        done.Start(front.Value.window, front.Value.name, DoneRules.DefaultQuietSeconds);
         DoneSays(false);
     }
 
@@ -700,7 +700,7 @@ internal sealed class IslandHost : IIslandActions
         model.DoneSaid = done.Said;
         if (mode == Mode.Open) { model.Touch(); return; }
         // This has to be set before Peek, which reads it for the peek's length.
-        doneBandMs = finished ? 15000 : 3000;          // what arrived stays up long enough to be read
+        doneBandMs = finished ? HoverRules.PeekDoneMs : HoverRules.PeekMs;          // what arrived stays up long enough to be read
         Peek(PeekKind.Done);
     }
 
@@ -718,9 +718,8 @@ internal sealed class IslandHost : IIslandActions
         var (battery, charging) = (((int? v, bool c))(null, false));
         try
         {
-            var status = Native.Power();
-            if (status is { } s)
-                (battery, charging) = BatteryRules.Read(s.Item1, s.Item2, s.Item3);
+            if (Native.Power() is { } s)
+                (battery, charging) = BatteryRules.Read(s.Ac, s.Flag, s.Percent);
         }
         catch (Exception e) { Log.Write("battery: " + e.Message); }
         // No change, no redraw.
@@ -800,7 +799,7 @@ internal sealed class IslandHost : IIslandActions
         // The answer is null when the drawing clock cannot be paused, 0 when at rest, and
         // otherwise the milliseconds until things settle.
         var stop = ReposRules.DrawingStopsIn(
-            mode != Mode.Closed, second.IsEnabled, others.Any(InUse), calling,
+            mode != Mode.Closed, second.IsEnabled, others.Any(InUse), dwellArmed,
             Environment.TickCount64 - drewAt);
         if (stop is null) { gate.Draw(); return; }               // cannot be switched off: draws as it always did
         if (stop == 0) { gate.Pause(); return; }                 // at rest: nothing drawn
@@ -898,7 +897,7 @@ internal sealed class IslandHost : IIslandActions
                 edge.Interval = TimeSpan.FromMilliseconds(ms);
 
             frontFull = EdgeRules.FullScreen(Native.Front(pid), screen);
-            if (ms == 40 && t - lookedAt >= 250) Look();  // near the top, the screen is looked at four times a second
+            if (ms == EdgeRules.NearSampleMs && t - lookedAt >= EdgeRules.NearLookMs) Look();  // near the top, the screen is looked at four times a second
             Apply(s);
             if (ReposRules.MayPark(s, stillSince, mode == Mode.Closed, prefs.Welcomed, rawDead)) Park();
         }
@@ -925,8 +924,8 @@ internal sealed class IslandHost : IIslandActions
         }
         var show = lip.Kind != Rest.None;
         var zone = EdgeRules.RestRect(screen, scale, show);
-        var doors = May(ModeRules.Extra.ShelfDrop);
-        var plan = EdgeRules.Plan(full, aside is not null, s.MoveSize, underRest, s.Button, zone.Contains(s.X, s.Y), doors);
+        var catchesFiles = May(ModeRules.Extra.ShelfDrop);
+        var plan = EdgeRules.Plan(full, aside is not null, s.MoveSize, underRest, s.Button, zone.Contains(s.X, s.Y), catchesFiles);
         ShowRest(plan);
 
         if (s.MoveSize && mode != Mode.Closed) Close();              // a move or a resize wins
@@ -935,9 +934,9 @@ internal sealed class IslandHost : IIslandActions
         {
             // While the pointer is on the open island it stays; once it
             // has gone, the island closes.
-            var zone4 = EdgeRules.Zone(screen, scale, IslandGeometry.OpenWindow.W, IslandGeometry.OpenWindow.H);
-            if (zone4.Contains(s.X, s.Y)) { pointerWasIn = true; closeLater.Stop(); }
-            else if (EdgeRules.Gone(zone4, s, pointerWasIn) && !closeLater.IsEnabled)
+            var openZone = EdgeRules.Zone(screen, scale, IslandGeometry.OpenWindow.W, IslandGeometry.OpenWindow.H);
+            if (openZone.Contains(s.X, s.Y)) { pointerWasIn = true; closeLater.Stop(); }
+            else if (EdgeRules.Gone(openZone, s, pointerWasIn) && !closeLater.IsEnabled)
                 closeLater.Start();
         }
         // Hovering at the top opens the closed island.
@@ -947,7 +946,7 @@ internal sealed class IslandHost : IIslandActions
         // While the closed island's dwell is armed under the pointer, drawing keeps going.
         var dwellNow = mode == Mode.Closed && dwell.Armed && dwellZone.Contains(s.X, s.Y);
         // Drawing is paced again only when the armed-dwell state flips, not on every sample.
-        if (dwellNow != calling) { calling = dwellNow; PaceDrawing(); }
+        if (dwellNow != dwellArmed) { dwellArmed = dwellNow; PaceDrawing(); }
         // First run: the welcome, when nothing else has the island.
         if (FirstRun.Due(prefs.Welcomed, s.Ms - startedAt, mode != Mode.Closed || !May(Opening.Welcome)))
             Welcome(Opening.Welcome);
@@ -979,7 +978,7 @@ internal sealed class IslandHost : IIslandActions
         try
         {
             // Looks for windows in a 520 by 164 area at the top centre, scaled.
-            var wins = Native.Near(EdgeRules.Zone(screen, scale, 520, 164), pid);
+            var wins = Native.Near(EdgeRules.Zone(screen, scale, IslandGeometry.OpenW, IslandGeometry.OpenH), pid);
             underRest = EdgeRules.Under(wins, EdgeRules.RestRect(screen, scale, lip.Kind != Rest.None));
             var side = EdgeRules.Bar(wins, screen, scale);
             // Logged only when a bar appears or goes.
@@ -1001,9 +1000,9 @@ internal sealed class IslandHost : IIslandActions
         {
             // A call counts as new when the app on the microphone changes by name. The earlier
             // call is recorded as ended first.
-            var call = model.Call is null || model.Call.App != u.App.Name;
+            var newCall = model.Call is null || model.Call.App != u.App.Name;
             callApp = u.App;
-            if (call)
+            if (newCall)
             {
                 if (model.Call is { } was) LastDay.Add(LastDayRules.CallEnded(was.App, DateTime.Now - was.Since));
                 LastDay.Add(LastDayRules.CallStarted(u.App.Name));

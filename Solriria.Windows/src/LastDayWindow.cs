@@ -25,7 +25,7 @@ internal sealed class LastDayWindow : Window
     private LastDayWindow()
     {
         Title = "Last 24 hours";
-        Width = 480; Height = 640; MinWidth = 400; MinHeight = 360;
+        Width = LastDayView.DefaultWidth; Height = LastDayView.DefaultHeight; MinWidth = 400; MinHeight = 360;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Background = new SolidColorBrush(LastDayView.Ivory);
         FontFamily = UI.Theme.Brand;
