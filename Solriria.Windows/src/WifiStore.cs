@@ -70,8 +70,7 @@ internal sealed class WifiStore
         {
             return null;
         }
-        var kind = WifiRules.FromWord(network.Kind);
-        if (kind is not { } chosen)
+        if (WifiRules.FromWord(network.Kind) is not { } chosen)
         {
             return null;
         }

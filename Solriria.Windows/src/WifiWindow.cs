@@ -67,8 +67,8 @@ internal sealed class WifiWindow : Window, IWifiActions
         }
 
         // Location is read only when the refusal is about location.
-        var asks = now.Ask == WifiAsk.LocationOff ? WinWifi.Location() : null;
-        view.Show(WifiRules.Decide(now, store.Typed, store.Kept, typedFirst, asks, WinWifi.Build));
+        var location = now.Ask == WifiAsk.LocationOff ? WinWifi.Location() : null;
+        view.Show(WifiRules.Decide(now, store.Typed, store.Kept, typedFirst, location, WinWifi.Build));
     }
 
     /// <summary>When the file will not take the password, the sentence that comes

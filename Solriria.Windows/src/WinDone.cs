@@ -21,7 +21,7 @@ internal sealed class WinDone : IDoneEyes {
     private Task<(DoneSight sees, byte[]? gray)>? printing;
     private readonly Stopwatch clock = Stopwatch.StartNew();
 
-    public WinDone(int everyMs = 2000) {
+    public WinDone(int everyMs = DoneRules.LookEveryMs) {
         next = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(everyMs) };
         // The lambda reads loop, which is assigned below. This works because the timer isn't
         // started until the loop calls Arm.
@@ -73,7 +73,7 @@ internal sealed class WinDone : IDoneEyes {
     /// Starts watching: stops any watch under way, stamps the window's pid, and hands the
     /// window to the loop.
     /// </summary>
-    public bool Start(nint hwnd, string name, double quietSeconds = 15) {
+    public bool Start(nint hwnd, string name, double quietSeconds = DoneRules.DefaultQuietSeconds) {
         if (loop.IsWatching) {
             loop.Stop();
         }
@@ -295,7 +295,7 @@ internal sealed class WinDone : IDoneEyes {
     /// </summary>
     private static DoneCandidate Describe(nint h, uint pid) {
         Native.GetWindowThreadProcessId(h, out uint owner);
-        long ex = W.GetWindowLongPtr(h, -20); // GWL_EXSTYLE
+        long ex = W.GetWindowLongPtr(h, W.GWL_EXSTYLE);
         int cw = 0, ch = 0;
         // The frame's bounds, not GetWindowRect: the invisible resize border would
         // count as "a size".
@@ -311,7 +311,7 @@ internal sealed class WinDone : IDoneEyes {
         // layered (0x20 with 0x80000), the bits W names.
         return new DoneCandidate(h, W.Class(h), "", cw, ch,
             owner == pid, W.IsWindowVisible(h), Native.IsIconic(h), W.Cloaked(h),
-            (ex & 0x80) != 0, (ex & 8) != 0, (ex & 0x20) != 0 && (ex & 0x80000) != 0);
+            (ex & W.WS_EX_TOOLWINDOW) != 0, (ex & W.WS_EX_TOPMOST) != 0, (ex & W.WS_EX_TRANSPARENT) != 0 && (ex & W.WS_EX_LAYERED) != 0);
     }
 
     /// <summary>
@@ -394,9 +394,9 @@ internal sealed class WinDone : IDoneEyes {
             // Averages the grey values of the columns that col accepts, each pixel's column being
             // its index mod 64. Columns 30 to 33 are left out because the black/white edge falls
             // among them.
-            double oc(Func<int, bool> col)
-                => Enumerable.Range(0, outcome.gray.Length).Where(i => col(i % 64)).Average(i => outcome.gray[i]);
-            double left = oc(c => c < 30), right = oc(c => c >= 34);
+            double ColumnMean(Func<int, bool> col)
+                => Enumerable.Range(0, outcome.gray.Length).Where(i => col(i % DoneRules.Cols)).Average(i => outcome.gray[i]);
+            double left = ColumnMean(c => c < 30), right = ColumnMean(c => c >= 34);
             string picture = $"printed: left {left:0}, right {right:0}";
             // Black should read near 0 and white near 255. Allowing up to 48 and down to 207
             // leaves room for scaling and blending.

@@ -67,11 +67,11 @@ internal static class WinHangUp
 
             if (app.Name == "Zoom")
             {
-                int[] mine = CallRules.MeetingWindows(windows.Select(w => w.name).ToList());
+                int[] meetings = CallRules.MeetingWindows(windows.Select(w => w.name).ToList());
                 // If the app has windows but none is a meeting window, there is no call. If it has
                 // no windows at all, there is no control.
-                if (mine.Length == 0) return windows.Count > 0 ? Done(HangUpOutcome.NoMeeting) : Done(HangUpOutcome.NotFound);
-                if (windows[mine[0]].el.GetCurrentPattern(WindowId) is IUIAutomationWindowPattern wp)
+                if (meetings.Length == 0) return windows.Count > 0 ? Done(HangUpOutcome.NoMeeting) : Done(HangUpOutcome.NotFound);
+                if (windows[meetings[0]].el.GetCurrentPattern(WindowId) is IUIAutomationWindowPattern wp)
                 {
                     wp.Close();
                     report.Add("closed the meeting window");
@@ -211,7 +211,7 @@ internal static class WinHangUp
                     IntPtr window = p.MainWindowHandle; uint pid = (uint)p.Id; p.Dispose();
                     if (window == IntPtr.Zero) continue;
                     // A minimized window is restored first (9 is SW_RESTORE).
-                    if (Native.IsIconic(window)) Native.ShowWindow(window, 9);
+                    if (Native.IsIconic(window)) Native.ShowWindow(window, Native.SW_RESTORE);
                     Native.SetForegroundWindow(window);
                     // Success is judged by whose window is now in front, not by what
                     // SetForegroundWindow returns.

@@ -108,8 +108,7 @@ internal sealed class WinNumbers
             window?.Hide();
             await Task.Delay(SettleMs);
 
-            var shot = await Task.Run(Capture);   // the main display only, at native pixels
-            var (pixels, px, py, error) = shot;
+            var (pixels, px, py, error) = await Task.Run(Capture);   // the main display only, at native pixels
             if (pixels == null) { Log.Write("numbers: capture failed: " + error); Show(NumbersState.Failed(error, line)); return; }
             // This has to come after the capture, because Show makes the window visible again and
             // it would otherwise be in the screenshot.
@@ -204,7 +203,7 @@ internal sealed class WinNumbers
     // The main screen as GDI draws it: BGRA, top-down, held only in memory.
     public static (byte[]? pixels, int px, int py, string error) Capture()
     {
-        var screen = Native.Primary().Item1;
+        var screen = Native.Primary().Bounds;
         int vw = screen.W, vh = screen.H;
         if (vw <= 0 || vh <= 0) return (null, 0, 0, "Windows gave no size for the main screen.");
 
@@ -259,7 +258,7 @@ internal sealed class WinNumbers
     public static async Task<(List<string> found, int tiles)> ReadPixels(
         OcrEngine engine, byte[] px, int w, int h, string country)
     {
-        var tiles = NumbersScan.Tiles(w, h, (int)OcrEngine.MaxImageDimension, 400);
+        var tiles = NumbersScan.Tiles(w, h, (int)OcrEngine.MaxImageDimension, NumbersScan.Margin);
         // An empty tile list means this size cannot be cut within the recognizer's limit, so it
         // throws instead of reporting nothing found.
         if (tiles.Count == 0)
@@ -406,8 +405,8 @@ internal sealed class WinNumbers
     // is and that it is not one flat colour.
     public static string ProbeCapture()
     {
-        var (om, w, h, error) = Capture();
-        if (om == null) throw new Exception(error);
+        var (pixels, w, h, error) = Capture();
+        if (pixels == null) throw new Exception(error);
 
         // Sampled: a 64×36 grid is enough to tell a picture from one flat colour.
         try
@@ -421,12 +420,12 @@ internal sealed class WinNumbers
                     int i = ((y * (h - 1) / 35) * w + x * (w - 1) / 63) * 4;
                     // B goes to the low byte and R to the high one, so X6 prints the colour as
                     // RRGGBB. Alpha is left out.
-                    colours.Add(om[i] | om[i + 1] << 8 | om[i + 2] << 16);
+                    colours.Add(pixels[i] | pixels[i + 1] << 8 | pixels[i + 2] << 16);
                 }
             if (colours.Count < 2) throw new Exception($"the {w}×{h} capture is one flat colour (#{colours.First():X6})");
             return $"{w}×{h} captured, {colours.Count} colours in a 64×36 sample; zeroed, never written";
         }
-        finally { Array.Clear(om); }
+        finally { Array.Clear(pixels); }
     }
 
     // Says what the region setting names.

@@ -160,7 +160,7 @@ internal sealed class WinPrompter
         var (x, y, width, height) = PrompterRules.Place(screen.Bounds.X, screen.Bounds.Y,
             screen.Bounds.Width, screen.Scaling, noted);
         // A fixed width, and as tall as the panel's text.
-        w.Width = 520; w.Height = view.PanelHeight;
+        w.Width = PrompterRules.Width; w.Height = view.PanelHeight;
         w.Position = new PixelPoint(x, y);
     }
 
@@ -207,7 +207,7 @@ internal sealed class WinPrompter
             var forward = wp.view!.GetLogicalDescendants().OfType<PrompterOverlay.Btn>()
                 .Single(b => b.Classes.Contains("prompter-forward"));
             var fwd = forward.PointToScreen(new global::Avalonia.Point(forward.Bounds.Width / 2, forward.Bounds.Height / 2));
-            var benath = Native.WindowAt(fwd.X, fwd.Y) == h;
+            var beneath = Native.WindowAt(fwd.X, fwd.Y) == h;
             var primary = w.Screens.Primary;
             // The window's centre is in physical pixels, within 2 of the screen's centre. On a
             // 2560-wide screen at scaling 1.25, 520 units is 650 pixels, so X = 955 passes.
@@ -228,12 +228,12 @@ internal sealed class WinPrompter
             var said = $"shown at the top centre {centred}; the window in front " +
                 $"{(after == h ? "IS THE PANEL" : after == before ? "unchanged" : "changed (not to the panel)")}; " +
                 $"no-activate {(ex & WS_EX_NOACTIVATE) != 0}, tool window {(ex & WS_EX_TOOLWINDOW) != 0}, " +
-                $"topmost {(ex & WS_EX_TOPMOST) != 0}; a click on › lands on it {benath}; " +
+                $"topmost {(ex & WS_EX_TOPMOST) != 0}; a click on › lands on it {beneath}; " +
                 $"› moved a line {stepped}; {wp.CaptureSaid}; hidden {gone}; the tile told {told} time(s)";
             // Taking the focus is reported on its own ahead of the other checks.
             if (after == h || (ex & WS_EX_NOACTIVATE) == 0)
                 throw new System.Exception("it takes the focus — " + said);
-            if (!benath || !stepped || !centred || !gone || told != 2 || (ex & WS_EX_TOPMOST) == 0) throw new System.Exception(said);
+            if (!beneath || !stepped || !centred || !gone || told != 2 || (ex & WS_EX_TOPMOST) == 0) throw new System.Exception(said);
             return said;
         }
         finally { wp.overlay?.Close(); Pump(100);

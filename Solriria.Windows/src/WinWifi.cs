@@ -106,7 +106,7 @@ internal static class WinWifi
                 // Each interface comes after the 8-byte header of count and index, so the third
                 // one (i = 2) starts at list + 8 + 2 × 532 = list + 1072, and its state is at list
                 // + 1600.
-                var item = list + 8 + i * ItemSize;
+                var item = list + ListItems + i * ItemSize;
                 if (Marshal.ReadInt32(item, ItemState) != StateConnected)
                 {
                     continue;
@@ -176,7 +176,7 @@ internal static class WinWifi
         var length = Marshal.ReadInt32(data, SsidLength);
 
         // No name, or more than thirty-two bytes: the name was withheld
-        if (length is <= 0 or > 32)
+        if (length is <= 0 or > WifiRules.MaxSsidBytes)
         {
             return new WifiNow(WifiAsk.LocationOff, "", null, 0);
         }
