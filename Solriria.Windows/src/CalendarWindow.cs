@@ -144,11 +144,11 @@ sealed class CalendarWindow : Window
 		var zone = TimeZoneInfo.Local;
 		var found = calendar.Meetings;
 		var status = calendar.Status;
-		var address = calendar.Address is not null;
-		var feed = CalendarDay.Feed(address, address && calendar.NextRead is null, status);
+		var hasAddress = calendar.Address is not null;
+		var feed = CalendarDay.Feed(hasAddress, hasAddress && calendar.NextRead is null, status);
 
 		// Meetings compare by reference, so a list changed in place counts as already shown.
-		if (onlyIfChanged && shown is (var there, var said, var stood) && there == feed && said == status && ReferenceEquals(stood, found)) return;
+		if (onlyIfChanged && shown is (var shownFeed, var shownStatus, var shownMeetings) && shownFeed == feed && shownStatus == status && ReferenceEquals(shownMeetings, found)) return;
 		shown = (feed, status, found);
 
 		view.Set(new CalendarFeed(feed, status, found), now, zone);

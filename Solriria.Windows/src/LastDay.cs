@@ -185,11 +185,11 @@ internal sealed class LastDayStore : IDisposable
             try
             {
                 Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
-                var sealed2 = seal(write);
+                var sealedBytes = seal(write);
                 var tmp = path + ".tmp";
                 using (var f = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
-                    f.Write(sealed2);
+                    f.Write(sealedBytes);
                     // Forced to disk before the move, so a crash cannot swap a good file for an
                     // unwritten one.
                     f.Flush(true);

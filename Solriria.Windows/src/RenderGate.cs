@@ -67,9 +67,9 @@ internal sealed class RenderGate
             // false lets the gate work.
             bool offThread = loop.GetType().GetProperty("RunsInBackground")?.GetValue(loop) is not false;
             // A missing or unreadable property counts as no synchronous commits on the UI thread.
-            bool cross = typeof(Compositor).GetProperty("UseUiThreadForSynchronousCommits", Inner)
+            bool commitsOnUiThread = typeof(Compositor).GetProperty("UseUiThreadForSynchronousCommits", Inner)
                 ?.GetValue(compositor) is true;
-            if (!ReposRules.DrawingMayStop(offThread, cross))
+            if (!ReposRules.DrawingMayStop(offThread, commitsOnUiThread))
                 throw new InvalidOperationException("drawn off the UI thread: a paint while stopped would wait for the clock");
         }
         catch (Exception e)

@@ -8,7 +8,7 @@ using Solriria.Core;
 
 namespace Solriria.Windows;
 
-// the Book's calendar line: one address to an iCal file, read at most every ten minutes
+// The calendar: one address to an iCal file, read at most every ten minutes
 internal sealed class WinCalendar {
     /// <summary>
     /// One client for every instance and every read; a request taking over 20 seconds fails.

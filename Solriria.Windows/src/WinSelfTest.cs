@@ -175,12 +175,12 @@ internal static class WinSelfTest
             Line("windows: Done? — an opaque window printed (PrintWindow, full content): a picture, not blank,"
                 + " black left and white right; the watch: unchanged said, moved then still → done; minimized →"
                 + " can't see; closed → gone", must: true, WinDone.Probe);
-        // Lot "all": Last 24 h — a day's file sealed and opened again, gone past its day, removed; Windows'
+        // Last 24 h — a day's file sealed and opened again, gone past its day, removed; Windows'
         // address-change event taken and let go.
         Line("windows: Last 24 h — the file sealed for this account (DPAPI), never in clear, written whole, read"
             + " back, gone a day later, cleared", must: true, LastDayProbe.File);
         Line("windows: Last 24 h — the network's interfaces read and Windows' address-change event taken and let go", must: false, LastDayProbe.Network);
-        // Lot "numbers": Windows' text recognition, offline — its languages, this account's engine and its size limit.
+        // Windows' text recognition, offline — its languages, this account's engine and its size limit.
         Line("windows: Numbers — Windows' text recognition (offline): its languages, this account's engine, its"
             + " size limit", must: false, WinNumbers.ProbeOcr);
         Line("windows: Numbers — the region a number without its country code is read in", must: false,
@@ -190,7 +190,7 @@ internal static class WinSelfTest
 
         Line("windows: Numbers — a number Solriria draws, read back by Windows' text recognition (+961 71 700 022 →"
             + " 96171700022)", must: true, WinNumbers.ProbeReadsItsOwnNumber);
-        // Same lot: the guest Wi-Fi — wlanapi's answers for the network this PC is on, and its password sealed for
+        // The guest Wi-Fi — wlanapi's answers for the network this PC is on, and its password sealed for
         // this account.
         Line("windows: the guest Wi-Fi — wlanapi.dll answers: the network this PC is on (never its name),"
             + " Location's switches", must: false, WinWifi.Probe);
@@ -233,7 +233,7 @@ internal static class WinSelfTest
         var cursor = Native.Cursor();
         var front = Native.Front(self);
         // Every nearby window is counted, but only the first six classes are listed.
-        var near = Native.Near(EdgeRules.Zone(bounds, scale, 520, 164), self);
+        var near = Native.Near(EdgeRules.Zone(bounds, scale, IslandGeometry.OpenW, IslandGeometry.OpenH), self);
         var bar = EdgeRules.Bar(near, bounds, scale);
         return $"screen {bounds.W}×{bounds.H} at {scale * 100:0} %; pointer {(cursor is (var x, var y) ? $"{x},{y}" : "unreadable")}; "
             + $"a button held {Native.ButtonHeld()}; a window dragged {Native.MovingOrSizing()}; "
@@ -272,18 +272,18 @@ internal static class WinSelfTest
             var inX = 60 + (int)(10 * scale);    var inY = 60 + (int)(10 * scale);
             // This is three quarters of the probe's width, the middle of the empty right column.
             // At scale 1.5 it is 60 + 234 = 294, and inX is 60 + 15 = 75.
-            var halfX = 60 + (int)(208 * scale * 0.75);
+            var outX = 60 + (int)(208 * scale * 0.75);
             // This point is inside the white window below but outside the probe (both start at
             // 60), so it shows whether screen readback works at all before any colour is judged.
             var before = Native.ScreenPixel(50, 50);
             var inShot = Native.ScreenPixel(inX, inY);
-            var outShot = Native.ScreenPixel(halfX, inY);
+            var outShot = Native.ScreenPixel(outX, inY);
             var hits = Native.WindowAt(inX, inY) == handle;
             var applied = Native.SetClickThrough(handle, true);
             // The style change needs time to reach the screen before the pixels are read again.
             Pump(500);
             var inShotAfter = Native.ScreenPixel(inX, inY);
-            var outShotAfter = Native.ScreenPixel(halfX, inY);
+            var outShotAfter = Native.ScreenPixel(outX, inY);
             var direct = Native.WindowAt(inX, inY) != handle;
             Native.SetClickThrough(handle, false);
             Pump(200);
