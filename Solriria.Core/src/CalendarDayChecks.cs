@@ -21,9 +21,9 @@ public static class CalendarDayChecks
         const string Meet = "https://meet.google.com/abc-defg-hij";
         const string Zoom = "https://us02web.zoom.us/j/8812345678";
 
-        var b3 = TimeSpan.FromHours(3);
+        var beirutOffset = TimeSpan.FromHours(3);
         // Builds a time at +03:00, Beirut's offset outside winter. At(10, 13, 14) is 11:00 UTC.
-        DateTimeOffset At(int month, int day, int h, int min = 0) => new(2026, month, day, h, min, 0, b3);
+        DateTimeOffset At(int month, int day, int h, int min = 0) => new(2026, month, day, h, min, 0, beirutOffset);
 
         // At 14:00 local the standup (09:30–09:45) is over, the review (13:50–14:30) is under way
         // and the visit (16:00) is still to come.
@@ -97,7 +97,7 @@ public static class CalendarDayChecks
             // 22:00 UTC at +03:00 is 01:00 local. The spring day's first instant is that hour,
             // because 00:00 is skipped.
             return Fail(springMidnight == new DateTimeOffset(2026, 3, 28, 22, 0, 0, TimeSpan.Zero)
-                        && springMidnight.Offset == b3,
+                        && springMidnight.Offset == beirutOffset,
                     $"spring midnight {springMidnight:o}")
                 ?? Fail(window[0].End - window[0].Start == TimeSpan.FromHours(25),
                     $"the 24th lasts {window[0].End - window[0].Start}")
@@ -119,7 +119,7 @@ public static class CalendarDayChecks
             // tomorrow lies wholly inside it.
             var threeDays = new Meeting("Conference", At(10, 13, 22, 0), At(10, 16, 10, 0), "", null, false);
             // Start and end are equal, so a single time is expected instead of a span.
-            var late = new Meeting("Reminder", At(10, 13, 8, 0), At(10, 13, 8, 0), "", null, false);
+            var reminder = new Meeting("Reminder", At(10, 13, 8, 0), At(10, 13, 8, 0), "", null, false);
 
             return Fail(span(0, "Standup") == "09:30 – 09:45", span(0, "Standup"))
                 ?? Fail(CalendarDay.Span(new Meeting("Dinner", At(10, 13, 20, 5), At(10, 13, 21, 0),
@@ -132,8 +132,8 @@ public static class CalendarDayChecks
                 ?? Fail(CalendarDay.Span(threeDays, today, todayEnd, beirut) == "From 22:00"
                      && CalendarDay.Span(threeDays, tomorrow, tomorrowEnd, beirut) == "All day",
                     "a three-day trip")
-                ?? Fail(CalendarDay.Span(late, today, todayEnd, beirut) == "08:00",
-                    CalendarDay.Span(late, today, todayEnd, beirut));
+                ?? Fail(CalendarDay.Span(reminder, today, todayEnd, beirut) == "08:00",
+                    CalendarDay.Span(reminder, today, todayEnd, beirut));
         });
 
         Check("calendar window: where — the service of its link, else the first line of " +

@@ -259,7 +259,7 @@ public static class DoneChecks {
             loop.Failed += (t, why) => ends.Add(why);
             loop.Stopped += () => ends.Add("stopped");
             // Neither constructing the loop nor subscribing to it may print or arm anything.
-            var quietAtRest = eyes.Armed || eyes.Prints > 0;
+            var ranAtRest = eyes.Armed || eyes.Prints > 0;
             var began = loop.Start(42, "Export", 6);
             // Start prints at once but does not arm; the timer waits for that print's answer.
             var afterStart = (eyes.Prints, eyes.Armed, loop.Title, loop.Said.Item1);  // 1, false, "Export"
@@ -271,7 +271,7 @@ public static class DoneChecks {
             // so the watch is done. The stray Tick below must not make a sixth.
             var before = eyes.Prints;
             loop.Tick();
-            return Unless(!quietAtRest && began, "something ran before the watch")
+            return Unless(!ranAtRest && began, "something ran before the watch")
                 ?? Unless(afterStart is (1, false, "Export", "Done? is watching Export"), $"the first look: {afterStart}")
                 ?? Unless(firstArmed is (true, 2000), $"armed after it: {firstArmed}")
                 ?? Unless(ends.SequenceEqual(new[] { "done Export" }), "ends: " + Joined(ends))

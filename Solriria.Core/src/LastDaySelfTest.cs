@@ -44,7 +44,7 @@ public static class LastDaySelfTest
                 Of(now.AddMinutes(6), "future"),
                 Of(now.AddMinutes(-1), "now"),
             }, now);
-            return Ii(Titles(odd) == "day now soon", $"24 h and the future: {Titles(odd)}");
+            return Expect(Titles(odd) == "day now soon", $"24 h and the future: {Titles(odd)}");
         });
 
         Test("last 24 h: a song once — skipped within 20 s it is replaced, told again it is not twice (30 min), again after another song; calls never merged; the words one clean line", () =>
@@ -79,20 +79,20 @@ public static class LastDaySelfTest
             var nothing = LastDayRules.Adding(new List<LastDayRow>(), Song(" \n ", "x", 0), now);
             // The newline and tab become single spaces, trailing blanks go, and the bell character
             // is removed: "Line one line two" and "x".
-            var cleanPath = LastDayRules.Adding(new List<LastDayRow>(),
+            var cleanedRow = LastDayRules.Adding(new List<LastDayRow>(),
                 new LastDayRow(now, LastDayKind.CallStarted, "Line one\nline\ttwo  ", "\u0007 x "), now)[0];
             // 400 letters are clipped to 160 characters, the ellipsis included.
             var cleaned = LastDayRules.Clean(new string('é', 400));
 
-            return Ii(skipped == "B", "A was skipped within 6 s: " + skipped)
-                ?? Ii(played == "B C B B", "songs: " + played)
-                ?? Ii(lonely.Count == 1 && lonely[0].Line == "Maya",
+            return Expect(skipped == "B", "A was skipped within 6 s: " + skipped)
+                ?? Expect(played == "B C B B", "songs: " + played)
+                ?? Expect(lonely.Count == 1 && lonely[0].Line == "Maya",
                     "the artist after the title: " + string.Join(", ", lonely.Select(x => x.Title + "/" + x.Line)))
-                ?? Ii(calls.Count == 2, $"two calls at the same second → {calls.Count} row(s)")
-                ?? Ii(nothing.Count == 0, "a song with no title was kept")
-                ?? Ii(cleanPath.Title == "Line one line two" && cleanPath.Line == "x",
-                    $"cleaned: \"{cleanPath.Title}\" / \"{cleanPath.Line}\"")
-                ?? Ii(cleaned.Length == 160 && cleaned.EndsWith('…'), $"400 letters → {cleaned.Length}");
+                ?? Expect(calls.Count == 2, $"two calls at the same second → {calls.Count} row(s)")
+                ?? Expect(nothing.Count == 0, "a song with no title was kept")
+                ?? Expect(cleanedRow.Title == "Line one line two" && cleanedRow.Line == "x",
+                    $"cleaned: \"{cleanedRow.Title}\" / \"{cleanedRow.Line}\"")
+                ?? Expect(cleaned.Length == 160 && cleaned.EndsWith('…'), $"400 letters → {cleaned.Length}");
         });
 
         Test("last 24 h: what each row says — a call and how long, the timer as set, the meeting joined, the files shelved, what End came to, a song, the network", () =>
@@ -108,29 +108,29 @@ public static class LastDaySelfTest
             // reads "Down since 12:30", the drop's time on the zone's clock.
             var droppedAt = now.AddMinutes(-3).AddSeconds(-5);
             // 0.4 s must still read "1 s", and 65 min reads "1 h 05" with padded minutes.
-            return Ii(LastDayRules.Span(TimeSpan.FromSeconds(0.4)) == "1 s" && LastDayRules.Span(TimeSpan.FromSeconds(45)) == "45 s", "seconds")
-                ?? Ii(LastDayRules.Span(TimeSpan.FromMinutes(42)) == "42 min" && LastDayRules.Span(TimeSpan.FromMinutes(65)) == "1 h 05",
+            return Expect(LastDayRules.Span(TimeSpan.FromSeconds(0.4)) == "1 s" && LastDayRules.Span(TimeSpan.FromSeconds(45)) == "45 s", "seconds")
+                ?? Expect(LastDayRules.Span(TimeSpan.FromMinutes(42)) == "42 min" && LastDayRules.Span(TimeSpan.FromMinutes(65)) == "1 h 05",
                     "minutes: " + LastDayRules.Span(TimeSpan.FromMinutes(65)))
-                ?? Ii(LastDayRules.CallStarted("Zoom") == new LastDayText(LastDayKind.CallStarted, "Call started", "Zoom"), "call started")
-                ?? Ii(LastDayRules.CallEnded("Microsoft Teams", TimeSpan.FromMinutes(42.2))
+                ?? Expect(LastDayRules.CallStarted("Zoom") == new LastDayText(LastDayKind.CallStarted, "Call started", "Zoom"), "call started")
+                ?? Expect(LastDayRules.CallEnded("Microsoft Teams", TimeSpan.FromMinutes(42.2))
                         == new LastDayText(LastDayKind.CallEnded, "Call ended", "Microsoft Teams · 42 min"),
                     "call ended: " + LastDayRules.CallEnded("Microsoft Teams", TimeSpan.FromMinutes(42.2)).Line)
-                ?? Ii(LastDayRules.TimerRang(TimeSpan.FromMinutes(25)).Line == "25 min timer"
+                ?? Expect(LastDayRules.TimerRang(TimeSpan.FromMinutes(25)).Line == "25 min timer"
                         && LastDayRules.TimerRang(TimeSpan.FromMinutes(60)).Line == "1 h timer"
                         && LastDayRules.TimerRang(TimeSpan.FromMinutes(90)).Line == "1 h 30 timer"
                         && LastDayRules.TimerRang(null).Line == "" && LastDayRules.TimerRang(null).Title == "Time's up",
                     "timer: " + LastDayRules.TimerRang(TimeSpan.FromMinutes(90)).Line)
-                ?? Ii(LastDayRules.MeetingJoined("Design review", "Zoom") == new LastDayText(LastDayKind.MeetingJoined, "Design review", "Joined · Zoom")
+                ?? Expect(LastDayRules.MeetingJoined("Design review", "Zoom") == new LastDayText(LastDayKind.MeetingJoined, "Design review", "Joined · Zoom")
                       && LastDayRules.MeetingJoined(null, "the call") == new LastDayText(LastDayKind.MeetingJoined, "A meeting", "Joined"), "meeting")
-                ?? Ii(onDesktop == new LastDayText(LastDayKind.FilesShelved, "3 files shelved", "Brief.pdf, Moodboard.png +1")
+                ?? Expect(onDesktop == new LastDayText(LastDayKind.FilesShelved, "3 files shelved", "Brief.pdf, Moodboard.png +1")
                       && onePath.Title == "File shelved" && onePath.Line == "Brief.pdf",
                     "shelf: " + onDesktop.Title + " / " + onDesktop.Line)
-                ?? Ii(LastDayRules.End(HangUpOutcome.Pressed, "Zoom") == new LastDayText(LastDayKind.EndOutcome, "Hung up from the island", "Zoom")
+                ?? Expect(LastDayRules.End(HangUpOutcome.Pressed, "Zoom") == new LastDayText(LastDayKind.EndOutcome, "Hung up from the island", "Zoom")
                       && LastDayRules.End(HangUpOutcome.NotFound, "WhatsApp").Title == "No hang-up button found in WhatsApp"
                       && LastDayRules.End(HangUpOutcome.Asks, "Teams").Line == "Solriria never ends a meeting for everyone", "End")
-                ?? Ii(LastDayRules.Song("Slow Light", "Maya Rahme", "Spotify") == new LastDayText(LastDayKind.Song, "Slow Light", "Maya Rahme")
+                ?? Expect(LastDayRules.Song("Slow Light", "Maya Rahme", "Spotify") == new LastDayText(LastDayKind.Song, "Slow Light", "Maya Rahme")
                       && LastDayRules.Song("Radio", "", "Firefox").Line == "Firefox", "song")
-                ?? Ii(LastDayRules.NetworkBack(droppedAt, now, zone).Line == "Down 3 min"
+                ?? Expect(LastDayRules.NetworkBack(droppedAt, now, zone).Line == "Down 3 min"
                       && LastDayRules.NetworkBack(now.AddHours(-2), now, zone).Line == "Down since 12:30"
                       && LastDayRules.NetworkBack(null, now, zone).Line == ""
                       && LastDayRules.NetworkDropped(TimeSpan.FromSeconds(19)).Line == "Back after 19 s",
@@ -159,14 +159,14 @@ public static class LastDaySelfTest
             var shown = string.Join(" | ", groups.Select(x => $"{x.Header}: {Titles(x.Rows)}"));
             // The same moments read in another clock give other hours.
             var other = LastDayRules.Groups(rows, now, india);
-            return Ii(shown == "Today · 14:00: a b | Today · 13:00: c | Today · 00:00: d | Yesterday · 23:00: e | Yesterday · 15:00: f",
+            return Expect(shown == "Today · 14:00: a b | Today · 13:00: c | Today · 00:00: d | Yesterday · 23:00: e | Yesterday · 15:00: f",
                     shown)
-                ?? Ii(LastDayRules.Clock(Stamp(14, 2, 0), zone) == "14:02" && LastDayRules.Clock(Stamp(14, 2, 0), india) == "16:32", "clock")
+                ?? Expect(LastDayRules.Clock(Stamp(14, 2, 0), zone) == "14:02" && LastDayRules.Clock(Stamp(14, 2, 0), india) == "16:32", "clock")
                 ?? (string.Join(" | ", other.Select(x => $"{x.Header}: {Titles(x.Rows)}"))
                     == "Today · 16:00: a b c | Today · 02:00: d e | Yesterday · 17:00: f"
                     ? null
                     : "UTC+5:30: " + string.Join(" | ", other.Select(x => $"{x.Header}: {Titles(x.Rows)}")))
-                ?? Ii(LastDayRules.Groups(System.Array.Empty<LastDayRow>(), now, zone).Count == 0, "no rows, no group");
+                ?? Expect(LastDayRules.Groups(System.Array.Empty<LastDayRow>(), now, zone).Count == 0, "no rows, no group");
         });
 
         Test("last 24 h: the network counts as up only through an interface up, with a gateway, not the loopback or a tunnel — a virtual switch alone is down, a bridged one up", () =>
@@ -177,10 +177,10 @@ public static class LastDaySelfTest
             var down = new NetFacts(false, false, true);             // Wi-Fi down
             var hyperV = new NetFacts(true, false, false);           // virtual switch, no gateway
             var tunnel = new NetFacts(true, true, true);             // loopback or tunnel
-            return Ii(LastDayRules.Online(new[] { wifi, hyperV, tunnel }), "Wi-Fi with a gateway")
-                ?? Ii(!LastDayRules.Online(new[] { down, hyperV, tunnel }), "Wi-Fi down, a virtual switch and the loopback: online")
-                ?? Ii(!LastDayRules.Online(System.Array.Empty<NetFacts>()), "no interface: online")
-                ?? Ii(LastDayRules.Online(new[] { down, new NetFacts(true, false, true) }),
+            return Expect(LastDayRules.Online(new[] { wifi, hyperV, tunnel }), "Wi-Fi with a gateway")
+                ?? Expect(!LastDayRules.Online(new[] { down, hyperV, tunnel }), "Wi-Fi down, a virtual switch and the loopback: online")
+                ?? Expect(!LastDayRules.Online(System.Array.Empty<NetFacts>()), "no interface: online")
+                ?? Expect(LastDayRules.Online(new[] { down, new NetFacts(true, false, true) }),
                     "an external (bridged) switch carries the gateway: offline");
         });
 
@@ -207,16 +207,16 @@ public static class LastDaySelfTest
             // A flapping minute, up and down every few seconds: nothing is told until the
             // line holds for a while after the last change — a single row, its length counted
             // from the first going down.
-            var flapp = new NetFlap();
-            flapp.Start(true, t0);
+            var flapping = new NetFlap();
+            flapping.Start(true, t0);
             // First down at 1 s, last back at 20 s. The single row sits at 20 s and reads 19 s. It
             // is due at 30 s, and asking exactly then already yields it.
             foreach (var (sec, up) in new[] { (1, false), (4, true), (8, false), (12, true), (16, false), (20, true) })
-                flapp.Seen(up, t0.AddSeconds(sec));
-            var justDown = flapp.Due;                                  // the last change and the settle
-            var dropped2 = flapp.Settled(t0.AddSeconds(30), zone);
+                flapping.Seen(up, t0.AddSeconds(sec));
+            var flappingDue = flapping.Due;                                  // the last change and the settle
+            var dropped2 = flapping.Settled(t0.AddSeconds(30), zone);
             // The row was already returned, so a second ask yields null.
-            var back2 = flapp.Settled(t0.AddSeconds(31), zone);        // already told
+            var back2 = flapping.Settled(t0.AddSeconds(31), zone);        // already told
             // An address renewed: the line stays up, told of as nothing.
             var renewed = new NetFlap();
             renewed.Start(true, t0);
@@ -243,14 +243,14 @@ public static class LastDaySelfTest
             var lateClaim = lateSleep.Settled(t0.AddHours(2), zone);
             lateSleep.Seen(true, t0.AddHours(2).AddSeconds(5));
             var lateBack = lateSleep.Settled(t0.AddHours(2).AddSeconds(15), zone);
-            return Ii(notYet == null && due == t0.AddSeconds(15), "settled before it was due")
-                ?? Ii(dropped is { Kind: LastDayKind.NetworkDown, Title: "Network down" } && dropped.At == t0.AddSeconds(5), $"a drop that stays, at the drop: {dropped}")
-                ?? Ii(back is { Kind: LastDayKind.NetworkUp, Title: "Network back", Line: "Down 3 min" } && back.At == t0.AddMinutes(3), $"its return, when it came: {back}")
-                ?? Ii(justDown == t0.AddSeconds(20) + NetFlap.Settle, $"each change pushes the settle: due {justDown}")
-                ?? Ii(dropped2 is { Title: "Network dropped", Line: "Back after 19 s" } && dropped2.At == t0.AddSeconds(20) && back2 == null, $"the flapping minute: {dropped2}, then {back2}")
-                ?? Ii(renewedRow == null, $"an address renewed: {renewedRow}")
-                ?? Ii(claimed == null && slept.Stable == true, $"slept through: {claimed}, stable {slept.Stable}")
-                ?? Ii(lateClaim == null && lateBack is { Title: "Network back", Line: "" }, $"a late settle claims nothing: {lateClaim}; back {lateBack}");
+            return Expect(notYet == null && due == t0.AddSeconds(15), "settled before it was due")
+                ?? Expect(dropped is { Kind: LastDayKind.NetworkDown, Title: "Network down" } && dropped.At == t0.AddSeconds(5), $"a drop that stays, at the drop: {dropped}")
+                ?? Expect(back is { Kind: LastDayKind.NetworkUp, Title: "Network back", Line: "Down 3 min" } && back.At == t0.AddMinutes(3), $"its return, when it came: {back}")
+                ?? Expect(flappingDue == t0.AddSeconds(20) + NetFlap.Settle, $"each change pushes the settle: due {flappingDue}")
+                ?? Expect(dropped2 is { Title: "Network dropped", Line: "Back after 19 s" } && dropped2.At == t0.AddSeconds(20) && back2 == null, $"the flapping minute: {dropped2}, then {back2}")
+                ?? Expect(renewedRow == null, $"an address renewed: {renewedRow}")
+                ?? Expect(claimed == null && slept.Stable == true, $"slept through: {claimed}, stable {slept.Stable}")
+                ?? Expect(lateClaim == null && lateBack is { Title: "Network back", Line: "" }, $"a late settle claims nothing: {lateClaim}; back {lateBack}");
         });
 
         Test("last 24 h: the book — one save armed per batch (written at most every 3 s), none without a change; the file's text read back the same; a newer kind or a broken file read as nothing; old rows pruned on load and written again; the expiry wake on the hour", () =>
@@ -277,7 +277,7 @@ public static class LastDaySelfTest
             var round = LastDayRules.FromJson(LastDayRules.ToJson(new[] { exact }));
             // A row kind a later Solriria writes, rows that are not rows, a broken file:
             // each takes only what makes sense.
-            var properly = LastDayRules.FromJson(Encoding.UTF8.GetBytes(
+            var newer = LastDayRules.FromJson(Encoding.UTF8.GetBytes(
                 $"{{\"v\":2,\"rows\":[{{\"at\":{now.ToUnixTimeMilliseconds()},\"kind\":\"hologram\",\"title\":\"?\"}},null,{{\"at\":{now.ToUnixTimeMilliseconds()},\"kind\":\"timer\",\"title\":\"Time's up\"}}]}}"));
             var broken = LastDayRules.FromJson(new byte[] { 1, 2, 123 });
 
@@ -299,23 +299,23 @@ public static class LastDaySelfTest
             var overdue = LastDayRules.ExpiryWake(new[] { Of(now.AddDays(-2), "x") }, now);
 
             book.Clear();
-            return Ii(first == new LastDayBook.Change(true, true) && second == new LastDayBook.Change(true, false) && !third.ArmSave,
+            return Expect(first == new LastDayBook.Change(true, true) && second == new LastDayBook.Change(true, false) && !third.ArmSave,
                     $"the first change arms the save, the next ride along: {first} {second} {third}")
-                ?? Ii(told == new LastDayBook.Change(false, false), $"the same song again: {told}")
-                ?? Ii(bytes is not null && none is null && mid.ArmSave, "saved once, then a new change arms again")
-                ?? Ii(text.Contains("\"kind\":\"timer\"") && back.Count == 3
+                ?? Expect(told == new LastDayBook.Change(false, false), $"the same song again: {told}")
+                ?? Expect(bytes is not null && none is null && mid.ArmSave, "saved once, then a new change arms again")
+                ?? Expect(text.Contains("\"kind\":\"timer\"") && back.Count == 3
                         && back[0].Title == "Call started" && back[2].Line == "Y",
                     "read back: " + string.Join(", ", back.Select(x => x.Title)))
-                ?? Ii(round.SequenceEqual(new[] { exact }), "the file's text not the same once read back")
-                ?? Ii(properly.Count == 1 && properly[0].Kind == LastDayKind.TimerRang, $"a newer kind: {properly.Count} row(s)")
-                ?? Ii(broken.Count == 0 && LastDayRules.FromJson(null).Count == 0, "a broken file read as rows")
-                ?? Ii(wrote && Titles(loaded.Rows) == "kept" && loaded.Unsaved && !quiet && !idle.Unsaved,
+                ?? Expect(round.SequenceEqual(new[] { exact }), "the file's text not the same once read back")
+                ?? Expect(newer.Count == 1 && newer[0].Kind == LastDayKind.TimerRang, $"a newer kind: {newer.Count} row(s)")
+                ?? Expect(broken.Count == 0 && LastDayRules.FromJson(null).Count == 0, "a broken file read as rows")
+                ?? Expect(wrote && Titles(loaded.Rows) == "kept" && loaded.Unsaved && !quiet && !idle.Unsaved,
                     $"load: rewrite {wrote}, {Titles(loaded.Rows)}; nothing old {quiet}")
-                ?? Ii(wake == new DateTimeOffset(2026, 10, 14, 11, 0, 0, TimeSpan.Zero)
+                ?? Expect(wake == new DateTimeOffset(2026, 10, 14, 11, 0, 0, TimeSpan.Zero)
                         && overdue == now.AddMinutes(1)
                         && LastDayRules.ExpiryWake(Array.Empty<LastDayRow>(), now) == null,
                     $"expiry wake {wake}, overdue {overdue}")
-                ?? Ii(book.Rows.Count == 0 && !book.Unsaved, "cleared");
+                ?? Expect(book.Rows.Count == 0 && !book.Unsaved, "cleared");
         });
 
         return all;
@@ -325,7 +325,7 @@ public static class LastDaySelfTest
     /// Null on success lets the checks chain with ??, and the first failure's reason is the one
     /// reported.
     /// </summary>
-    static string? Ii(bool ok, string why) => ok ? null : why;
+    static string? Expect(bool ok, string why) => ok ? null : why;
 
     static string Titles(IEnumerable<LastDayRow> rows) => string.Join(" ", rows.Select(r => r.Title));
 

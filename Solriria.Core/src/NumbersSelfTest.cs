@@ -178,7 +178,7 @@ public static class NumbersSelfTest
 
             // Found lists each number in screen order, once. The time 10:30 after 03 999 888 must
             // not add to its digits.
-            var order = Expect(found.SequenceEqual(new[]
+            return Expect(found.SequenceEqual(new[]
                 {
                     "96171700022",   // the signature, first on the screen
                     "9611123456",    // then the office line
@@ -189,7 +189,6 @@ public static class NumbersSelfTest
                     && "Office 01 123 456 - 03 123 456".Substring(two[0].Start, two[0].Length) == "01 123 456"
                     && "Office 01 123 456 - 03 123 456".Substring(two[1].Start, two[1].Length) == "03 123 456",
                        "where each was read: " + string.Join(" ", two));
-            return order;
         });
 
         // ---- the actions — an open and a copy, never a call or a message ------------------

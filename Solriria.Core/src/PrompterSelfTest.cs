@@ -18,7 +18,7 @@ public static class PrompterSelfTest
         var all = new List<SelfTest.Check>();
         // each check stands alone: a throw becomes that check's failure, with the exception's type
         // and message, and the checks after it still run.
-        void Ck(string name, Func<string?> body)
+        void Check(string name, Func<string?> body)
         {
             string? msg;
             try { msg = body(); }
@@ -27,7 +27,7 @@ public static class PrompterSelfTest
             all.Add(new SelfTest.Check(name, msg));
         }
 
-        Ck("prompter: his text in lines of 40 characters at most — words never cut, his line breaks kept, blank lines and runs of spaces dropped", () =>
+        Check("prompter: his text in lines of 40 characters at most — words never cut, his line breaks kept, blank lines and runs of spaces dropped", () =>
         {
             // "Good morning … for" is exactly 40, "joining … notice." 38; the empty and the
             // spaces-only paragraphs give nothing; the tab splits like a space; "…cover: the" ends
@@ -50,7 +50,7 @@ public static class PrompterSelfTest
                 ?? Fail(PrompterRules.Lines("We meet at the office in Mar Mikhael at 10\u00A0h, then lunch", 40)[1].StartsWith("10\u00A0h,"), "a no-break space split its words: " + Summary(PrompterRules.Lines("We meet at the office in Mar Mikhael at 10\u00A0h, then lunch", 40)));
         });
 
-        Ck("prompter: a word longer than a line (a link) is cut where the line ends, never inside a character", () =>
+        Check("prompter: a word longer than a line (a link) is cut where the line ends, never inside a character", () =>
         {
             // the link is 67 characters: "Join here" stands alone, then 40 of the link, then the
             // 27 left with " now" after them.
@@ -65,7 +65,7 @@ public static class PrompterSelfTest
                 ?? Fail(PrompterRules.Lines("abc", 1).SequenceEqual(new[] { "ab", "c" }), "a width under 2 not held at 2");
         });
 
-        Ck("prompter: no text — nothing, white space, blank lines — is no line, and the panel says so", () =>
+        Check("prompter: no text — nothing, white space, blank lines — is no line, and the panel says so", () =>
         {
             // null, empty, and only breaks, spaces and a tab.
             return Fail(PrompterRules.Lines(null, 40).Count == 0 && PrompterRules.Lines("", 40).Count == 0 && PrompterRules.Lines(" \r\n\t\n ", 40).Count == 0, "a line from nothing")
@@ -74,22 +74,22 @@ public static class PrompterSelfTest
                 ?? Fail(Empty == "Write your text first", Empty);
         });
 
-        Ck("prompter: three rows — the line before, the current one always in the middle, the next; none above the first, none below the last", () =>
+        Check("prompter: three rows — the line before, the current one always in the middle, the next; none above the first, none below the last", () =>
         {
             var first = PrompterRules.Around(0, 5);
             var middle = PrompterRules.Around(2, 5);
             var last = PrompterRules.Around(4, 5);
             var one = PrompterRules.Around(0, 1);
             // 9 and, below, -3 lie past the ends; they show as the last and the first line.
-            var out_ = PrompterRules.Around(9, 5);
+            var outOfRange = PrompterRules.Around(9, 5);
             return Fail(first == new PrompterRules.Shown(null, 0, 1), $"first {first}")
                 ?? Fail(middle == new PrompterRules.Shown(1, 2, 3), $"middle {middle}")
                 ?? Fail(last == new PrompterRules.Shown(3, 4, null), $"last {last}")
                 ?? Fail(one == new PrompterRules.Shown(null, 0, null), $"one line {one}")
-                ?? Fail(out_ == new PrompterRules.Shown(3, 4, null) && PrompterRules.Around(-3, 5) == new PrompterRules.Shown(null, 0, 1), "out of range not held");
+                ?? Fail(outOfRange == new PrompterRules.Shown(3, 4, null) && PrompterRules.Around(-3, 5) == new PrompterRules.Shown(null, 0, 1), "out of range not held");
         });
 
-        Ck("prompter: ‹ › one line, held at the first and the last; the place kept on a line when the text gets shorter; the counter", () =>
+        Check("prompter: ‹ › one line, held at the first and the last; the place kept on a line when the text gets shorter; the counter", () =>
         {
             // a place past the end counts as the last line: 40 of 12 reads "12 of 12".
             return Fail(PrompterRules.Step(0, 1, 5) == 1 && PrompterRules.Step(3, -1, 5) == 2, "one line")
@@ -99,7 +99,7 @@ public static class PrompterSelfTest
                 ?? Fail(PrompterRules.Counter(2, 12) == "3 of 12" && PrompterRules.Counter(40, 12) == "12 of 12", PrompterRules.Counter(2, 12));
         });
 
-        Ck("prompter: the wheel — a notch up goes back a line, down forward; a touchpad's small steps add up to whole lines, nothing lost or counted twice", () =>
+        Check("prompter: the wheel — a notch up goes back a line, down forward; a touchpad's small steps add up to whole lines, nothing lost or counted twice", () =>
         {
             var (one, r1) = PrompterRules.Wheel(0, 1);                        // a notch up: back one line
             var (two, r2) = PrompterRules.Wheel(0, -2);                       // two notches down: forward two lines
@@ -120,7 +120,7 @@ public static class PrompterSelfTest
                 ?? Fail(carried == 0 && Math.Abs(r4) < 1e-9, $"half back → {carried}, {r4}");
         });
 
-        Ck("prompter: the panel at the top centre of the main screen, flush to the edge, 520 epx wide, at every scale and on a screen to the left", () =>
+        Check("prompter: the panel at the top centre of the main screen, flush to the edge, 520 epx wide, at every scale and on a screen to the left", () =>
         {
             var (x100, y100, w100, h100) = PrompterRules.Place(0, 0, 1920, 1.0, false);
             var (x150, y150, w150, h150) = PrompterRules.Place(0, 0, 2880, 1.5, false);
@@ -133,7 +133,7 @@ public static class PrompterSelfTest
                 ?? Fail(PrompterRules.Hit >= 40, "a target under 40");
         });
 
-        Ck("prompter: the editor's count — words, and the lines they make under the webcam", () =>
+        Check("prompter: the editor's count — words, and the lines they make under the webcam", () =>
         {
             // 31 words = 14 + 13 + 4, over the same 5 lines as the first check.
             return Fail(PrompterRules.Count("") == "Nothing written yet", PrompterRules.Count(""))
@@ -141,7 +141,7 @@ public static class PrompterSelfTest
                 ?? Fail(PrompterRules.Count("Good morning everyone, and thank you for joining us today on such short notice.\r\n\r\n   \r\nWe have three things to cover:\tthe numbers,  the site, and the keys.\nQuestions at the end.") == "31 words · 5 lines under the webcam", PrompterRules.Count("Good morning everyone, and thank you for joining us today on such short notice.\r\n\r\n   \r\nWe have three things to cover:\tthe numbers,  the site, and the keys.\nQuestions at the end."));
         });
 
-        Ck("prompter: out of screen sharing — WDA_EXCLUDEFROMCAPTURE read back is excluded, nothing said; WDA_MONITOR (or the first taken as it) a black box, said; both refused, his text seen, said", () =>
+        Check("prompter: out of screen sharing — WDA_EXCLUDEFROMCAPTURE read back is excluded, nothing said; WDA_MONITOR (or the first taken as it) a black box, said; both refused, his text seen, said", () =>
         {
             // refused reads back as null or 0, and only WDA_MONITOR read back after the second try
             // still makes a black box.
@@ -156,7 +156,7 @@ public static class PrompterSelfTest
                         && PrompterRules.CaptureFrom(0, 0) == PrompterRules.Capture.Seen, "both refused, and not said seen");
         });
 
-        Ck("prompter: prompter.txt written whole (a .tmp moved over it) — read back the same (accents, his line breaks), replaced whole, no .tmp left; none yet reads as empty", () =>
+        Check("prompter: prompter.txt written whole (a .tmp moved over it) — read back the same (accents, his line breaks), replaced whole, no .tmp left; none yet reads as empty", () =>
         {
             // a new folder each run, so a file from an earlier run cannot stand in for "no file
             // yet".

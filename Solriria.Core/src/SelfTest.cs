@@ -186,9 +186,9 @@ public static class SelfTest
                 "END:VCALENDAR"]);
             var week = Ics.Read(ics, At(10, 12), At(10, 16)).Where(m => m.Title != "Gym").ToList();
             var got = string.Join(" | ", week.Select(m => $"{m.Title}@{m.Start.UtcDateTime:MM-dd HH:mm}"));
-            var thursday = Ics.Read(ics, At(10, 26), At(10, 27)).Where(m => m.Title == "Standup").ToList();
-            var monday = Ics.Read(ics, At(10, 1), new DateTimeOffset(2027, 2, 28, 0, 0, 0, TimeSpan.Zero)).Where(m => m.Title == "Board").ToList();
-            var friday = Ics.Read(ics, At(10, 13, 0, 0), At(10, 13, 23, 59)).Where(m => m.Title == "Gym").ToList();
+            var standups = Ics.Read(ics, At(10, 26), At(10, 27)).Where(m => m.Title == "Standup").ToList();
+            var boards = Ics.Read(ics, At(10, 1), new DateTimeOffset(2027, 2, 28, 0, 0, 0, TimeSpan.Zero)).Where(m => m.Title == "Board").ToList();
+            var gyms = Ics.Read(ics, At(10, 13, 0, 0), At(10, 13, 23, 59)).Where(m => m.Title == "Gym").ToList();
             var call = week.FirstOrDefault(m => m.Title == "Client call, TELMEZA");
 
             return Expect(week.Count == 4, $"4 that week, got {week.Count}: {got}")
@@ -198,10 +198,10 @@ public static class SelfTest
                 ?? Expect(week.Any(m => m.Title == "With alarm"), "the alarm's SUMMARY replaced the event's")
                 ?? Expect(call?.Link == "https://us02web.zoom.us/j/8812345678?pwd=abcDEF", "zoom link " + call?.Link)
                 ?? Expect(week.Any(m => m.Title == "Holiday" && m.AllDay), "whole day")
-                ?? Expect(thursday.Count == 1 && thursday[0].Start == At(10, 26, 7, 30), "after DST 09:30 Beirut = 07:30 UTC: " + string.Join(",", thursday.Select(d => d.Start)))
-                ?? Expect(thursday.Count == 1 && thursday[0].Link == "https://meet.google.com/abc-defg-hij", "meet link")
-                ?? Expect(monday.Select(b => b.Start.Day).SequenceEqual(new[] { 30, 27, 25 }), "last Friday ×3: " + string.Join(",", monday.Select(b => b.Start.ToString("MM-dd"))))
-                ?? Expect(friday is [{ } gym] && gym.Start == At(10, 13, 5, 0), $"a daily since 2010: {friday.Count}");
+                ?? Expect(standups.Count == 1 && standups[0].Start == At(10, 26, 7, 30), "after DST 09:30 Beirut = 07:30 UTC: " + string.Join(",", standups.Select(d => d.Start)))
+                ?? Expect(standups.Count == 1 && standups[0].Link == "https://meet.google.com/abc-defg-hij", "meet link")
+                ?? Expect(boards.Select(b => b.Start.Day).SequenceEqual(new[] { 30, 27, 25 }), "last Friday ×3: " + string.Join(",", boards.Select(b => b.Start.ToString("MM-dd"))))
+                ?? Expect(gyms is [{ } gym] && gym.Start == At(10, 13, 5, 0), $"a daily since 2010: {gyms.Count}");
         });
 
         Test("calendar: an event without a title says « (no title) », as on the Mac — « Meeting » never stands for a name", () =>
@@ -250,9 +250,9 @@ public static class SelfTest
 
         Test("shelf: the same file once, newest first; a tile knows its kind", () =>
         {
-            var (folder, canned) = ShelfRules.Add([@"C:\a.pdf"], @"C:\b.png");
-            var (again, moved) = ShelfRules.Add(folder, @"c:\A.PDF");
-            return Expect(canned && !moved && again.Count == 2 && again[0] == @"C:\b.png", "add")
+            var (shelf, added) = ShelfRules.Add([@"C:\a.pdf"], @"C:\b.png");
+            var (shelfAgain, addedAgain) = ShelfRules.Add(shelf, @"c:\A.PDF");
+            return Expect(added && !addedAgain && shelfAgain.Count == 2 && shelfAgain[0] == @"C:\b.png", "add")
                 ?? Expect(ShelfRules.Kind("x.PNG") == "image" && ShelfRules.Kind(@"C:\Folder") == "folder" && ShelfRules.Kind("x.xlsx") == "sheet", "kinds")
                 ?? Expect(ShelfRules.Name(@"C:\Users\c\Desktop\TELMEZA.pdf") == "TELMEZA.pdf" && ShelfRules.Name(@"C:\Renders\") == "Renders", "names")
                 ?? Expect(ShelfRules.Middle("Moodboard final.png", 14) == "Moodboa…al.png" && ShelfRules.Middle("Brief.pdf", 14) == "Brief.pdf"
@@ -380,7 +380,7 @@ public static class SelfTest
                 // Windows' own busy states.
                 return HoverRules.HidesFor(2) && HoverRules.HidesFor(3) && HoverRules.HidesFor(4) && !HoverRules.HidesFor(5) ? null : "Windows' own busy states";
             }
-            return Bad() is { } b ? b : null;
+            return Bad();
         });
 
         Test("songs: a new track, or music starting, never grows the island (only the closed tab); a call, time's up, a meeting, files, End's note do", () =>
@@ -439,18 +439,18 @@ public static class SelfTest
                 c = new("C", day0.AddHours(14).AddMinutes(1), day0.AddHours(14).AddMinutes(5), "", null, false),
                 d = new("D", day0.AddHours(18), day0.AddHours(18).AddMinutes(30), "", null, true);
             Meeting?[] day = [a, b, c, d];
-            var ms = day.OfType<Meeting>().ToArray();
+            var meetings = day.OfType<Meeting>().ToArray();
             // Play it wake by wake: wait until the wake, then ask for the next.
             var wakes = new List<DateTimeOffset>();
             var now = day0.AddHours(7);
             while (now < day0.AddHours(20) && wakes.Count < 500)
             {
-                var w = ReposRules.NextWake(ms, now, null);
+                var w = ReposRules.NextWake(meetings, now, null);
                 if (w <= now) return $"no progress at {now:HH:mm:ss}";
                 wakes.Add(w); now = w;
             }
             // D is a whole day (no band). A, B, C each need a wake at Start−2 min.
-            foreach (var m in ms.Where(m => !m.AllDay))
+            foreach (var m in meetings.Where(m => !m.AllDay))
                 if (!wakes.Any(w => w == m.Start.AddMinutes(-2) && MeetingRules.PeekNow(m, w)))
                     return $"{m.Title}'s band missed";
             // It must not be seconds' worth.
@@ -635,7 +635,7 @@ public static class SelfTest
              "a call › the meeting the tab shows (its Join) › a timer › what plays › nothing; " +
              "Full's words as ever", () =>
         {
-            var not = new[] { "Call", "Timer", "Music", "Today", "Shelf", "All" };
+            var words = new[] { "Call", "Timer", "Music", "Today", "Shelf", "All" };
             // Simple takes the first live one: a call, the meeting, a timer, what plays, else nothing.
             foreach (var call in new[] { false, true })
                 foreach (var meeting in new[] { false, true })
@@ -649,8 +649,8 @@ public static class SelfTest
                             var got = ModeRules.Opens(call, meeting, timer, playing);
                             if (got != first) return $"call {call}, meeting {meeting}, timer {timer}, playing {playing}: {got}, not {first}";
                         }
-            return Expect(ModeRules.Words(SolririaMode.Full, not).SequenceEqual(not), "Full's words changed")
-                ?? Expect(ModeRules.Words(SolririaMode.Simple, not).Count == 0, "Simple shows words: " + string.Join(" ", ModeRules.Words(SolririaMode.Simple, not)));
+            return Expect(ModeRules.Words(SolririaMode.Full, words).SequenceEqual(words), "Full's words changed")
+                ?? Expect(ModeRules.Words(SolririaMode.Simple, words).Count == 0, "Simple shows words: " + string.Join(" ", ModeRules.Words(SolririaMode.Simple, words)));
         });
 
         Test("mode: what works only behind the words — the clipboard's watch, files dropped on the shelf — stops in Simple and runs in Full; " +
@@ -732,29 +732,29 @@ public static class SelfTest
 
     /// <summary>
     /// The UI thread's loop walked against a clock of <paramref name="tick"/> ms: it sleeps for what
-    /// <c>ReposRules.AvaloniaArmsMs</c> arms, or, with <paramref name="fix"/>, for what <c>ReposRules.TimerRearmMs</c>
+    /// <c>ReposRules.AvaloniaArmsMs</c> arms, or, with <paramref name="rearm"/>, for what <c>ReposRules.TimerRearmMs</c>
     /// re-arms. Returns the wakes in the span, the re-armings, and the times at which the timer ran.
     /// </summary>
-    internal static (int wakes, int rearmed, List<long> stamps) Run(long period, long span, double tick, bool fix)
+    internal static (int wakes, int rearmed, List<long> stamps) Run(long period, long span, double tick, bool rearm)
     {
-        long armed = period, wait, due = 0;
-        wait = ReposRules.AvaloniaArmsMs(armed, due);
+        long armed = period, wait, lastWake = 0;
+        wait = ReposRules.AvaloniaArmsMs(armed, lastWake);
         double at = 0;
         int wakes = 0, rearmed = 0;
         var stamps = new List<long>();
         while (wakes < 100_000)
         {
-            var call = Math.Ceiling((at + Math.Max(wait, 10)) / tick) * tick;  // the next wake, on the clock's tick
-            if (call > span) break;                                             // asleep until the span ends
-            var when = (long)call;
+            var nextWake = Math.Ceiling((at + Math.Max(wait, ReposRules.WindowsTimerMinMs)) / tick) * tick;  // the next wake, on the clock's tick
+            if (nextWake > span) break;                                             // asleep until the span ends
+            var when = (long)nextWake;
             wakes++;
-            if (fix && ReposRules.TimerRearmMs(armed, when) is { } l1)
-            { at = call; wait = l1; rearmed++; continue; }
+            if (rearm && ReposRules.TimerRearmMs(armed, when) is { } l1)
+            { at = nextWake; wait = l1; rearmed++; continue; }
             if (armed <= when) { stamps.Add(when); armed = when + period; }     // the timer ran; its next time
-            at = call;
-            due = when;
-            wait = ReposRules.AvaloniaArmsMs(armed, due);
-            if (fix && ReposRules.TimerRearmMs(armed, when) is { } l2) { wait = l2; rearmed++; }
+            at = nextWake;
+            lastWake = when;
+            wait = ReposRules.AvaloniaArmsMs(armed, lastWake);
+            if (rearm && ReposRules.TimerRearmMs(armed, when) is { } l2) { wait = l2; rearmed++; }
         }
         return (wakes, rearmed, stamps);
     }

@@ -249,7 +249,7 @@ public static class WifiSelfTest
                 null, Kept, false, null, 22631);
             // Off Wi-Fi, a typed network still gives its code, with a note that the PC isn't on
             // Wi-Fi.
-            var drivers = WifiRules.Decide(new WifiNow(WifiAsk.NotConnected, "", null, 0),
+            var typedOffWifi = WifiRules.Decide(new WifiNow(WifiAsk.NotConnected, "", null, 0),
                 "Cafe", Kept, false, null, 22631);
             var failed = WifiRules.Decide(new WifiNow(WifiAsk.Failed, "", null, 1168),
                 null, Kept, false, null, 22631);
@@ -264,7 +264,7 @@ public static class WifiSelfTest
                 ?? Expect(justSaved is { Kind: WifiScreenKind.Code, Ssid: "Guest", Payload: "WIFI:T:WPA;S:Guest;P:welcome!;;", Typed: true, AskLocation: false }, $"just saved: {justSaved}")
                 ?? Expect(justSavedHere is { Kind: WifiScreenKind.Code, Ssid: "Home", Typed: false }, $"just saved, the network this PC is on: {justSavedHere}")
                 ?? Expect(offWifi is { Kind: WifiScreenKind.Unknown, AskLocation: false } off && off.Line.Contains("isn't on a Wi-Fi network"), $"not on Wi-Fi: {offWifi}")
-                ?? Expect(drivers is { Kind: WifiScreenKind.Code, Payload: "WIFI:T:nopass;S:Cafe;;" } f2 && f2.Note!.Contains("isn't on Wi-Fi"), $"on a cable, Cafe typed: {drivers}")
+                ?? Expect(typedOffWifi is { Kind: WifiScreenKind.Code, Payload: "WIFI:T:nopass;S:Cafe;;" } f2 && f2.Note!.Contains("isn't on Wi-Fi"), $"on a cable, Cafe typed: {typedOffWifi}")
                 ?? Expect(failed is { Kind: WifiScreenKind.Unknown } f && f.Line.Contains("1168"), $"failed: {failed}");
         });
 
@@ -275,13 +275,13 @@ public static class WifiSelfTest
         {
             // The three switches are, in order, Location services, Let apps and Let desktop apps,
             // and the line names only the ones that are false.
-            var off = WifiRules.LocationLine(new LocationSwitches(true, true, false), 26100);
-            var onlyDesktop = WifiRules.LocationLine(new LocationSwitches(false, true, false), 26100);
+            var desktopOff = WifiRules.LocationLine(new LocationSwitches(true, true, false), 26100);
+            var servicesAndDesktopOff = WifiRules.LocationLine(new LocationSwitches(false, true, false), 26100);
             var unknown = WifiRules.LocationLine(null, 26100);
             var allOn = WifiRules.LocationLine(new LocationSwitches(true, true, true), 26100);
             var windows10 = WifiRules.LocationLine(null, 19045);
-            return Expect(off.Contains("Settings → Privacy & security → Location") && off.Contains("turn on Let desktop apps access your location —") && !off.Contains("Location services"), off)
-                ?? Expect(onlyDesktop.Contains("turn on Location services and Let desktop apps access your location"), onlyDesktop)
+            return Expect(desktopOff.Contains("Settings → Privacy & security → Location") && desktopOff.Contains("turn on Let desktop apps access your location —") && !desktopOff.Contains("Location services"), desktopOff)
+                ?? Expect(servicesAndDesktopOff.Contains("turn on Location services and Let desktop apps access your location"), servicesAndDesktopOff)
                 ?? Expect(unknown.Contains("Location services, Let apps access your location and Let desktop apps access your location"), unknown)
                 ?? Expect(allOn.Contains("still didn't") && !allOn.Contains("turn on"), allOn)
                 ?? Expect(windows10.Contains("Settings → Privacy → Location"), windows10)
