@@ -2,22 +2,21 @@ namespace Solriria.Core;
 using System;
 
 /// <summary>
-/// Turns the raw up/down probe (<see cref="NetProbe"/>) into stable "network dropped/back"
-/// moments for today's <see cref="LastDayRows"/>.
+/// Turns the raw up/down probe into stable "network dropped/back"
+/// moments for today's <see cref="LastDayRow"/>s.
 ///
-/// The probe fires on every (re)connection, so the same instability shows up up to five ways:
-/// the <c>PartyBegan</c> proof-of-life, the first lap message, and the <c>VOTE:</c>,
-/// <c>PARTY:</c> and <c>MOTION:</c> proofs. Logging each would bury the day's important rows.
+/// The probe fires on every (re)connection, so one unsteady connection shows up as several ups
+/// and downs in a row. Logging each would bury the day's important rows.
 ///
-/// <para>The fix is to not decide on a single probe. Instead of acting on the raw edge, each
+/// <para>So it does not decide on a single probe. Instead of acting on the raw edge, each
 /// transition waits for a settle window — <see cref="Settle"/> — and only becomes a row if the
 /// new state is still there when it closes. A flap that rights itself inside the window gives no
-/// "Network dropped" and no "Back on the network"; only the lapse itself is noted.</para>
+/// "Network down" and no "Network back"; only the lapse itself is noted.</para>
 ///
-/// <para>Deliberately not <c>Stream.Window</c>: a window keeps what happened inside it and drops the
-/// rest, but here what happened — the back — has to be attributed to a window already in flight,
-/// and an "unstable" row needs to remember who won. <c>Settled()</c> computes the row and hands the
-/// caller back something that has to be <c>Record()</c>ed; nothing here writes the tape.</para>
+/// <para>It keeps the pending changes, not only the last state: what happened — the back — has to
+/// be attributed to a window already in flight, and an "unstable" row needs to remember who won.
+/// <c>Settled()</c> computes the row and hands it back to the caller to add; nothing here writes
+/// the record.</para>
 /// </summary>
 public sealed class NetFlap
 {
@@ -92,7 +91,7 @@ public sealed class NetFlap
         if (!known || Due is not {} deadline || now + Early < deadline) return null;   // not decided yet
         Due = null;
         // Copy before clearing so the row below can still use the transition times.
-        var (dropDue, upDue) = (dropAt, upAt);
+        var (dropTime, upTime) = (dropAt, upAt);
         dropAt = upAt = null;
         if (now - deadline > Slept)   // a sleep-wake: give the pair none of the fake signals
         {
@@ -103,13 +102,13 @@ public sealed class NetFlap
             return null;
         }
         // The last probe's time, since each probe sets Due to now + Settle. A probe at 12:00:05
-        // gives deadline 12:00:15 and prove 12:00:05. It stands in when no transition time was
+        // gives deadline 12:00:15 and lastProbe 12:00:05. It stands in when no transition time was
         // recorded.
-        var prove = deadline - Settle;
-        if (stable && !latest) { stable = false; downSince = dropDue ?? prove; return LastDayRules.NetworkDown().At(dropDue ?? prove); }
-        if (!stable && latest) { stable = true; var since = downSince; downSince = null; return LastDayRules.NetworkBack(since, upDue ?? prove, zone).At(upDue ?? prove); }
+        var lastProbe = deadline - Settle;
+        if (stable && !latest) { stable = false; downSince = dropTime ?? lastProbe; return LastDayRules.NetworkDown().At(dropTime ?? lastProbe); }
+        if (!stable && latest) { stable = true; var since = downSince; downSince = null; return LastDayRules.NetworkBack(since, upTime ?? lastProbe, zone).At(upTime ?? lastProbe); }
         // Dropped and came back inside the window: the connection lapsed all the same.
-        if (stable && latest && dropDue is {} lostAt) return LastDayRules.NetworkDropped((upDue ?? prove) - lostAt).At(upDue ?? prove);
+        if (stable && latest && dropTime is {} lostAt) return LastDayRules.NetworkDropped((upTime ?? lastProbe) - lostAt).At(upTime ?? lastProbe);
         return null;
     }
 }
