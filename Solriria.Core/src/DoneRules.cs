@@ -174,7 +174,7 @@ public static class DoneRules
            && Array.IndexOf(ShellClasses, w.Class) < 0;
 
     /* What we say: a headline and a detail line for each piece of news. */
-    public static (string Text, string Detail) Words(DoneNews news, string name, double quietSeconds = 15, bool clickToSee = true)
+    public static (string Text, string Detail) Words(DoneNews news, string name, double quietSeconds = DefaultQuietSeconds, bool clickToSee = true)
     {
         switch (news)
         {
@@ -343,9 +343,9 @@ public sealed class DoneLoop
     private long window, startMs, endMs;
     private int generation;
     private string title = "";
-    private double quiet = 15;
+    private double quiet = DoneRules.DefaultQuietSeconds;
 
-    public DoneLoop(IDoneEyes eyes, int everyMs = 2000)
+    public DoneLoop(IDoneEyes eyes, int everyMs = DoneRules.LookEveryMs)
     {
         this.eyes = eyes;
         this.everyMs = everyMs;
@@ -371,7 +371,7 @@ public sealed class DoneLoop
     /* Whether the done news offers a click to see the window. */
     public bool ClickToSee { get; set; } = true;
 
-    public bool Start(long window, string name, double quietSeconds = 15)
+    public bool Start(long window, string name, double quietSeconds = DoneRules.DefaultQuietSeconds)
     {
         // Starting over stops the running watch first, so Stopped is said under the old title
         // before the new one replaces it.

@@ -172,7 +172,7 @@ public sealed class EdgeDwell
         // The dwell clock starts at the first slow sample in the zone and resets whenever the line
         // goes fast.
         since ??= s.Ms;
-        if (s.Ms - since.Value < 150) return false;
+        if (s.Ms - since.Value < HoverRules.OpenAfterMs) return false;
         since = null;
         // Firing disarms the dwell, so one visit to the zone fires once.
         armed = false;

@@ -139,7 +139,7 @@ public static class LastDayRules
         var today = TimeZoneInfo.ConvertTime(now, zone).Date;
         var groups = new List<LastDayGroup>();
         List<LastDayRow>? group = null;
-        (DateTime Date, int Hour, TimeSpan Ticks)? key = null;
+        (DateTime Date, int Hour, TimeSpan Offset)? key = null;
         var header = "";
         // Prune returns oldest first, so reversing gives newest first.
         foreach (var r in Prune(rows, now).AsEnumerable().Reverse())

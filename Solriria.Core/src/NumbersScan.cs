@@ -11,7 +11,7 @@ public static class NumbersScan
     /// neighbour, so a number on a seam is whole in at least one tile.
     public const int Margin = 400;
 
-    private const double Touch = 2;
+    private const double Touch = 2; // pixels, for the box's own error
 
     /// Rectangles, in global pixels, that tile a `w` × `h` screen. Each axis is
     /// cut into as few equal parts as keeps every part, grown by
@@ -124,13 +124,12 @@ public static class NumbersScan
             && t.Core.Y <= cy && cy < t.Core.Y + t.Core.H)) return false;
         // an edge `Tiles` grew the tile by: a number touching it may be cut
         var c = t.Area;
-        const double a = 2; // pixels, for the box's own error
         // Edges where Area equals Core are screen edges; nothing lies past them, so they are not
         // checked.
-        if (c.X != t.Core.X && f.X <= c.X + a) return false;
-        if (c.Y != t.Core.Y && f.Y <= c.Y + a) return false;
-        if (c.X + c.W != t.Core.X + t.Core.W && f.X + f.W >= c.X + c.W - a) return false;
-        if (c.Y + c.H != t.Core.Y + t.Core.H && f.Y + f.H >= c.Y + c.H - a) return false;
+        if (c.X != t.Core.X && f.X <= c.X + Touch) return false;
+        if (c.Y != t.Core.Y && f.Y <= c.Y + Touch) return false;
+        if (c.X + c.W != t.Core.X + t.Core.W && f.X + f.W >= c.X + c.W - Touch) return false;
+        if (c.Y + c.H != t.Core.Y + t.Core.H && f.Y + f.H >= c.Y + c.H - Touch) return false;
         return true;
     }
 

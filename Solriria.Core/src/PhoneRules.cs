@@ -46,22 +46,22 @@ public static class PhoneRules
     /// </summary>
     private sealed record Plan(string Trunk, Regex Number, Regex? Bare);
 
-    private static Plan P(string trunk, string number, string? bare = null) =>
+    private static Plan PlanOf(string trunk, string number, string? bare = null) =>
         new(trunk, new($"^(?:{number})$"), bare == null ? null : new($"^(?:{bare})$"));
 
-    private static readonly Plan Plain = P("0", "[1-9][0-9]{5,12}");
+    private static readonly Plan Plain = PlanOf("0", "[1-9][0-9]{5,12}");
 
     private static readonly Dictionary<string, Plan> Plans = new()
     {
-        ["961"] = P("0", "[13-9][0-9]{6}|(?:7[01689]|81)[0-9]{6}", "(?:7[01689]|81)[0-9]{6}"),
-        ["1"] = P("1", "[2-9][0-9]{2}[2-9][0-9]{6}", "[2-9][0-9]{2}[2-9][0-9]{6}"),
-        ["33"] = P("0", "[1-9][0-9]{8}"),
-        ["39"] = P("", "0[0-9]{5,10}|3[0-9]{8,9}", "0[0-9]{5,10}|3[0-9]{8,9}"),
-        ["44"] = P("0", "[1-9][0-9]{8,9}"),
-        ["49"] = P("0", "[1-9][0-9]{5,12}"),
-        ["86"] = P("0", "1[3-9][0-9]{9}|[2-9][0-9]{8,10}"),
-        ["966"] = P("0", "[1-9][0-9]{7,8}"),
-        ["971"] = P("0", "[2-9][0-9]{7,8}"),
+        ["961"] = PlanOf("0", "[13-9][0-9]{6}|(?:7[01689]|81)[0-9]{6}", "(?:7[01689]|81)[0-9]{6}"),
+        ["1"] = PlanOf("1", "[2-9][0-9]{2}[2-9][0-9]{6}", "[2-9][0-9]{2}[2-9][0-9]{6}"),
+        ["33"] = PlanOf("0", "[1-9][0-9]{8}"),
+        ["39"] = PlanOf("", "0[0-9]{5,10}|3[0-9]{8,9}", "0[0-9]{5,10}|3[0-9]{8,9}"),
+        ["44"] = PlanOf("0", "[1-9][0-9]{8,9}"),
+        ["49"] = PlanOf("0", "[1-9][0-9]{5,12}"),
+        ["86"] = PlanOf("0", "1[3-9][0-9]{9}|[2-9][0-9]{8,10}"),
+        ["966"] = PlanOf("0", "[1-9][0-9]{7,8}"),
+        ["971"] = PlanOf("0", "[2-9][0-9]{7,8}"),
     };
 
     // Dates (13.10.2026, 2026-10-13) and times (09:30) are never part of a number.

@@ -79,12 +79,12 @@ public static class ReposRules
 
     /// <summary>
     /// How long until the drawing may be declared still - or null while it may not, with the
-    /// island out, a per-second refresh, another window in front, or a call.
+    /// island out, a per-second refresh, another window in front, or the pointer resting where it calls the island.
     /// </summary>
     public static int? DrawingStopsIn(bool islandOut, bool everySecond, bool otherWindow,
-        bool calling, long msSinceChange)
+        bool dwellArmed, long msSinceChange)
     {
-        if (islandOut || everySecond || otherWindow || calling) return null;
+        if (islandOut || everySecond || otherWindow || dwellArmed) return null;
         // A negative value counts as 0, so the full 1000 ms remains.
         var elapsed = Math.Max(0, msSinceChange);
         // 400 ms since the last change leaves 600; 1000 or more gives 0.

@@ -140,7 +140,7 @@ public static class WifiRules
     public static WifiScreen Decide(WifiNow now, string typed, Func<string, WifiKept?> kept,
         bool typedFirst = false, LocationSwitches? location = null, int windowsBuild = 22631)
     {
-        WifiScreen? From(string? note)
+        WifiScreen? ScreenForTyped(string? note)
         {
             // Null, so the caller falls back, when nothing is typed, nothing is kept, or a secured
             // network's kept password is empty.
@@ -155,7 +155,7 @@ public static class WifiRules
         if (now.Ask == WifiAsk.Connected && now.Ssid == typed) typedFirst = false;
         // The typed network wins only when From gives a screen. Otherwise the current network is
         // used.
-        if (typedFirst && From(null) is { } i) return i;
+        if (typedFirst && ScreenForTyped(null) is { } typedScreen) return typedScreen;
         if (now.Ask == WifiAsk.Connected && now.Ssid.Length > 0)
         {
             if (now.Kind is not { } kind)
@@ -173,10 +173,10 @@ public static class WifiRules
         }
 
         var (why2, asked) = Why(now, location, windowsBuild);
-        var choose = now.Ask == WifiAsk.LocationOff;
+        var askLocation = now.Ask == WifiAsk.LocationOff;
         // AskLocation is set only when Location is off, on the typed code or the Unknown screen
         // alike.
-        return (From(asked) ?? new WifiScreen(WifiScreenKind.Unknown, "", null, why2)) with { AskLocation = choose };
+        return (ScreenForTyped(asked) ?? new WifiScreen(WifiScreenKind.Unknown, "", null, why2)) with { AskLocation = askLocation };
     }
 
     /// <summary>The code for a network, and what to say when it does not fit.</summary>
