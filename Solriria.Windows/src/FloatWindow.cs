@@ -7,8 +7,8 @@ using Solriria.Core;
 namespace Solriria.Windows;
 
 /// <summary>
-/// The whole app's window, which nobody sees: a transparent part-second wide, on the screen, so it
-/// exists and the operating system will turn the floating flag on — once, the instant it appears.
+/// A borderless, transparent, topmost window that never takes the focus, as the lip and the island
+/// are; the floating flag is turned on once, the instant it appears.
 /// </summary>
 sealed class FloatWindow : Window
 {

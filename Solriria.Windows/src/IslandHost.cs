@@ -380,9 +380,9 @@ internal sealed class IslandHost : IIslandActions
         content.Transitions = new Transitions
         {
             new DoubleTransition { Property = Avalonia.Visual.OpacityProperty,
-                Duration = TimeSpan.FromMilliseconds(333), Easing = Motion.Decelerate },
+                Duration = TimeSpan.FromMilliseconds(Motion.EnterMs), Easing = Motion.Decelerate },
             new TransformOperationsTransition { Property = Avalonia.Visual.RenderTransformProperty,
-                Duration = TimeSpan.FromMilliseconds(333), Easing = Motion.Decelerate },
+                Duration = TimeSpan.FromMilliseconds(Motion.EnterMs), Easing = Motion.Decelerate },
         };
         // Posted at background priority so the window first lays out and renders the start values;
         // the change to full opacity and no transform then runs as the 333 ms transition. Set here
@@ -410,9 +410,9 @@ internal sealed class IslandHost : IIslandActions
             c.Transitions = new Transitions
             {
                 new DoubleTransition { Property = Avalonia.Visual.OpacityProperty,
-                    Duration = TimeSpan.FromMilliseconds(167), Easing = Motion.Accelerate },
+                    Duration = TimeSpan.FromMilliseconds(Motion.ExitMs), Easing = Motion.Accelerate },
                 new TransformOperationsTransition { Property = Avalonia.Visual.RenderTransformProperty,
-                    Duration = TimeSpan.FromMilliseconds(167), Easing = Motion.Accelerate },
+                    Duration = TimeSpan.FromMilliseconds(Motion.ExitMs), Easing = Motion.Accelerate },
             };
             c.Opacity = 0;
             c.RenderTransform = TransformOperations.Parse("scale(0.96, 0.6)");
@@ -980,11 +980,11 @@ internal sealed class IslandHost : IIslandActions
             // Looks for windows in a 520 by 164 area at the top centre, scaled.
             var wins = Native.Near(EdgeRules.Zone(screen, scale, IslandGeometry.OpenW, IslandGeometry.OpenH), pid);
             underRest = EdgeRules.Under(wins, EdgeRules.RestRect(screen, scale, lip.Kind != Rest.None));
-            var side = EdgeRules.Bar(wins, screen, scale);
+            var bar = EdgeRules.Bar(wins, screen, scale);
             // Logged only when a bar appears or goes.
-            if ((side is null) != (aside is null))
-                Log.Write(side is { } w ? $"steps aside: a bar at the top centre (class \"{w.Class}\", title \"{Cut(w.Title)}\")" : "the bar at the top centre is gone");
-            aside = side;
+            if ((bar is null) != (aside is null))
+                Log.Write(bar is { } w ? $"steps aside: a bar at the top centre (class \"{w.Class}\", title \"{Cut(w.Title)}\")" : "the bar at the top centre is gone");
+            aside = bar;
         }
         catch (Exception e) { Log.Write("look: " + e.Message); }
     }
@@ -1048,21 +1048,21 @@ internal sealed class IslandHost : IIslandActions
         // outcome comes back on the UI thread because the model is changed there.
         Tasks.Run(() => WinHangUp.Run(app)).ContinueWith(t =>
         {
-            var o = t.IsCompletedSuccessfully ? t.Result : HangUpOutcome.NotFound;
-            Avalonia.Threading.Dispatcher.UIThread.Post(() => HungUp(app, o));
+            var outcome = t.IsCompletedSuccessfully ? t.Result : HangUpOutcome.NotFound;
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => HungUp(app, outcome));
         });
     }
 
-    void HungUp(CallApp app, HangUpOutcome o)
+    void HungUp(CallApp app, HangUpOutcome outcome)
     {
         model.HangingUp = false;
-        Log.Write($"end: {app.Name} → {o}");
-        LastDay.Add(LastDayRules.End(o, app.Name));
-        if (o == HangUpOutcome.NoMeeting) { model.Touch(); return; }
+        Log.Write($"end: {app.Name} → {outcome}");
+        LastDay.Add(LastDayRules.End(outcome, app.Name));
+        if (outcome == HangUpOutcome.NoMeeting) { model.Touch(); return; }
         // The app is brought forward only when the call did not end, so the user can finish it
         // there.
-        var seen = o != HangUpOutcome.Pressed && WinHangUp.BringToFront(app);
-        model.Note = CallRules.Pill(o, app.Name, seen);
+        var seen = outcome != HangUpOutcome.Pressed && WinHangUp.BringToFront(app);
+        model.Note = CallRules.Pill(outcome, app.Name, seen);
         // Second clears the note after 12 s. A note keeps the one-second tick running.
         noteUntil = DateTime.Now.AddSeconds(12);
         if (mode != Mode.Open) Band(LiveChange.CallNote, PeekKind.Note);

@@ -400,11 +400,11 @@ internal static class LastDayProbe
     public static string Network()
     {
         var facts = LastDayNetwork.Facts();
-        System.Net.NetworkInformation.NetworkAddressChangedEventHandler on = (_, _) => { };
+        System.Net.NetworkInformation.NetworkAddressChangedEventHandler handler = (_, _) => { };
         // Added and removed at once, to show the event can be taken without leaving a handler
         // behind.
-        System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += on;
-        System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged -= on;
+        System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += handler;
+        System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged -= handler;
         var up = facts.Count(f => f.Up && !f.LoopbackOrTunnel);
         return $"{facts.Count} interface(s), {up} up, {facts.Count(f => f.Up && !f.LoopbackOrTunnel && f.HasGateway)} with a gateway — online {LastDayRules.Online(facts)}; the address-change event taken and let go";
     }

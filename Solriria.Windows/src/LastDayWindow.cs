@@ -8,7 +8,7 @@ using Avalonia.Threading;
 
 namespace Solriria.Windows;
 
-// The tray's "Last 24 hours" window: the drawing is LastDayView. The rows live in LastDay; this
+// The island's "Last 24 hours" window: the drawing is LastDayView. The rows live in LastDay; this
 // window only draws and follows.
 internal sealed class LastDayWindow : Window
 {

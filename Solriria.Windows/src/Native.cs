@@ -85,7 +85,7 @@ internal static class Native
         if (m == nint.Zero || !GetMonitorInfo(m, ref info))
             return (new PxRect(0, 0, GetSystemMetrics(0), GetSystemMetrics(1)), 1);
         double scale = 1;
-        try { if (GetDpiForMonitor(m, 0, out var dx, out _) == 0 && dx > 0) scale = dx / 96.0; }
+        try { if (GetDpiForMonitor(m, 0, out var dpiX, out _) == 0 && dpiX > 0) scale = dpiX / 96.0; }
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { }
         var r = info.rcMonitor;
         return (new PxRect(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top), scale);

@@ -12,7 +12,7 @@ internal static class Program
     [STAThread]
     static int Main(string[] args)
     {
-        // Self-test runs before the single-instance check, so it works while the panel is already
+        // Self-test runs before the single-instance check, so it works while the island is already
         // running.
         if (args.Contains("--selftest") || Environment.GetEnvironmentVariable("SOLRIRIA_SELFTEST") == "1")
             return WinSelfTest.Run();
@@ -34,7 +34,7 @@ internal static class Program
         // The handle stays open until Main returns, which keeps this process as the first
         // instance.
         App.OpenSignal = first;
-        // With explicit shutdown, closing the panel leaves the process running until Shutdown is
+        // With explicit shutdown, closing the island leaves the process running until Shutdown is
         // called.
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args, global::Avalonia.Controls.ShutdownMode.OnExplicitShutdown);
         Log.Write("quit");
@@ -72,7 +72,7 @@ internal sealed class App : Avalonia.Application
                 new Thread(() =>
                 {
                     // The event is auto-reset, so each second launch wakes this loop exactly once.
-                    // Open is posted because the panel must be touched on the UI thread.
+                    // Open is posted because the island must be touched on the UI thread.
                     while (sig.WaitOne())
                         Avalonia.Threading.Dispatcher.UIThread.Post(() => host.Open(null));
                 })

@@ -18,7 +18,7 @@ namespace Solriria.Windows;
 /// working and the window keeps drawing.
 ///
 /// Drawing off the UI thread is not a gate we can pass: with it enabled, a frame
-/// may already be in flight when the clock stops, and the game waits for it
+/// may already be in flight when the clock stops, and the UI thread waits for it
 /// while it paints. So drawing this way is refused outright, and a gate whose
 /// call throws is failed once and then leaves the window drawing.
 /// </summary>
@@ -194,12 +194,12 @@ internal sealed class RenderGate
     [DynamicDependency(DynamicallyAccessedMemberTypes.NonPublicFields, "Avalonia.Rendering.DefaultRenderTimer", "Avalonia.Base")]
     public static int? ClockSubscribers()
     {
-        var c = Clock();
+        var clock = Clock();
         // GetField does not return private fields declared on a base type, so each base class is
         // searched in turn.
-        for (Type? t = c?.GetType(); t is not null; t = t.BaseType)
+        for (Type? t = clock?.GetType(); t is not null; t = t.BaseType)
             if (t.GetField("_subscriberCount", Inner) is { } f)
-                return f.GetValue(c) as int?;
+                return f.GetValue(clock) as int?;
         return null;
     }
 }

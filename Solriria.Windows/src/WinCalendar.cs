@@ -37,9 +37,9 @@ internal sealed class WinCalendar {
     // What a webcal:// link means, and only that: the file's HTTPS address, or null for anything else.
     public static Uri? Normalize(string? address) {
         if (string.IsNullOrWhiteSpace(address)) return null;
-        var a = address.Trim();
-        if (a.StartsWith("webcal://", StringComparison.OrdinalIgnoreCase)) a = "https://" + a[9..];
-        return Uri.TryCreate(a, UriKind.Absolute, out var u)
+        var trimmed = address.Trim();
+        if (trimmed.StartsWith("webcal://", StringComparison.OrdinalIgnoreCase)) trimmed = "https://" + trimmed[9..];
+        return Uri.TryCreate(trimmed, UriKind.Absolute, out var u)
             && (u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeHttp) ? u : null;
     }
 

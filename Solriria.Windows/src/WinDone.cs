@@ -296,20 +296,20 @@ internal sealed class WinDone : IDoneEyes {
     private static DoneCandidate Describe(nint h, uint pid) {
         Native.GetWindowThreadProcessId(h, out uint owner);
         long ex = W.GetWindowLongPtr(h, W.GWL_EXSTYLE);
-        int cw = 0, ch = 0;
+        int width = 0, height = 0;
         // The frame's bounds, not GetWindowRect: the invisible resize border would
         // count as "a size".
         if (W.Frame(h) is { } ext && ext.Right > ext.Left) {
-            cw = ext.Right - ext.Left;
-            ch = ext.Bottom - ext.Top;
+            width = ext.Right - ext.Left;
+            height = ext.Bottom - ext.Top;
         } else if (W.GetWindowRect(h, out W.RECT r)) {
-            cw = r.Right - r.Left;
-            ch = r.Bottom - r.Top;
+            width = r.Right - r.Left;
+            height = r.Bottom - r.Top;
         }
 
         // The last three flags are tool window (0x80), topmost (8), and transparent together with
         // layered (0x20 with 0x80000), the bits W names.
-        return new DoneCandidate(h, W.Class(h), "", cw, ch,
+        return new DoneCandidate(h, W.Class(h), "", width, height,
             owner == pid, W.IsWindowVisible(h), Native.IsIconic(h), W.Cloaked(h),
             (ex & W.WS_EX_TOOLWINDOW) != 0, (ex & W.WS_EX_TOPMOST) != 0, (ex & W.WS_EX_TRANSPARENT) != 0 && (ex & W.WS_EX_LAYERED) != 0);
     }

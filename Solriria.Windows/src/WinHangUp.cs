@@ -27,7 +27,7 @@ internal static class WinHangUp
         List<string> report = new() { "app " + app.Name };
         // Every exit goes through Done, so the report always ends with the outcome and is logged
         // exactly once.
-        HangUpOutcome Done(HangUpOutcome m) { report.Add("outcome " + m); Log.HangUp(report); return m; }
+        HangUpOutcome Done(HangUpOutcome outcome) { report.Add("outcome " + outcome); Log.HangUp(report); return outcome; }
 
         try
         {
@@ -172,9 +172,9 @@ internal static class WinHangUp
                 // The legacy default action is the fallback when Invoke isn't offered, and it is
                 // used only when that action has a name.
                 if ((level == 0 || target.CurrentControlType == Button || target.CurrentControlType == SplitButton)
-                    && target.GetCurrentPattern(LegacyId) is IUIAutomationLegacyIAccessiblePattern lg
-                    && (lg.CurrentDefaultAction ?? "").Length > 0)
-                { lg.DoDefaultAction(); return true; }
+                    && target.GetCurrentPattern(LegacyId) is IUIAutomationLegacyIAccessiblePattern legacy
+                    && (legacy.CurrentDefaultAction ?? "").Length > 0)
+                { legacy.DoDefaultAction(); return true; }
             }
             catch { }
             // The walk moves to the parent even after a failed attempt.
@@ -210,7 +210,7 @@ internal static class WinHangUp
                     // returned even when it is false.
                     IntPtr window = p.MainWindowHandle; uint pid = (uint)p.Id; p.Dispose();
                     if (window == IntPtr.Zero) continue;
-                    // A minimized window is restored first (9 is SW_RESTORE).
+                    // A minimized window is restored first.
                     if (Native.IsIconic(window)) Native.ShowWindow(window, Native.SW_RESTORE);
                     Native.SetForegroundWindow(window);
                     // Success is judged by whose window is now in front, not by what

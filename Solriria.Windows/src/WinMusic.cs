@@ -142,12 +142,12 @@ internal sealed class WinMusic
         catch (Exception e) { Log.Write("music: " + e.Message); }
     }
 
-    private static async Task<(byte[] Art, Color Accent)?> ReadArt(IRandomAccessStreamReference? r)
+    private static async Task<(byte[] Art, Color Accent)?> ReadArt(IRandomAccessStreamReference? thumbnail)
     {
-        if (r == null) return null;
+        if (thumbnail == null) return null;
         try
         {
-            using var stream = await r.OpenReadAsync();
+            using var stream = await thumbnail.OpenReadAsync();
             var decoder = await global::Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream);
             var pixels = await decoder.GetPixelDataAsync(global::Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
                 global::Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied,

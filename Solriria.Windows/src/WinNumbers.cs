@@ -112,7 +112,7 @@ internal sealed class WinNumbers
             if (pixels == null) { Log.Write("numbers: capture failed: " + error); Show(NumbersState.Failed(error, line)); return; }
             // This has to come after the capture, because Show makes the window visible again and
             // it would otherwise be in the screenshot.
-            Show(NumbersState.Reading(line));     // say so, so "Getting ready…" can never be all there is
+            Show(NumbersState.Reading(line));     // say so: "Reading your screen…" while the recognizer reads
             List<string> found;
             int tiles;
             try
@@ -140,7 +140,7 @@ internal sealed class WinNumbers
         }
     }
 
-    // One window for the whole flow: Getting ready → the sheet(s). Opening it again
+    // One window for the whole flow: Reading your screen… → the sheet(s). Opening it again
     // while it lingers shows the new state right away and keeps its place.
     private void Show(NumbersState s)
     {
@@ -286,11 +286,11 @@ internal sealed class WinNumbers
         return (NumbersScan.InOrder(NumbersScan.Collect(reads, country)), tiles.Count);
     }
 
-    private static byte[] Crop(byte[] px, int w, PxRect a)
+    private static byte[] Crop(byte[] px, int w, PxRect area)
     {
-        var crop = new byte[a.W * a.H * 4];
-        for (int y = 0; y < a.H; y++)
-            Buffer.BlockCopy(px, ((a.Y + y) * w + a.X) * 4, crop, y * a.W * 4, a.W * 4);
+        var crop = new byte[area.W * area.H * 4];
+        for (int y = 0; y < area.H; y++)
+            Buffer.BlockCopy(px, ((area.Y + y) * w + area.X) * 4, crop, y * area.W * 4, area.W * 4);
         return crop;
     }
 

@@ -275,20 +275,20 @@ internal sealed class WinPrompter
 
         public static (PrompterRules.Capture Got, string Said) Apply(nint h)
         {
-            var keep = Ask(h, WDA_EXCLUDEFROMCAPTURE, out var e1);
-            uint? black = null; var e2 = 0;
+            var keep = Ask(h, WDA_EXCLUDEFROMCAPTURE, out var keepError);
+            uint? black = null; var blackError = 0;
             // The WDA_MONITOR call is skipped when the first read-back is already either value.
             // Some systems report WDA_MONITOR for the exclusion request.
             if (keep != WDA_EXCLUDEFROMCAPTURE && keep != WDA_MONITOR)
-                black = Ask(h, WDA_MONITOR, out e2);
+                black = Ask(h, WDA_MONITOR, out blackError);
             var got = PrompterRules.CaptureFrom(keep, black);
             var said = got switch
             {
                 PrompterRules.Capture.Excluded => "kept out of screen sharing (WDA_EXCLUDEFROMCAPTURE)",
                 PrompterRules.Capture.Black => keep == WDA_MONITOR
                     ? "a black box in screen sharing (this Windows took WDA_EXCLUDEFROMCAPTURE as WDA_MONITOR)"
-                    : "a black box in screen sharing (WDA_MONITOR; WDA_EXCLUDEFROMCAPTURE refused, " + Said(keep, e1) + ")",
-                _ => $"SEEN in screen sharing: Windows refused both (WDA_EXCLUDEFROMCAPTURE {Said(keep, e1)}, WDA_MONITOR {Said(black, e2)})",
+                    : "a black box in screen sharing (WDA_MONITOR; WDA_EXCLUDEFROMCAPTURE refused, " + Said(keep, keepError) + ")",
+                _ => $"SEEN in screen sharing: Windows refused both (WDA_EXCLUDEFROMCAPTURE {Said(keep, keepError)}, WDA_MONITOR {Said(black, blackError)})",
             };
             return (got, said);
         }

@@ -257,7 +257,7 @@ internal static class WinSelfTest
         // Added without a column, the Border sits in column 0, so column 1 stays empty and
         // transparent.
         split.Children.Add(new Border { Background = Brushes.Black });
-        var probe = new FloatWindow { Width = 208, Height = 32, Position = new PixelPoint(60, 60), Content = split };
+        var probe = new FloatWindow { Width = IslandGeometry.TabW, Height = IslandGeometry.TabH, Position = new PixelPoint(60, 60), Content = split };
         try
         {
             under.Show(); probe.Show();
@@ -272,7 +272,7 @@ internal static class WinSelfTest
             var inX = 60 + (int)(10 * scale);    var inY = 60 + (int)(10 * scale);
             // This is three quarters of the probe's width, the middle of the empty right column.
             // At scale 1.5 it is 60 + 234 = 294, and inX is 60 + 15 = 75.
-            var outX = 60 + (int)(208 * scale * 0.75);
+            var outX = 60 + (int)(IslandGeometry.TabW * scale * 0.75);
             // This point is inside the white window below but outside the probe (both start at
             // 60), so it shows whether screen readback works at all before any colour is judged.
             var before = Native.ScreenPixel(50, 50);
