@@ -67,18 +67,18 @@ public static class CalendarDayChecks
             var tomorrow = days[1].Rows.Select(r => r.Meeting.Title).ToList();
             // The ?? chain reports only the first condition that fails. Later conditions are not
             // evaluated once one fails.
-            return Fail(days.Count == 2 && days[0].Name == "Today" && days[1].Name == "Tomorrow",
+            return Expect(days.Count == 2 && days[0].Name == "Today" && days[1].Name == "Tomorrow",
                     Join(days.Select(d => d.Name)))
-                ?? Fail(today.SequenceEqual(new[] { "Holiday", "Standup", "Design review",
+                ?? Expect(today.SequenceEqual(new[] { "Holiday", "Standup", "Design review",
                         "Client visit", "Night shift" }), "today: " + Join(today))
-                ?? Fail(tomorrow.SequenceEqual(new[] { "Night shift", "Late call",
+                ?? Expect(tomorrow.SequenceEqual(new[] { "Night shift", "Late call",
                         "Tomorrow standup" }), "tomorrow: " + Join(tomorrow))
-                ?? Fail(days[0].Date == "Tuesday 13 October" && days[1].Date == "Wednesday 14 October",
+                ?? Expect(days[0].Date == "Tuesday 13 October" && days[1].Date == "Wednesday 14 October",
                     days[0].Date + " · " + days[1].Date)
-                ?? Fail(days[0].Start == At(10, 13, 0, 0) && days[0].End == At(10, 14, 0, 0)
+                ?? Expect(days[0].Start == At(10, 13, 0, 0) && days[0].End == At(10, 14, 0, 0)
                         && days[1].End == At(10, 15, 0, 0),
                     $"{days[0].Start:o} {days[0].End:o} {days[1].End:o}")
-                ?? Fail(CalendarDay.Empty(days[1]) == "Nothing tomorrow", CalendarDay.Empty(days[1]));
+                ?? Expect(CalendarDay.Empty(days[1]) == "Nothing tomorrow", CalendarDay.Empty(days[1]));
         });
 
         Check("calendar window: Beirut's DST days — the spring day starts at 01:00 (00:00 " +
@@ -96,14 +96,14 @@ public static class CalendarDayChecks
 
             // 22:00 UTC at +03:00 is 01:00 local. The spring day's first instant is that hour,
             // because 00:00 is skipped.
-            return Fail(springMidnight == new DateTimeOffset(2026, 3, 28, 22, 0, 0, TimeSpan.Zero)
+            return Expect(springMidnight == new DateTimeOffset(2026, 3, 28, 22, 0, 0, TimeSpan.Zero)
                         && springMidnight.Offset == beirutOffset,
                     $"spring midnight {springMidnight:o}")
-                ?? Fail(window[0].End - window[0].Start == TimeSpan.FromHours(25),
+                ?? Expect(window[0].End - window[0].Start == TimeSpan.FromHours(25),
                     $"the 24th lasts {window[0].End - window[0].Start}")
-                ?? Fail(window[0].Rows.Count == 1 && window[1].Rows.Count == 0,
+                ?? Expect(window[0].Rows.Count == 1 && window[1].Rows.Count == 0,
                     $"23:30 the second time: today {window[0].Rows.Count}, tomorrow {window[1].Rows.Count}")
-                ?? Fail(window[0].Rows[0].When == "23:30 – 23:45", window[0].Rows[0].When);
+                ?? Expect(window[0].Rows[0].When == "23:30 – 23:45", window[0].Rows[0].When);
         });
 
         Check("calendar window: the time span in 24 h — 09:30 – 09:45, All day, " +
@@ -121,18 +121,18 @@ public static class CalendarDayChecks
             // Start and end are equal, so a single time is expected instead of a span.
             var reminder = new Meeting("Reminder", At(10, 13, 8, 0), At(10, 13, 8, 0), "", null, false);
 
-            return Fail(span(0, "Standup") == "09:30 – 09:45", span(0, "Standup"))
-                ?? Fail(CalendarDay.Span(new Meeting("Dinner", At(10, 13, 20, 5), At(10, 13, 21, 0),
+            return Expect(span(0, "Standup") == "09:30 – 09:45", span(0, "Standup"))
+                ?? Expect(CalendarDay.Span(new Meeting("Dinner", At(10, 13, 20, 5), At(10, 13, 21, 0),
                     "", null, false), today, todayEnd, beirut) == "20:05 – 21:00",
                     CalendarDay.Span(new Meeting("Dinner", At(10, 13, 20, 5), At(10, 13, 21, 0), "", null, false), today, todayEnd, beirut))
-                ?? Fail(span(0, "Holiday") == "All day", span(0, "Holiday"))
-                ?? Fail(span(0, "Night shift") == "23:00 – 01:00 next day", span(0, "Night shift"))
-                ?? Fail(span(1, "Night shift") == "Until 01:00", span(1, "Night shift"))
-                ?? Fail(span(1, "Late call") == "00:30 – 01:00", span(1, "Late call"))
-                ?? Fail(CalendarDay.Span(threeDays, today, todayEnd, beirut) == "From 22:00"
+                ?? Expect(span(0, "Holiday") == "All day", span(0, "Holiday"))
+                ?? Expect(span(0, "Night shift") == "23:00 – 01:00 next day", span(0, "Night shift"))
+                ?? Expect(span(1, "Night shift") == "Until 01:00", span(1, "Night shift"))
+                ?? Expect(span(1, "Late call") == "00:30 – 01:00", span(1, "Late call"))
+                ?? Expect(CalendarDay.Span(threeDays, today, todayEnd, beirut) == "From 22:00"
                      && CalendarDay.Span(threeDays, tomorrow, tomorrowEnd, beirut) == "All day",
                     "a three-day trip")
-                ?? Fail(CalendarDay.Span(reminder, today, todayEnd, beirut) == "08:00",
+                ?? Expect(CalendarDay.Span(reminder, today, todayEnd, beirut) == "08:00",
                     CalendarDay.Span(reminder, today, todayEnd, beirut));
         });
 
@@ -145,14 +145,14 @@ public static class CalendarDayChecks
             // 120 characters are cut to 80, the last of which is the ellipsis.
             var longName = new Meeting("x", now, now, new string('a', 120), null, false);
             var none = new Meeting("x", now, now, "", null, false);
-            return Fail(CalendarDay.Where(zoom) == "Zoom", CalendarDay.Where(zoom))
-                ?? Fail(CalendarDay.Where(review) == "Zoom" && CalendarDay.Where(standup) == "Meet",
+            return Expect(CalendarDay.Where(zoom) == "Zoom", CalendarDay.Where(zoom))
+                ?? Expect(CalendarDay.Where(review) == "Zoom" && CalendarDay.Where(standup) == "Meet",
                     CalendarDay.Where(review) + " " + CalendarDay.Where(standup))
-                ?? Fail(CalendarDay.Where(client) == "Office, 4th floor", CalendarDay.Where(client))
-                ?? Fail(CalendarDay.Where(multiline) == "Café Em Nazih", CalendarDay.Where(multiline))
-                ?? Fail(CalendarDay.Where(longName).Length == 80 && CalendarDay.Where(longName).EndsWith('…'),
+                ?? Expect(CalendarDay.Where(client) == "Office, 4th floor", CalendarDay.Where(client))
+                ?? Expect(CalendarDay.Where(multiline) == "Café Em Nazih", CalendarDay.Where(multiline))
+                ?? Expect(CalendarDay.Where(longName).Length == 80 && CalendarDay.Where(longName).EndsWith('…'),
                     CalendarDay.Where(longName))
-                ?? Fail(CalendarDay.Where(none) == "", CalendarDay.Where(none));
+                ?? Expect(CalendarDay.Where(none) == "", CalendarDay.Where(none));
         });
 
         Check("calendar window: over (dimmed) and under way; the next change — a meeting's " +
@@ -163,15 +163,15 @@ public static class CalendarDayChecks
             var todayRows = CalendarDay.Days(feed, now, beirut)[0].Rows.ToDictionary(r => r.Meeting.Title);
             // It ends 200 ms after now. The next wake-up is then held to one second after now.
             var ending = new Meeting("Ending", now.AddHours(-1), now.AddMilliseconds(200), "", null, false);
-            return Fail(todayRows["Standup"].Past && !todayRows["Standup"].Ongoing, "the standup is over")
-                ?? Fail(todayRows["Design review"].Ongoing && !todayRows["Design review"].Past, "the review is under way")
-                ?? Fail(!todayRows["Holiday"].Past && !todayRows["Holiday"].Ongoing, "a whole day: neither over nor under way")
-                ?? Fail(!todayRows["Client visit"].Past && !todayRows["Client visit"].Ongoing, "the visit is to come")
-                ?? Fail(CalendarDay.NextChange(feed, now, beirut) == At(10, 13, 14, 30),
+            return Expect(todayRows["Standup"].Past && !todayRows["Standup"].Ongoing, "the standup is over")
+                ?? Expect(todayRows["Design review"].Ongoing && !todayRows["Design review"].Past, "the review is under way")
+                ?? Expect(!todayRows["Holiday"].Past && !todayRows["Holiday"].Ongoing, "a whole day: neither over nor under way")
+                ?? Expect(!todayRows["Client visit"].Past && !todayRows["Client visit"].Ongoing, "the visit is to come")
+                ?? Expect(CalendarDay.NextChange(feed, now, beirut) == At(10, 13, 14, 30),
                     $"next: {CalendarDay.NextChange(feed, now, beirut):o}")
-                ?? Fail(CalendarDay.NextChange(Array.Empty<Meeting>(), now, beirut) == At(10, 14, 0, 0),
+                ?? Expect(CalendarDay.NextChange(Array.Empty<Meeting>(), now, beirut) == At(10, 14, 0, 0),
                     $"nothing: {CalendarDay.NextChange(Array.Empty<Meeting>(), now, beirut):o}")
-                ?? Fail(CalendarDay.NextChange(new[] { ending }, now, beirut) == now.AddSeconds(1),
+                ?? Expect(CalendarDay.NextChange(new[] { ending }, now, beirut) == now.AddSeconds(1),
                     "a wake 200 ms away comes a second later");
         });
 
@@ -186,9 +186,9 @@ public static class CalendarDayChecks
                 CalendarDay.ReadFrom(evening, beirut), evening.AddDays(2));
             var shown = CalendarDay.Days(morning, evening, beirut)[0].Rows.Select(r => $"{r.Meeting.Title} {r.When}").ToList();
 
-            return Fail(CalendarDay.ReadFrom(evening, beirut) == At(10, 13, 0, 0), $"18:00 → {CalendarDay.ReadFrom(evening, beirut):o}")
-                ?? Fail(CalendarDay.ReadFrom(dawn, beirut) == At(10, 12, 17, 0), $"05:00 → {CalendarDay.ReadFrom(dawn, beirut):o}")
-                ?? Fail(shown.SequenceEqual(new[] { "Morning call 09:00 – 09:30" }), "at 18:00: " + Join(shown));
+            return Expect(CalendarDay.ReadFrom(evening, beirut) == At(10, 13, 0, 0), $"18:00 → {CalendarDay.ReadFrom(evening, beirut):o}")
+                ?? Expect(CalendarDay.ReadFrom(dawn, beirut) == At(10, 12, 17, 0), $"05:00 → {CalendarDay.ReadFrom(dawn, beirut):o}")
+                ?? Expect(shown.SequenceEqual(new[] { "Morning call 09:00 – 09:30" }), "at 18:00: " + Join(shown));
         });
 
         Check("calendar feed: no address, reading, not read yet (none running), read, failed " +
@@ -197,16 +197,16 @@ public static class CalendarDayChecks
         {
             // With false first, the state is NoAddress whatever the status text says. While a read
             // runs, the state is Reading, even if an older status line is present.
-            return Fail(CalendarDay.Feed(false, false, "Read at 14:02 · 3 meeting(s) in the next 2 days") == FeedState.NoAddress, "no address")
-                ?? Fail(CalendarDay.Feed(true, true, "Read at 14:02 · 3 meeting(s) in the next 2 days") == FeedState.Reading
+            return Expect(CalendarDay.Feed(false, false, "Read at 14:02 · 3 meeting(s) in the next 2 days") == FeedState.NoAddress, "no address")
+                ?? Expect(CalendarDay.Feed(true, true, "Read at 14:02 · 3 meeting(s) in the next 2 days") == FeedState.Reading
                         && CalendarDay.Feed(true, true, "") == FeedState.Reading, "reading")
-                ?? Fail(CalendarDay.Feed(true, false, "") == FeedState.NotRead, $"no read yet, none running: {CalendarDay.Feed(true, false, "")}")
-                ?? Fail(CalendarDay.Feed(true, false, "Read at 14:02 · 3 meeting(s) in the next 2 days") == FeedState.Read, "read")
-                ?? Fail(CalendarDay.Feed(true, false, "Couldn't read it at 14:02: the calendar answered 404 Not Found") == FeedState.Failed, "failed")
-                ?? Fail(CalendarDay.Listed(FeedState.Read, 0) && CalendarDay.Listed(FeedState.Reading, 3) && CalendarDay.Listed(FeedState.Failed, 2), "a list to show")
-                ?? Fail(!CalendarDay.Listed(FeedState.Reading, 0) && !CalendarDay.Listed(FeedState.NotRead, 0) && !CalendarDay.Listed(FeedState.Failed, 0)
+                ?? Expect(CalendarDay.Feed(true, false, "") == FeedState.NotRead, $"no read yet, none running: {CalendarDay.Feed(true, false, "")}")
+                ?? Expect(CalendarDay.Feed(true, false, "Read at 14:02 · 3 meeting(s) in the next 2 days") == FeedState.Read, "read")
+                ?? Expect(CalendarDay.Feed(true, false, "Couldn't read it at 14:02: the calendar answered 404 Not Found") == FeedState.Failed, "failed")
+                ?? Expect(CalendarDay.Listed(FeedState.Read, 0) && CalendarDay.Listed(FeedState.Reading, 3) && CalendarDay.Listed(FeedState.Failed, 2), "a list to show")
+                ?? Expect(!CalendarDay.Listed(FeedState.Reading, 0) && !CalendarDay.Listed(FeedState.NotRead, 0) && !CalendarDay.Listed(FeedState.Failed, 0)
                     && !CalendarDay.Listed(FeedState.NoAddress, 5), "nothing read: no “Nothing today”")
-                ?? Fail(CalendarDay.StatusLine(FeedState.Reading, "Read at 14:02 · 3 meeting(s) in the next 2 days") == "Reading your calendar…"
+                ?? Expect(CalendarDay.StatusLine(FeedState.Reading, "Read at 14:02 · 3 meeting(s) in the next 2 days") == "Reading your calendar…"
                     && CalendarDay.StatusLine(FeedState.NotRead, "") == "Not read yet"
                     && CalendarDay.StatusLine(FeedState.Read, "Read at 14:02 · 3 meeting(s) in the next 2 days")
                        == "Read at 14:02 · 3 meeting(s) in the next 2 days"
@@ -219,7 +219,7 @@ public static class CalendarDayChecks
     }
 
     /// <summary>Nothing when the check holds, else why it failed.</summary>
-    internal static string? Fail(bool ok, string why) => ok ? null : why;
+    internal static string? Expect(bool ok, string why) => ok ? null : why;
 
     /// <summary>
     /// Joins items with " | " for failure messages.

@@ -77,10 +77,10 @@ public static class DoneChecks {
             var failed = new DoneTracker(6);
             var nopicture = Enumerable.Range(0, 3).Select(_ => failed.Look(DoneSight.Failed, null, 2, t0)).ToList();
             // a minimized window reaches the tracker as NotShown: one more look that can't see.
-            var min = new DoneTracker(2.0);
-            var minimized = new List<DoneStep> { min.Look(DoneSight.Seen, page, 2, t0),
-                                                 min.Look(DoneSight.Seen, moving, 2, t0) };
-            minimized.AddRange(Enumerable.Range(0, 3).Select(_ => min.Look(DoneSight.NotShown, null, 2, t0)));
+            var minimizing = new DoneTracker(2.0);
+            var minimized = new List<DoneStep> { minimizing.Look(DoneSight.Seen, page, 2, t0),
+                                                 minimizing.Look(DoneSight.Seen, moving, 2, t0) };
+            minimized.AddRange(Enumerable.Range(0, 3).Select(_ => minimizing.Look(DoneSight.NotShown, null, 2, t0)));
             // one blank look between two seen ones starts the quiet time over — it cannot be done.
             var flicker = new DoneTracker(60);
             // Alternating black and page never gives three blank looks in a row, so the watch
@@ -100,7 +100,7 @@ public static class DoneChecks {
                 // seen, then minimized: three looks later it can't see, said as not shown.
                 ?? Unless(minimized.SequenceEqual(new[] { DoneStep.Watching, DoneStep.Watching,
                                                       DoneStep.Watching, DoneStep.Watching, DoneStep.Blind })
-                       && min.News(DoneStep.Blind) == DoneNews.NotShown,
+                       && minimizing.News(DoneStep.Blind) == DoneNews.NotShown,
                        "moved, then minimized: " + Joined(minimized))
                 ?? Unless(!noted.Contains(DoneStep.Blind) && !noted.Contains(DoneStep.Done)
                        && !noted.Contains(DoneStep.Unchanged), "a blank look between seen ones: " + Joined(noted))
@@ -119,10 +119,10 @@ public static class DoneChecks {
             var ran = new[] { w.Look(DoneSight.Seen, moving, 2, t0), w.Look(DoneSight.Seen, moving, 2, t0),
                               w.Look(DoneSight.Seen, black, 2, t0), w.Look(DoneSight.Seen, moving, 2, t0),
                               w.Look(DoneSight.Seen, moving, 2, t0), w.Look(DoneSight.Seen, moving, 2, t0) };
-            var ws = Watched();
-            var waited = new[] { ws.Look(DoneSight.Seen, moving, 2, t0), ws.Look(DoneSight.Seen, moving, 2, t0),
-                                 ws.Look(DoneSight.Skipped, null, 2, t0), ws.Look(DoneSight.Seen, moving, 2, t0),
-                                 ws.Look(DoneSight.Seen, moving, 2, t0), ws.Look(DoneSight.Seen, moving, 2, t0) };
+            var unanswered = Watched();
+            var waited = new[] { unanswered.Look(DoneSight.Seen, moving, 2, t0), unanswered.Look(DoneSight.Seen, moving, 2, t0),
+                                 unanswered.Look(DoneSight.Skipped, null, 2, t0), unanswered.Look(DoneSight.Seen, moving, 2, t0),
+                                 unanswered.Look(DoneSight.Seen, moving, 2, t0), unanswered.Look(DoneSight.Seen, moving, 2, t0) };
             // a watch that nothing answers for is neither done nor blind
             var many = Watched();
             // Skipped looks at elapsed time zero: however many there are, none is blind, still or
@@ -198,7 +198,7 @@ public static class DoneChecks {
             // cloaked, hidden, click-through. 11 is the first with none of these.
             var chosen = DoneRules.Front(Candidate(1, ours: true), new[] {
                 Candidate(2, ours: true, top: true), Candidate(3, top: true), Candidate(4, tool: true),
-                Candidate(5, w: 300, ht: 40), Candidate(6, min: true), Candidate(8, cloaked: true),
+                Candidate(5, w: 300, h: 40), Candidate(6, min: true), Candidate(8, cloaked: true),
                 Candidate(9, visible: false), Candidate(10, through: true), Candidate(11), Candidate(12) });
             // The Progman, Shell_TrayWnd and WorkerW classes are all passed over, in front or
             // below.
@@ -210,7 +210,7 @@ public static class DoneChecks {
                 new[] { Candidate(40, cls: "Shell_TrayWnd", top: true), Candidate(41, cls: "Progman"),
                         Candidate(42, min: true) });
             // A 100 × 600 window in front is also a sliver, though it is tall.
-            var divider = DoneRules.Front(Candidate(50, w: 100, ht: 600), new[] { Candidate(50, w: 100, ht: 600), Candidate(51) });
+            var divider = DoneRules.Front(Candidate(50, w: 100, h: 600), new[] { Candidate(50, w: 100, h: 600), Candidate(51) });
             return Unless(chose?.Handle == 7, $"the app in front: {chose?.Handle}")
                 // its own window in front: the watch goes down to the first real window
                 ?? Unless(chosen?.Handle == 11, $"Settings in front → the first real window down: {chosen?.Handle}")
@@ -226,7 +226,7 @@ public static class DoneChecks {
             var started = DoneRules.Words(DoneNews.Started, "Export — Premiere Pro", 15, true);
             var done = DoneRules.Words(DoneNews.Done, "Export — Premiere Pro", 15, true);
             var blind = DoneRules.Words(DoneNews.CantSee, "Netflix", 15, true);
-            var tiny = DoneRules.Words(DoneNews.NotShown, "Build", 15, true);
+            var notShown = DoneRules.Words(DoneNews.NotShown, "Build", 15, true);
             // Every DoneNews value is asked for words, so a value with no words fails here.
             var every = Enum.GetValues<DoneNews>().Select(n => DoneRules.Words(n, "x", 15, true)).ToList();
             var longTitle = DoneRules.Name(new string('a', 90), "app");
@@ -237,8 +237,8 @@ public static class DoneChecks {
                 ?? Unless(done.Item1 == "Done? · Export — Premiere Pro" && done.Item2 == "Still for 15 seconds · click to see it", $"done: {done}")
                 // words that cannot bring the window forward promise no click
                 ?? Unless(DoneRules.Words(DoneNews.Done, "Build", 30, false) is ("Done? · Build", "Still for 30 seconds"), "a band that does not bring it forward promises nothing")
-                ?? Unless(blind.Item1 == "Can't see this window" && tiny.Item1 == "Can't see this window"
-                       && blind.Item2.StartsWith("Netflix") && tiny.Item2.Contains("minimized"), $"blind: {blind} / {tiny}")
+                ?? Unless(blind.Item1 == "Can't see this window" && notShown.Item1 == "Can't see this window"
+                       && blind.Item2.StartsWith("Netflix") && notShown.Item2.Contains("minimized"), $"blind: {blind} / {notShown}")
                 ?? Unless(DoneRules.Words(DoneNews.Gone, "Build", 15, true) is ("The window is gone", "Build")
                        && DoneRules.Words(DoneNews.TimedOut, "Build", 15, true).Item1 == "Stopped watching after 2 hours", "gone, two hours")
                 ?? Unless(every.All(w => w.Item1.Length > 0 && !w.Item1.Contains("tap") && !w.Item2.Contains(" tap ")), "a word for each, never tap: " + Joined(every.Select(w => w.Item1)))
@@ -315,14 +315,14 @@ public static class DoneChecks {
             // Window 0 is no window: Start returns false and only says so.
             var refused = noWindow.Start(0, "", 6);
             // stopped between two looks, then started again: the window is watched again
-            var e3 = new FakeEyes(); var l3 = new DoneLoop(e3, 2000);
-            l3.Start(3, "Copy", 6); e3.Deliver(DoneSight.Seen, page);
-            l3.Stop();
-            var notArmed = !e3.Armed;
+            var restartEyes = new FakeEyes(); var restarted = new DoneLoop(restartEyes, 2000);
+            restarted.Start(3, "Copy", 6); restartEyes.Deliver(DoneSight.Seen, page);
+            restarted.Stop();
+            var notArmed = !restartEyes.Armed;
             // Stop disarmed between looks, so the new Start must print and arm again on its
             // answer. Arm would throw "armed twice" if Stop had left the timer armed.
-            l3.Start(4, "Copy", 6); e3.Deliver(DoneSight.Seen, page);  // the window is watched again
-            return Unless(notArmed && e3.Armed && l3.IsWatching, $"stopped between two looks: armed {!notArmed}")
+            restarted.Start(4, "Copy", 6); restartEyes.Deliver(DoneSight.Seen, page);  // the window is watched again
+            return Unless(notArmed && restartEyes.Armed && restarted.IsWatching, $"stopped between two looks: armed {!notArmed}")
                 ?? Unless(afterSkip is (4, true), $"while printing: {afterSkip}")
                 ?? Unless(stillWatching, "done though a look was skipped: " + Joined(ends))
                 ?? Unless(ends.SequenceEqual(new[] { "stopped" }) && !eyes.Armed && !loop.IsWatching, "ends: " + Joined(ends))
@@ -342,46 +342,46 @@ public static class DoneChecks {
                 e.Deliver(DoneSight.Seen, page);
                 return (l, e, ends);
             }
-            var (a, ea, gone) = Watching();
+            var (goneLoop, goneEyes, gone) = Watching();
             // Gone comes from Before, so the loop ends on the fire alone, with no print to
             // deliver. Nothing may be armed afterwards.
-            ea.Sight = DoneSight.Gone; ea.Fire(a);
-            var (b, eb, hidden) = Watching();
-            eb.Sight = DoneSight.NotShown;
+            goneEyes.Sight = DoneSight.Gone; goneEyes.Fire(goneLoop);
+            var (hiddenLoop, hiddenEyes, hidden) = Watching();
+            hiddenEyes.Sight = DoneSight.NotShown;
             // There is no Deliver between these fires, so each NotShown answer from Before must
             // re-arm the timer by itself. Otherwise the second Fire would throw "fired while not
             // armed".
-            for (var k = 0; k < 3; k++) eb.Fire(b);
-            var (c, ec, locked) = Watching();
+            for (var k = 0; k < 3; k++) hiddenEyes.Fire(hiddenLoop);
+            var (lockedLoop, lockedEyes, locked) = Watching();
             // locked: a black print is no look at all, and the watch goes on
-            ec.IsLocked = true;
+            lockedEyes.IsLocked = true;
             // Six black prints at 2 s each would be blind twice over, yet nothing ends while
             // Locked() says true.
-            for (var k = 0; k < 6; k++) { ec.Fire(c); ec.Deliver(DoneSight.Seen, black); }
-            var leftAlone = c.IsWatching && locked.Count == 0;
-            ec.IsLocked = false;                       // unlocked again: black is black, and it is said
-            for (var k = 0; k < 3; k++) { ec.Fire(c); ec.Deliver(DoneSight.Seen, black); }
-            var (d, ed, erred) = Watching();
+            for (var k = 0; k < 6; k++) { lockedEyes.Fire(lockedLoop); lockedEyes.Deliver(DoneSight.Seen, black); }
+            var leftAlone = lockedLoop.IsWatching && locked.Count == 0;
+            lockedEyes.IsLocked = false;               // unlocked again: black is black, and it is said
+            for (var k = 0; k < 3; k++) { lockedEyes.Fire(lockedLoop); lockedEyes.Deliver(DoneSight.Seen, black); }
+            var (erredLoop, erredEyes, erred) = Watching();
             var errors = 0;
-            d.Error += _ => errors++;
-            ed.Throw = true;                           // Windows on this box: IsHungAppWindow cannot load
+            erredLoop.Error += _ => errors++;
+            erredEyes.Throw = true;                    // Windows on this box: IsHungAppWindow cannot load
             // Before throws on every fire. Each throw is raised through Error, three in all, while
             // the watch ends only once, as can't see. An exception from the eyes counts as a look
             // that cannot see rather than escaping the loop.
-            for (var k = 0; k < 3; k++) ed.Fire(d);
-            var (e2, ee, limited) = Watching();
+            for (var k = 0; k < 3; k++) erredEyes.Fire(erredLoop);
+            var (limitedLoop, limitedEyes, limited) = Watching();
             // Now counts from Start at zero. Adding the two-hour limit plus one fire's 2000 ms
             // puts this look past MaxWatch, so the page delivered next ends the watch as timed
             // out.
-            ee.Now += (long)DoneRules.MaxWatch.TotalMilliseconds;
-            ee.Fire(e2); ee.Deliver(DoneSight.Seen, page);
-            return Unless(gone.SequenceEqual(new[] { "The window is gone" }) && !ea.Armed && a.News == DoneNews.Gone, "closed: " + Joined(gone))
-                ?? Unless(hidden.SequenceEqual(new[] { "Can't see this window" }) && b.News == DoneNews.NotShown && !eb.Armed, "minimized: " + Joined(hidden))
+            limitedEyes.Now += (long)DoneRules.MaxWatch.TotalMilliseconds;
+            limitedEyes.Fire(limitedLoop); limitedEyes.Deliver(DoneSight.Seen, page);
+            return Unless(gone.SequenceEqual(new[] { "The window is gone" }) && !goneEyes.Armed && goneLoop.News == DoneNews.Gone, "closed: " + Joined(gone))
+                ?? Unless(hidden.SequenceEqual(new[] { "Can't see this window" }) && hiddenLoop.News == DoneNews.NotShown && !hiddenEyes.Armed, "minimized: " + Joined(hidden))
                 ?? Unless(leftAlone, "locked: " + Joined(locked))
-                ?? Unless(locked.SequenceEqual(new[] { "Can't see this window" }) && c.News == DoneNews.CantSee && !ec.Armed, "unlocked, black: " + Joined(locked))
-                ?? Unless(limited.SequenceEqual(new[] { "Stopped watching after 2 hours" }) && !ee.Armed, "two hours: " + Joined(limited))
+                ?? Unless(locked.SequenceEqual(new[] { "Can't see this window" }) && lockedLoop.News == DoneNews.CantSee && !lockedEyes.Armed, "unlocked, black: " + Joined(locked))
+                ?? Unless(limited.SequenceEqual(new[] { "Stopped watching after 2 hours" }) && !limitedEyes.Armed, "two hours: " + Joined(limited))
                 // a Windows that errors instead of answering: Can't see, said once, each error handed on
-                ?? Unless(erred.SequenceEqual(new[] { "Can't see this window" }) && errors == 3 && !ed.Armed, $"Windows erring: {Joined(erred)}, {errors} error(s)");
+                ?? Unless(erred.SequenceEqual(new[] { "Can't see this window" }) && errors == 3 && !erredEyes.Armed, $"Windows erring: {Joined(erred)}, {errors} error(s)");
         });
 
         return all;
@@ -407,14 +407,14 @@ public static class DoneChecks {
     /// </summary>
     private static byte[] With(byte[] g, Action<byte[]> change) { var copy = (byte[]) g.Clone(); change(copy); return copy; }
 
-    private static byte[] Pixels(int w, int h, Func<int, int, (int r, int gc, int b)> at) {
+    private static byte[] Pixels(int w, int h, Func<int, int, (int r, int g, int b)> at) {
         var pixels = new byte[w * h * 4];
         for (var py = 0; py < h; py++)
             for (var px = 0; px < w; px++) {
-                var (r, gc, b) = at(px, py);
+                var (r, g, b) = at(px, py);
                 var o = (py * w + px) * 4;
                 // Bytes go blue, green, red, alpha, four per pixel, so rows are w × 4 bytes apart.
-                pixels[o] = (byte) b; pixels[o + 1] = (byte) gc; pixels[o + 2] = (byte) r; pixels[o + 3] = 255;
+                pixels[o] = (byte) b; pixels[o + 1] = (byte) g; pixels[o + 2] = (byte) r; pixels[o + 3] = 255;
             }
         return pixels;
     }
@@ -423,10 +423,10 @@ public static class DoneChecks {
     /// Defaults give a visible 1200 × 800 window of an ordinary class: not ours, not minimized, not
     /// on top. Each check turns on only the one thing it tests.
     /// </summary>
-    private static DoneCandidate Candidate(long h, string cls = "Chrome_WidgetWin_1", int w = 1200, int ht = 800,
+    private static DoneCandidate Candidate(long handle, string cls = "Chrome_WidgetWin_1", int w = 1200, int h = 800,
                                 bool ours = false, bool visible = true, bool min = false, bool cloaked = false,
                                 bool tool = false, bool top = false, bool through = false)
-        => new(h, cls, "w" + h, w, ht, ours, visible, min, cloaked, tool, top, through);
+        => new(handle, cls, "w" + handle, w, h, ours, visible, min, cloaked, tool, top, through);
 
     /// <summary>The eyes the loop is tested with, driven by hand: what Before answers, when the picture
     /// is back, when the quiet time is up, and what time it is — nothing printed, no thread, no clock.</summary>

@@ -214,9 +214,9 @@ public static class LastDaySelfTest
             foreach (var (sec, up) in new[] { (1, false), (4, true), (8, false), (12, true), (16, false), (20, true) })
                 flapping.Seen(up, t0.AddSeconds(sec));
             var flappingDue = flapping.Due;                                  // the last change and the settle
-            var dropped2 = flapping.Settled(t0.AddSeconds(30), zone);
+            var flappingRow = flapping.Settled(t0.AddSeconds(30), zone);
             // The row was already returned, so a second ask yields null.
-            var back2 = flapping.Settled(t0.AddSeconds(31), zone);        // already told
+            var flappingAgain = flapping.Settled(t0.AddSeconds(31), zone);  // already told
             // An address renewed: the line stays up, told of as nothing.
             var renewed = new NetFlap();
             renewed.Start(true, t0);
@@ -247,7 +247,7 @@ public static class LastDaySelfTest
                 ?? Expect(dropped is { Kind: LastDayKind.NetworkDown, Title: "Network down" } && dropped.At == t0.AddSeconds(5), $"a drop that stays, at the drop: {dropped}")
                 ?? Expect(back is { Kind: LastDayKind.NetworkUp, Title: "Network back", Line: "Down 3 min" } && back.At == t0.AddMinutes(3), $"its return, when it came: {back}")
                 ?? Expect(flappingDue == t0.AddSeconds(20) + NetFlap.Settle, $"each change pushes the settle: due {flappingDue}")
-                ?? Expect(dropped2 is { Title: "Network dropped", Line: "Back after 19 s" } && dropped2.At == t0.AddSeconds(20) && back2 == null, $"the flapping minute: {dropped2}, then {back2}")
+                ?? Expect(flappingRow is { Title: "Network dropped", Line: "Back after 19 s" } && flappingRow.At == t0.AddSeconds(20) && flappingAgain == null, $"the flapping minute: {flappingRow}, then {flappingAgain}")
                 ?? Expect(renewedRow == null, $"an address renewed: {renewedRow}")
                 ?? Expect(claimed == null && slept.Stable == true, $"slept through: {claimed}, stable {slept.Stable}")
                 ?? Expect(lateClaim == null && lateBack is { Title: "Network back", Line: "" }, $"a late settle claims nothing: {lateClaim}; back {lateBack}");

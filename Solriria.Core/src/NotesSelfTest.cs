@@ -6,7 +6,7 @@ namespace Solriria.Core;
 /// <summary>
 /// The notes' contract, as plain checks: when a save is due (and only 1 s after the last key — never more than 1
 /// behind); a version is named by when it was kept (UTC, so the names sort as they were kept), a taken name moves
-/// on, the ring keeps the newest 20 at most one every 2 minutes and deletes only its own files; the room checklist
+/// on, the ring keeps the newest 20 at most one every 2 minutes and deletes only its own files; the to-do list
 /// (open first oldest first, done last the latest done first, gone after 7 days, a blank line no one, clamped,
 /// counted on the tile) — and all of it on disk, in a fresh folder that isn't the user's: kept whatever they typed,
 /// one version a write at most, the ring at 20, what's written is the text (UTF-8, no BOM), never over what

@@ -24,7 +24,7 @@ public static class NumbersSelfTest
         var enDash = "–";
         // Each check runs inside a catch. A test that throws becomes a failing check carrying the
         // exception's type and message, and the tests after it still run.
-        void test(string name, Func<string?> body)
+        void Test(string name, Func<string?> body)
         {
             string? bad;
             try { bad = body(); } catch (Exception ex) { bad = "threw " + ex.GetType().Name + ": " + ex.Message; }
@@ -35,7 +35,7 @@ public static class NumbersSelfTest
 
         // +961 71 700 022 and 03 123 456 under the region's code, and a date and an invoice
         // refused — the Mac's first sample line and each of its looks-alikes.
-        test("numbers: the Mac's numbers, the same — 961 when there is no country, never a date, an "
+        Test("numbers: the Mac's numbers, the same — 961 when there is no country, never a date, an "
             + "invoice or a +961 0…", () =>
             ReadAs(new[]
             {
@@ -80,7 +80,7 @@ public static class NumbersSelfTest
         // 00961-71-700-022 / +961.71.700.022 / (+961) 71 700 022 / +961 (71) 700 022 /
         // +961 03 123 456 / +33 (0)6 12 34 56 78 / 1-800-555-1234 … and Lebanon's own
         // mobiles and landlines.
-        test("numbers: as people write them — 00961, dots, brackets, (0), the 0 kept after "
+        Test("numbers: as people write them — 00961, dots, brackets, (0), the 0 kept after "
             + "+961, Lebanese mobiles and landlines, the Gulf, Europe, North America", () =>
             ReadAs(new[]
             {
@@ -125,7 +125,7 @@ public static class NumbersSelfTest
         // A price, a date, a time, an IBAN, a card, an address, a version, an order and
         // ordinary numbering are never called a number, whatever their digits. Only a phone
         // context ("Call 03 123 456", the Mac's "Phone no.") lets one through.
-        test("numbers: never a price, a date, an IBAN, a card, an address, a version or an "
+        Test("numbers: never a price, a date, an IBAN, a card, an address, a version or an "
             + "order — whatever their digits", () =>
         {
             // All of these are read under 961. One found number from any of them fails the check.
@@ -144,9 +144,9 @@ public static class NumbersSelfTest
             // All wrongly found texts are gathered before failing, so one failure lists every one
             // of them with what was read, not just the first.
             var refusedFound = refused
-                .Select(x => new { x, got = PhoneRules.Find(x, "961") })
+                .Select(text => new { text, got = PhoneRules.Find(text, "961") })
                 .Where(x => x.got.Count > 0)
-                .Select(x => "\"" + x.x + "\" → " + string.Join(",", x.got))
+                .Select(x => "\"" + x.text + "\" → " + string.Join(",", x.got))
                 .ToList();
 
             // "Call" and "Phone no." show the person is talking about a number.
@@ -163,7 +163,7 @@ public static class NumbersSelfTest
         // screen is the order to try them: +961 71 700 022, then the office line, with two on
         // ONE run ("01 123 456 - 03 123 456" is two numbers, not one). And a time after a
         // number is not that number's last digits.
-        test("numbers: a page of them — the order on the screen, each once; two on one run cut "
+        Test("numbers: a page of them — the order on the screen, each once; two on one run cut "
             + "at the dash; a time after one dropped", () =>
         {
             // 71-700-022 repeats the first number and must come back only once. The price and the
@@ -197,7 +197,7 @@ public static class NumbersSelfTest
         // its +, and the region's calling code tops one that has none, Lebanon's when unknown.
         // "Pretty" is the Mac's own grouping over a readable number; a link is nothing for
         // what is not a number's digits.
-        test("numbers: shown the Mac's way, opened in WhatsApp (a chat, nothing sent), copied "
+        Test("numbers: shown the Mac's way, opened in WhatsApp (a chat, nothing sent), copied "
             + "with its +; the region's calling code, Lebanon's when unknown", () =>
         {
             // 8613800138000 has no known grouping, so it comes back as + and its digits. The link
@@ -230,7 +230,7 @@ public static class NumbersSelfTest
 
         // Text recognition takes a limited size, so a big screen is read in tiles: each within
         // the limit, their cores covering the screen once, with a margin around each cut.
-        test("numbers: a big screen cut for Windows' text recognition — every tile within its "
+        Test("numbers: a big screen cut for Windows' text recognition — every tile within its "
             + "limit, the cores cover the screen once, a margin around each cut", () =>
         {
             // 2600×1600 fits the limit exactly and 2601×1600 is one pixel over, so the boundary is
@@ -291,7 +291,7 @@ public static class NumbersSelfTest
         // The two tiles of a 3840×2160 screen, cut at 1920: a number over the cut is read by
         // both and kept once, from the tile whose core holds it; a number cut off at a tile's
         // edge is never kept as a piece; and all of them come back in the screen's order.
-        test("numbers: read back from the tiles — a number on the cut kept once, whole, from the "
+        Test("numbers: read back from the tiles — a number on the cut kept once, whole, from the "
             + "tile whose core holds it; a cut one never; in the screen's order", () =>
         {
             var tiles = NumbersScan.Tiles(3840, 2160, 2600, 400);
@@ -381,7 +381,7 @@ public static class NumbersSelfTest
         // The messages: where to add text recognition, the region the numbers are read under
         // (code and country, or the code alone), how many more were found than shown, found or
         // nothing, and Solriria's own copy marked so clipboard history skips it.
-        test("numbers: the window's words — no text recognition said plainly with where to add "
+        Test("numbers: the window's words — no text recognition said plainly with where to add "
             + "it; nothing found; the region said; the picture not kept; Solriria's own copy marked "
             + "so its clipboard history skips it", () =>
         {

@@ -39,14 +39,14 @@ public static class SelfTest
 
         Test("calls: on the mic now = a start and no stop; a call app before a browser", () =>
         {
-            var c = new MicUser("chrome.exe", false);
-            var t = new MicUser("msteams_8wekyb3d8bbwe", true);
+            var chrome = new MicUser("chrome.exe", false);
+            var teams = new MicUser("msteams_8wekyb3d8bbwe", true);
             var rec = new MicUser("microsoft.windowssoundrecorder_8wekyb3d8bbwe", true);
             return Expect(CallRules.InUse(133000000000000000L, 0), "start, no stop")
                 ?? Expect(!CallRules.InUse(133000000000000000L, 133000000100000000L), "stopped")
                 ?? Expect(!CallRules.InUse(0, 0), "never")
-                ?? Expect(CallRules.Pick([c, t])?.Item2.Name == "Teams", "Teams before Chrome")
-                ?? Expect(CallRules.Pick([rec, c])?.Item2.Name == "Chrome", "a browser alone is the call")
+                ?? Expect(CallRules.Pick([chrome, teams])?.Item2.Name == "Teams", "Teams before Chrome")
+                ?? Expect(CallRules.Pick([rec, chrome])?.Item2.Name == "Chrome", "a browser alone is the call")
                 ?? Expect(CallRules.Pick([rec]) == null, "a recorder is not a call");
         });
 
@@ -111,8 +111,8 @@ public static class SelfTest
         {
             var start = new DateTime(2026, 10, 10, 12, 0, 0);
             var end = start.AddMinutes(25);
-            var (ns, ne) = TimerRules.Extended(start, end, start.AddMinutes(10), 5);
-            var (fs, fe) = TimerRules.Extended(start, end, start.AddMinutes(30), 5);
+            var (runningStart, runningEnd) = TimerRules.Extended(start, end, start.AddMinutes(10), 5);
+            var (rungStart, rungEnd) = TimerRules.Extended(start, end, start.AddMinutes(30), 5);
             return Expect(TimerRules.Format(TimeSpan.FromSeconds(299.4)) == "5:00", "4:59.4 shows 5:00")
                 ?? Expect(string.Join(" ", TimerRules.Presets.Select(TimerRules.PresetLabel)) == "5 min 10 min 15 min 25 min 45 min 1 h",
                       "the Mac's presets: " + string.Join(" ", TimerRules.Presets.Select(TimerRules.PresetLabel)))
@@ -120,8 +120,8 @@ public static class SelfTest
                 ?? Expect(TimerRules.Format(TimeSpan.Zero) == "0:00", "zero")
                 ?? Expect(Math.Abs(TimerRules.Fill(start, end, start.AddMinutes(5)) - 0.8) < 1e-9, "fill")
                 ?? Expect(TimerRules.Fill(start, end, start.AddHours(1)) == 0, "fill done")
-                ?? Expect(ns == start && ne == end.AddMinutes(5), "+5 running")
-                ?? Expect(fs == start.AddMinutes(30) && fe == start.AddMinutes(35), "+5 after the bell");
+                ?? Expect(runningStart == start && runningEnd == end.AddMinutes(5), "+5 running")
+                ?? Expect(rungStart == start.AddMinutes(30) && rungEnd == start.AddMinutes(35), "+5 after the bell");
         });
 
         Test("music: where the song is, its clock, its player's name", () =>
@@ -748,13 +748,13 @@ public static class SelfTest
             if (nextWake > span) break;                                             // asleep until the span ends
             var when = (long)nextWake;
             wakes++;
-            if (rearm && ReposRules.TimerRearmMs(armed, when) is { } l1)
-            { at = nextWake; wait = l1; rearmed++; continue; }
+            if (rearm && ReposRules.TimerRearmMs(armed, when) is { } rearmMs)
+            { at = nextWake; wait = rearmMs; rearmed++; continue; }
             if (armed <= when) { stamps.Add(when); armed = when + period; }     // the timer ran; its next time
             at = nextWake;
             lastWake = when;
             wait = ReposRules.AvaloniaArmsMs(armed, lastWake);
-            if (rearm && ReposRules.TimerRearmMs(armed, when) is { } l2) { wait = l2; rearmed++; }
+            if (rearm && ReposRules.TimerRearmMs(armed, when) is { } rearmAgainMs) { wait = rearmAgainMs; rearmed++; }
         }
         return (wakes, rearmed, stamps);
     }

@@ -254,18 +254,18 @@ public static class WifiSelfTest
             var failed = WifiRules.Decide(new WifiNow(WifiAsk.Failed, "", null, 1168),
                 null, Kept, false, null, 22631);
             return Expect(onKept is { Kind: WifiScreenKind.Code, Ssid: "Home", Payload: "WIFI:T:WPA;S:Home;P:secret;;", Note: null, Line: "Point a phone's camera at the code to join.", Typed: false }, $"Home: {onKept}")
-                ?? Expect(onUnknown is { Kind: WifiScreenKind.NeedPassword, Ssid: "Office", Payload: null, Security: WifiKind.Wpa } unknownK && unknownK.Line.Contains("Show"), $"Office: {onUnknown}")
+                ?? Expect(onUnknown is { Kind: WifiScreenKind.NeedPassword, Ssid: "Office", Payload: null, Security: WifiKind.Wpa } && onUnknown.Line.Contains("Show"), $"Office: {onUnknown}")
                 ?? Expect(onOpen is { Kind: WifiScreenKind.Code, Payload: "WIFI:T:nopass;S:Airport;;" }, $"open: {onOpen}")
                 ?? Expect((onOweKeptOpen.Payload, onWepKeptWpa.Payload) == ("WIFI:T:nopass;S:Home;;", "WIFI:T:WEP;S:Home;P:secret;;"),
                     $"Windows' kind wins: {onOweKeptOpen.Payload} {onWepKeptWpa.Payload}")
-                ?? Expect(onEnterprise is { Kind: WifiScreenKind.Company, Payload: null } ent && ent.Line.Contains("802.1X"), $"company: {onEnterprise}")
-                ?? Expect(locationOff is { Kind: WifiScreenKind.Code, Ssid: "Guest", AskLocation: true, Typed: true } loff && loff.Note!.Contains("Location"), $"typed, Location off: {locationOff}")
-                ?? Expect(unknownInBoth is { Kind: WifiScreenKind.Unknown, Payload: null, AskLocation: true } loff2 && loff2.Line.Contains("Privacy & security → Location"), $"nothing typed, Location off: {unknownInBoth}")
+                ?? Expect(onEnterprise is { Kind: WifiScreenKind.Company, Payload: null } && onEnterprise.Line.Contains("802.1X"), $"company: {onEnterprise}")
+                ?? Expect(locationOff is { Kind: WifiScreenKind.Code, Ssid: "Guest", AskLocation: true, Typed: true } && locationOff.Note!.Contains("Location"), $"typed, Location off: {locationOff}")
+                ?? Expect(unknownInBoth is { Kind: WifiScreenKind.Unknown, Payload: null, AskLocation: true } && unknownInBoth.Line.Contains("Privacy & security → Location"), $"nothing typed, Location off: {unknownInBoth}")
                 ?? Expect(justSaved is { Kind: WifiScreenKind.Code, Ssid: "Guest", Payload: "WIFI:T:WPA;S:Guest;P:welcome!;;", Typed: true, AskLocation: false }, $"just saved: {justSaved}")
                 ?? Expect(justSavedHere is { Kind: WifiScreenKind.Code, Ssid: "Home", Typed: false }, $"just saved, the network this PC is on: {justSavedHere}")
-                ?? Expect(offWifi is { Kind: WifiScreenKind.Unknown, AskLocation: false } off && off.Line.Contains("isn't on a Wi-Fi network"), $"not on Wi-Fi: {offWifi}")
-                ?? Expect(typedOffWifi is { Kind: WifiScreenKind.Code, Payload: "WIFI:T:nopass;S:Cafe;;" } f2 && f2.Note!.Contains("isn't on Wi-Fi"), $"on a cable, Cafe typed: {typedOffWifi}")
-                ?? Expect(failed is { Kind: WifiScreenKind.Unknown } f && f.Line.Contains("1168"), $"failed: {failed}");
+                ?? Expect(offWifi is { Kind: WifiScreenKind.Unknown, AskLocation: false } && offWifi.Line.Contains("isn't on a Wi-Fi network"), $"not on Wi-Fi: {offWifi}")
+                ?? Expect(typedOffWifi is { Kind: WifiScreenKind.Code, Payload: "WIFI:T:nopass;S:Cafe;;" } && typedOffWifi.Note!.Contains("isn't on Wi-Fi"), $"on a cable, Cafe typed: {typedOffWifi}")
+                ?? Expect(failed is { Kind: WifiScreenKind.Unknown } && failed.Line.Contains("1168"), $"failed: {failed}");
         });
 
         // Location refused — Windows 11 24H2 — names the settings page and only the switches that
@@ -403,20 +403,20 @@ public static class WifiSelfTest
 
         var all = data.SelectMany(d => d).ToArray();
         int pos = 0;
-        int U(int count) { int v = 0; for (int i = 0; i < count; i++) { v = v << 1 | (all[pos >> 3] >> (7 - (pos & 7)) & 1); pos++; } return v; }
-        byte B() => (byte)U(8);
+        int ReadBits(int count) { int v = 0; for (int i = 0; i < count; i++) { v = v << 1 | (all[pos >> 3] >> (7 - (pos & 7)) & 1); pos++; } return v; }
+        byte ReadByte() => (byte)ReadBits(8);
         // The width of the character count depends on the version, so QrCode.CountBits decides it
         // and not a constant.
-        int Nb() => U(QrCode.CountBits(version));
+        int ReadCount() => ReadBits(QrCode.CountBits(version));
         // 0100 is the byte-mode indicator.
-        if (U(4) != 4 /* byte mode */) return "not byte mode";
-        int count = Nb();
-        var bytesRead = Enumerable.Range(0, count).Select(_ => B()).ToArray();
+        if (ReadBits(4) != 4 /* byte mode */) return "not byte mode";
+        int count = ReadCount();
+        var bytesRead = Enumerable.Range(0, count).Select(_ => ReadByte()).ToArray();
         // The terminator is up to four zero bits, fewer when fewer bits are left. At exact
-        // capacity that can be none, and U(0) returns 0.
+        // capacity that can be none, and ReadBits(0) returns 0.
         int left = all.Length * 8 - pos;
-        if (U(Math.Min(4, left)) != 0) return "no terminator";
-        while (pos % 8 != 0) if (U(1) != 0) return "a dark bit before the padding";
+        if (ReadBits(Math.Min(4, left)) != 0) return "no terminator";
+        while (pos % 8 != 0) if (ReadBits(1) != 0) return "a dark bit before the padding";
         // Pad codewords alternate 0xEC, 0x11, starting with 0xEC at the first whole byte after the
         // terminator.
         for (int i = pos / 8, alt = 0; i < all.Length; i++, alt++)
