@@ -68,13 +68,13 @@ public static class CalendarDay
     /// </summary>
     public static string Span(Meeting m, DateTimeOffset dayStart, DateTimeOffset dayEnd, TimeZoneInfo zone)
     {
-        string at(DateTimeOffset t) => LastDayRules.Clock(t, zone);
+        string Clock(DateTimeOffset t) => LastDayRules.Clock(t, zone);
         if (m.AllDay || m.Start <= dayStart && m.End >= dayEnd) return "All day";
-        if (m.Start < dayStart) return "Until " + at(m.End);
+        if (m.Start < dayStart) return "Until " + Clock(m.End);
         if (m.End > dayEnd)
             return m.End <= Start(TimeZoneInfo.ConvertTime(dayEnd, zone).Date.AddDays(1), zone)
-                ? $"{at(m.Start)} – {at(m.End)} next day" : "From " + at(m.Start);
-        return m.End == m.Start ? at(m.Start) : $"{at(m.Start)} – {at(m.End)}";
+                ? $"{Clock(m.Start)} – {Clock(m.End)} next day" : "From " + Clock(m.Start);
+        return m.End == m.Start ? Clock(m.Start) : $"{Clock(m.Start)} – {Clock(m.End)}";
     }
 
     /// <summary>The service of its link, else the first line of its place (spaces tidied, cut to 80); "" when neither.</summary>

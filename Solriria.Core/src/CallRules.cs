@@ -216,10 +216,10 @@ public static class CallRules
         if (u.Packaged)
         {
             // A package family name: drop the publisher hash and the publisher prefix.
-            var us = name.IndexOf('_');
+            var underscore = name.IndexOf('_');
             // "pub.notes_x1" becomes "pub.notes" here, then "notes" below, and "Notes" when
             // returned.
-            if (us > 0) name = name[..us];
+            if (underscore > 0) name = name[..underscore];
             var dot = name.LastIndexOf('.');
             // A name ending in a dot is left whole, since nothing follows it.
             if (dot >= 0 && dot < name.Length - 1) name = name[(dot + 1)..];

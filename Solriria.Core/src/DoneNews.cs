@@ -17,7 +17,7 @@ public enum DoneNews
     Done,
     /// <summary>Stopped being able to see it.</summary>
     CantSee,
-    /// <summary>Could not look at one moment. The watching carries on.</summary>
+    /// <summary>Could not see it: minimized or not on this desktop. The watch has ended.</summary>
     NotShown,
     /// <summary>It is not there any more.</summary>
     Gone,

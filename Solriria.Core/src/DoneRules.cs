@@ -83,11 +83,11 @@ public static class DoneRules
                     int px1 = Math.Max(px0 + 1, x0 + (c + 1) * w0 / Cols);
                     if (px0 >= x1) px0 = x1 - 1;
                     px1 = Math.Min(px1, x1);
-                    int ev = Math.Max(1, (px1 - px0 + 15) / 16);
+                    int everyPx = Math.Max(1, (px1 - px0 + 15) / 16);
 
                     long s = 0;
                     int n = 0;
-                    for (int px = px0; px < px1; px += ev)
+                    for (int px = px0; px < px1; px += everyPx)
                     {
                         int i = px * 4;
                         // Bytes come in B, G, R order. The weights add up to 1000, so white (255,

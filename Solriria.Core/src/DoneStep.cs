@@ -11,10 +11,10 @@ public enum DoneStep
     Unchanged,
     /// <summary>It has ended.</summary>
     Done,
-    /// <summary>It could not see at this moment. Not the same as moving on.</summary>
+    /// <summary>DoneRules.BlindLooks looks in a row could not see it; the watch ends.</summary>
     Blind,
     /// <summary>The thing it was watching has gone.</summary>
     Gone,
-    /// <summary>Nothing happened for too long. They are probably not done.</summary>
+    /// <summary>Watched for DoneRules.MaxWatch (two hours) without an end; the watch stops.</summary>
     TimedOut,
 }

@@ -24,7 +24,7 @@ public static class EdgeRules
 
     static bool IsDesktop(TopWindow w) => Desktop.Contains(w.Class);
 
-    /// <summary>The zone a line has to stay in for a swipe.</summary>
+    /// <summary>A w × h zone, scaled and centred at the top of the screen.</summary>
     public static PxRect Zone(PxRect screen, double scale, double w, double h)
         => IslandGeometry.Place(screen, scale, w, h);
 
@@ -36,7 +36,7 @@ public static class EdgeRules
         => Zone(screen, scale, EdgeW, tabShown ? IslandGeometry.TabH : IslandGeometry.HotH);
 
     /// <summary>
-    /// The line a swipe must cross inside. The whole rest while it takes clicks,
+    /// The zone the pointer must rest in for a dwell. The whole rest while it takes clicks,
     /// otherwise only a hair-line at the top edge.
     /// </summary>
     public static PxRect DwellZone(PxRect screen, double scale, bool tabShown, bool restTakesClicks)
@@ -50,8 +50,8 @@ public static class EdgeRules
 
     /// <summary>
     /// May the shell come down. Never over a fullscreen window or while a window is
-    /// being moved or sized. A swipe may come down otherwise; a click only when
-    /// nothing is aside and no button is held.
+    /// being moved or sized. An asked-for opening may come down otherwise; one that comes
+    /// by itself only when nothing is aside and no button is held.
     /// </summary>
     public static bool May(Opening how, bool fullScreen, bool aside, bool moveSize, bool button)
         => !fullScreen && !moveSize && (how == Opening.Asked || (!aside && !button));
@@ -61,10 +61,10 @@ public static class EdgeRules
         bool fullScreen, bool aside, bool moveSize, bool underRest, bool button, bool inRest, bool catchesFiles = true)
     {
         // The rest is shown only when no fullscreen window, aside state or move/size stops it.
-        var hover = !fullScreen && !aside && !moveSize;
+        var show = !fullScreen && !aside && !moveSize;
         // It takes clicks when no window is under it, or, if it catches files, while a held button
         // is inside it.
-        return new RestPlan(hover, hover && (!underRest || (catchesFiles && button && inRest)));
+        return new RestPlan(show, show && (!underRest || (catchesFiles && button && inRest)));
     }
 
     /// <summary>

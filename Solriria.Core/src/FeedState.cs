@@ -1,7 +1,7 @@
 namespace Solriria.Core;
 
 /// <summary>
-/// Whether a delivery address has actually been read back rather than
+/// Whether the calendar's address has actually been read rather than
 /// only typed. The two look alike on screen.
 /// </summary>
 public enum FeedState

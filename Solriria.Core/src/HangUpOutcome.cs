@@ -9,8 +9,7 @@ public enum HangUpOutcome
     /// <summary>The end call button pressed and no independent evidence of what followed.</summary>
     Pressed,
     /// <summary>
-    /// They asked a question. Only a saying can come back, and it says
-    /// what they said or did not hear.
+    /// The app asks how to leave (leave, or end for everyone); the person answers there.
     /// </summary>
     Asks,
     /// <summary>Was not in a meeting at all.</summary>

@@ -13,7 +13,7 @@ public interface IDoneEyes
     /// 2,147,483,647.
     /// </summary>
     long NowMs { get; }
-    /// <summary>Takes a picture of something's window and hands it to the caller.</summary>
+    /// <summary>Before a print: whether the window is gone, not shown, not answering (Skipped), or there to be seen.</summary>
     DoneSight Before(long window);
     /// <summary>
     /// Picture and what it said come from the same capture, and the

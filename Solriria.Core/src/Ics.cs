@@ -46,20 +46,20 @@ public static class Ics
             // The cancelled override's RECURRENCE-ID is already in the master's skip set, so
             // dropping it here removes that occurrence entirely.
             if (o.Status.Equals("CANCELLED", StringComparison.OrdinalIgnoreCase) || o.Start == null) continue;
-            var (os, allDay, _) = Time(o.Start);
+            var (oStart, allDay, _) = Time(o.Start);
             // An override without DTEND or DURATION lasts a day when it is all-day, as a master
             // does, and has zero length otherwise.
-            var oe = o.End != null ? Time(o.End).T
-                   : o.Duration is { } d ? os + d
-                   : allDay ? os.AddDays(1) : os;
-            if (oe < from || os > to) continue;
-            result.Add(Make(o, os, oe, allDay));
+            var oEnd = o.End != null ? Time(o.End).T
+                   : o.Duration is { } d ? oStart + d
+                   : allDay ? oStart.AddDays(1) : oStart;
+            if (oEnd < from || oStart > to) continue;
+            result.Add(Make(o, oStart, oEnd, allDay));
         }
         return result.OrderBy(m => m.Start).ToList();
     }
 
-    private static Meeting Make(Event e, DateTimeOffset s, DateTimeOffset en, bool allDay) =>
-        new(e.Title.Length > 0 ? e.Title : "(no title)", s, en, e.Location,
+    private static Meeting Make(Event e, DateTimeOffset start, DateTimeOffset end, bool allDay) =>
+        new(e.Title.Length > 0 ? e.Title : "(no title)", start, end, e.Location,
             MeetingRules.JoinLink(e.Location, e.Url, e.Description), allDay);
 
     // ---------- parsing ----------
@@ -181,10 +181,10 @@ public static class Ics
     {
         var m = Regex.Match(v, @"^([+-])?P(?:(\d+)W)?(?:(\d+)D)?(?:T(?:(\d+)H)?(?:(\d+)M)?(?:(\d+)S)?)?$");
         if (!m.Success) return null;
-        int G(int i) => m.Groups[i].Success ? int.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture) : 0;
+        int Number(int i) => m.Groups[i].Success ? int.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture) : 0;
         // Weeks and days add up: P1W2DT3H is 9 days and 3 hours. A non-matching value returns
         // null, and the end then falls back as if DURATION were absent.
-        var t = new TimeSpan(G(2) * 7 + G(3), G(4), G(5), G(6));
+        var t = new TimeSpan(Number(2) * 7 + Number(3), Number(4), Number(5), Number(6));
         return m.Groups[1].Value == "-" ? -t : t;
     }
 
@@ -293,7 +293,7 @@ public static class Ics
     }
 
     // A "period": the set of candidate starts for one interval. +n always means one interval ahead.
-    private static DateTime Step(Recurrence r, int n) => r.freq switch
+    private static DateTime PeriodStart(Recurrence r, int n) => r.freq switch
     {
         "DAILY" => r.wall.Date.AddDays(n * r.interval),
         "WEEKLY" => r.wall.Date.AddDays(7 * n * r.interval),
@@ -321,28 +321,28 @@ public static class Ics
             }
             case "MONTHLY":
             {
-                var m1 = new DateTime(periodStart.Year, periodStart.Month, 1);
-                var dim = DateTime.DaysInMonth(m1.Year, m1.Month);
+                var monthStart = new DateTime(periodStart.Year, periodStart.Month, 1);
+                var daysInMonth = DateTime.DaysInMonth(monthStart.Year, monthStart.Month);
                 if (r.byMonthDay.Length > 0)
-                    foreach (var d in r.byMonthDay.Select(n => n > 0 ? n : dim + n + 1).Where(n => n >= 1 && n <= dim).OrderBy(n => n))
-                        yield return m1.AddDays(d - 1);
+                    foreach (var d in r.byMonthDay.Select(n => n > 0 ? n : daysInMonth + n + 1).Where(n => n >= 1 && n <= daysInMonth).OrderBy(n => n))
+                        yield return monthStart.AddDays(d - 1);
                 else if (r.byDay.Length > 0)
                 {
-                    var ds = new List<DateTime>();
+                    var dates = new List<DateTime>();
                     foreach (var id in r.byDay)
                     {
                         var m = Regex.Match(id, @"^([+-]?\d+)?([A-Z]{2})$", RegexOptions.IgnoreCase);
                         if (!m.Success) continue;
                         var dow = Array.IndexOf(Days, m.Groups[2].Value.ToUpperInvariant());
-                        var all = Enumerable.Range(0, dim).Select(i => m1.AddDays(i))
+                        var all = Enumerable.Range(0, daysInMonth).Select(i => monthStart.AddDays(i))
                             .Where(d => (int)d.DayOfWeek == dow).ToList();
-                        if (!m.Groups[1].Success) ds.AddRange(all);
+                        if (!m.Groups[1].Success) dates.AddRange(all);
                         else { var k = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture); var ix = k > 0 ? k - 1 : all.Count + k;
-                               if (ix >= 0 && ix < all.Count) ds.Add(all[ix]); }
+                               if (ix >= 0 && ix < all.Count) dates.Add(all[ix]); }
                     }
-                    foreach (var d in ds.Distinct().OrderBy(x => x)) yield return d;
+                    foreach (var d in dates.Distinct().OrderBy(x => x)) yield return d;
                 }
-                else if (r.wall.Day <= dim) yield return m1.AddDays(r.wall.Day - 1);
+                else if (r.wall.Day <= daysInMonth) yield return monthStart.AddDays(r.wall.Day - 1);
                 break;
             }
             default:                                    // YEARLY
@@ -367,9 +367,9 @@ public static class Ics
         int startPeriod;
         if (count == null)
         {
-            var fw = TimeZoneInfo.ConvertTime(from, zone).DateTime;
-            var days = (fw.Date - r.wall.Date).TotalDays;
-            var months = (fw.Year - r.wall.Year) * 12 + fw.Month - r.wall.Month;
+            var fromWall = TimeZoneInfo.ConvertTime(from, zone).DateTime;
+            var days = (fromWall.Date - r.wall.Date).TotalDays;
+            var months = (fromWall.Year - r.wall.Year) * 12 + fromWall.Month - r.wall.Month;
             // Without COUNT the expansion jumps close to the window. The extra minus one keeps one
             // period of margin for the truncated division.
             startPeriod = Math.Max(0, r.freq switch
@@ -377,16 +377,16 @@ public static class Ics
                 "DAILY" => (int)(days / r.interval) - 1,
                 "WEEKLY" => (int)(days / (7.0 * r.interval)) - 1,
                 "MONTHLY" => months / r.interval - 1,
-                _ => (fw.Year - r.wall.Year) / r.interval - 1,
+                _ => (fromWall.Year - r.wall.Year) / r.interval - 1,
             });
         }
         else startPeriod = 0;
 
         for (var n = startPeriod; emitted < 5000; n++)
         {
-            var ps = Step(r, n);
-            if (ps == DateTime.MaxValue) yield break;
-            foreach (var c in Within(r, ps))
+            var periodStart = PeriodStart(r, n);
+            if (periodStart == DateTime.MaxValue) yield break;
+            foreach (var c in Within(r, periodStart))
             {
                 // The cap counts candidates, not yielded starts, so an open-ended rule stops after
                 // 4999 candidates even if none fell in the window.

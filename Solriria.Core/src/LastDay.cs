@@ -275,10 +275,10 @@ public static class LastDayRules
     public static LastDayText NetworkBack(DateTimeOffset? downSince, DateTimeOffset back, TimeZoneInfo zone)
     {
         // A gap of exactly 15 minutes still gives its length.
-        var gone = downSince == null ? "" : back - downSince.Value <= TimeSpan.FromMinutes(15)
+        var line = downSince == null ? "" : back - downSince.Value <= TimeSpan.FromMinutes(15)
             ? "Down " + Span(back - downSince.Value)
             : "Down since " + Clock(downSince.Value, zone);
-        return new(LastDayKind.NetworkUp, "Network back", gone);
+        return new(LastDayKind.NetworkUp, "Network back", line);
     }
 
     /// <summary>An outage too short to have been confirmed still happened — its length kept on the row.</summary>
@@ -401,19 +401,19 @@ public enum LastDayKind
 }
 
 /// <summary>
-/// When a voice asked something, against what it was asking about.
+/// How the island came to open or come out; <see cref="EdgeRules.May"/> decides whether it may now.
 /// </summary>
 public enum Opening
 {
     /// <summary>
-    /// Asked at once, with nothing in the way. Whether anything had been seen
-    /// in between is settled where the question came to be asked, not here.
+    /// Asked for: a click, a file dragged onto it, a second launch. Only full screen or a window
+    /// being moved or sized keeps it in.
     /// </summary>
     Asked,
-    /// <summary>On the screen, where what was asked for was not.</summary>
+    /// <summary>The pointer rested at the top edge.</summary>
     Dwell,
-    /// <summary>On the screen, and asked back.</summary>
+    /// <summary>A live change brought it out by itself, in a band.</summary>
     Band,
-    /// <summary>On the welcome screen, and asked back.</summary>
+    /// <summary>The first-launch welcome, out by itself.</summary>
     Welcome,
 }

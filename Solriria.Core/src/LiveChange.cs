@@ -1,10 +1,8 @@
 namespace Solriria.Core;
 
 /// <summary>
-/// One way the person's own shot has moved on since the last look at the
-/// desktop. These are the things a blind person needs to know without
-/// being asked. Not for typing, a click, or scrolling, which were done on
-/// purpose and can be heard afterwards.
+/// Something live that changed and may bring the island out in a band; <see cref="LiveRules.Expands"/>
+/// decides which do.
 /// </summary>
 public enum LiveChange
 {
@@ -18,6 +16,6 @@ public enum LiveChange
     TimerRang,
     MeetingSoon,
     FilesShelved,
-    /// <summary>Something inside the call moved, or someone came in or left. Said back, never written.</summary>
+    /// <summary>End's note: what pressing End came to.</summary>
     CallNote,
 }

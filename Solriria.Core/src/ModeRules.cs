@@ -46,7 +46,7 @@ public static class ModeRules
 
     /// Everything Solriria keeps watching or saving that is not in direct response
     /// to being opened: clipboard history, the shelf, the calendar, the done
-    /// watch, the prompter, the day door.
+    /// watch, the prompter, the last 24 hours.
     public enum Extra { ClipboardWatch, ShelfDrop, Calendar, DoneWatch, Prompter, LastDay }
 
     /// Whether Simple switches this off. The calendar stays on in either mode.

@@ -67,8 +67,8 @@ public static class MusicRules
         // "Foo.Bar_x!App" gives "Bar", and "thing.exe" gives "Thing".
         var i = full.IndexOf('!');
         var fromAumid = i >= 0 ? full[..i] : full;
-        var us = fromAumid.IndexOf('_');
-        if (us > 0) fromAumid = fromAumid[..us];
+        var underscore = fromAumid.IndexOf('_');
+        if (underscore > 0) fromAumid = fromAumid[..underscore];
         var dot = fromAumid.LastIndexOf('.');
         if (fromAumid.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
             fromAumid = fromAumid[..^4];
@@ -101,17 +101,17 @@ public static class MusicRules
         }
         // This is reached when the span is empty or every pixel is transparent.
         if (weight <= 0) return (140, 140, 150);
-        double r2 = wr / weight, g2 = wg / weight, b2 = wb / weight;
+        double red = wr / weight, green = wg / weight, blue = wb / weight;
         // These are the standard relative-luminance weights for red, green and blue.
-        var lum = 0.2126 * r2 + 0.7152 * g2 + 0.0722 * b2;
+        var lum = 0.2126 * red + 0.7152 * green + 0.0722 * blue;
         if (lum < 0.35)
         {
             // A dark colour is scaled up to luminance 0.35 and each channel gets 0.05 more, capped
             // at 1. At luminance 0.175 the factor is 2. Near-black uses the factor 0.35, so pure
             // black becomes about 13 per channel.
-            var k = lum <= 0.001 ? 0.35 : 0.35 / lum; r2 = Math.Min(1, r2 * k + 0.05); g2 = Math.Min(1, g2 * k + 0.05); b2 = Math.Min(1, b2 * k + 0.05);
+            var k = lum <= 0.001 ? 0.35 : 0.35 / lum; red = Math.Min(1, red * k + 0.05); green = Math.Min(1, green * k + 0.05); blue = Math.Min(1, blue * k + 0.05);
         }
-        return ((byte)Math.Round(r2 * 255), (byte)Math.Round(g2 * 255), (byte)Math.Round(b2 * 255));
+        return ((byte)Math.Round(red * 255), (byte)Math.Round(green * 255), (byte)Math.Round(blue * 255));
     }
 
 }

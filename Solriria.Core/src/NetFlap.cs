@@ -14,7 +14,7 @@ using System;
 /// "Network down" and no "Network back"; only the lapse itself is noted.</para>
 ///
 /// <para>It keeps the pending changes, not only the last state: what happened — the back — has to
-/// be attributed to a window already in flight, and an "unstable" row needs to remember who won.
+/// be attributed to a window already in flight, and a "Network dropped" row needs to remember who won.
 /// <c>Settled()</c> computes the row and hands it back to the caller to add; nothing here writes
 /// the record.</para>
 /// </summary>
@@ -71,7 +71,7 @@ public sealed class NetFlap
             // Only the first drop in a window is kept; upAt below is overwritten, so the last
             // return wins.
             if (!up && latest && dropAt is null) dropAt = now;       // the drop settles on its own
-            if (up && !latest) upAt = now;                           // "Back on" is decided on the return
+            if (up && !latest) upAt = now;                           // "Network back" is decided on the return
             latest = up;
         }
         // Every probe pushes the deadline out, so a window closes only after Settle passes with no

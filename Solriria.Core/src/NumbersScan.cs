@@ -25,11 +25,11 @@ public static class NumbersScan
         if (w <= 0 || h <= 0 || max <= 2 * margin + 1) return [];
         // For example, w = 3000, max = 1500, margin = 400 gives five columns of 600, the widest
         // grown one being 1400.
-        var ix = Cuts(w, Steps(w, max, margin));
-        var iy = Cuts(h, Steps(h, max, margin));
+        var columns = Cuts(w, Steps(w, max, margin));
+        var rows = Cuts(h, Steps(h, max, margin));
         var all = new List<Tile>();
-        foreach (var (y, y2) in iy)
-            foreach (var (x, x2) in ix)
+        foreach (var (y, y2) in rows)
+            foreach (var (x, x2) in columns)
             {
                 // The margin is added only on inner edges, so screen edges stay put and every Area
                 // stays within the screen.
@@ -86,20 +86,20 @@ public static class NumbersScan
                 // each word's span in the joined text, so a hit can be mapped
                 // back onto the words it covers
                 var sb = new StringBuilder();
-                var at = new List<(int lo, int hi, Word w)>();
+                var spans = new List<(int lo, int hi, Word w)>();
                 foreach (var w in l.Words)
                 {
                     if (sb.Length > 0) sb.Append(' ');
                     // The span is half-open and leaves out the joining space, so a hit reaching
                     // only into that space covers no extra word.
-                    at.Add((sb.Length, sb.Length + w.Text.Length, w));
+                    spans.Add((sb.Length, sb.Length + w.Text.Length, w));
                     sb.Append(w.Text);
                 }
                 var text = sb.ToString();
                 var hits = PhoneRules.Hits(text, country);
                 foreach (var h in hits)
                 {
-                    var under = at.Where(s => s.lo < h.Start + h.Length && s.hi > h.Start).Select(s => s.w).ToList();
+                    var under = spans.Where(s => s.lo < h.Start + h.Length && s.hi > h.Start).Select(s => s.w).ToList();
                     // A hit lying only on joining spaces has no word under it and no box.
                     if (under.Count == 0) continue;
                     var left = under.Min(w => w.X); var top = under.Min(w => w.Y);
@@ -123,13 +123,13 @@ public static class NumbersScan
         if (!(t.Core.X <= cx && cx < t.Core.X + t.Core.W
             && t.Core.Y <= cy && cy < t.Core.Y + t.Core.H)) return false;
         // an edge `Tiles` grew the tile by: a number touching it may be cut
-        var c = t.Area;
+        var area = t.Area;
         // Edges where Area equals Core are screen edges; nothing lies past them, so they are not
         // checked.
-        if (c.X != t.Core.X && f.X <= c.X + Touch) return false;
-        if (c.Y != t.Core.Y && f.Y <= c.Y + Touch) return false;
-        if (c.X + c.W != t.Core.X + t.Core.W && f.X + f.W >= c.X + c.W - Touch) return false;
-        if (c.Y + c.H != t.Core.Y + t.Core.H && f.Y + f.H >= c.Y + c.H - Touch) return false;
+        if (area.X != t.Core.X && f.X <= area.X + Touch) return false;
+        if (area.Y != t.Core.Y && f.Y <= area.Y + Touch) return false;
+        if (area.X + area.W != t.Core.X + t.Core.W && f.X + f.W >= area.X + area.W - Touch) return false;
+        if (area.Y + area.H != t.Core.Y + t.Core.H && f.Y + f.H >= area.Y + area.H - Touch) return false;
         return true;
     }
 

@@ -5,7 +5,7 @@ namespace Solriria.Core;
 /// </summary>
 public enum NumbersStage
 {
-    /// <summary>Written, the continue not yet pressed and its answer not yet come back.</summary>
+    /// <summary>The screen is being read; nothing has come back yet.</summary>
     Reading,
     /// <summary>An answer came back, with something to write.</summary>
     Found,

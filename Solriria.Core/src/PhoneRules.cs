@@ -178,24 +178,24 @@ public static class PhoneRules
     // Whether nothing beside the number makes it a price, a reference or part of a code.
     private static bool Clear(string t, int start, int end)
     {
-        var b = Back(t, start);
-        if (b >= 0 && t[b] == '(') b = Back(t, b);
-        if (b >= 0 && (char.IsLetterOrDigit(t[b]) || Money(t[b]) || t[b] is '#' or '№' or '\u0001'
-            || t[b] is '-' or '/' or '_' && b > 0 && char.IsLetterOrDigit(t[b - 1]))) return false;
-        while (b >= 0 && (char.IsWhiteSpace(t[b]) || IsMark(t[b]) || t[b] == ':')) b--;
-        if (b >= 0 && (Money(t[b]) || t[b] is '#' or '№')) return false;
-        var w = b;
-        while (w >= 0 && (char.IsLetter(t[w]) || t[w] == '.')) w--;
-        if (Refusing.Contains(t[(w + 1)..(b + 1)].Replace(".", "").ToLowerInvariant())) return false;
+        var before = Back(t, start);
+        if (before >= 0 && t[before] == '(') before = Back(t, before);
+        if (before >= 0 && (char.IsLetterOrDigit(t[before]) || Money(t[before]) || t[before] is '#' or '№' or '\u0001'
+            || t[before] is '-' or '/' or '_' && before > 0 && char.IsLetterOrDigit(t[before - 1]))) return false;
+        while (before >= 0 && (char.IsWhiteSpace(t[before]) || IsMark(t[before]) || t[before] == ':')) before--;
+        if (before >= 0 && (Money(t[before]) || t[before] is '#' or '№')) return false;
+        var wordStart = before;
+        while (wordStart >= 0 && (char.IsLetter(t[wordStart]) || t[wordStart] == '.')) wordStart--;
+        if (Refusing.Contains(t[(wordStart + 1)..(before + 1)].Replace(".", "").ToLowerInvariant())) return false;
 
-        var a = end;
-        while (a < t.Length && IsMark(t[a])) a++;
-        if (a < t.Length && (char.IsLetterOrDigit(t[a]) || Money(t[a]) || t[a] == '%')) return false;
-        while (a < t.Length && (char.IsWhiteSpace(t[a]) || IsMark(t[a]))) a++;
-        if (a < t.Length && (Money(t[a]) || t[a] == '%')) return false;
-        var e = a;
-        while (e < t.Length && (char.IsLetterOrDigit(t[e]) || t[e] is '.' or '²')) e++;
-        return !Refusing.Contains(t[a..e].Replace(".", "").ToLowerInvariant());
+        var after = end;
+        while (after < t.Length && IsMark(t[after])) after++;
+        if (after < t.Length && (char.IsLetterOrDigit(t[after]) || Money(t[after]) || t[after] == '%')) return false;
+        while (after < t.Length && (char.IsWhiteSpace(t[after]) || IsMark(t[after]))) after++;
+        if (after < t.Length && (Money(t[after]) || t[after] == '%')) return false;
+        var wordEnd = after;
+        while (wordEnd < t.Length && (char.IsLetterOrDigit(t[wordEnd]) || t[wordEnd] is '.' or '²')) wordEnd++;
+        return !Refusing.Contains(t[after..wordEnd].Replace(".", "").ToLowerInvariant());
     }
 
     private static bool Money(char c) => char.GetUnicodeCategory(c) == UnicodeCategory.CurrencySymbol;

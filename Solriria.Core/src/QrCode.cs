@@ -222,10 +222,10 @@ public sealed class QrCode
     {
         var r = new byte[degree];
         r[degree - 1] = 1;          // i = 0: the factor (x - 1), a pure right-shift
-        int root = 1, ci;
-        // Each pass multiplies the running product by (x - root), with root = 2^ci; in this field,
+        int root = 1, i;
+        // Each pass multiplies the running product by (x - root), with root = 2^i; in this field,
         // subtraction is XOR.
-        for (ci = 0; ci < degree; ci++)
+        for (i = 0; i < degree; i++)
         {
             for (var j = 0; j < degree; j++)
             {
@@ -279,18 +279,18 @@ public sealed class QrCode
                     Set(x, y, dist != 2 && dist != 4);    // 1:1:3:1:1 rings around the centre
                 }
 
-        var a = Align[Version];
-        for (var i = 0; i < a.Length; i++)
-            for (var j = 0; j < a.Length; j++)
+        var centres = Align[Version];
+        for (var i = 0; i < centres.Length; i++)
+            for (var j = 0; j < centres.Length; j++)
             {
                 // The grid corners overlap the finders and get no block. Version 2 ([6, 18]) draws
                 // only (18, 18), and version 1 draws none.
                 if (i == 0 && j == 0) continue;
-                if (i == 0 && j == a.Length - 1) continue;
-                if (i == a.Length - 1 && j == 0) continue;
+                if (i == 0 && j == centres.Length - 1) continue;
+                if (i == centres.Length - 1 && j == 0) continue;
                 for (var dy = -2; dy <= 2; dy++)
                     for (var dx = -2; dx <= 2; dx++)
-                        Set(a[i] + dx, a[j] + dy, Math.Max(Math.Abs(dx), Math.Abs(dy)) != 1);
+                        Set(centres[i] + dx, centres[j] + dy, Math.Max(Math.Abs(dx), Math.Abs(dy)) != 1);
             }
 
         DrawFormat(0);      // reserve the format modules; the real word goes in later
@@ -455,12 +455,12 @@ public sealed class QrCode
             }
 
         // N4: how far the dark count sits from half, in 5 percent steps, ten points each.
-        var dk = dark.Count(d => d);
+        var darkCount = dark.Count(d => d);
         var total = n * n;
         // k is the distance from half in whole 5 percent steps, rounded up, less one. For version
         // 1's 441 modules, 221 dark gives |4420 - 4410| = 10, so k = 0; 265 dark gives 890, (890 +
         // 440) / 441 = 3, so k = 2 and 20 points.
-        var k = (Math.Abs(dk * 20 - total * 10) + total - 1) / total - 1;
+        var k = (Math.Abs(darkCount * 20 - total * 10) + total - 1) / total - 1;
         result += k * N4;
         return result;
 

@@ -43,20 +43,19 @@ public enum WifiAsk
 }
 
 /// <summary>
-/// What one step of starting to join a network made of reading the
-/// screen after it.
+/// What the Guest Wi-Fi window shows.
 /// </summary>
 public enum WifiScreenKind
 {
-    /// <summary>Waiting on whether a network-key screen or the network's title line appears.</summary>
+    /// <summary>The network's QR code.</summary>
     Code,
-    /// <summary>Waiting on the screen that asks for the network's passphrase.</summary>
+    /// <summary>The network this PC is on, with no password kept for it: it asks for one.</summary>
     NeedPassword,
-    /// <summary>Waiting on a networks list or a connection type screen.</summary>
+    /// <summary>A company (802.1X) network: no password to put in a code.</summary>
     Company,
     /// <summary>
-    /// Any other message is not the answer and the step results outside
-    /// what it recognised.
+    /// No code: Windows did not say which network this is and none typed is kept, or the name
+    /// and password are too long for one code.
     /// </summary>
     Unknown,
 }

@@ -153,7 +153,7 @@ public static class WifiRules
         // When the typed network is the current one, the current-network path decides, so the
         // screen is not marked Typed.
         if (now.Ask == WifiAsk.Connected && now.Ssid == typed) typedFirst = false;
-        // The typed network wins only when From gives a screen. Otherwise the current network is
+        // The typed network wins only when ScreenForTyped gives a screen. Otherwise the current network is
         // used.
         if (typedFirst && ScreenForTyped(null) is { } typedScreen) return typedScreen;
         if (now.Ask == WifiAsk.Connected && now.Ssid.Length > 0)
