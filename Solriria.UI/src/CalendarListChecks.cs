@@ -160,10 +160,10 @@ public static partial class CalendarListChecks
             Click(Read(notRead));
             // This is a failed read that was never preceded by a successful one. There is still no
             // list to keep, so there should be no day cards.
-            var (emptyToday, _) = Build(new CalendarFeed(FeedState.Failed, "Couldn't read it at 14:00: the calendar answered 404 Not Found", System.Array.Empty<Meeting>()), now, zone);
+            var (neverReadFailed, _) = Build(new CalendarFeed(FeedState.Failed, "Couldn't read it at 14:00: the calendar answered 404 Not Found", System.Array.Empty<Meeting>()), now, zone);
             // This is a read that found nothing. It is the one empty state that must say "Nothing
             // today" and "Nothing tomorrow".
-            var (still, _) = Build(new CalendarFeed(FeedState.Read, "Read at 13:58 · 6 meeting(s) in the next 2 days", System.Array.Empty<Meeting>()), now, zone);
+            var (readEmpty, _) = Build(new CalendarFeed(FeedState.Read, "Read at 13:58 · 6 meeting(s) in the next 2 days", System.Array.Empty<Meeting>()), now, zone);
             return Expect(Status(read) == "Read at 13:58 · 6 meeting(s) in the next 2 days"
                         && did.SequenceEqual(new[] { "read" }),
                        $"read: “{Status(read)}”, did {string.Join(" | ", did)}")
@@ -178,10 +178,10 @@ public static partial class CalendarListChecks
                        $"first read: {Days(never)} day card(s)")
                 ?? Expect(Days(notRead) == 0 && Status(notRead) == "Not read yet" && notReadDid.SequenceEqual(new[] { "read" }),
                        $"not read, none running: {Days(notRead)} day card(s), “{Status(notRead)}”, did {string.Join(" | ", notReadDid)}")
-                ?? Expect(Days(emptyToday) == 0 && Status(emptyToday) == "Couldn't read it at 14:00: the calendar answered 404 Not Found",
-                       $"never read, failed: {Days(emptyToday)} day card(s)")
-                ?? Expect(still.Texts().Contains("Nothing today") && still.Texts().Contains("Nothing tomorrow"),
-                       $"read and empty: {string.Join(" | ", still.Texts())}");
+                ?? Expect(Days(neverReadFailed) == 0 && Status(neverReadFailed) == "Couldn't read it at 14:00: the calendar answered 404 Not Found",
+                       $"never read, failed: {Days(neverReadFailed)} day card(s)")
+                ?? Expect(readEmpty.Texts().Contains("Nothing today") && readEmpty.Texts().Contains("Nothing tomorrow"),
+                       $"read and empty: {string.Join(" | ", readEmpty.Texts())}");
         });
 
         // window 5: four states at 400 epx — targets, the type scale, nothing cut,
@@ -223,15 +223,15 @@ public static partial class CalendarListChecks
                     if (text.Text.Length > 3 && text.Text == text.Text.ToUpperInvariant()
                         && text.Text.Any(char.IsLetter) && !text.Text.Any(char.IsDigit))
                         return $"{name}: “{text.Text}” in capitals";
-                    var m = new TextBlock { Text = text.Text, FontSize = text.FontSize, FontWeight = text.FontWeight,
+                    var wrapped = new TextBlock { Text = text.Text, FontSize = text.FontSize, FontWeight = text.FontWeight,
                         FontFamily = text.FontFamily, LineHeight = text.LineHeight, TextWrapping = TextWrapping.Wrap };
                     // A fresh copy of the text is measured at the width the layout gave it, with
                     // unbounded height. If the copy needs more height than the real block got,
                     // some lines were clipped.
-                    m.Measure(new Size(text.Bounds.Width, double.PositiveInfinity));
+                    wrapped.Measure(new Size(text.Bounds.Width, double.PositiveInfinity));
                     // The 0.5 allows for layout rounding. A width under 1 means the block
                     // collapsed to nothing, which counts as cut too.
-                    if (m.DesiredSize.Height > text.Bounds.Height + .5 || text.Bounds.Width < 1)
+                    if (wrapped.DesiredSize.Height > text.Bounds.Height + .5 || text.Bounds.Width < 1)
                         return $"{name}: cut — “{text.Text}” ({text.Bounds.Size})";
                     var ancestry = text.Ancestors().ToList();
                     // Text under any ancestor with opacity below 1 is excluded from the contrast

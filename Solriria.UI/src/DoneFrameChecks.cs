@@ -28,8 +28,8 @@ public static class DoneFrameChecks
                     int beat = DoneRules.Changed(export35, export35c);
                     // Each Expect gives null on a pass, so ?? returns the first failing reason, or
                     // null when all hold.
-                    return Expect(moved >= 3, $"the bar moved {moved} cells")
-                        ?? Expect(beat < 3, $"the caret moved {beat} cells")
+                    return Expect(moved >= DoneRules.MovedCells, $"the bar moved {moved} cells")
+                        ?? Expect(beat < DoneRules.MovedCells, $"the caret moved {beat} cells")
                         ?? Expect(DoneRules.Blank(black) && DoneRules.Blank(white),
                             $"black {black.Min()}…{black.Max()}, white {white.Min()}…{white.Max()}")
                         ?? Expect(!DoneRules.Blank(terminal) && !DoneRules.Blank(export30),
@@ -56,14 +56,13 @@ public static class DoneFrameChecks
                     var terminal = Enumerable.Range(0, 8)
                         .Select(_ => still.Look(DoneSight.Seen, term, 2, TimeSpan.Zero)).ToList();
                     var dark = new DoneTracker(6);
-                    byte[] noise = DoneFrames.Gray(DoneFrames.Plain(Brushes.Black));
+                    byte[] black = DoneFrames.Gray(DoneFrames.Plain(Brushes.Black));
                     // After three black looks, the last step must be Blind and the tracker's
                     // news for it must be CantSee.
-                    var blind = Enumerable.Range(0, 3).Select(_ => dark.Look(DoneSight.Seen, noise, 2, TimeSpan.Zero)).ToList();
-                    string? same = Expect(export.SequenceEqual([DoneStep.Watching, DoneStep.Watching,
+                    var blind = Enumerable.Range(0, DoneRules.BlindLooks).Select(_ => dark.Look(DoneSight.Seen, black, 2, TimeSpan.Zero)).ToList();
+                    return Expect(export.SequenceEqual([DoneStep.Watching, DoneStep.Watching,
                             DoneStep.Watching, DoneStep.Watching, DoneStep.Watching, DoneStep.Done]),
-                        $"the export: {string.Join(" ", export)}");
-                    return same
+                        $"the export: {string.Join(" ", export)}")
                         ?? Expect(terminal.Count(s => s == DoneStep.Unchanged) == 1 && !terminal.Contains(DoneStep.Done),
                             $"the terminal: {string.Join(" ", terminal)}")
                         ?? Expect(blind.Last() == DoneStep.Blind && dark.News(DoneStep.Blind) == DoneNews.CantSee,

@@ -89,13 +89,13 @@ public static class LastDayUiSelfTest
             var sameRows = new LastDayView(() => { }, true);
             sameRows.Set(Day(), now, zone);
             var viewers = Find<ScrollViewer>(sameRows).ToList();
-            var inOrder = viewers.Count == 1 && viewers[0].Content is StackPanel panel
+            var inOneScroll = viewers.Count == 1 && viewers[0].Content is StackPanel panel
                 && Find<Grid>(panel).Count(g => g.Classes.Contains("lastday-row")) == rows.Count;
             return
                 Reason(string.Join(" | ", headers) == "Today · 14:00 | Today · 13:00 | Yesterday · 22:00", "headers: " + string.Join(" | ", headers)) ??
                 Reason(expected.SequenceEqual(described), "rows: " + string.Join(" | ", described)) ??
                 Reason(tops.Zip(tops.Skip(1)).All(p => p.Item2 > p.Item1), "the rows are not drawn in that order: " + string.Join(" ", tops.Select(y => y.ToString("0")))) ??
-                Reason(inOrder, "the window's list is not the rows in one scroll viewer") ??
+                Reason(inOneScroll, "the window's list is not the rows in one scroll viewer") ??
                 Reason(every.Distinct().Count() == every.Count, "two kinds share an icon") ??
                 Reason(rows.All(r => (AutomationProperties.GetName(r) ?? "").StartsWith(Find<TextBlock>(r).First(t => t.Classes.Contains("lastday-time")).Text + ", ")), "a row a reader cannot hear");
         });
@@ -127,24 +127,24 @@ public static class LastDayUiSelfTest
 
             Click(Button(window, "lastday-clear"));
             // Each step is snapshotted at once, because cleared and Asking keep changing.
-            var (asking, shown, after1) = (window.Asking, panel.IsVisible, cleared);
+            var (asking, shown, clearedOnPress) = (window.Asking, panel.IsVisible, cleared);
             var line = Find<TextBlock>(panel).Single(t => t.Classes.Contains("lastday-ask-line")).Text!;
             Click(Button(window, "lastday-cancel"));
-            var (asking2, cleared2) = (window.Asking, cleared);
+            var (askingAfterCancel, clearedAfterCancel) = (window.Asking, cleared);
             Click(Button(window, "lastday-clear"));
             window.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape, Source = window });
-            var (asking3, cleared3) = (window.Asking, cleared);
+            var (askingAfterEscape, clearedAfterEscape) = (window.Asking, cleared);
             Click(Button(window, "lastday-clear"));
             Click(Button(window, "lastday-confirm"));
-            var (asking4, cleared4) = (window.Asking, cleared);
+            var (askingAfterConfirm, clearedAfterConfirm) = (window.Asking, cleared);
             // A second confirm, after the question has closed, must not clear again, so cleared
             // stays at 1.
             Click(Button(window, "lastday-confirm"));
-            return Reason(asking && shown && after1 == 0, $"one press: {(asking, shown, after1)}")
+            return Reason(asking && shown && clearedOnPress == 0, $"one press: {(asking, shown, clearedOnPress)}")
                 ?? Reason(line == "Clear the last 24 hours? Everything listed here is deleted from this PC. This can't be undone." && line.Contains("can't be undone"), "the question: " + line)
-                ?? Reason(!asking2 && cleared2 == 0 && !asking3 && cleared3 == 0, $"Cancel {(asking2, cleared2)}, Escape {(asking3, cleared3)}")
-                ?? Reason(!asking4 && cleared4 == 1 && cleared == 1, $"Clear everything: {(asking4, cleared4)}, then {cleared}")
-                ?? Reason(Seq(Find<Border>(window).Where(b => b.Classes.Contains("lastday-button")).Select(AutomationProperties.GetName)) == "Clear Cancel Clear everything", "the buttons' words");
+                ?? Reason(!askingAfterCancel && clearedAfterCancel == 0 && !askingAfterEscape && clearedAfterEscape == 0, $"Cancel {(askingAfterCancel, clearedAfterCancel)}, Escape {(askingAfterEscape, clearedAfterEscape)}")
+                ?? Reason(!askingAfterConfirm && clearedAfterConfirm == 1 && cleared == 1, $"Clear everything: {(askingAfterConfirm, clearedAfterConfirm)}, then {cleared}")
+                ?? Reason(Join(Find<Border>(window).Where(b => b.Classes.Contains("lastday-button")).Select(AutomationProperties.GetName)) == "Clear Cancel Clear everything", "the buttons' words");
         });
 
         // ───── reachable, no cut word, ≥ 4.5:1 on what is under them, the long title ends in … ─
@@ -168,7 +168,7 @@ public static class LastDayUiSelfTest
                 var ratio = Ratio(Over(((ISolidColorBrush)word.Foreground!).Color, 1, Under(word)), Under(word));
                 if (ratio < worst.ratio) worst = (ratio, word.Text ?? "");
             }
-            var narrow = Find<Border>(window).Where(b => b.Classes.Contains("lastday-button")).Where(b => b.Bounds.Width < 40 || b.Bounds.Height < 40).Select(b => { var n = AutomationProperties.GetName(b); return n + $" {b.Bounds.Width:0}×{b.Bounds.Height:0}"; }).ToList();
+            var narrow = Find<Border>(window).Where(b => b.Classes.Contains("lastday-button")).Where(b => b.Bounds.Width < 40 || b.Bounds.Height < 40).Select(b => AutomationProperties.GetName(b) + $" {b.Bounds.Width:0}×{b.Bounds.Height:0}").ToList();
             // Title and line are excluded because they may trim. Measuring with infinite space
             // gives the natural width. InvalidateMeasure undoes that measure, and .5 allows for
             // rounding.
@@ -197,7 +197,7 @@ public static class LastDayUiSelfTest
     }
 
     // ───── the rig: layout, the controls as a UI gesture makes them, colours ──────────────────
-    private static string Seq(IEnumerable<string> s) => string.Join(" ", s);
+    private static string Join(IEnumerable<string> s) => string.Join(" ", s);
 
     private static void Lay(Control c, double w, double h)
     {

@@ -109,7 +109,7 @@ public static class NotesViewSelfTest
             // The last key was at 0.6 s, so at 1.2 s there are 0.4 s left. The timer must be
             // re-armed to 400 ms, not written and not restarted at a full second.
             view.SaveTick();                                                     // the tick at 1.2 s, only 0.6 s after the last key
-            var firstKey      = (timer: view.Debounce.IsEnabled, interval: view.Debounce.Interval, file: File.ReadAllText(onDisk));
+            var firstTick     = (timer: view.Debounce.IsEnabled, interval: view.Debounce.Interval, file: File.ReadAllText(onDisk));
             now = now.AddMilliseconds(400);                                       // 1.6 s, a quiet second after the last key
             view.SaveTick();                                                     // the re-armed tick writes
             var settled       = (timer: view.Debounce.IsEnabled, file: File.ReadAllText(onDisk), status: Status(view));
@@ -123,8 +123,8 @@ public static class NotesViewSelfTest
                       $"loaded “{loaded.shown}”, timer {loaded.timer}")
                 ?? Expect(afterKey is { timer: true, interval: var i1, file: "hello" } && i1 == TimeSpan.FromSeconds(1),
                       $"after a key: timer {afterKey.timer} {afterKey.interval}, file “{afterKey.file}”")
-                ?? Expect(firstKey is { timer: true, interval: var i2, file: "hello" } && i2 == TimeSpan.FromMilliseconds(400),
-                      $"at 1.2 s, the last key at 0.6 s: timer {firstKey.timer} {firstKey.interval}, file “{firstKey.file}”")
+                ?? Expect(firstTick is { timer: true, interval: var i2, file: "hello" } && i2 == TimeSpan.FromMilliseconds(400),
+                      $"at 1.2 s, the last key at 0.6 s: timer {firstTick.timer} {firstTick.interval}, file “{firstTick.file}”")
                 ?? Expect(settled is { timer: false, file: "Monday, 10" } && settled.status.StartsWith("Saved at "),
                       $"at 1.6 s: timer {settled.timer}, file “{settled.file}”, “{settled.status}”")
                 ?? Expect(flushed && !view.Debounce.IsEnabled && File.ReadAllText(onDisk) == "Monday, 10, notary",
@@ -211,19 +211,19 @@ public static class NotesViewSelfTest
                 ("in use",     Laid(new NotesView(store, () => now) { Reveal = _ => { } })),          // rows, the notes box, add button
                 ("read-only",  Laid(new NotesView(Fresh(unreadable, () => now), () => now) { Reveal = _ => { } }))  // the read-only alerts
             };
-            foreach (var (why, view) in views)
+            foreach (var (label, view) in views)
             {
                 // The brand font is read as the view's inherited text font, and then again on each
                 // text block below.
-                if (view.GetValue(TextElement.FontFamilyProperty) != Theme.Brand) return why + ": the view is not in Outfit";
+                if (view.GetValue(TextElement.FontFamilyProperty) != Theme.Brand) return label + ": the view is not in Outfit";
                 foreach (var t in Find<TextBlock>(view).Where(x => !string.IsNullOrEmpty(x.Text)
                                                                    && Up(x).OfType<Visual>().All(p => p.IsVisible)))
                 {
                     // Button labels skip only the cut check below; size, font and contrast still
                     // apply to them.
                     var inButton = ((ILogical)t).LogicalParent is Avalonia.Controls.Button;
-                    if (t.FontSize < 12 || t.FontSize > 22) return $"{why}: “{t.Text}” at {t.FontSize}";
-                    if (t.FontFamily != Theme.Brand) return $"{why}: “{t.Text}” in {t.FontFamily}";
+                    if (t.FontSize < 12 || t.FontSize > 22) return $"{label}: “{t.Text}” at {t.FontSize}";
+                    if (t.FontFamily != Theme.Brand) return $"{label}: “{t.Text}” in {t.FontFamily}";
 
                     var chain = Up(t).ToList();                                  // own → window
                     // Text that is retreated or disabled skips both the contrast and the cut
@@ -237,11 +237,11 @@ public static class NotesViewSelfTest
                     // white at opacity 0.5 over black mixes to 128 per channel (127.5 rounds to
                     // even).
                     for (var i = chain.Count - 1; i >= 1; i--) if (Back(chain[i]) is ISolidColorBrush b) under = Over(b.Color, b.Opacity, under);
-                    if (t.Foreground is not ISolidColorBrush f) return $"{why}: “{t.Text}” has no plain colour";
+                    if (t.Foreground is not ISolidColorBrush f) return $"{label}: “{t.Text}” has no plain colour";
                     // The foreground is mixed over the stacked background first, so translucent
                     // text is judged by the colour it actually shows.
                     var ratio = Ratio(Over(f.Color, f.Opacity, under), under);
-                    if (ratio < 4.5) return $"{why}: “{t.Text}” at {ratio:0.00}:1";
+                    if (ratio < 4.5) return $"{label}: “{t.Text}” at {ratio:0.00}:1";
                     if (!inButton)
                     {
                         var fit = new TextBlock { Text = t.Text, FontSize = t.FontSize, FontWeight = t.FontWeight,
@@ -250,15 +250,15 @@ public static class NotesViewSelfTest
                         // wrapped height exceeds the laid-out height by more than half a pixel,
                         // the text is cut.
                         fit.Measure(new Size(t.Bounds.Width, double.PositiveInfinity));
-                        if (fit.DesiredSize.Height > t.Bounds.Height + .5) return $"{why}: cut — “{t.Text}”";
+                        if (fit.DesiredSize.Height > t.Bounds.Height + .5) return $"{label}: cut — “{t.Text}”";
                     }
                 }
                 foreach (var b in Find<Button>(view).Where(x => x.IsEffectivelyVisible))
                 {
                     var name = AutomationProperties.GetName(b);
-                    if (string.IsNullOrWhiteSpace(name)) return $"{why}: a button with no name";
+                    if (string.IsNullOrWhiteSpace(name)) return $"{label}: a button with no name";
                     if ((b.Classes.Contains("todo-tick") || b.Classes.Contains("todo-remove"))
-                        && (b.Bounds.Width < 32 || b.Bounds.Height < 32)) return $"{why}: “{name}” is {b.Bounds.Size}";
+                        && (b.Bounds.Width < 32 || b.Bounds.Height < 32)) return $"{label}: “{name}” is {b.Bounds.Size}";
                 }
             }
             var names = Find<Button>(views[0].Item2).Select(AutomationProperties.GetName).ToList();

@@ -152,18 +152,18 @@ public static class NumbersUiSelfTest
             var numbers = Find<TextBlock>(v)
                 .Where(t => t.Classes.Contains("numbers-number"))
                 .Select(t => t.Text!).ToList();
-            var wa = Buttons(v, "numbers-whatsapp");
+            var whatsApp = Buttons(v, "numbers-whatsapp");
             var copy = Buttons(v, "numbers-copy");
             // The buttons must expose exactly one automation role: Button.
-            var roles = wa.Concat(copy).Select(b => ControlAutomationPeer.CreatePeerForElement(b).GetAutomationControlType()).Distinct().ToList();
+            var roles = whatsApp.Concat(copy).Select(b => ControlAutomationPeer.CreatePeerForElement(b).GetAutomationControlType()).Distinct().ToList();
 
             // Each part is an Expect chained with ??, so only the first failing part is reported and
             // later parts are not evaluated.
             return Expect(numbers.SequenceEqual(["+961 71 123 456", "+961 3 123 456", "+33 612 345 678"]), "numbers: " + Listed(numbers))
-                ?? Expect(wa.Count == 3 && copy.Count == 3, $"{wa.Count} WhatsApp, {copy.Count} Copy")
-                ?? Expect(Listed(wa.Select(AutomationProperties.GetName)) == "WhatsApp +961 71 123 456 | WhatsApp +961 3 123 456 | WhatsApp +33 612 345 678"
+                ?? Expect(whatsApp.Count == 3 && copy.Count == 3, $"{whatsApp.Count} WhatsApp, {copy.Count} Copy")
+                ?? Expect(Listed(whatsApp.Select(AutomationProperties.GetName)) == "WhatsApp +961 71 123 456 | WhatsApp +961 3 123 456 | WhatsApp +33 612 345 678"
                     && Listed(copy.Select(AutomationProperties.GetName)) == "Copy +961 71 123 456 | Copy +961 3 123 456 | Copy +33 612 345 678",
-                    "names: " + Listed(wa.Concat(copy).Select(AutomationProperties.GetName)))
+                    "names: " + Listed(whatsApp.Concat(copy).Select(AutomationProperties.GetName)))
                 ?? Expect(roles.SequenceEqual([AutomationControlType.Button]), "read as " + Listed(roles))
                 ?? Expect(Texts(v, "numbers-title") == "Numbers on screen"
                     && Texts(v, "numbers-sub") == "Read once, on this PC. The picture of the screen was not kept."
@@ -191,10 +191,10 @@ public static class NumbersUiSelfTest
             var refused = new List<string>();
             // A second view whose clipboard callback returns false, so the clicked button must say
             // "Not copied".
-            var no = Laid(new NumbersView(t => { refused.Add(t); return false; }, _ => { }),
+            var refusing = Laid(new NumbersView(t => { refused.Add(t); return false; }, _ => { }),
                 NumbersState.Of(three, country));
-            Click(Buttons(no, "numbers-copy")[2]);
-            string saidNot = Word(Buttons(no, "numbers-copy")[2])!;
+            Click(Buttons(refusing, "numbers-copy")[2]);
+            string saidNot = Word(Buttons(refusing, "numbers-copy")[2])!;
 
             // The chat link carries the digits without a plus sign, while the copied text keeps
             // it.

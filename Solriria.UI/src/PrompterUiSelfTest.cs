@@ -33,17 +33,17 @@ public static class PrompterUiSelfTest
             var below = Role(panel, "prompter-below");
             var rows = new[] { above, current, below };
             double mid = panel.Bounds.Width / 2;
-            return Fail(panel.Background is ISolidColorBrush b && b.Color == Colors.Black, "not black")
-                ?? Fail(panel.Bounds.Width == 520 && panel.CornerRadius == new CornerRadius(0, 0, 8, 8),
-                        $"{panel.Bounds.Width} wide, corners {panel.CornerRadius}")
-                ?? Fail(above.Text == state.Lines[0] && current.Text == state.Lines[1] && below.Text == state.Lines[2],
-                        $"rows: {above.Text} | {current.Text} | {below.Text}")
-                ?? Fail(rows.All(r => r.FontSize == 20 && r.LineHeight == 28), "not 20 on 28")
-                ?? Fail(Same(current.Foreground, Theme.T1) && current.FontWeight == FontWeight.SemiBold, "the current line is not white and semibold")
-                ?? Fail(Same(above.Foreground, Theme.T2) && Same(below.Foreground, Theme.T2) && above.FontWeight == FontWeight.Normal, "the others are not 65 %")
-                ?? Fail(At(above, panel).Y < At(current, panel).Y && At(current, panel).Y < At(below, panel).Y, "not in order")
-                ?? Fail(rows.All(r => Math.Abs(At(r, panel).X + r.Bounds.Width / 2 - mid) < 1.5), "a row not centred")
-                ?? Fail(At(current, panel).Y >= 40, "a line in the top row (the island's tab sits there)");
+            return Expect(panel.Background is ISolidColorBrush b && b.Color == Colors.Black, "not black")
+                ?? Expect(panel.Bounds.Width == 520 && panel.CornerRadius == new CornerRadius(0, 0, 8, 8),
+                          $"{panel.Bounds.Width} wide, corners {panel.CornerRadius}")
+                ?? Expect(above.Text == state.Lines[0] && current.Text == state.Lines[1] && below.Text == state.Lines[2],
+                          $"rows: {above.Text} | {current.Text} | {below.Text}")
+                ?? Expect(rows.All(r => r.FontSize == 20 && r.LineHeight == 28), "not 20 on 28")
+                ?? Expect(Same(current.Foreground, Theme.T1) && current.FontWeight == FontWeight.SemiBold, "the current line is not white and semibold")
+                ?? Expect(Same(above.Foreground, Theme.T2) && Same(below.Foreground, Theme.T2) && above.FontWeight == FontWeight.Normal, "the others are not 65 %")
+                ?? Expect(At(above, panel).Y < At(current, panel).Y && At(current, panel).Y < At(below, panel).Y, "not in order")
+                ?? Expect(rows.All(r => Math.Abs(At(r, panel).X + r.Bounds.Width / 2 - mid) < 1.5), "a row not centred")
+                ?? Expect(At(current, panel).Y >= 40, "a line in the top row (the island's tab sits there)");
         });
 
         Do("prompter panel: the current line stays in the middle row — on the first line nothing above it, on the last nothing below", () =>
@@ -56,9 +56,9 @@ public static class PrompterUiSelfTest
             for (int i = 0; i < 20; i++) state.Step(+1);
             Lay(panel);
             var last = (Current: Role(panel, "prompter-current").Text, Below: Role(panel, "prompter-below").Text);
-            return Fail(first.Above == "" && first.Current == state.Lines[0], $"first: {first}")
-                ?? Fail(last.Current == state.Lines[^1] && last.Below == "", $"last: {last}")
-                ?? Fail(Math.Abs(At(Role(panel, "prompter-current"), panel).Y - y) < .5, "the current line moved row");
+            return Expect(first.Above == "" && first.Current == state.Lines[0], $"first: {first}")
+                ?? Expect(last.Current == state.Lines[^1] && last.Below == "", $"last: {last}")
+                ?? Expect(Math.Abs(At(Role(panel, "prompter-current"), panel).Y - y) < .5, "the current line moved row");
         });
 
         Do("prompter panel: ‹ and › move one line, each a 40-epx target; ‹ dimmed and doing nothing on the first line, › on the last; the counter follows", () =>
@@ -78,13 +78,13 @@ public static class PrompterUiSelfTest
             var end = (After: forward.Enabled, Opacity: forward.Opacity);
             Click(forward);                                                     // and nothing past it
             // Opacity is compared exactly, so the dimmed value must be precisely 0.45.
-            return Fail(begin.Text == $"1 of {state.Lines.Count}" && !begin.Back && begin.Dim == .45, $"at first: {begin}")
-                ?? Fail(atFirst == 0, "‹ moved on the first line")
-                ?? Fail(were.Position == 2 && were.Counter == $"3 of {state.Lines.Count}" && were.Back && were.Opacity == 1, $"two ›: {were}")
-                ?? Fail(stepped == 1, $"‹: {stepped}")
-                ?? Fail(!end.After && end.Opacity == .45 && state.Position == state.Lines.Count - 1, $"at the end: {end}, {state.Position}")
-                ?? Fail(new[] { back, forward }.All(x => x.Bounds.Width >= 40 && x.Bounds.Height >= 40), "a target under 40")
-                ?? Fail(AutomationProperties.GetName(back) == "Previous line" && AutomationProperties.GetName(forward) == "Next line", "their names");
+            return Expect(begin.Text == $"1 of {state.Lines.Count}" && !begin.Back && begin.Dim == .45, $"at first: {begin}")
+                ?? Expect(atFirst == 0, "‹ moved on the first line")
+                ?? Expect(were.Position == 2 && were.Counter == $"3 of {state.Lines.Count}" && were.Back && were.Opacity == 1, $"two ›: {were}")
+                ?? Expect(stepped == 1, $"‹: {stepped}")
+                ?? Expect(!end.After && end.Opacity == .45 && state.Position == state.Lines.Count - 1, $"at the end: {end}, {state.Position}")
+                ?? Expect(new[] { back, forward }.All(x => x.Bounds.Width >= 40 && x.Bounds.Height >= 40), "a target under 40")
+                ?? Expect(AutomationProperties.GetName(back) == "Previous line" && AutomationProperties.GetName(forward) == "Next line", "their names");
         });
 
         Do("prompter panel: the mouse wheel — a notch down moves a line forward, up back, anywhere on the panel; a touchpad's quarter notches add up", () =>
@@ -101,8 +101,8 @@ public static class PrompterUiSelfTest
             // between events. Expected positions are 1, 3, 2, then 3.
             for (int i = 0; i < 4; i++) Wheel(current, panel, -.25);    // a touchpad: four quarters is one notch
             int touchpad = state.Position;
-            return Fail(down == 1 && downMore == 3 && up == 2 && touchpad == 3,
-                        $"{down} {downMore} {up} {touchpad}");
+            return Expect(down == 1 && downMore == 3 && up == 2 && touchpad == 3,
+                          $"{down} {downMore} {up} {touchpad}");
         });
 
         Do("prompter panel: Edit and × do what they say — 40-epx targets at the right of the top row; the row's middle (208 epx, the island's tab) left free", () =>
@@ -115,13 +115,13 @@ public static class PrompterUiSelfTest
             var tab = new Rect((panel.Bounds.Width - 208) / 2, 0, 208, 40);
             var controls = new[] { Btn(panel, "prompter-back"), Btn(panel, "prompter-forward"), edit, close };
             var counter = Role(panel, "prompter-counter");
-            return Fail(did.SequenceEqual(["Edit", "Close"]), string.Join(" ", did))
-                ?? Fail(new[] { edit, close }.All(x => x.Bounds.Width >= 40 && x.Bounds.Height >= 40), "a target under 40")
-                ?? Fail(At(close, panel).X + close.Bounds.Width <= panel.Bounds.Width && At(close, panel).X > At(edit, panel).X
-                        && At(edit, panel).X > panel.Bounds.Width / 2, "not at the right")
-                ?? Fail(controls.Cast<Visual>().Append(counter).All(v => !Box(v, panel).Intersects(tab)), "something in the tab's place")
-                ?? Fail(AutomationProperties.GetName(edit) == "Edit the text" && AutomationProperties.GetName(close) == "Close the prompter", "their names")
-                ?? Fail(Texts(edit).Contains("Edit"), "the word Edit");
+            return Expect(did.SequenceEqual(["Edit", "Close"]), string.Join(" ", did))
+                ?? Expect(new[] { edit, close }.All(x => x.Bounds.Width >= 40 && x.Bounds.Height >= 40), "a target under 40")
+                ?? Expect(At(close, panel).X + close.Bounds.Width <= panel.Bounds.Width && At(close, panel).X > At(edit, panel).X
+                          && At(edit, panel).X > panel.Bounds.Width / 2, "not at the right")
+                ?? Expect(controls.Cast<Visual>().Append(counter).All(v => !Box(v, panel).Intersects(tab)), "something in the tab's place")
+                ?? Expect(AutomationProperties.GetName(edit) == "Edit the text" && AutomationProperties.GetName(close) == "Close the prompter", "their names")
+                ?? Expect(Texts(edit).Contains("Edit"), "the word Edit");
         });
 
         Do("prompter panel: no text — 'Write your text first' with Edit and ×; no ‹ ›, no counter, no rows; a file that couldn't be read says why", () =>
@@ -134,13 +134,13 @@ public static class PrompterUiSelfTest
             state.SetText("", "Couldn't read your text: access denied");
             Lay(panel);
             var note = Role(panel, "prompter-empty-line").Text;
-            return Fail(say.Contains("Write your text first"), "says: " + string.Join(" | ", say))
-                ?? Fail(!Btn(panel, "prompter-back").IsEffectivelyVisible && !Btn(panel, "prompter-forward").IsEffectivelyVisible
-                        && !Role(panel, "prompter-counter").IsEffectivelyVisible, "‹ › or the counter shown")
-                ?? Fail(!Role(panel, "prompter-current").IsEffectivelyVisible, "a row shown")
-                ?? Fail(Btn(panel, "prompter-edit").IsEffectivelyVisible && Btn(panel, "prompter-close").IsEffectivelyVisible, "Edit or × missing")
-                ?? Fail(did.SequenceEqual(["Edit"]), "Edit did " + string.Join(" ", did))
-                ?? Fail(note == "Couldn't read your text: access denied", note ?? "");
+            return Expect(say.Contains("Write your text first"), "says: " + string.Join(" | ", say))
+                ?? Expect(!Btn(panel, "prompter-back").IsEffectivelyVisible && !Btn(panel, "prompter-forward").IsEffectivelyVisible
+                          && !Role(panel, "prompter-counter").IsEffectivelyVisible, "‹ › or the counter shown")
+                ?? Expect(!Role(panel, "prompter-current").IsEffectivelyVisible, "a row shown")
+                ?? Expect(Btn(panel, "prompter-edit").IsEffectivelyVisible && Btn(panel, "prompter-close").IsEffectivelyVisible, "Edit or × missing")
+                ?? Expect(did.SequenceEqual(["Edit"]), "Edit did " + string.Join(" ", did))
+                ?? Expect(note == "Couldn't read your text: access denied", note ?? "");
         });
 
         Do("prompter panel: nothing cut — every line of a long speech shows whole at 20 px, and a line of capitals is drawn smaller to fit, never an ellipsis; every word at 4.5:1 or more on black", () =>
@@ -166,10 +166,10 @@ public static class PrompterUiSelfTest
             var viewbox = (Viewbox)caps.Parent!;
             double worst = new IBrush[] { Theme.T1, Theme.T2, Theme.T3 }
                 .Select(b => Ratio(Over(((ISolidColorBrush)b).Color, Colors.Black), Colors.Black)).Min();
-            return Fail(caps.Text == "WOMBAT MOMMA, WOMBAT MOMMA, WOMBAT MOMMA", $"the capitals cut in lines: {caps.Text}")
-                ?? Fail(caps.DesiredSize.Width > viewer, $"the capitals fit at 20 px ({caps.DesiredSize.Width:0} epx): nothing shrunk, nothing proved")
-                ?? Fail(viewbox.Bounds.Width <= viewer + .5 && caps.TextTrimming == TextTrimming.None, $"capitals {viewbox.Bounds.Width:0} epx in {viewer}")
-                ?? Fail(worst >= 4.5, $"a word at {worst:0.00}:1");
+            return Expect(caps.Text == "WOMBAT MOMMA, WOMBAT MOMMA, WOMBAT MOMMA", $"the capitals cut in lines: {caps.Text}")
+                ?? Expect(caps.DesiredSize.Width > viewer, $"the capitals fit at 20 px ({caps.DesiredSize.Width:0} epx): nothing shrunk, nothing proved")
+                ?? Expect(viewbox.Bounds.Width <= viewer + .5 && caps.TextTrimming == TextTrimming.None, $"capitals {viewbox.Bounds.Width:0} epx in {viewer}")
+                ?? Expect(worst >= 4.5, $"a word at {worst:0.00}:1");
         });
 
         Do("prompter panel: out of screen sharing — no note when excluded; 'Shows as a black box…' or 'Seen when…' when not, and the panel grows a row for it", () =>
@@ -182,10 +182,10 @@ public static class PrompterUiSelfTest
             string text = Role(panel, "prompter-note").Text;
             double bottom = At(Role(panel, "prompter-note"), panel).Y + Role(panel, "prompter-note").Bounds.Height;
             // The note row accounts for the difference between Height(false) and Height(true).
-            return Fail(plain.Height == PrompterRules.Height(false) && !plain.Shown, $"excluded: {plain}")
-                ?? Fail(black.Height == PrompterRules.Height(true) && black.Text == PrompterRules.Note(Capture.Black) && black.Shown, $"black: {black}")
-                ?? Fail(text == PrompterRules.Note(Capture.Seen), text ?? "")
-                ?? Fail(bottom <= panel.Bounds.Height + .5, $"the note out of the panel ({bottom:0} in {panel.Bounds.Height:0})");
+            return Expect(plain.Height == PrompterRules.Height(false) && !plain.Shown, $"excluded: {plain}")
+                ?? Expect(black.Height == PrompterRules.Height(true) && black.Text == PrompterRules.Note(Capture.Black) && black.Shown, $"black: {black}")
+                ?? Expect(text == PrompterRules.Note(Capture.Seen), text ?? "")
+                ?? Expect(bottom <= panel.Bounds.Height + .5, $"the note out of the panel ({bottom:0} in {panel.Bounds.Height:0})");
         });
 
         Do("prompter panel: a change only when there is one — ‹ on the first line, › on the last, the same capture: nothing to redraw", () =>
@@ -203,7 +203,7 @@ public static class PrompterUiSelfTest
             state.Capture = Capture.Excluded;
             state.Rewind();             // already there
             state.Rewind();
-            return Fail(changes == 2, $"{changes} changes for 2 real ones");
+            return Expect(changes == 2, $"{changes} changes for 2 real ones");
         });
 
         Do("prompter editor: light — ivory, his text in a white card with a hairline, 15 px; the count of words and lines; ink and mute at 4.5:1 or more", () =>
@@ -219,14 +219,14 @@ public static class PrompterUiSelfTest
                 Ratio(Theme.Light.Ink, Colors.White), Ratio(PrompterEditorView.MuteColor, ivory),
                 Ratio(PrompterEditorView.MuteColor, Colors.White), Ratio(PrompterEditorView.ErrorColor, ivory),
             }.Min();
-            return Fail(editor.Background is ISolidColorBrush w && w.Color == ivory, "not ivory")
-                ?? Fail(card.Background is ISolidColorBrush c && c.Color == Colors.White
-                        && card.BorderThickness == new Thickness(1) && card.CornerRadius.TopLeft >= 10, "the card")
-                ?? Fail(editor.Box.Text == SpeechText && editor.Box.AcceptsReturn && editor.Box.TextWrapping == TextWrapping.Wrap
-                        && editor.Box.FontSize == 15, "the field")
-                ?? Fail(count == PrompterRules.Count(SpeechText), count ?? "")
-                ?? Fail(card.Bounds.Height > 250 && editor.SaveButton.Bounds.Height >= 36, $"the card {card.Bounds.Height:0} high, Save {editor.SaveButton.Bounds.Height:0}")
-                ?? Fail(worst >= 4.5, $"a word at {worst:0.00}:1");
+            return Expect(editor.Background is ISolidColorBrush w && w.Color == ivory, "not ivory")
+                ?? Expect(card.Background is ISolidColorBrush c && c.Color == Colors.White
+                          && card.BorderThickness == new Thickness(1) && card.CornerRadius.TopLeft >= 10, "the card")
+                ?? Expect(editor.Box.Text == SpeechText && editor.Box.AcceptsReturn && editor.Box.TextWrapping == TextWrapping.Wrap
+                          && editor.Box.FontSize == 15, "the field")
+                ?? Expect(count == PrompterRules.Count(SpeechText), count ?? "")
+                ?? Expect(card.Bounds.Height > 250 && editor.SaveButton.Bounds.Height >= 36, $"the card {card.Bounds.Height:0} high, Save {editor.SaveButton.Bounds.Height:0}")
+                ?? Expect(worst >= 4.5, $"a word at {worst:0.00}:1");
         });
 
         Do("prompter editor: Save writes exactly what is typed and raises Saved; Ctrl+S too; 'Not saved yet' once changed; a refused save says why and keeps the text", () =>
@@ -255,14 +255,14 @@ public static class PrompterUiSelfTest
             editor.Box.Text = "Fourth";
             editor.SaveButton.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
             var refused = (Box: editor.Box.Text, Saved: saved, Dirty: editor.Dirty, Note: said.Text, Wrote: wrote.Count);
-            return Fail(!begin.Dirty && !begin.Said, $"at first: {begin}")
-                ?? Fail(typed.Dirty && typed.Note == "Not saved yet", $"typed: {typed}")
-                ?? Fail(first is { Wrote: "Hello everyone\nSecond line", Saved: 1, Dirty: false, Said: false },
-                        $"Save: {first}")
-                ?? Fail(typedCtrl is { Wrote: "Third", Saved: 2 }, $"Ctrl+S: {typedCtrl}")
-                ?? Fail(refused is { Box: "Fourth", Saved: 2, Dirty: true, Note: "Couldn't save: the disk is full", Wrote: 2 },
-                        $"refused: {refused}")
-                ?? Fail(editor.SaveButton.Content as string == "Save", "the button's word");
+            return Expect(!begin.Dirty && !begin.Said, $"at first: {begin}")
+                ?? Expect(typed.Dirty && typed.Note == "Not saved yet", $"typed: {typed}")
+                ?? Expect(first is { Wrote: "Hello everyone\nSecond line", Saved: 1, Dirty: false, Said: false },
+                          $"Save: {first}")
+                ?? Expect(typedCtrl is { Wrote: "Third", Saved: 2 }, $"Ctrl+S: {typedCtrl}")
+                ?? Expect(refused is { Box: "Fourth", Saved: 2, Dirty: true, Note: "Couldn't save: the disk is full", Wrote: 2 },
+                          $"refused: {refused}")
+                ?? Expect(editor.SaveButton.Content as string == "Save", "the button's word");
         });
 
         return all;
@@ -279,7 +279,7 @@ public static class PrompterUiSelfTest
 
         // Null means passed. The ?? chains in each check therefore return only the first failing
         // condition.
-        static string? Fail(bool ok, string why) => ok ? null : why;
+        static string? Expect(bool ok, string why) => ok ? null : why;
 
         // Steps are taken before the panel exists, so it is built already on that line. Edit and ×
         // only record their names in did.

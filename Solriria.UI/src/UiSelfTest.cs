@@ -79,12 +79,12 @@ public static partial class UiSelfTest
         Check("island: opens on a call, a meeting under 10 min, a timer, the music, else Today", () =>
         {
             // No track, timer, call or meeting, so Today is the fallback.
-            var when = new IslandModel { Now = () => now };
-            Card idle = when.Preferred;
-            when.StartTimer(5);
-            Card timer = when.Preferred;
-            when.Call = new CallInfo { App = "Zoom" };
-            Card call = when.Preferred;
+            var model = new IslandModel { Now = () => now };
+            Card idle = model.Preferred;
+            model.StartTimer(5);
+            Card timer = model.Preferred;
+            model.Call = new CallInfo { App = "Zoom" };
+            Card call = model.Preferred;
             // Music is playing, yet a meeting 8 min away still outranks it; at 40 min the music
             // wins.
             var soon = new IslandModel { Now = () => now, Clock = () => clock,
@@ -95,10 +95,10 @@ public static partial class UiSelfTest
                 Meeting = new Meeting("Later", clock.AddMinutes(40), clock.AddMinutes(60), "", null, false) };
             // Failures chain with ??, so the first failing condition is reported and the ones
             // after it are never evaluated.
-            return Fails(idle == Card.Today && timer == Card.Timer && call == Card.Call, $"{idle} {timer} {call}")
-                   ?? Fails(soon.Preferred == Card.Today && later.Preferred == Card.Music,
-                            $"meeting in 8 min → Today ({soon.Preferred}), in 40 → Music ({later.Preferred})")
-                   ?? Fails(new IslandModel { Card = Card.Call }.Shown == Card.Today, "no call card without a call");
+            return Expect(idle == Card.Today && timer == Card.Timer && call == Card.Call, $"{idle} {timer} {call}")
+                   ?? Expect(soon.Preferred == Card.Today && later.Preferred == Card.Music,
+                             $"meeting in 8 min → Today ({soon.Preferred}), in 40 → Music ({later.Preferred})")
+                   ?? Expect(new IslandModel { Card = Card.Call }.Shown == Card.Today, "no call card without a call");
         });
 
         Check("words: Music Today Shelf All, always; Call and Timer join on the left while they live; no Clipboard or Tools word", () =>
@@ -110,11 +110,11 @@ public static partial class UiSelfTest
             m.Call = new CallInfo { App = "Zoom" };
             var both = m.Words.ToList();
             Card[] core = [Card.Music, Card.Today, Card.Shelf, Card.All];
-            return Fails(plain.SequenceEqual(core), Join(plain))
-                   ?? Fails(withTimer.SequenceEqual(new[] { Card.Timer }.Concat(core)), Join(withTimer))
-                   ?? Fails(both.SequenceEqual(new[] { Card.Call, Card.Timer }.Concat(core)), Join(both))
-                   ?? Fails(!Enum.GetNames<Card>().Any(n => n is "Clipboard" or "Tools"), "Clipboard and Tools are no cards")
-                   ?? Fails(Join(core.Select(IslandModel.WordOf)) == "Music Today Shelf All", "the words' spelling");
+            return Expect(plain.SequenceEqual(core), Join(plain))
+                   ?? Expect(withTimer.SequenceEqual(new[] { Card.Timer }.Concat(core)), Join(withTimer))
+                   ?? Expect(both.SequenceEqual(new[] { Card.Call, Card.Timer }.Concat(core)), Join(both))
+                   ?? Expect(!Enum.GetNames<Card>().Any(n => n is "Clipboard" or "Tools"), "Clipboard and Tools are no cards")
+                   ?? Expect(Join(core.Select(IslandModel.WordOf)) == "Music Today Shelf All", "the words' spelling");
         });
 
         Check("words: one click picks a card and the choice is kept; a call, or a meeting 2 min away, that comes after it wins; a picked Timer lasts as long as the timer", () =>
@@ -144,21 +144,21 @@ public static partial class UiSelfTest
             var decided = new IslandModel { Now = () => t, Clock = () => new(t),
                 Picked = Card.Shelf, PickedAt = t.AddMinutes(-20),
                 Meeting = new Meeting("Review", new DateTimeOffset(t).AddMinutes(2), new DateTimeOffset(t).AddMinutes(30), "", null, false) };
-            var w = new IslandModel { Now = () => t, Clock = () => new(t) };   // a picked Timer, still running
-            w.Track = new TrackInfo { Title = "x", Playing = true };
+            var pickedTimer = new IslandModel { Now = () => t, Clock = () => new(t) };   // a picked Timer, still running
+            pickedTimer.Track = new TrackInfo { Title = "x", Playing = true };
             // Timer is picked before any timer exists; the pick must hold only while the timer
             // runs.
-            w.Pick(Card.Timer);
-            w.StartTimer(5);
-            var running = w.Opening;                   // for as long as the timer is running
-            w.StopTimer();
-            var done = w.Opening;                      // done: music again
-            return Fails(first == Card.Music, $"nothing picked: {first}")
-                   ?? Fails(running == Card.Timer && done == Card.Music, $"a picked timer: while it runs {running}, once done {done}")
-                   ?? Fails(kept == Card.Shelf, $"kept: {kept}")
-                   ?? Fails(later == Card.Call, $"a call after the pick: {later}")
-                   ?? Fails(during == Card.Music, $"picked during the call: {during}")
-                   ?? Fails(pickedAfter == Card.All && decided.Opening == Card.Today, $"meeting: picked after it {pickedAfter}, before it {decided.Opening}");
+            pickedTimer.Pick(Card.Timer);
+            pickedTimer.StartTimer(5);
+            var running = pickedTimer.Opening;         // for as long as the timer is running
+            pickedTimer.StopTimer();
+            var done = pickedTimer.Opening;            // done: music again
+            return Expect(first == Card.Music, $"nothing picked: {first}")
+                   ?? Expect(running == Card.Timer && done == Card.Music, $"a picked timer: while it runs {running}, once done {done}")
+                   ?? Expect(kept == Card.Shelf, $"kept: {kept}")
+                   ?? Expect(later == Card.Call, $"a call after the pick: {later}")
+                   ?? Expect(during == Card.Music, $"picked during the call: {during}")
+                   ?? Expect(pickedAfter == Card.All && decided.Opening == Card.Today, $"meeting: picked after it {pickedAfter}, before it {decided.Opening}");
         });
 
         // Worked numbers: a 5-minute timer is paused at 1 min, which leaves 4 min and a fill of
@@ -188,10 +188,10 @@ public static partial class UiSelfTest
             // Extending after the bell must clear TimerRang and run again from the current t, so
             // the new end is t + 5.
             m.ExtendTimer();                           // and five more, after the bell
-            return Fails(!rang && paused && left == TimeSpan.FromMinutes(4), $"paused: rang {rang}, left {left}")
-                   ?? Fails(end == now.AddMinutes(15) && start == now.AddMinutes(10) && Math.Abs(fill - 0.8) < 1e-9, $"resumed: {start:HH:mm}–{end:HH:mm}, fill {fill}")
-                   ?? Fails(!again && rings && !twice, $"{again} {rings} {twice}")
-                   ?? Fails(m.TimerRunning && !m.TimerRang && m.TimerEnd == t.AddMinutes(5), "+5 after the bell");
+            return Expect(!rang && paused && left == TimeSpan.FromMinutes(4), $"paused: rang {rang}, left {left}")
+                   ?? Expect(end == now.AddMinutes(15) && start == now.AddMinutes(10) && Math.Abs(fill - 0.8) < 1e-9, $"resumed: {start:HH:mm}–{end:HH:mm}, fill {fill}")
+                   ?? Expect(!again && rings && !twice, $"{again} {rings} {twice}")
+                   ?? Expect(m.TimerRunning && !m.TimerRang && m.TimerEnd == t.AddMinutes(5), "+5 after the bell");
         });
 
         Check("rest: a call › time's up › a meeting 2 min away › another app on the mic › a timer › music playing › hidden", () =>
@@ -216,8 +216,8 @@ public static partial class UiSelfTest
                 Meeting = new Meeting("Later", clock.AddMinutes(9), clock.AddMinutes(20), "", null, false) };
             // Each step above added something that outranks the one before it, so the list must
             // climb in exactly this order.
-            return Fails(here.SequenceEqual([Rest.Music, Rest.Timer, Rest.Mic, Rest.Meeting, Rest.TimeUp, Rest.Call]), Join(here))
-                   ?? Fails(none.Rest == Rest.None, $"paused music, a meeting in 9 min: {none.Rest}");
+            return Expect(here.SequenceEqual([Rest.Music, Rest.Timer, Rest.Mic, Rest.Meeting, Rest.TimeUp, Rest.Call]), Join(here))
+                   ?? Expect(none.Rest == Rest.None, $"paused music, a meeting in 9 min: {none.Rest}");
         });
 
         Check("motion: Fluent's curves — out of the edge on decelerate (333 ms), back on accelerate (167 ms), no overshoot", () =>
@@ -235,9 +235,9 @@ public static partial class UiSelfTest
             }
             // Ease(0.1) > 0.4 requires most of the way out to be covered early; Accelerate(0.5) <
             // 0.2 requires the way back in to start slowly.
-            return Fails(Motion.Decelerate.Ease(0) == 0 && Motion.Decelerate.Ease(1) == 1 && monotone && peakOut <= 1.000000001 && peakIn <= 1.000000001, $"peaks {peakOut} {peakIn}, monotone {monotone}")
-                   ?? Fails(Motion.Decelerate.Ease(0.1) > 0.4 && Motion.Accelerate.Ease(0.5) < 0.2, $"fast out {Motion.Decelerate.Ease(0.1):0.00}, slow start back {Motion.Accelerate.Ease(0.5):0.00}")
-                   ?? Fails(ms.Out is >= 250 and <= 333 && ms.In == 167 && ms.Hover == 83, $"durations {ms}");
+            return Expect(Motion.Decelerate.Ease(0) == 0 && Motion.Decelerate.Ease(1) == 1 && monotone && peakOut <= 1.000000001 && peakIn <= 1.000000001, $"peaks {peakOut} {peakIn}, monotone {monotone}")
+                   ?? Expect(Motion.Decelerate.Ease(0.1) > 0.4 && Motion.Accelerate.Ease(0.5) < 0.2, $"fast out {Motion.Decelerate.Ease(0.1):0.00}, slow start back {Motion.Accelerate.Ease(0.5):0.00}")
+                   ?? Expect(ms.Out is >= 250 and <= 333 && ms.In == 167 && ms.Hover == 83, $"durations {ms}");
         });
 
         // Two minutes away and with a link, so it falls inside the window where Join is offered.
@@ -394,15 +394,15 @@ public static partial class UiSelfTest
             var line = livers.FirstOrDefault(b => b.Classes.Contains("edge-line"));
             var window = IslandGeometry.OpenWindow;
             // A tuple comparison: both the width and the height must match.
-            return Fails(window == (520d, 164d), "the windows carry no float")
+            return Expect(window == (520d, 164d), "the windows carry no float")
                    ?? Flush("island", island, 520, 164, 24)
                    ?? Flush("band", band, 360, 56, 18)
                    ?? Flush("tab", tab, 208, 32, 10)
-                   ?? Fails(tab.Kind == Rest.Music && quiet.Kind == Rest.None && quiet.Size == (208d, 22d), $"rest {tab.Kind}, {quiet.Kind} {quiet.Size}")
-                   ?? Fails(livers.Count == 1 && line is not null
-                            && At(line, quiet).Y == 0 && line.Bounds.Height == 1
-                            && line.Background is ISolidColorBrush l && l.Color is { R: 255, G: 255, B: 255, A: 46 },
-                            "at rest, nothing live: not hidden (only a 1-epx line of 18 % white at the edge)");
+                   ?? Expect(tab.Kind == Rest.Music && quiet.Kind == Rest.None && quiet.Size == (208d, 22d), $"rest {tab.Kind}, {quiet.Kind} {quiet.Size}")
+                   ?? Expect(livers.Count == 1 && line is not null
+                             && At(line, quiet).Y == 0 && line.Bounds.Height == 1
+                             && line.Background is ISolidColorBrush l && l.Color is { R: 255, G: 255, B: 255, A: 46 },
+                             "at rest, nothing live: not hidden (only a 1-epx line of 18 % white at the edge)");
         });
 
         Check("words: one row, the card shown white on a 12 % pill, the others at 65 %, the same weight either way; each a 40 × 40 target reaching the top edge, all inside the island (six with a call and a timer); none marked over the licence card", () =>
@@ -451,7 +451,7 @@ public static partial class UiSelfTest
             var moments = Find<Border>(island).Where(b => b.Classes.Contains("all-moment")).Select(AutomationProperties.GetName).ToList();
             var shown = Find<Border>(island).Where(b => b.Classes.Contains("all-moment") && b.Classes.Contains("shown"))
                 .Select(AutomationProperties.GetName).ToList();
-            var rooms = Find<Border>(island).Where(b => b.Classes.Contains("all-tile")).ToList();
+            var tiles = Find<Border>(island).Where(b => b.Classes.Contains("all-tile")).ToList();
             var settings = Find<Border>(island).Where(b => b.Classes.Contains("all-settings")).ToList();
             string[] mac = ["Mirror", "Veil", "AirPods", "Photo", "While you were away",
                 "Discover", "More tools", "Tools", "Nearby"];
@@ -468,15 +468,15 @@ public static partial class UiSelfTest
             var busyTiles = Find<Border>(busy).Where(b => b.Classes.Contains("all-tile")).Select(AutomationProperties.GetName).ToList();
             // With no battery, Around you still shows because the Wi-Fi tile alone gives it a
             // tile.
-            return Fails(Join(moments) == "Your day On a call Screen Around you", "moments (no battery: Around you for the Wi-Fi alone): " + Join(moments))
-                   ?? Fails(Join(shown) == "Your day", "chosen: " + Join(shown))
-                   ?? Fails(Join(rooms.Select(AutomationProperties.GetName)) == "Timer Calendar Notes Last 24 h", "Your day's tiles: " + Join(rooms.Select(AutomationProperties.GetName)))
-                   ?? Fails(settings.Count == 1 && AutomationProperties.GetName(settings[0]) == "Settings", "the Settings round button")
-                   ?? Fails(!texts.Any(s => mac.Any(x => s.Contains(x))), "a Mac-only feature is listed: " + Join(texts.Where(s => mac.Any(x => s.Contains(x)))))
-                   ?? Fails(targets.All(r => r.Bounds.Height >= 40 && r.Bounds.Width >= 40), "a target under 40 epx")
-                   ?? Fails(!texts.Contains("Clipboard") && !texts.Contains("Report a problem"), "Clipboard lives in Shelf, Report a problem in Settings")
-                   ?? Fails(Join(busyMoments) == "Your day On a call Screen Around you", "with a battery and a call: " + Join(busyMoments))
-                   ?? Fails(Join(busyTiles) == "This call Prompter", "during a call All opens on On a call: " + Join(busyTiles));
+            return Expect(Join(moments) == "Your day On a call Screen Around you", "moments (no battery: Around you for the Wi-Fi alone): " + Join(moments))
+                   ?? Expect(Join(shown) == "Your day", "chosen: " + Join(shown))
+                   ?? Expect(Join(tiles.Select(AutomationProperties.GetName)) == "Timer Calendar Notes Last 24 h", "Your day's tiles: " + Join(tiles.Select(AutomationProperties.GetName)))
+                   ?? Expect(settings.Count == 1 && AutomationProperties.GetName(settings[0]) == "Settings", "the Settings round button")
+                   ?? Expect(!texts.Any(s => mac.Any(x => s.Contains(x))), "a Mac-only feature is listed: " + Join(texts.Where(s => mac.Any(x => s.Contains(x)))))
+                   ?? Expect(targets.All(r => r.Bounds.Height >= 40 && r.Bounds.Width >= 40), "a target under 40 epx")
+                   ?? Expect(!texts.Contains("Clipboard") && !texts.Contains("Report a problem"), "Clipboard lives in Shelf, Report a problem in Settings")
+                   ?? Expect(Join(busyMoments) == "Your day On a call Screen Around you", "with a battery and a call: " + Join(busyMoments))
+                   ?? Expect(Join(busyTiles) == "This call Prompter", "during a call All opens on On a call: " + Join(busyTiles));
         });
 
         Check("All: a moment shows its tiles, a tile does what it says — Timer and This call open their card, the others their tool; Done? and the Prompter lit while on; the battery's figure; the tiles fit the island", () =>
@@ -539,13 +539,13 @@ public static partial class UiSelfTest
             var reach = Find<Border>(day).Where(b => b.Classes.Contains("all-tile")).Max(b => At(b, day).X + b.Bounds.Width);
             // The order is the order of the clicks above. Moments and the Timer tile add nothing,
             // and the band adds SeeDone last.
-            return Fails(Join(did.Did) == "OpenTool Prompter OpenTool Done OpenTool Numbers OpenTool Battery OpenTool Wifi OpenTool Calendar OpenTool Notes OpenTool LastDay SeeDone", "did: " + Join(did.Did))
-                   ?? Fails(screen.Chosen == Moment.Screen && screen.Tiles == "Done? Numbers", $"Screen chosen: {screen}")
-                   ?? Fails(notes.Contains("3 to do"), "Notes' tile: " + Join(notes))
-                   ?? Fails(battery.Contains("64 %"), "battery: " + Join(battery))
-                   ?? Fails(opened == Card.Timer, $"Timer tile → {opened}")
-                   ?? Fails(watching.Classes.Contains("lit") && Is(dot.Background, Theme.T1) && Find<TextBlock>(watching).Any(t => t.Text == "Watching"), "Done? not lit while watching")
-                   ?? Fails(reach <= 496.5, $"tiles end at {reach}");
+            return Expect(Join(did.Did) == "OpenTool Prompter OpenTool Done OpenTool Numbers OpenTool Battery OpenTool Wifi OpenTool Calendar OpenTool Notes OpenTool LastDay SeeDone", "did: " + Join(did.Did))
+                   ?? Expect(screen.Chosen == Moment.Screen && screen.Tiles == "Done? Numbers", $"Screen chosen: {screen}")
+                   ?? Expect(notes.Contains("3 to do"), "Notes' tile: " + Join(notes))
+                   ?? Expect(battery.Contains("64 %"), "battery: " + Join(battery))
+                   ?? Expect(opened == Card.Timer, $"Timer tile → {opened}")
+                   ?? Expect(watching.Classes.Contains("lit") && Is(dot.Background, Theme.T1) && Find<TextBlock>(watching).Any(t => t.Text == "Watching"), "Done? not lit while watching")
+                   ?? Expect(reach <= 496.5, $"tiles end at {reach}");
         });
 
         Check("Shelf: a segment Files | Clipboard — the clipboard is its second tab — the tab shown marked, each a 40-epx target", () =>
@@ -578,15 +578,15 @@ public static partial class UiSelfTest
             var peek = Laid(new PeekView(Demo(m => { m.Peek = PeekKind.Call; m.Call = new CallInfo { App = "Zoom", Muted = false }; })), 360, 56);
 
             // the coral pill, black on it, at target size — and it is one per view
-            (Border Shown, string Role)[] coral =
+            (Border View, string Role)[] coral =
             [
                 (call, "end"), (today, "join"), (peek, "end"),
             ];
-            foreach (var (shown, role) in coral)
+            foreach (var (view, role) in coral)
             {
                 // Single throws if a view has none or more than one, so each view carries exactly
                 // one of its coral buttons.
-                var button = Find<Border>(shown).Single(b => b.Classes.Contains(role));
+                var button = Find<Border>(view).Single(b => b.Classes.Contains(role));
                 var pill = (Border)button.Child!;
                 if (!(Is(pill.Background, Theme.CoralBrush) && pill.CornerRadius.TopLeft == pill.Height / 2))
                     return role + ": not a coral capsule";
@@ -596,8 +596,8 @@ public static partial class UiSelfTest
                 if (button.Bounds.Width < 40 || button.Bounds.Height < 40) return $"{role}: target {button.Bounds.Size}";
             }
             // the others: the Mac's well — corners 10, a hairline
-            foreach (var shown in new[] { call, timer })
-            foreach (var well in Find<Border>(shown).Where(b => b.Classes.Contains("action") && !b.Classes.Contains("end")))
+            foreach (var view in new[] { call, timer })
+            foreach (var well in Find<Border>(view).Where(b => b.Classes.Contains("action") && !b.Classes.Contains("end")))
             {
                 var pill = (Border)well.Child!;
                 if (pill.CornerRadius.TopLeft != 10 || pill.BorderThickness.Left != 1 || !Is(pill.BorderBrush, Theme.Hair))
@@ -605,12 +605,12 @@ public static partial class UiSelfTest
                 if (Find<TextBlock>(well).Any(t => t.Text?.Contains('+') ?? false))
                     return AutomationProperties.GetName(well) + ": a plus sign in the word";
             }
-            return Fails(Words(call).SequenceEqual(["Mute", "End"]), "call: " + Join(Words(call)))
-                   ?? Fails(Words(muted).SequenceEqual(["Unmute", "End"]), "muted: " + Join(Words(muted)))
-                   ?? Fails(Words(timer).SequenceEqual(["Pause", "Stop", "5 min"]), "timer: " + Join(Words(timer)))
-                   ?? Fails(Words(paused).SequenceEqual(["Resume", "Stop", "5 min"]), "paused: " + Join(Words(paused)))
-                   ?? Fails(Words(today).SequenceEqual(["Join"]), "today: " + Join(Words(today)))
-                   ?? Fails(Words(peek).SequenceEqual(["Mute", "End"]), "the call's band: " + Join(Words(peek)));
+            return Expect(Words(call).SequenceEqual(["Mute", "End"]), "call: " + Join(Words(call)))
+                   ?? Expect(Words(muted).SequenceEqual(["Unmute", "End"]), "muted: " + Join(Words(muted)))
+                   ?? Expect(Words(timer).SequenceEqual(["Pause", "Stop", "5 min"]), "timer: " + Join(Words(timer)))
+                   ?? Expect(Words(paused).SequenceEqual(["Resume", "Stop", "5 min"]), "paused: " + Join(Words(paused)))
+                   ?? Expect(Words(today).SequenceEqual(["Join"]), "today: " + Join(Words(today)))
+                   ?? Expect(Words(peek).SequenceEqual(["Mute", "End"]), "the call's band: " + Join(Words(peek)));
         });
 
         Check("licence: the free day over → the card says so, Enter key and Buy; the month lapsed → Try again and Manage, the site's word; the words stay; a trial or a key → the cards as ever", () =>
@@ -638,13 +638,13 @@ public static partial class UiSelfTest
                         return $"{name}: cut — \"{t.Text}\"";
                 }
             }
-            return Fails(Words(over).SequenceEqual(["Enter key", "Buy"]), "over: " + Join(Words(over)))
-                   ?? Fails(Text(over).Contains("Your free day is over") && Text(over).Contains("Solriria is $1.99 a month, or $14.99 once."), "over: " + Join(Text(over)))
-                   ?? Fails(Words(lapsed).SequenceEqual(["Try again", "Manage"]), "lapsed: " + Join(Words(lapsed)))
-                   ?? Fails(Text(lapsed).Contains("Your subscription has ended") && Text(lapsed).Contains("This subscription is not active any more (canceled)."), "lapsed: " + Join(Text(lapsed)))
-                   ?? Fails(Find<Border>(over).Count(b => b.Classes.Contains("word")) == 4, $"{Find<Border>(over).Count(b => b.Classes.Contains("word"))} words over the licence card")
-                   ?? Fails(Find<Border>(over).All(b => !b.Classes.Contains("lens")), "the play lens behind the card")
-                   ?? Fails(Find<Border>(live).Any(b => b.Classes.Contains("lens")) && Find<Border>(key).Any(b => b.Classes.Contains("lens")), "a trial or a key does not show the music");
+            return Expect(Words(over).SequenceEqual(["Enter key", "Buy"]), "over: " + Join(Words(over)))
+                   ?? Expect(Text(over).Contains("Your free day is over") && Text(over).Contains("Solriria is $1.99 a month, or $14.99 once."), "over: " + Join(Text(over)))
+                   ?? Expect(Words(lapsed).SequenceEqual(["Try again", "Manage"]), "lapsed: " + Join(Words(lapsed)))
+                   ?? Expect(Text(lapsed).Contains("Your subscription has ended") && Text(lapsed).Contains("This subscription is not active any more (canceled)."), "lapsed: " + Join(Text(lapsed)))
+                   ?? Expect(Find<Border>(over).Count(b => b.Classes.Contains("word")) == 4, $"{Find<Border>(over).Count(b => b.Classes.Contains("word"))} words over the licence card")
+                   ?? Expect(Find<Border>(over).All(b => !b.Classes.Contains("lens")), "the play lens behind the card")
+                   ?? Expect(Find<Border>(live).Any(b => b.Classes.Contains("lens")) && Find<Border>(key).Any(b => b.Classes.Contains("lens")), "a trial or a key does not show the music");
         });
 
         Check("coral: only on Join, End and a timer's ring — one per view, never anywhere else", () =>
@@ -684,13 +684,13 @@ public static partial class UiSelfTest
             var artist = Find<TextBlock>(music).Where(t => t.Text?.Contains("Nora Vale") ?? false).ToList();
             // U+2212, the true minus, not a hyphen.
             var minus = Find<TextBlock>(music).Any(t => t.Text?.StartsWith("−") ?? false);
-            return Fails(Is(play.Background, Theme.T1) && Is(glyph.Fill, Theme.OnCoral) && play.Width == 36, "the lens is not white 36 with a black glyph")
-                   ?? Fails(cover.CornerRadius.TopLeft == 10, "the cover: 80, corners 10")
-                   ?? Fails(At(pen, music).X >= At(title, music).X - 0.5 && At(pen, music).X + pen.Bounds.Width <= At(title, music).X + Math.Max(title.Bounds.Width, 1) + 260, "the time bar runs under the title's column only")
-                   ?? Fails(artist.Count == 1 && artist[0].Text == "Nora Vale", "the artist only (the player is the cover's tip): " + Join(artist.Select(a => a.Text)))
-                   ?? Fails(minus, "the time left with a true minus")
-                   ?? Fails(coloured, "the album's colour is not on the time")
-                   ?? Fails(!Find<StyledElement>(music).Any(e => Brushes(e).Any(Coralish)), "coral on the Music card");
+            return Expect(Is(play.Background, Theme.T1) && Is(glyph.Fill, Theme.OnCoral) && play.Width == 36, "the lens is not white 36 with a black glyph")
+                   ?? Expect(cover.CornerRadius.TopLeft == 10, "the cover: 80, corners 10")
+                   ?? Expect(At(pen, music).X >= At(title, music).X - 0.5 && At(pen, music).X + pen.Bounds.Width <= At(title, music).X + Math.Max(title.Bounds.Width, 1) + 260, "the time bar runs under the title's column only")
+                   ?? Expect(artist.Count == 1 && artist[0].Text == "Nora Vale", "the artist only (the player is the cover's tip): " + Join(artist.Select(a => a.Text)))
+                   ?? Expect(minus, "the time left with a true minus")
+                   ?? Expect(coloured, "the album's colour is not on the time")
+                   ?? Expect(!Find<StyledElement>(music).Any(e => Brushes(e).Any(Coralish)), "coral on the Music card");
         });
 
         Check("type: Windows' ramp only (12, 14, 20, 28 epx), regular or semibold, nothing under 12; the island's face is Segoe", () =>
@@ -707,7 +707,7 @@ public static partial class UiSelfTest
                     return name + ": “" + t.Text + "” in capitals";
             }
             // A family list that is empty fails, because the ?? turns null into false.
-            return Fails(Theme.Font.FamilyNames.FirstOrDefault()?.StartsWith("Segoe UI") ?? false, Theme.Font.ToString());
+            return Expect(Theme.Font.FamilyNames.FirstOrDefault()?.StartsWith("Segoe UI") ?? false, Theme.Font.ToString());
         });
 
         Check("contrast: every word on the island ≥ 4.5:1 on what is under it (a disabled control, shown at 45 %, aside)", () =>
@@ -760,10 +760,10 @@ public static partial class UiSelfTest
                 && Find<Border>(p).All(b => b.Background is ISolidColorBrush c && c.Color == album));
             // 25:00 left comes from the 25-minute timer at the fixed moment, and 4:00 comes from a
             // call that began 4 min earlier.
-            return Fails(ringed && timerWords.Contains("25:00") && timerWords.Contains("left"), "timer: " + Join(timerWords))
-                   ?? Fails(callWords.Contains("WhatsApp") && callWords.Contains("4:00"), "call: " + Join(callWords))
-                   ?? Fails(bars && Text(rests["music"]).Contains("Slow Light"), "music: no bars in the album's colour")
-                   ?? Fails(Text(rests["nothing"]).Count == 0, "hidden, and it says something");
+            return Expect(ringed && timerWords.Contains("25:00") && timerWords.Contains("left"), "timer: " + Join(timerWords))
+                   ?? Expect(callWords.Contains("WhatsApp") && callWords.Contains("4:00"), "call: " + Join(callWords))
+                   ?? Expect(bars && Text(rests["music"]).Contains("Slow Light"), "music: no bars in the album's colour")
+                   ?? Expect(Text(rests["nothing"]).Count == 0, "hidden, and it says something");
         });
 
         Check("welcome: the first launch's band says its one line, whole (nothing cut), black and flush, no coral; pointing at it opens on what plays, else the shelf", () =>
@@ -776,14 +776,14 @@ public static partial class UiSelfTest
                 .Select(t => t.Text).ToList();
             var opening = Demo(m => m.Peek = PeekKind.Welcome);
             var quiet = Demo(m => { m.Peek = PeekKind.Welcome; m.Track = null; });
-            return Fails(said == FirstRun.Line, $"it says “{said}”")
-                   ?? Fails(cut.Count == 0, "cut short: " + Join(cut.Select(c => $"“{c}”")))
-                   ?? Fails(band.Classes.Contains("welcome") && band.Background is ISolidColorBrush b && b.Color == Theme.Black
-                            && band.CornerRadius == new CornerRadius(0, 0, 18, 18), "not a black band flush to the edge")
-                   ?? Fails(!Find<StyledElement>(band).Any(e => Brushes(e).Any(Coralish)), "coral on the welcome")
-                   ?? Fails(!Find<Border>(band).Any(b => b.Classes.Contains("action")), "a button on the welcome: it is one line, the gesture is the point")
-                   ?? Fails(opening.PeekCard == Card.Music && quiet.PeekCard == Card.Shelf,
-                            $"it opens on {opening.PeekCard} (music playing), {quiet.PeekCard} (nothing)");
+            return Expect(said == FirstRun.Line, $"it says “{said}”")
+                   ?? Expect(cut.Count == 0, "cut short: " + Join(cut.Select(c => $"“{c}”")))
+                   ?? Expect(band.Classes.Contains("welcome") && band.Background is ISolidColorBrush b && b.Color == Theme.Black
+                             && band.CornerRadius == new CornerRadius(0, 0, 18, 18), "not a black band flush to the edge")
+                   ?? Expect(!Find<StyledElement>(band).Any(e => Brushes(e).Any(Coralish)), "coral on the welcome")
+                   ?? Expect(!Find<Border>(band).Any(b => b.Classes.Contains("action")), "a button on the welcome: it is one line, the gesture is the point")
+                   ?? Expect(opening.PeekCard == Card.Music && quiet.PeekCard == Card.Shelf,
+                             $"it opens on {opening.PeekCard} (music playing), {quiet.PeekCard} (nothing)");
         });
 
         Check("the line at rest: seen on a dark desktop (≥ 1.5:1), not on a light one (≤ 1.1:1) — 18 % white does that by itself", () =>
@@ -811,14 +811,14 @@ public static partial class UiSelfTest
             }
             // At rest the line is 64 × 1.
             var resting = line.Bounds.Height == 1 && line.Bounds.Width == 64;
-            return Fails(resting, $"the line {line.Bounds.Size}");
+            return Expect(resting, $"the line {line.Bounds.Size}");
         });
 
         Check("repos: the drawing clock outlasts the island's way out and in (it stops only once they are drawn)", () =>
         {
             const int drawFor = ReposRules.DrawSettleMs, outMs = Motion.EnterMs, inMs = Motion.ExitMs;
             // 333 + 167 = 500 ms of motion, so a 1000 ms drawing clock covers both.
-            return Fails(drawFor >= outMs + inMs, $"{drawFor} ms after the last change, motion {outMs} + {inMs} ms");
+            return Expect(drawFor >= outMs + inMs, $"{drawFor} ms after the last change, motion {outMs} + {inMs} ms");
         });
 
         Check("simple: one card — a call › the meeting the tab shows, two minutes before, when it has a Join › a timer under way or rung › Music (\"Nothing playing\" when nothing plays) — whatever was picked or asked for; back in Full, the pick is as it was", () =>
@@ -830,7 +830,7 @@ public static partial class UiSelfTest
             m.Mode = SolririaMode.Simple;
             // In Simple nothing picked in Full applies, and no words are shown: Music opens with 0
             // words.
-            var step = (m.Opening, m.Shown, m.Words.Count);
+            var inSimple = (m.Opening, m.Shown, m.Words.Count);
             m.Card = Card.Today;                       // Today asked
             m.Meeting = new Meeting("Review", new DateTimeOffset(t).AddMinutes(5), new DateTimeOffset(t).AddMinutes(30), "", null, false);
             var ask = (m.Opening, m.Shown);            // five minutes away — the Music
@@ -861,15 +861,15 @@ public static partial class UiSelfTest
             // Back in Full the Shelf picked before Simple is still the opening, and all four words
             // return.
             m.Card = back;                             // Full shows what was picked
-            return Fails(step == (Card.Music, Card.Music, 0), $"Shelf picked, music playing: {step}")
-                   ?? Fails(ask == (Card.Music, Card.Music), $"Today asked, a meeting in 5 min: {ask}")
-                   ?? Fails(withTimer == (Card.Timer, Card.Timer), $"a timer, the meeting in 5 min: {withTimer}")
-                   ?? Fails(inside == (Card.Timer, Card.Timer), $"the meeting in 2 min, no link, a timer: {inside}")
-                   ?? Fails(joinable == (Card.Today, Card.Today, 1), $"the meeting in 2 min, its Join: {joinable}")
-                   ?? Fails(call == (Card.Call, Card.Call, 0), $"a call and a timer: {call}")
-                   ?? Fails(up == (true, Card.Timer), $"time's up: {up}")
-                   ?? Fails(silent == Card.Music && said.Contains("Nothing playing"), $"nothing: {silent}, “{Join(said)}”")
-                   ?? Fails(back == Card.Shelf && m.Shown == Card.Shelf && m.Words.Count == 4, $"back in Full: opens on {back} (Shelf was picked), shows {m.Shown}, {m.Words.Count} words");
+            return Expect(inSimple == (Card.Music, Card.Music, 0), $"Shelf picked, music playing: {inSimple}")
+                   ?? Expect(ask == (Card.Music, Card.Music), $"Today asked, a meeting in 5 min: {ask}")
+                   ?? Expect(withTimer == (Card.Timer, Card.Timer), $"a timer, the meeting in 5 min: {withTimer}")
+                   ?? Expect(inside == (Card.Timer, Card.Timer), $"the meeting in 2 min, no link, a timer: {inside}")
+                   ?? Expect(joinable == (Card.Today, Card.Today, 1), $"the meeting in 2 min, its Join: {joinable}")
+                   ?? Expect(call == (Card.Call, Card.Call, 0), $"a call and a timer: {call}")
+                   ?? Expect(up == (true, Card.Timer), $"time's up: {up}")
+                   ?? Expect(silent == Card.Music && said.Contains("Nothing playing"), $"nothing: {silent}, “{Join(said)}”")
+                   ?? Expect(back == Card.Shelf && m.Shown == Card.Shelf && m.Words.Count == 4, $"back in Full: opens on {back} (Shelf was picked), shows {m.Shown}, {m.Words.Count} words");
         });
 
         Check("simple: no words and nothing that leads to Today, Shelf or All — no All row, no Shelf tab, no hidden card named; the card shown is a call, a timer, Music, or the meeting two minutes away with its Join", () =>
@@ -987,16 +987,16 @@ public static partial class UiSelfTest
                 .Select(b => b.Color).Where(c => c is { A: > 0 and < 255 }).First(), 1, ivory);
             // The weakest of the three grounds (white, the marked ground, ivory) decides.
             var ratio = new[] { Ratio(Theme.Light.Ink, Colors.White), Ratio(Theme.Light.Ink, ground), Ratio(Theme.Light.Ink, ivory) }.Min();
-            return Fails(Join(items.Select(AutomationProperties.GetName)) == "Simple Full", Join(items.Select(AutomationProperties.GetName)))
-                   ?? Fails(first == ("Full", ModeRules.Line(SolririaMode.Full)), $"at first: {first}")
-                   ?? Fails(simple == ("Simple", ModeRules.Line(SolririaMode.Simple), SolririaMode.Simple), $"Simple clicked: {simple}")
-                   ?? Fails(said.SequenceEqual([SolririaMode.Simple, SolririaMode.Full]), "told: " + Join(said))
-                   ?? Fails(Shown() == "Full" && line.Text == ModeRules.Line(SolririaMode.Full), "Full clicked again")
-                   ?? Fails(items.All(i => i.Bounds.Width >= 40 && i.Bounds.Height >= 40), "a choice under 40 epx")
-                   ?? Fails(items.All(i => ControlAutomationPeer.CreatePeerForElement(i).GetAutomationControlType() == AutomationControlType.RadioButton)
-                            && Join(items.Select(AutomationProperties.GetItemStatus)) == " Selected",
-                            "a reader hears: " + Join(items.Select(i => AutomationProperties.GetName(i) + " [" + AutomationProperties.GetItemStatus(i) + "]")))
-                   ?? Fails(ratio >= 4.5, $"a word at {ratio:0.00}:1");
+            return Expect(Join(items.Select(AutomationProperties.GetName)) == "Simple Full", Join(items.Select(AutomationProperties.GetName)))
+                   ?? Expect(first == ("Full", ModeRules.Line(SolririaMode.Full)), $"at first: {first}")
+                   ?? Expect(simple == ("Simple", ModeRules.Line(SolririaMode.Simple), SolririaMode.Simple), $"Simple clicked: {simple}")
+                   ?? Expect(said.SequenceEqual([SolririaMode.Simple, SolririaMode.Full]), "told: " + Join(said))
+                   ?? Expect(Shown() == "Full" && line.Text == ModeRules.Line(SolririaMode.Full), "Full clicked again")
+                   ?? Expect(items.All(i => i.Bounds.Width >= 40 && i.Bounds.Height >= 40), "a choice under 40 epx")
+                   ?? Expect(items.All(i => ControlAutomationPeer.CreatePeerForElement(i).GetAutomationControlType() == AutomationControlType.RadioButton)
+                             && Join(items.Select(AutomationProperties.GetItemStatus)) == " Selected",
+                             "a reader hears: " + Join(items.Select(i => AutomationProperties.GetName(i) + " [" + AutomationProperties.GetItemStatus(i) + "]")))
+                   ?? Expect(ratio >= 4.5, $"a word at {ratio:0.00}:1");
         });
 
         // The other suites' results follow this file's own, in this order.
@@ -1031,7 +1031,7 @@ public static partial class UiSelfTest
     /// <summary>
     /// A check's stop line — null when it passed.
     /// </summary>
-    internal static string? Fails(bool ok, string why) => ok ? null : why;
+    internal static string? Expect(bool ok, string why) => ok ? null : why;
 
     internal static string Join<X>(IEnumerable<X> s) => string.Join(" ", s);
 
@@ -1044,11 +1044,11 @@ public static partial class UiSelfTest
     /// Black, flush to the top edge, only the bottom corners rounded, no stroke, no shadow, at its declared size.
     /// </summary>
     internal static string? Flush(string name, Border b, double w, double h, double r) =>
-        Fails(b.Background is ISolidColorBrush c && c.Color == Theme.Black, name + ": not black")
-        ?? Fails(b.CornerRadius == new CornerRadius(0, 0, r, r), $"{name}: corners {b.CornerRadius}")
-        ?? Fails(b.BorderThickness == default && b.BoxShadow.Count == 0, name + ": a stroke or a shadow")
-        ?? Fails(b.Width == w && b.Height == h && b.Margin.Top == 0 && b.VerticalAlignment == VerticalAlignment.Top,
-                 $"{name}: {b.Width} × {b.Height}, top {b.Margin.Top}");
+        Expect(b.Background is ISolidColorBrush c && c.Color == Theme.Black, name + ": not black")
+        ?? Expect(b.CornerRadius == new CornerRadius(0, 0, r, r), $"{name}: corners {b.CornerRadius}")
+        ?? Expect(b.BorderThickness == default && b.BoxShadow.Count == 0, name + ": a stroke or a shadow")
+        ?? Expect(b.Width == w && b.Height == h && b.Margin.Top == 0 && b.VerticalAlignment == VerticalAlignment.Top,
+                  $"{name}: {b.Width} × {b.Height}, top {b.Margin.Top}");
 
     internal static Border Tile(Border view, string name) =>
         Find<Border>(view).Single(b => b.Classes.Contains("all-tile") && AutomationProperties.GetName(b) == name);

@@ -46,19 +46,19 @@ namespace Solriria.UI
 
             Test("wifi window: the code — at least 240 epx a side, four white modules round it, the network's name under it and the line to scan, Edit; the code drawn is the payload's", () =>
             {
-                var w = Show(new Said(kept), home);
-                var qr = Find<QrView>(w).Single(); var name = Find<TextBlock>(w).Single(t => t.Classes.Contains("wifi-name"));
-                var side = qr.Code!.Size * qr.Module; var buttons = Names(w);
+                var view = Show(new Said(kept), home);
+                var qr = Find<QrView>(view).Single(); var name = Find<TextBlock>(view).Single(t => t.Classes.Contains("wifi-name"));
+                var side = qr.Code!.Size * qr.Module; var buttons = Names(view);
                 return Unless(home.Payload == "WIFI:T:WPA;S:Home;P:orange-cedar-42;;" && qr.Code!.ToText() == QrCode.Encode(home.Payload).ToText(), "the code drawn is not the payload's") ??
                        Unless(side >= 240, $"the code is {side:0.#} epx a side")
-                       ?? Unless(Math.Abs(qr.Bounds.Width - (qr.Code.Size + 8) * qr.Module) < 0.5, $"the quiet zone: {qr.Bounds.Width:0.#} for {qr.Code.Size} modules of {qr.Module:0.##}") ?? Unless(name.Text == "Home" && At(name, w).Y >= At(qr, w).Y + qr.Bounds.Height - 0.5, "the name is not under the code") ?? Unless(Find<TextBlock>(w).Any(t => t.Text == "Point a phone's camera at the code to join."), "no line to scan")
+                       ?? Unless(Math.Abs(qr.Bounds.Width - (qr.Code.Size + 8) * qr.Module) < 0.5, $"the quiet zone: {qr.Bounds.Width:0.#} for {qr.Code.Size} modules of {qr.Module:0.##}") ?? Unless(name.Text == "Home" && At(name, view).Y >= At(qr, view).Y + qr.Bounds.Height - 0.5, "the name is not under the code") ?? Unless(Find<TextBlock>(view).Any(t => t.Text == "Point a phone's camera at the code to join."), "no line to scan")
                        ?? Unless(Joined(buttons) == "Edit", "buttons: " + Joined(buttons)) ?? Unless(AutomationProperties.GetName(qr) == "The code to join Home", "a reader hears: " + AutomationProperties.GetName(qr));
             });
 
             Test("wifi window: the code drawn pixel for pixel — every module's centre its colour, the quiet zone white, nothing grey (a module is a whole number of pixels) at 100 %, 125 % and 150 %", () =>
             {
                 var code = QrCode.Encode(WifiRules.Payload("Linden Guest", "Welcome;to:Beirut", WifiKind.Wpa))!;
-                Pixels f = default;
+                Pixels pixels = default;
                 foreach (double scale in new[] { 1.0, 1.25, 1.5 })
                 {
                     var v = new QrView { Code = code, PixelScale = scale };
@@ -71,18 +71,18 @@ namespace Solriria.UI
                     // The bitmap is the code plus a four-module quiet zone on each side, in device
                     // pixels. For example, a 25-module code with 5-pixel modules is (25 + 8) × 5 =
                     // 165 pixels a side.
-                    f.n = (int)Math.Round((code.Size + 8) * px);
+                    pixels.n = (int)Math.Round((code.Size + 8) * px);
                     // A DPI of 96 × scale makes the view render at that scale into a bitmap sized
                     // in device pixels.
-                    var bmp = new RenderTargetBitmap(new PixelSize(f.n, f.n), new Vector(96 * scale, 96 * scale));
+                    var bmp = new RenderTargetBitmap(new PixelSize(pixels.n, pixels.n), new Vector(96 * scale, 96 * scale));
                     try
                     {
-                        bmp.Render(v); f.bytes = new byte[f.n * f.n * 4];
+                        bmp.Render(v); pixels.bytes = new byte[pixels.n * pixels.n * 4];
                         // The array is pinned so the GC cannot move it while CopyPixels writes
                         // through the raw address.
-                        var pin = GCHandle.Alloc(f.bytes, GCHandleType.Pinned);
+                        var pin = GCHandle.Alloc(pixels.bytes, GCHandleType.Pinned);
                         // The stride is n × 4 because each pixel takes four bytes.
-                        try { bmp.CopyPixels(new PixelRect(0, 0, f.n, f.n), pin.AddrOfPinnedObject(), f.bytes.Length, f.n * 4); }
+                        try { bmp.CopyPixels(new PixelRect(0, 0, pixels.n, pixels.n), pin.AddrOfPinnedObject(), pixels.bytes.Length, pixels.n * 4); }
                         finally { pin.Free(); }
                         int p = (int)Math.Round(px);
                         for (int my = -4; my < code.Size + 4; my++)
@@ -91,14 +91,14 @@ namespace Solriria.UI
                                 bool dark = mx >= 0 && my >= 0 && mx < code.Size && my < code.Size && code[mx, my];
                                 // This samples the centre pixel of each module, offset by the four
                                 // quiet-zone modules. With p = 5, module 0,0 is read at (22, 22).
-                                int value = Brightness((mx + 4) * p + p / 2, (my + 4) * p + p / 2, ref f);
+                                int value = Brightness((mx + 4) * p + p / 2, (my + 4) * p + p / 2, ref pixels);
                                 // A dark module must read 40 or less, and a light one 215 or more.
                                 if (dark ? value > 40 : value < 215) return $"at {scale:P0}, module {mx},{my} reads {value} ({(dark ? "dark" : "light")})";
                             }
                         int grey = 0;
                         // Every pixel is scanned, not just the module centres. Any value strictly
                         // between 40 and 215 counts as grey.
-                        for (int y = 0; y < f.n; y++) for (int x = 0; x < f.n; x++) { int value = Brightness(x, y, ref f); if (value > 40 && value < 215) grey++; }
+                        for (int y = 0; y < pixels.n; y++) for (int x = 0; x < pixels.n; x++) { int value = Brightness(x, y, ref pixels); if (value > 40 && value < 215) grey++; }
                         if (grey > 0) return $"at {scale:P0}, {grey} grey pixels: the modules are not on the pixels";
                     }
                     finally { bmp?.Dispose(); }
@@ -131,7 +131,7 @@ namespace Solriria.UI
             {
                 var said = new Said(kept); var v = Show(said, WifiRules.Decide(
                     new WifiNow(WifiAsk.Connected, "Office", WifiKind.Wpa, 0), null, KeptFor, false, null, 22631));
-                var set = Find<TextBlock>(v).Select(t => t.Text).ToList();
+                var texts = Find<TextBlock>(v).Select(t => t.Text).ToList();
                 var empty = Save(v, ref said);
                 v.PasswordBox!.Text = "pa55word"; var typed = Save(v, ref said);
                 // Showing home again resets the window to its code face. It is laid out again so
@@ -148,7 +148,7 @@ namespace Solriria.UI
                 // This takes only the first action recorded after the key press, so earlier saves
                 // cannot match.
                 var enter = said.Did.Skip(before).FirstOrDefault();
-                return Unless(set.Contains("Office"), "the form's title: " + Joined(set))
+                return Unless(texts.Contains("Office"), "the form's title: " + Joined(texts))
                        ?? Unless(empty.Why?.Contains("Type its password") == true && empty.Said == null, $"empty: {empty}")
                        ?? Unless(typed == (null, "Save Office pa55word Wpa"), $"typed: {typed}")
                        ?? Unless(withKept == (null, "Save Home (kept) Wpa"), $"kept: {withKept}")
@@ -252,23 +252,23 @@ namespace Solriria.UI
         }
 
         private struct Pixels { public int n; public byte[] bytes; }
-        private static int Brightness(int x, int y, ref Pixels a)
+        private static int Brightness(int x, int y, ref Pixels pixels)
         {
             // Rows are n pixels of four bytes each, so pixel (x, y) starts at (y × n + x) × 4.
-            int i = (y * a.n + x) * 4;
+            int i = (y * pixels.n + x) * 4;
             // The first three channels are averaged and the fourth is ignored. Their order does
             // not change the average.
-            return (a.bytes[i] + a.bytes[i + 1] + a.bytes[i + 2]) / 3;
+            return (pixels.bytes[i] + pixels.bytes[i + 1] + pixels.bytes[i + 2]) / 3;
         }
 
-        private static (string? Why, string? Said) Save(WifiView w, ref Said said)
+        private static (string? Why, string? Said) Save(WifiView view, ref Said said)
         {
             // The action count is taken before the click so only what this Save caused is read
             // back.
-            var did = said.Did.Count; Click(w, "Save");
+            var before = said.Did.Count; Click(view, "Save");
             // Only a visible error line counts, since a hidden one may still hold an old message.
-            var why = Find<TextBlock>(w).FirstOrDefault(t => t.Classes.Contains("wifi-error") && t.IsVisible)?.Text;
-            return (why, said.Did.Skip(did).FirstOrDefault(d => d.StartsWith("Save")));
+            var why = Find<TextBlock>(view).FirstOrDefault(t => t.Classes.Contains("wifi-error") && t.IsVisible)?.Text;
+            return (why, said.Did.Skip(before).FirstOrDefault(d => d.StartsWith("Save")));
         }
 
         private sealed class Said : IWifiActions
