@@ -101,9 +101,9 @@ public static class DoneFrames
         byte[] buf = new byte[W * H * 4];
         // Pinned so the array cannot move while CopyPixels writes through its address. The finally
         // frees the handle even when the copy throws.
-        var gh = System.Runtime.InteropServices.GCHandle.Alloc(buf, System.Runtime.InteropServices.GCHandleType.Pinned);
-        try { target.CopyPixels(new PixelRect(0, 0, W, H), gh.AddrOfPinnedObject(), buf.Length, W * 4); }
-        finally { gh.Free(); }
+        var pin = System.Runtime.InteropServices.GCHandle.Alloc(buf, System.Runtime.InteropServices.GCHandleType.Pinned);
+        try { target.CopyPixels(new PixelRect(0, 0, W, H), pin.AddrOfPinnedObject(), buf.Length, W * 4); }
+        finally { pin.Free(); }
         // Swapping red and blue turns RGBA into BGRA order; any other format is returned as
         // rendered.
         if (target.Format == PixelFormat.Rgba8888)

@@ -56,10 +56,10 @@ public static class Drag
             // started keeps one press to one drag while DoDragDrop is awaited and further moves
             // keep arriving.
             if (down is not { } d || started || !e.GetCurrentPoint(tile).Properties.IsLeftButtonPressed) return;
-            var now = e.GetPosition(tile);
+            var here = e.GetPosition(tile);
             // The distance is summed along both axes: 4 right and 2 down makes 6, which starts the
             // drag.
-            if (Math.Abs(now.X - d.X) + Math.Abs(now.Y - d.Y) < 6) return;
+            if (Math.Abs(here.X - d.X) + Math.Abs(here.Y - d.Y) < 6) return;
             started = true;
             var data = new DataObject();
             data.Set(DataFormats.FileNames, new[] { path });

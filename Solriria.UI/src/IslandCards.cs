@@ -173,8 +173,8 @@ public sealed partial class IslandView
         var gear = new Border { Width = 32, Height = 32, CornerRadius = new CornerRadius(16), Background = UI.Theme.Well, Child = UI.Theme.Icon(Gear, 16, UI.Theme.T2) };
         moments.Children.Add(new PrompterOverlay.Btn(gear, "Settings", () => Do?.Settings(), "all-settings").Also(x => DockPanel.SetDock(x, Dock.Right)));
         var line = Row(0);
-        foreach (var (mo, name) in Moments.Where(x => Tools(x.Moment).Any()))
-            line.Children.Add(Choice(name, mo == chosen, "all-moment", () => { m.AllMoment = mo; m.Touch(); }));
+        foreach (var (moment, name) in Moments.Where(x => Tools(x.Moment).Any()))
+            line.Children.Add(Choice(name, moment == chosen, "all-moment", () => { m.AllMoment = moment; m.Touch(); }));
         moments.Children.Add(line);
 
         var tiles = Row(8);

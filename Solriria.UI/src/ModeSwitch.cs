@@ -10,7 +10,7 @@ using Solriria.Core;
 namespace Solriria.UI;
 
 /// <summary>
-/// The workbench's sentence in miniature: the modes on offer,
+/// The mode choice in Settings: the modes on offer,
 /// each stated as a single defined word.
 /// </summary>
 public sealed class ModeSwitch : StackPanel

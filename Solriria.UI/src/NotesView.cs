@@ -307,9 +307,9 @@ public sealed class NotesView : Border
         // SaveDueIn gives back what is still owed of the quiet, or null once it has passed. The
         // timer is rearmed for just that remainder, not a full SaveAfter, so the write lands as
         // soon as the quiet is earned.
-        if (NotesRules.SaveDueIn(lastEdit, now()) is { } ms)
+        if (NotesRules.SaveDueIn(lastEdit, now()) is { } owed)
         {
-            Debounce.Interval = ms;
+            Debounce.Interval = owed;
             Debounce.Start();
         }
         else
@@ -437,10 +437,10 @@ public sealed class NotesView : Border
 
     private Grid Row(TodoItem t)
     {
-        bool ro = store.TodoReadOnly;          // what was drawn is what a tap does
+        bool readOnly = store.TodoReadOnly;    // what was drawn is what a tap does
 
         Button tick = Plain(Tick(t.Done), (t.Done ? "Mark as not done: " : "Mark as done: ") + t.Text,
-                            ro ? null : () => Toggle(t.Id));
+                            readOnly ? null : () => Toggle(t.Id));
         tick.Width = tick.Height = 36;         // a real target, not the size of the mark
         tick.Classes.Add("todo-tick");
 
@@ -455,7 +455,7 @@ public sealed class NotesView : Border
         text.Classes.Add("todo-text");
 
         Button remove = Plain(UI.Theme.Icon("M19 6.41 17.59 5 12 10.59 6.41 5 5 6.41 10.59 12 5 17.59 6.41 19 12 13.41 17.59 19 19 17.59 13.41 12z", 12, Mute),
-                              "Remove: " + t.Text, ro ? null : () => Remove(t.Id));
+                              "Remove: " + t.Text, readOnly ? null : () => Remove(t.Id));
         remove.Width = remove.Height = 32;
         remove.Classes.Add("todo-remove");
         ToolTip.SetTip(remove, "Remove");
@@ -521,20 +521,20 @@ public sealed class NotesView : Border
                                  TextWrapping = TextWrapping.Wrap };
         text.Classes.Add("notes-problem");
 
-        Button rev = Plain(Word("Show the file", Coral, 12.5, FontWeight.SemiBold), "Show the file", reveal);
-        rev.Padding = new Thickness(0);
-        rev.Height = 28;
-        rev.HorizontalAlignment = HorizontalAlignment.Left;
-        rev.Classes.Add("notes-reveal");
+        Button revealButton = Plain(Word("Show the file", Coral, 12.5, FontWeight.SemiBold), "Show the file", reveal);
+        revealButton.Padding = new Thickness(0);
+        revealButton.Height = 28;
+        revealButton.HorizontalAlignment = HorizontalAlignment.Left;
+        revealButton.Classes.Add("notes-reveal");
 
         Border box = new()
         {
             Padding = new Thickness(16, 12, 16, 8),
             BorderBrush = Hairline, BorderThickness = new Thickness(0, 0, 0, 1),
             IsVisible = false,
-            Child = new StackPanel { Spacing = 2, Children = { text, rev } },
+            Child = new StackPanel { Spacing = 2, Children = { text, revealButton } },
         };
-        return (box, text, rev);
+        return (box, text, revealButton);
     }
 
     private static Button Plain(Control content, string name, Action? act)

@@ -169,11 +169,11 @@ public sealed class NumbersView : Border
         row.Children.Add(word);
 
         string? link = PhoneRules.WhatsApp(digits);
-        var wa = Pill("WhatsApp", "WhatsApp " + pretty,
+        var whatsApp = Pill("WhatsApp", "WhatsApp " + pretty,
             Solriria.Core.NumbersCopy.WhatsAppTip(digits),
             link is null ? null : () => open(link), "numbers-whatsapp", out _);
-        Grid.SetColumn(wa, 1);
-        row.Children.Add(wa);
+        Grid.SetColumn(whatsApp, 1);
+        row.Children.Add(whatsApp);
 
         // Declared before the pill because the click handler captures them. The label is filled
         // through the out parameter only after the handler exists, but the handler runs only on a

@@ -41,7 +41,7 @@ public sealed class PrompterState
     public void SetText(string text, string? problem = null)
     {
         Text = text ?? "";
-        Lines = PrompterRules.Lines(Text, 40);
+        Lines = PrompterRules.Lines(Text, PrompterRules.MaxChars);
         // A shorter new text can leave Position past its end, so it is pulled back into range for
         // the new line count.
         Position = PrompterRules.Clamp(Position, Lines.Count);
@@ -99,7 +99,7 @@ public sealed class PrompterOverlay : Border
     {
         s = state;
 
-        Width = 520;
+        Width = PrompterRules.Width;
         Background = UI.Theme.ShellBrush;
         CornerRadius = new CornerRadius(0, 0, 8, 8);
         // Clipping keeps child backgrounds inside the rounded bottom corners.
@@ -151,7 +151,7 @@ public sealed class PrompterOverlay : Border
 
         // Each row is held in a Viewbox so a longer draft shrinks to fit rather than being cut off
         // on the left. StretchDirection.DownOnly keeps a row from ever being scaled *up* past its
-        // px(28) — short text still renders at the exact pinned type size — and the column's fixed
+        // 28px band — short text still renders at the exact pinned type size — and the column's fixed
         // slot keeps the panel's height constant whatever the draft says.
         var rows = new StackPanel();
         rows.Children.Add(Fit(above));
@@ -166,9 +166,9 @@ public sealed class PrompterOverlay : Border
         var blankPanel = new StackPanel();
         // The empty message uses the same three 28px bands as the rows. It sits in the
         // current-line slot, and the body keeps one height whether or not there is text.
-        blankPanel.Children.Add(new Border { Height = 28 });
-        blankPanel.Children.Add(new Border { Height = 28, Child = Center(empty) });
-        blankPanel.Children.Add(new Border { Height = 28, Child = Center(emptyLine) });
+        blankPanel.Children.Add(new Border { Height = PrompterRules.Row });
+        blankPanel.Children.Add(new Border { Height = PrompterRules.Row, Child = Center(empty) });
+        blankPanel.Children.Add(new Border { Height = PrompterRules.Row, Child = Center(emptyLine) });
         blank = blankPanel;
 
         var body = new Panel { Margin = new Thickness(20, 4, 20, 12) };
@@ -180,7 +180,7 @@ public sealed class PrompterOverlay : Border
         note.Classes.Add("prompter-note");
         note.HorizontalAlignment = HorizontalAlignment.Center;
         note.VerticalAlignment = VerticalAlignment.Top;
-        note.Height = 22;
+        note.Height = PrompterRules.NoteRow;
 
         var content = new StackPanel();
         content.Children.Add(header);
@@ -210,11 +210,11 @@ public sealed class PrompterOverlay : Border
         // An end with no neighbouring line gives a null index. That row shows empty text but keeps
         // its 28px band, so the current line stays in the middle slot.
         string At(int? i) => i is { } x ? s.Lines[x] : "";
-        var w = PrompterRules.Around(s.Position, s.Lines.Count);
+        var around = PrompterRules.Around(s.Position, s.Lines.Count);
 
-        above.Text = At(w.Above);
-        current.Text = At(w.Current);
-        below.Text = At(w.Below);
+        above.Text = At(around.Above);
+        current.Text = At(around.Current);
+        below.Text = At(around.Below);
         counter.Text = PrompterRules.Counter(s.Position, s.Lines.Count);
 
         rows.IsVisible = !s.Empty;
@@ -224,8 +224,8 @@ public sealed class PrompterOverlay : Border
         back.IsVisible = forward.IsVisible = counter.IsVisible = !s.Empty;
         // Back is disabled on the first line and Forward on the last, because there is no line to
         // show past either end.
-        back.Enabled = w.Above is not null;
-        forward.Enabled = w.Below is not null;
+        back.Enabled = around.Above is not null;
+        forward.Enabled = around.Below is not null;
 
         note.Text = PrompterRules.Note(s.Capture) ?? "";
         note.IsVisible = note.Text.Length > 0;
@@ -248,7 +248,7 @@ public sealed class PrompterOverlay : Border
     /// <summary>A row's own 28px band, inside which the text shrinks to fit but never grows.</summary>
     private static Control Fit(TextBlock t)
     {
-        var band = new Border { Height = 28 };
+        var band = new Border { Height = PrompterRules.Row };
         band.Child = new Viewbox
         {
             Stretch = Stretch.Uniform,
